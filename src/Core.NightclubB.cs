@@ -7,7 +7,6 @@ using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.UI.Handover;
-using Compat = SyroNor.Il2CppCompat;
 
 namespace SyroNor
 {
