@@ -565,4 +565,74 @@ public partial class Core : MelonMod
         UnityEngine.Object.Destroy(stream);
         level.localScale = Vector3.one;
     }
+
+    // The shaker comes off the back bar, is shaken at the mixing spot, strained into the glass and
+    // goes back home.
+    IEnumerator ShakeCocktail(int job, DrinkDef d)
+    {
+        madeDrink = null;
+        if (shaker == null) yield break;
+        // Held by the body; the cap top is 0.22 up.
+        yield return MixAndPour(job, d, shaker, shakerHome, new Vector3(0.042f, 0.08f, 0f), 0.22f, true);
+    }
+
+    // A bottle of the drink's kind stands in on the shelf, is poured from and put back, and goes
+    // once the drink is made.
+    IEnumerator PourFromBottle(int job, DrinkDef d)
+    {
+        madeDrink = null;
+        var bottle = TempBottle(d.bottle, BottleShelf);
+        // The tokkuri's mouth is 0.21 up, the bottles' about 0.3.
+        yield return MixAndPour(job, d, bottle, BottleShelf, new Vector3(0.04f, 0.1f, 0f), d.bottle == 11 ? 0.21f : 0.3f, false);
+        // A dead job has already destroyed it with the rest of budTemp.
+        if (!JobAlive(job)) yield break;
+        budTemp.Remove(bottle.gameObject);
+        UnityEngine.Object.Destroy(bottle.gameObject);
+    }
+
+    // Fetch from the back bar at home (local to its parent), carry it to MixSpot, pour into a new
+    // glass at MixGlass, set it back at home and return to MixSpot. The glass ends in madeDrink.
+    IEnumerator MixAndPour(int job, DrinkDef d, Transform vessel, Vector3 home, Vector3 grip, float mouth, bool shake)
+    {
+        var carry = new Vector3(0.12f, 1.12f, 0.35f);
+        // The back bar is behind him, so he turns round to face it.
+        var fetch = new Vector3(MixSpot.x, 0f, home.z);
+        yield return BudWalk(job, fetch, BudHomeYaw + 180f);
+        yield return ReachTo(job, budRight, () => vessel.TransformPoint(grip), 0.4f);
+        yield return MoveObject(job, vessel, () => bartender.TransformPoint(carry), TourFrameGap, budRight, grip);
+        yield return BudWalk(job, MixSpot, BudHomeYaw, vessel, carry, grip);
+        if (!JobAlive(job)) yield break;
+
+        var glass = BuildServedDrink(d, MixGlass, out var level, out var garnish);
+        bool tall = d.glass == GlassType.Highball;
+        level.localScale = tall ? new Vector3(1f, 0.02f, 1f) : Vector3.one * 0.05f;
+        if (shake)
+        {
+            // Shaken up and down for 1.5 s, the left hand coming over to hold the cap on.
+            for (float t = 0f; t < 1.5f; t += Time.deltaTime)
+            {
+                if (!JobAlive(job)) yield break;
+                vessel.position = bartender.TransformPoint(carry + new Vector3(0f, Mathf.Sin(t * 25f) * 0.06f, 0f));
+                if (budRight != null) budRight.target = vessel.TransformPoint(grip);
+                if (budLeft != null) { budLeft.target = vessel.TransformPoint(0f, 0.2f, 0f); budLeft.weight = Mathf.Min(1f, t * 4f); }
+                yield return null;
+            }
+            MelonCoroutines.Start(Release(budLeft, 0.3f));
+        }
+        yield return PourInto(job, vessel, vessel.rotation, grip, mouth, d, level, tall);
+        if (!JobAlive(job)) yield break;
+        if (garnish != null) garnish.SetActive(true);
+
+        // Upright in the hand again, back to the back bar and set down where it came from.
+        yield return MoveObject(job, vessel, () => bartender.TransformPoint(carry), TourFrameGap, budRight, grip);
+        yield return BudWalk(job, fetch, BudHomeYaw + 180f, vessel, carry, grip);
+        yield return MoveObject(job, vessel, () => vessel.parent.TransformPoint(home), TourFrameGap, budRight, grip, vessel.parent.rotation);
+        if (!JobAlive(job)) yield break;
+        vessel.localPosition = home;
+        vessel.localRotation = Quaternion.identity;
+        yield return Release(budRight, 0.3f);
+        yield return BudWalk(job, MixSpot, BudHomeYaw);
+        if (!JobAlive(job)) yield break;
+        madeDrink = glass;
+    }
 }

@@ -254,8 +254,8 @@ public partial class Core : MelonMod
         Transform g = Group(budRoot, "Served_" + d.glass, local, 0);
         // Counted as temporary until Serve hands it to barDrinks.
         budTemp.Add(g.gameObject);
-        Material glass = Glass(Rgb(220, 235, 240), a: 0.28f, smooth: 0.95f);
-        Material liquid = Glass(d.liquid, d.alpha, 0.9f, emit: TechnoBeatBlend);
+        Material glass = Glass(Rgb(220, 235, 240), alpha: 0.28f, smoothness: 0.95f);
+        Material liquid = Glass(d.liquid, d.alpha, 0.9f, emission: TechnoBeatBlend);
         Transform garnishGroup = Group(g, "Garnish", Vector3.zero);
         switch (d.glass)
         {
@@ -266,18 +266,18 @@ public partial class Core : MelonMod
                 level = Group(g, "Level", new Vector3(0, CigFilterLen, 0));
                 Lathe(level, "MugBeerDynamic", Vector3.zero, new[] { V(0, 0), V(0.037f, 0), V(0.039f, 0.103f), V(0, 0.103f) }, liquid);
                 Lathe(garnishGroup, "MugFoam", Vector3.zero, new[] { V(0, 0.124f), V(0.039f, 0.124f), V(0.041f, 0.14f), V(0.044f, 0.152f), V(0.030f, 0.16f), V(0, 0.162f) },
-                    Mat(Rgb(250, 245, 230), roughness: 0.1f));
+                    Mat(Rgb(250, 245, 230), smoothness: 0.1f));
                 Decor(g, "MugHandleTop", new Vector3(0.06f, 0.125f, 0), new Vector3(0.030f, 0.016f, 0.016f), glass, PrimitiveType.Cube);
                 Decor(g, "MugHandleSide", new Vector3(0.074f, WallT, 0), new Vector3(0.016f, 0.09f, 0.016f), glass, PrimitiveType.Cube);
                 Decor(g, "MugHandleBottom", new Vector3(0.06f, 0.035f, 0), new Vector3(0.030f, 0.016f, 0.016f), glass, PrimitiveType.Cube);
                 break;
             case GlassType.Martini:
-                Lathe(g, "MartiniGlass", Vector3.zero, new[] { V(0, 0), V(0.035f, 0), V(0.034f, 0.006f), V(0.005f, 0.01f), V(0.004f, 0.085f), V(0.06f, 0.16f), V(0.056f, 0.16f), V(0.003f, 0.092f), V(0, 0.092f) }, Glass(Rgb(225, 240, 245), a: 0.3f, smooth: 0.95f));
+                Lathe(g, "MartiniGlass", Vector3.zero, new[] { V(0, 0), V(0.035f, 0), V(0.034f, 0.006f), V(0.005f, 0.01f), V(0.004f, 0.085f), V(0.06f, 0.16f), V(0.056f, 0.16f), V(0.003f, 0.092f), V(0, 0.092f) }, Glass(Rgb(225, 240, 245), alpha: 0.3f, smoothness: 0.95f));
                 level = Group(g, "Level", new Vector3(0, 0.093f, 0));
                 Lathe(level, "ConeDrink", Vector3.zero, new[] { V(0, 0), V(0.046f, 0.055f), V(0, 0.055f) }, liquid);
                 break;
             case GlassType.Coupe:
-                Lathe(g, "CoupeGlass", Vector3.zero, new[] { V(0, 0), V(0.034f, 0), V(0.033f, 0.006f), V(0.005f, 0.010f), V(0.004f, 0.09f), V(0.030f, 0.1f), V(0.052f, 0.12f), V(0.056f, 0.14f), V(0.052f, 0.14f), V(0.048f, 0.122f), V(0.026f, 0.104f), V(0, 0.1f) }, Glass(Rgb(225, 240, 245), a: 0.3f, smooth: 0.95f));
+                Lathe(g, "CoupeGlass", Vector3.zero, new[] { V(0, 0), V(0.034f, 0), V(0.033f, 0.006f), V(0.005f, 0.010f), V(0.004f, 0.09f), V(0.030f, 0.1f), V(0.052f, 0.12f), V(0.056f, 0.14f), V(0.052f, 0.14f), V(0.048f, 0.122f), V(0.026f, 0.104f), V(0, 0.1f) }, Glass(Rgb(225, 240, 245), alpha: 0.3f, smoothness: 0.95f));
                 level = Group(g, "Level", new Vector3(0, 0.1f, 0));
                 Lathe(level, "CoupeDrink", Vector3.zero, new[] { V(0, 0), V(0.026f, 0.004f), V(0.047f, CigFilterLen), V(0.050f, 0.032f), V(0, 0.032f) }, liquid);
                 break;
@@ -287,22 +287,22 @@ public partial class Core : MelonMod
                 // Ice raises the liquid from 0.035 to 0.06.
                 Lathe(level, "RocksDrink", Vector3.zero, new[] { V(0, 0), V(0.039f, 0), V(0.040f, d.ice ? 0.06f : 0.035f), V(0, d.ice ? 0.06f : 0.035f) }, liquid);
                 if (d.coffeeLayer)
-                    Lathe(level, "CoffeeLayer", new Vector3(0, 0.001f, 0), new[] { V(0, 0), V(0.0385f, 0), V(0.0388f, CigFilterLen), V(0, CigFilterLen) }, Glass(Rgb(70, 38, 18), a: 0.97f, smooth: 0.9f));
+                    Lathe(level, "CoffeeLayer", new Vector3(0, 0.001f, 0), new[] { V(0, 0), V(0.0385f, 0), V(0.0388f, CigFilterLen), V(0, CigFilterLen) }, Glass(Rgb(70, 38, 18), alpha: 0.97f, smoothness: 0.9f));
                 break;
             case GlassType.SakeCup:
-                Lathe(g, "SakeCup", Vector3.zero, new[] { V(0, 0), V(CigFilterLen, 0), V(0.030f, 0.04f), V(0.026f, 0.04f), V(0.019f, 0.008f), V(0, 0.008f) }, Mat(Rgb(244, 240, 232), roughness: 0.7f));
-                Decor(g, "SakeCupRing", new Vector3(0, 0.030f, 0), new Vector3(0.058f, 0.004f, 0.058f), Mat(Rgb(40, 60, 130), roughness: 0.6f), PrimitiveType.Cylinder);
+                Lathe(g, "SakeCup", Vector3.zero, new[] { V(0, 0), V(CigFilterLen, 0), V(0.030f, 0.04f), V(0.026f, 0.04f), V(0.019f, 0.008f), V(0, 0.008f) }, Mat(Rgb(244, 240, 232), smoothness: 0.7f));
+                Decor(g, "SakeCupRing", new Vector3(0, 0.030f, 0), new Vector3(0.058f, 0.004f, 0.058f), Mat(Rgb(40, 60, 130), smoothness: 0.6f), PrimitiveType.Cylinder);
                 level = Group(g, "Level", new Vector3(0, 0.008f, 0));
                 Lathe(level, "SakeDrink", Vector3.zero, new[] { V(0, 0), V(0.019f, 0), V(0.025f, 0.026f), V(0, 0.026f) }, liquid);
                 break;
             case GlassType.Shot:   // shot glass with a blade of grass
-                Lathe(g, "ServedShotGlass", Vector3.zero, new[] { V(0, 0), V(0.020f, 0), V(0.024f, 0.062f), V(0.021f, 0.062f), V(0.017f, RampLift), V(0, RampLift) }, Glass(Rgb(225, 240, 245), a: 0.3f, smooth: 0.95f));
+                Lathe(g, "ServedShotGlass", Vector3.zero, new[] { V(0, 0), V(0.020f, 0), V(0.024f, 0.062f), V(0.021f, 0.062f), V(0.017f, RampLift), V(0, RampLift) }, Glass(Rgb(225, 240, 245), alpha: 0.3f, smoothness: 0.95f));
                 level = Group(g, "Level", new Vector3(0, RampLift, 0));
                 Lathe(level, "ShotDrink", Vector3.zero, new[] { V(0, 0), V(0.017f, 0), V(0.0205f, 0.042f), V(0, 0.042f) }, liquid);
-                Decor(garnishGroup, "BisonGrassBlade", new Vector3(0.004f, 0.035f, 0.003f), new Vector3(0.003f, 0.06f, 0.001f), Mat(Rgb(110, 150, 50), roughness: 0.3f), PrimitiveType.Cube, 20f, 0f, 8f);
+                Decor(garnishGroup, "BisonGrassBlade", new Vector3(0.004f, 0.035f, 0.003f), new Vector3(0.003f, 0.06f, 0.001f), Mat(Rgb(110, 150, 50), smoothness: 0.3f), PrimitiveType.Cube, 20f, 0f, 8f);
                 break;
             default: // Highball
-                Lathe(g, "HighballGlass", Vector3.zero, new[] { V(0, 0), V(0.032f, 0), V(0.034f, 0.16f), V(0.031f, 0.16f), V(0.029f, RampLift), V(0, RampLift) }, Glass(Rgb(225, 240, 245), a: 0.25f, smooth: 0.95f));
+                Lathe(g, "HighballGlass", Vector3.zero, new[] { V(0, 0), V(0.032f, 0), V(0.034f, 0.16f), V(0.031f, 0.16f), V(0.029f, RampLift), V(0, RampLift) }, Glass(Rgb(225, 240, 245), alpha: 0.25f, smoothness: 0.95f));
                 level = Group(g, "Level", new Vector3(0, RampLift, 0));
                 Lathe(level, "HighballDrink", Vector3.zero, new[] { V(0, 0), V(0.029f, 0), V(0.031f, 0.118f), V(0, 0.118f) }, liquid);
                 break;
@@ -310,7 +310,7 @@ public partial class Core : MelonMod
         float foot = d.glass == GlassType.Highball ? 0.13f : d.glass == GlassType.Rocks ? CigPaperLen : 0.12f;
         if (d.ice)
         {
-            Material ice = Glass(Rgb(235, 245, 255), a: 0.65f, smooth: 0.98f, emit: 0.1f);
+            Material ice = Glass(Rgb(235, 245, 255), alpha: 0.65f, smoothness: 0.98f, emission: 0.1f);
             for (int i = 0; i < 3; i++)
                 Decor(garnishGroup, "Ice", new Vector3((i - 1) * 0.016f, foot - RampLift + (i % 2) * 0.010f, (i % 2 - 0.5f) * 0.014f),
                     Vector3.one * 0.019f, ice, PrimitiveType.Cube, i * 25f, i * 15f);
@@ -321,12 +321,12 @@ public partial class Core : MelonMod
             straw.localRotation = Quaternion.Euler(0, 0, -12f);   // leaning over the rim
             for (int i = 0; i < 6; i++)   // candy cane: alternating stripes up the tube
                 Decor(straw, "StrawPart", new Vector3(0, i * CigFilterLen, 0), new Vector3(0.006f, TitleSize, 0.006f),
-                    i % 2 == 0 ? Mat(Rgb(230, 40, 60), roughness: 0.5f) : Mat(Rgb(245, 245, 240), roughness: 0.5f), PrimitiveType.Cylinder);
+                    i % 2 == 0 ? Mat(Rgb(230, 40, 60), smoothness: 0.5f) : Mat(Rgb(245, 245, 240), smoothness: 0.5f), PrimitiveType.Cylinder);
         }
         if (d.lime) LimeWheel(garnishGroup, new Vector3(-0.03f, 0.155f, 0), 90f);
         if (d.olive)   // two olives on a cocktail pick
         {
-            Material green = Mat(Rgb(105, 135, 45), roughness: 0.7f), red = Mat(Rgb(210, 30, 25), roughness: 0.6f);
+            Material green = Mat(Rgb(105, 135, 45), smoothness: 0.7f), red = Mat(Rgb(210, 30, 25), smoothness: 0.6f);
             // The olive on the positive side sits 0.008 higher, and each pimento faces outward.
             foreach (float side in new[] { -0.012f, RampLift })
             {
@@ -334,15 +334,15 @@ public partial class Core : MelonMod
                 Decor(garnishGroup, "Olive", at, new Vector3(0.017f, 0.014f, 0.014f), green, PrimitiveType.Sphere);
                 Decor(garnishGroup, "Pimento", at + new Vector3(side > 0 ? 0.008f : -0.008f, 0, 0), Vector3.one * 0.006f, red, PrimitiveType.Sphere);
             }
-            Decor(garnishGroup, "CocktailPick", new Vector3(0, 0.135f, 0), new Vector3(0.002f, 0.05f, 0.002f), bWood, PrimitiveType.Cylinder, tilt: 62f);
+            Decor(garnishGroup, "CocktailPick", new Vector3(0, 0.135f, 0), new Vector3(0.002f, 0.05f, 0.002f), bWood, PrimitiveType.Cylinder, rotZ: 62f);
         }
         if (d.passionFruit)   // half-fruit with gold pulp on the rim, and a shot glass on the side
         {
-            Lathe(garnishGroup, "PassionFruitHalf", new Vector3(RampLift, 0.128f, 0), new[] { V(0, 0), V(0.016f, 0.004f), V(0.020f, 0.014f), V(0.017f, 0.014f), V(0, 0.010f) }, Mat(Rgb(120, 40, 90), roughness: 0.5f));
-            Decor(garnishGroup, "PassionFruitPulp", new Vector3(RampLift, 0.14f, 0), new Vector3(0.032f, 0.003f, 0.032f), Mat(Rgb(250, 190, 40), roughness: 0.8f), PrimitiveType.Cylinder);
+            Lathe(garnishGroup, "PassionFruitHalf", new Vector3(RampLift, 0.128f, 0), new[] { V(0, 0), V(0.016f, 0.004f), V(0.020f, 0.014f), V(0.017f, 0.014f), V(0, 0.010f) }, Mat(Rgb(120, 40, 90), smoothness: 0.5f));
+            Decor(garnishGroup, "PassionFruitPulp", new Vector3(RampLift, 0.14f, 0), new Vector3(0.032f, 0.003f, 0.032f), Mat(Rgb(250, 190, 40), smoothness: 0.8f), PrimitiveType.Cylinder);
             ShotGlass(garnishGroup, new Vector3(0, 0, 0.09f), Rgb(245, 235, 170));
         }
-        if (d.cherry) Decor(garnishGroup, "Cherry", new Vector3(0.02f, 0.155f, 0.01f), Vector3.one * 0.018f, Mat(Rgb(200, 10, 30), roughness: 0.9f), PrimitiveType.Sphere);
+        if (d.cherry) Decor(garnishGroup, "Cherry", new Vector3(0.02f, 0.155f, 0.01f), Vector3.one * 0.018f, Mat(Rgb(200, 10, 30), smoothness: 0.9f), PrimitiveType.Sphere);
         garnish = garnishGroup.gameObject;
         // Built hidden; the caller gets it through the out parameter.
         garnish.SetActive(false);

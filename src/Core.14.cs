@@ -68,7 +68,7 @@ namespace SyroNor
             Decor(r,"PeePuddle",C+new Vector3(-0.45f,0.007f,0.05f),new Vector3(0.42f,0.42f,1),pee,PrimitiveType.Quad,25,90,0);
             Decor(r,"PeePuddleSmall",C+new Vector3(-0.28f,0.007f,-0.17f),new Vector3(0.16f,0.16f,1),pee,PrimitiveType.Quad,140,90,0);
             // throw up into the bowl: needs free hands and a free spot
-            ClickZone(r,"ThrowUpZone",C+new Vector3(-0.32f,0.45f,0),new Vector3(0.35f,0.5f,0.5f),"Throw up",()=>PlayerThrowUp(),()=>takenKneelSpots.Contains("toilet")?"Occupied":!(held==null&&!micHeld)?"Your hands are full":null,fogNear:2.2f);
+            ClickZone(r,"ThrowUpZone",C+new Vector3(-0.32f,0.45f,0),new Vector3(0.35f,0.5f,0.5f),"Throw up",()=>PlayerThrowUp(),()=>takenKneelSpots.Contains("toilet")?"Occupied":!(held==null&&!micHeld)?"Your hands are full":null,range:2.2f);
             Transform tl=Group(r,"ToiletLid",C+new Vector3(0.14f,0.43f,0),0);tl.localRotation=Quaternion.Euler(0,0,-80);tl.localScale=new Vector3(1,1,0.82f);
             Decor(tl,"Lid",new Vector3(-0.18f,0,0),new Vector3(0.36f,0.015f,0.36f),Mat(Rgb(250,250,248),null,1,1,0,null,0.7f),PrimitiveType.Cylinder);
             Block(r,"ToiletTank",C+new Vector3(TechnoBeatBlend,0.62f,0),new Vector3(0.18f,0.38f,0.42f),porc);
@@ -128,7 +128,7 @@ namespace SyroNor
             PointLight(r,new Vector3(x0+gw/2,h-0.7f,z0+gd/2),new Color(1f,0.85f,0.65f),LowCeil,1.1f);
             // Canvas width is min(1.65, gw-0.15), so it never exceeds the wall it hangs on, less a
             // 0.15 margin.
-            BuildSprayCanvas(r,"toilet","SyroNor_graffiti.png",new Vector3((x0+x1)/2,1.55f,z1-0.006f),Mathf.Min(1.65f,gw-0.15f),1.25f,512,384,feetY:1.5f);
+            BuildSprayCanvas(r,"toilet","SyroNor_graffiti.png",new Vector3((x0+x1)/2,1.55f,z1-0.006f),Mathf.Min(1.65f,gw-0.15f),1.25f,512,384,maxCameraDistance:1.5f);
         }
         void CrumpledPaper(Transform r,Vector3 pos,float size,int seed){ // a few jittered boxes in paper tones
             // A fixed seed gives the same clump on every load. Distinct seeds (11 to 15) keep each
@@ -170,7 +170,7 @@ namespace SyroNor
             Decor(toiletDoor,"DoorKickPlateIn",new Vector3(-0.023f,0.10f,-0.37f),new Vector3(0.004f,0.16f,0.7f),bChrome,PrimitiveType.Cube);
             // The label reads the target, not the angle, so it flips as soon as the door is
             // clicked, before the swing ends.
-            ClickZone(toiletDoor,"DoorZone",new Vector3(0,doorH/2-0.02f,-0.37f),new Vector3(0.1f,doorH-0.1f,0.76f),"Close door",()=>ToggleToiletDoor(),null,fogNear:2.5f,fogNoLos:false,label:()=>toiletDoorTarget==0f?"Open door":"Close door");
+            ClickZone(toiletDoor,"DoorZone",new Vector3(0,doorH/2-0.02f,-0.37f),new Vector3(0.1f,doorH-0.1f,0.76f),"Close door",()=>ToggleToiletDoor(),null,range:2.5f,allowWhileSitting:false,textNow:()=>toiletDoorTarget==0f?"Open door":"Close door");
         }
         /// <summary>
         /// Any non-zero target counts as open, so a click in mid-swing reverses the door from where

@@ -231,9 +231,32 @@ namespace SyroNor
             return fogMat;
         }
 
+        // The fog leaves along the emitter's +Z: a slow low cloud out of the nozzle, or a fast jet.
+        // Emission stays off and the system keeps playing, so only Burst puts fog out.
         private ParticleSystem MakeFog(Transform at, bool jet)
         {
-            return null;
+            var go = new GameObject(jet ? "FogJet" : "FogLow");
+            go.transform.SetParent(at, false);
+            var ps = go.AddComponent<ParticleSystem>();
+            var main = ps.main;
+            main.loop = true;
+            main.simulationSpace = ParticleSystemSimulationSpace.World;
+            main.maxParticles = jet ? 150 : 400;
+            main.startLifetime = jet ? 2.5f : 10f;
+            main.startSpeed = jet ? 5f : 1.2f;
+            main.startSize = jet ? new ParticleSystem.MinMaxCurve(0.3f, 0.7f) : new ParticleSystem.MinMaxCurve(0.8f, 1.6f);
+            main.startColor = new Color(0.85f, 0.88f, 0.92f, jet ? 0.35f : 0.22f);
+            // The jet slows and falls back a little; the low fog neither rises nor sinks.
+            main.gravityModifier = jet ? 0.3f : 0f;
+            var emission = ps.emission;
+            emission.enabled = false;
+            var shape = ps.shape;
+            shape.shapeType = ParticleSystemShapeType.Cone;
+            shape.angle = jet ? 6f : 30f;
+            shape.radius = 0.02f;
+            go.GetComponent<ParticleSystemRenderer>().sharedMaterial = FogMaterial();
+            ps.Play();
+            return ps;
         }
 
         private void UpdateFog()
@@ -262,9 +285,20 @@ namespace SyroNor
             MelonCoroutines.Start(Burst(ps, seconds));
         }
 
+        // Spreads the machine's whole particle budget over the seconds, so bursts that overlap add
+        // up instead of cutting each other short.
         private IEnumerator Burst(ParticleSystem ps, float seconds)
         {
             if (ps == null) yield break;
+            float rate = ps.main.maxParticles / seconds, owed = 0f;
+            for (float t = 0f; t < seconds; t += Time.deltaTime)
+            {
+                // A scene change may destroy the machine mid-burst.
+                if (ps == null) yield break;
+                owed += rate * Time.deltaTime;
+                if (owed >= 1f) { ps.Emit((int)owed); owed -= (int)owed; }
+                yield return null;
+            }
         }
 
         private Transform BuildClubJoint(Transform parent, out Transform tip)

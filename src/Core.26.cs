@@ -472,7 +472,7 @@ namespace SyroNor
         {
             if (b == null) return;
             if (b.zone != null) UnityEngine.Object.Destroy(b.zone);
-            if (line != null && b.p != null && b.p.speech != null) Say(b.p.speech, line);
+            if (line != null && b.p != null && b.p.speech != null) Say(b.p.speech, line, 3.5f);
             clubBuyers.Remove(b);
             // An ended buyer can't be picked again for 180..300 s.
             if (b.p != null) clubBuyerRest[b.p] = Time.time + UnityEngine.Random.Range(180f, 300f);

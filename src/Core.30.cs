@@ -23,13 +23,13 @@ public partial class Core : MelonMod
         // With no sources nobody is built, and clubInsideRoot is not updated.
         if (clubLookSources.Count == 0) { LoggerInstance.Warning("Nightclub: no NPCs found to copy looks from."); return; }
 
-        NPC bruce = FindNpcLook(new[] { "Bruce", "Keith", "Jack", "Frank", "Harold", "Ray", "Hank" });
+        NPC bruce = FindNpcLook(new[] { "Bruce", "Keith", "Jack", "Frank", "Harold", "Ray", "Hank" }, null);
         // Removing him keeps anyone else from copying the bouncer's look.
         if (bruce != null) clubLookSources.Remove(bruce);   // Bouncer gets a distinctive suit, not someone else's
 
         // Bouncer standing in the doorway
         var bouncer = AddClubPerson(r, "bouncer", new Vector3(1.55f, 0f, 2.2f), BudHomeYaw, 0f,
-            "bouncer", 0.45f, 1.04f, lookSource: bruce);
+            "bouncer", 0.45f, 1.04f, forced: bruce);
         if (bouncer != null) LoggerInstance.Msg("Nightclub: the bouncer looks like " + bouncer.sourceName + ".");
 
         AddClubPerson(r, "cloak", new Vector3(-3.6f, 0f, 2.6f), 90f, 0f, "elegant", 0.30f);
@@ -70,7 +70,7 @@ public partial class Core : MelonMod
             // = 0.905. The priest always gets 0.
             var d = AddClubPerson(r, "dancer", grid[i], yaw, asPriest ? 0f : 0.05f + 0.95f * i / grid.Count, asPriest ? "priest" : dressPool[i % dressPool.Length],
                 asPriest ? 0.30f : (float)spots.NextDouble() * 0.7f,
-                1f, lookSource: asPriest ? priest : null);
+                1f, forced: asPriest ? priest : null);
             if (d != null)
             {
                 // Back spots (z > 13.2) get silly dancing. The rest pick 0, 1 or 3; move 3 falls
@@ -171,7 +171,7 @@ public partial class Core : MelonMod
 
         // Skater
         skater = null;
-        var sk = AddClubPerson(r, "skater", new Vector3(RampX, 0f, RampZ), 90f, 0.10f, "alt", phase: 0.1f);
+        var sk = AddClubPerson(r, "skater", new Vector3(RampX, 0f, RampZ), 90f, 0.10f, "alt", weight: 0.1f);
         if (sk != null) { AttachSkateboard(sk); SkaterHelmet(sk); }
 
         // Sleeper on the couch

@@ -28,7 +28,6 @@ using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.Persistence.Loaders;
 using Il2CppScheduleOne.Stealth;
-using NeonNights;
 
 namespace SyroNor;
 

@@ -233,7 +233,7 @@ public partial class Core : MelonMod
         // click handler holds on to it.
         Transform ash = Group(r, "AshPile", pos+new Vector3(0,0.013f,0));
         building.DontMerge.Add(ash);
-        ClickZone(r, "AshtrayZone", pos+new Vector3(0,0.05f,0), new Vector3(0.3f,0.15f,0.3f), "Flick ash", () => FlickAsh(ash));
+        ClickZone(r, "AshtrayZone", pos+new Vector3(0,0.05f,0), new Vector3(0.3f,0.15f,0.3f), "Flick ash", () => FlickAsh(ash), null);
     }
     void FlickAsh(Transform ash) {
         // Unity's == also reports a destroyed object as null, so this check covers a pile that has

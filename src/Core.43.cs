@@ -200,9 +200,31 @@ namespace SyroNor
             LoggerInstance.Msg("Wardrobe: found through the newer avatar objects: " + string.Join(" | ", byAssetT.ToArray()));
         }
 
+        // A newer avatar object with no older accessory or layer pointing at it. Its type differs
+        // between game versions, so its members are read by name; it counts only with a model or a
+        // layer texture. With dump set, every member it has is logged, to see what a version offers.
         private GameWear ResolveAvatarObject(Object o, bool dump)
         {
-            return null;
+            if (dump)
+            {
+                var fields = new List<string>();
+                for (var t = o.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+                    foreach (var m in t.GetMembers(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly))
+                        if ((m is System.Reflection.FieldInfo || m is System.Reflection.PropertyInfo) && Compat.TryGet<object>(o, m.Name, out var v))
+                            fields.Add(m.Name + "=" + (v ?? "null"));
+                LoggerInstance.Msg("Wardrobe: avatar object " + o.GetType().Name + " '" + o.name + "': " + string.Join(", ", fields.ToArray()));
+            }
+            var w = new GameWear
+            {
+                name = Compat.Get<string>(o, "Name") ?? o.name,
+                path = Compat.Get<string>(o, "AssetPath"),
+                slot = Compat.Get<object>(o, "Slot")?.ToString().ToLowerInvariant(),
+                prefab = Compat.Get<GameObject>(o, "Prefab"),
+                layerTex = Compat.Get<Texture>(o, "Texture"),
+                blockHair = Compat.Get<bool>(o, "ShouldBlockHair"),
+                colorable = Compat.Get<bool>(o, "Colorable")
+            };
+            return w.prefab != null || w.layerTex != null ? w : null;
         }
 
         // Garment selection helpers. Names come out of the game's item database ("Cowboy Hat", "Jet Helmet",

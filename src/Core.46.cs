@@ -89,6 +89,7 @@ public partial class Core : MelonMod
         LoggerInstance.Msg(sb.ToString());
     }
     static string V(Vector3 v) => $"({v.x:F3}, {v.y:F3}, {v.z:F3})";
+    static Vector2 V(float x, float y) => new Vector2(x, y);
     static string NodePath(Transform root, Transform t)
     {
         string p = t.name;
@@ -175,16 +176,16 @@ public partial class Core : MelonMod
         return t;
     }
     Material Mat(Color color, string texture = null, float tileX = 1, float tileY = 1,
-                 float emission = 0, string emissionTexture = null, float smoothness = 0.15f)
+                 float emission = 0, string emissionTexture = null, float smoothness = 0.15f, float metal = 0)
     {
-        string key = color + "|" + texture + "|" + tileX + "|" + tileY + "|" + emission + "|" + emissionTexture + "|" + smoothness;
+        string key = color + "|" + texture + "|" + tileX + "|" + tileY + "|" + emission + "|" + emissionTexture + "|" + smoothness + "|" + metal;
         if (materials.TryGetValue(key, out var m) && m != null) return m;
         m = new Material(shader);
         // Both colour properties are set so URP Lit and the fallback shader both get the tint.
         if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", color);
         if (m.HasProperty("_Color")) m.SetColor("_Color", color);
         if (m.HasProperty("_Smoothness")) m.SetFloat("_Smoothness", smoothness);
-        if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", 0);
+        if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", metal);
         if (texture != null)
         {
             var t = LoadTexture(texture);

@@ -154,7 +154,7 @@ public partial class Core : MelonMod
                 return "Bud: \"Register's for paying customers.\"";
             }
             return null;
-        }, 2.8f, single: true);
+        }, 2.8f, allowWhileSitting: true);
     }
 
     private void BuildBottleDeals(Transform r, float x, float top)
@@ -183,7 +183,7 @@ public partial class Core : MelonMod
             ClickZone(r, "Buy_" + deal.itemId, pos + new Vector3(0f, deal.height / 2f, 0f), new Vector3(0.12f, deal.height + 0.04f, 0.14f), "Buy " + deal.name, delegate
             {
                 BuyBottle(deal);
-            }, () => CantBuyReason(deal), 2.6f, single: false, () => $"Buy {deal.name} - ${BottlePrice(deal):N0}" + ((BottleDeals[DailyDealIndex].itemId == deal.itemId) ? " (TODAY'S DEAL)" : " (Bud's price)"));
+            }, () => CantBuyReason(deal), 2.6f, allowWhileSitting: false, () => $"Buy {deal.name} - ${BottlePrice(deal):N0}" + ((BottleDeals[DailyDealIndex].itemId == deal.itemId) ? " (TODAY'S DEAL)" : " (Bud's price)"));
         }
     }
 

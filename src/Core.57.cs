@@ -57,7 +57,32 @@ public partial class Core : MelonMod
 		crumb = where;
 	}
 
-	void StartWatchdog() { }
+	// Started once, on the first frame: a background thread that looks at frameTick every second.
+	// When no frame has come back for 15 s the main thread is stuck, and the crumbs tell where.
+	void StartWatchdog()
+	{
+		if (watchdog != null) return;
+		var log = LoggerInstance;
+		watchdog = new System.Threading.Thread(() =>
+		{
+			int last = frameTick, still = 0;
+			while (true)
+			{
+				System.Threading.Thread.Sleep(1000);
+				int now = frameTick;
+				if (now != last)
+				{
+					if (still >= 15) log.Msg("Watchdog: frames are back after " + still + " s.");
+					last = now;
+					still = 0;
+				}
+				// Reported once per hang.
+				else if (++still == 15)
+					log.Warning("Watchdog: no frame for 15 s. Stuck in: " + crumb + " (after: " + crumbPrev + "), last person: " + crumbPerson);
+			}
+		}) { IsBackground = true, Name = "SyroNor watchdog" };
+		watchdog.Start();
+	}
 
 	// One weather enclosure per house, so the game treats the room as indoors.
 	void AddEnclosure(Transform r, Vector3 center, Vector3 size)

@@ -468,7 +468,7 @@ public partial class Core : MelonMod
     private static readonly string[] SongHates = new string[4] { "Who picked this?", "My ears...", "Boo! Play the other one.", "Is this a funeral?" };
 
     /// <summary>
-    /// Only Prep.Bottle entries set bottle; Tap and Shaker drinks keep the default. Both whiskies
+    /// Only Prep.Bottle entries set bottle; Beer and Shaker drinks keep the default. Both whiskies
     /// use bottle 10. The cola sets alcohol to 0 and the shot uses ClubWalkSpeed; the others keep
     /// DrinkDef's default. Several fields borrow named constants (TourFrameGap, CigPaperLen,
     /// SmokeZ0, ClubWalkSpeed), so editing those constants also changes colours, alpha, price or
@@ -482,7 +482,7 @@ public partial class Core : MelonMod
             // unset keeps DrinkDef's default.
             name = "A Cold One",
             price = 5f,
-            prep = Prep.Tap,
+            prep = Prep.Beer,
             glass = GlassType.Mug,
             liquid = new Color(0.92f, 0.59f, 0.1f),
             line = "There you go. Don't spill it, it's cheaper than the floor."

@@ -109,7 +109,7 @@ namespace SyroNor
             // Everything built until r is restored below goes under the PoolRack group, which is
             // kept in poolRack and listed in DontMerge.
             Transform parent = r;
-            r = Group(parent, "PoolRack");
+            r = Group(parent, "PoolRack", Vector3.zero);
             poolRack = r;
             building.DontMerge.Add(r);
             // Standard 8-ball rack: 1 at the apex, 8 in the centre of the middle row, and one
@@ -134,7 +134,7 @@ namespace SyroNor
                 }
             }
             // Ball 0 is the cue ball, placed at the end opposite the rack.
-            PoolBall(r, vector + new Vector3(-0.5f, 0.748f, 0.05f), 0);
+            PoolBall(r, vector + new Vector3(-0.5f, 0.748f, 0.05f), 0, 0f);
             Material mat = Mat(Rgb(150, 100, 60), null, 1f, 1f, 0f, null, 0.5f);
             Vector3 vector4 = vector + new Vector3(0.318f, 0.75f, 0f);
             float num5 = 0.2636f;

@@ -13,7 +13,6 @@ using MelonLoader;
 using UnityEngine;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.PlayerScripts;
-using static SyroNor.Media;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
@@ -23,13 +22,13 @@ namespace SyroNor
     {
         private void Shaker(Transform g)
         {
-            Material chrome = Mat(Rgb(150, 155, 162), null, metal: 1.0f, smooth: 0.88f);
+            Material chrome = Mat(Rgb(150, 155, 162), null, metal: 1.0f, smoothness: 0.88f);
             Lathe(g, "ShakerBody", Vector3.zero, new[] {
                 new Vector2(0, 0), new Vector2(0.034f, 0), new Vector2(0.036f, 0.004f),
                 new Vector2(0.042f, 0.12f), new Vector2(0, 0.12f)
             }, chrome);
             Decor(g, "ShakerSeam", new Vector3(0, 0.122f, 0), new Vector3(0.088f, 0.004f, 0.088f),
-                  Mat(Rgb(110, 114, 120), null, metal: 1.0f, smooth: 0.8f), PrimitiveType.Cylinder);
+                  Mat(Rgb(110, 114, 120), null, metal: 1.0f, smoothness: 0.8f), PrimitiveType.Cylinder);
             Lathe(g, "ShakerCap", new Vector3(0, 0.124f, 0), new[] {
                 new Vector2(0, 0), new Vector2(0.043f, 0), new Vector2(0.04f, 0.01f),
                 new Vector2(0.026f, 0.05f), new Vector2(0.016f, 0.07f), new Vector2(0, 0.07f)
@@ -37,12 +36,12 @@ namespace SyroNor
             Lathe(g, "ShakerTop", new Vector3(0, 0.194f, 0), new[] {
                 new Vector2(0, 0), new Vector2(0.018f, 0), new Vector2(0.018f, 0.022f),
                 new Vector2(0.014f, 0.026f), new Vector2(0, 0.026f)
-            }, Mat(Rgb(120, 124, 130), null, metal: 1.0f, smooth: 0.85f));
+            }, Mat(Rgb(120, 124, 130), null, metal: 1.0f, smoothness: 0.85f));
         }
 
         private void Jigger(Transform r, Vector3 p)
         {
-            Material chrome = Mat(Rgb(150, 155, 162), null, metal: 1.0f, smooth: 0.88f);
+            Material chrome = Mat(Rgb(150, 155, 162), null, metal: 1.0f, smoothness: 0.88f);
             Lathe(r, "JiggerSmall", p, new[] {
                 new Vector2(0, 0), new Vector2(0.021f, 0), new Vector2(0.019f, 0.002f),
                 new Vector2(0.008f, 0.03f), new Vector2(0, 0.03f)
@@ -53,19 +52,19 @@ namespace SyroNor
                 new Vector2(0.008f, 0.006f), new Vector2(0, 0.006f)
             }, chrome);
             Decor(r, "JiggerWaist", p + new Vector3(0, 0.03f, 0), new Vector3(0.019f, 0.003f, 0.019f),
-                  Mat(Rgb(110, 114, 120), null, metal: 1.0f, smooth: 0.8f), PrimitiveType.Cylinder);
+                  Mat(Rgb(110, 114, 120), null, metal: 1.0f, smoothness: 0.8f), PrimitiveType.Cylinder);
         }
 
         private void BarTowel(Transform r, Vector3 p, float yaw)
         {
             Transform t = Group(r, "BarTowel", p, yaw);
-            Material cloth = Mat(Rgb(232, 230, 220), null, smooth: 0.02f);
-            Material stripeM = Mat(Rgb(190, 35, 40), null, smooth: 0.02f);
+            Material cloth = Mat(Rgb(232, 230, 220), null, smoothness: 0.02f);
+            Material stripeM = Mat(Rgb(190, 35, 40), null, smoothness: 0.02f);
             Decor(t, "TowelBottom", new Vector3(0, 0.004f, 0), new Vector3(0.17f, 0.008f, 0.11f), cloth, PrimitiveType.Cube);
-            Decor(t, "TowelTop", new Vector3(-0.012f, 0.0115f, 0.004f), new Vector3(0.15f, 0.007f, 0.105f), cloth, PrimitiveType.Cube, yaw: 3);
+            Decor(t, "TowelTop", new Vector3(-0.012f, 0.0115f, 0.004f), new Vector3(0.15f, 0.007f, 0.105f), cloth, PrimitiveType.Cube, rotY: 3);
             // Stripes sit just above the top layer and share its 3° yaw.
             foreach (float sz in new[] { -0.055f, 0.045f })
-                Decor(t, "TowelStripe", new Vector3(sz, 0.0153f, 0.004f), new Vector3(0.012f, 0.001f, 0.105f), stripeM, PrimitiveType.Cube, yaw: 3);
+                Decor(t, "TowelStripe", new Vector3(sz, 0.0153f, 0.004f), new Vector3(0.012f, 0.001f, 0.105f), stripeM, PrimitiveType.Cube, rotY: 3);
             // Nine fringe strands run along z from −0.048 to 0.048, 0.012 apart.
             for (int i = 0; i < 9; i++)
                 Decor(t, "TowelFringe", new Vector3(0.09f, 0.004f, -0.048f + i * 0.012f), new Vector3(0.014f, 0.003f, 0.003f), cloth, PrimitiveType.Cube);
@@ -77,9 +76,9 @@ namespace SyroNor
             // Replaces the rotation set by Group: the pickle is tipped 90° onto its side first,
             // then turned by yaw.
             t.localRotation = Quaternion.Euler(0f, yaw, 0f) * Quaternion.Euler(90f, 0f, 0f);
-            Material skin = Mat(Rgb(78, 104, 38), null, smooth: 0.75f);
-            Material groove = Mat(Rgb(48, 68, 22), null, smooth: 0.6f);
-            Material mote = Mat(Rgb(118, 140, 60), null, smooth: 0.75f);
+            Material skin = Mat(Rgb(78, 104, 38), null, smoothness: 0.75f);
+            Material groove = Mat(Rgb(48, 68, 22), null, smoothness: 0.6f);
+            Material mote = Mat(Rgb(118, 140, 60), null, smoothness: 0.75f);
             Lathe(t, "PickleBody", new Vector3(0, -0.034f, 0), new[] {
                 new Vector2(0f, 0f), new Vector2(0.006f, 0.002f), new Vector2(0.01f, 0.008f),
                 new Vector2(0.0125f, 0.02f), new Vector2(0.0128f, 0.036f), new Vector2(0.0122f, 0.05f),
@@ -104,9 +103,9 @@ namespace SyroNor
                       Vector3.one * (0.0022f + (float)rng.NextDouble() * 0.0016f), groove, PrimitiveType.Sphere);
             }
             Decor(t, "PickleStem", new Vector3(0, 0.037f, 0), new Vector3(0.004f, 0.003f, 0.004f),
-                  Mat(Rgb(120, 110, 60), null, smooth: 0.3f), PrimitiveType.Cylinder);
+                  Mat(Rgb(120, 110, 60), null, smoothness: 0.3f), PrimitiveType.Cylinder);
             Decor(t, "PickleBlossomEnd", new Vector3(0, -0.034f, 0), Vector3.one * 0.006f,
-                  Mat(Rgb(90, 80, 40), null, smooth: 0.4f), PrimitiveType.Sphere);
+                  Mat(Rgb(90, 80, 40), null, smoothness: 0.4f), PrimitiveType.Sphere);
         }
 
         private void PickleSlice(Transform r, Vector3 p, float tilt)
@@ -115,15 +114,15 @@ namespace SyroNor
             // Overrides Group's rotation to add a tilt about x on top of the tilt·7 yaw.
             t.localRotation = Quaternion.Euler(tilt, tilt * 7f, 0f);
             Decor(t, "SliceRind", Vector3.zero, new Vector3(0.026f, 0.0025f, 0.026f),
-                  Mat(Rgb(60, 90, 30), null, smooth: 0.5f), PrimitiveType.Cylinder);
+                  Mat(Rgb(60, 90, 30), null, smoothness: 0.5f), PrimitiveType.Cylinder);
             Decor(t, "SliceFlesh", Vector3.zero, new Vector3(0.022f, 0.0028f, 0.022f),
-                  Mat(Rgb(185, 195, 110), null, smooth: 0.6f), PrimitiveType.Cylinder);
-            Material seed = Mat(Rgb(235, 230, 190), null, smooth: 0.4f);
+                  Mat(Rgb(185, 195, 110), null, smoothness: 0.6f), PrimitiveType.Cylinder);
+            Material seed = Mat(Rgb(235, 230, 190), null, smoothness: 0.4f);
             for (int i = 0; i < 6; i++)
             {
                 float a = i * (360f / 6f) * Mathf.Deg2Rad;
                 Decor(t, "SliceSeed", new Vector3(Mathf.Cos(a) * 0.005f, 0.003f, Mathf.Sin(a) * 0.005f),
-                      new Vector3(0.0025f, 0.001f, 0.0018f), seed, PrimitiveType.Sphere, yaw: i * 60f);
+                      new Vector3(0.0025f, 0.001f, 0.0018f), seed, PrimitiveType.Sphere, rotY: i * 60f);
             }
         }
 
@@ -132,8 +131,8 @@ namespace SyroNor
             // Number 0 gets a plain off-white material; other numbers load their own numbered
             // texture.
             Material mat = number == 0
-                ? Mat(Rgb(248, 246, 238), null, smooth: 0.92f)
-                : Mat(Color.white, $"budsbar_ball_{number}.png", smooth: 0.92f);
+                ? Mat(Rgb(248, 246, 238), null, smoothness: 0.92f)
+                : Mat(Color.white, $"budsbar_ball_{number}.png", smoothness: 0.92f);
             // The scale is the diameter, twice BallR.
             return Decor(r, "PoolBall", p, Vector3.one * BallR * 2f, mat, PrimitiveType.Sphere,
                          spin * 0.25f - 60f, spin, spin * 0.5f);
@@ -177,7 +176,7 @@ namespace SyroNor
                         skin = tone;
                 }
                 catch { }
-                Material hm = Mat(skin, null, smooth: 0.25f);
+                Material hm = Mat(skin, null, smoothness: 0.25f);
                 fpHand = new GameObject("FirstPersonHand").transform;
                 Decor(fpHand, "Palm", new Vector3(0.054f, 0, 0), new Vector3(0.026f, 0.085f, 0.08f), hm, PrimitiveType.Cube, 0f, 0f, -6f);
                 for (int i = 0; i < 4; i++)

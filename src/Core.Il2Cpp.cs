@@ -340,7 +340,7 @@ namespace SyroNor
                 var pos = new Vector3(-8.2f + (float)rnd.NextDouble() * 12.5f, 0.02f, 6.3f + (float)rnd.NextDouble() * 9.4f);
                 // Next(5) leaves out the last colour, white, so glow sticks are always coloured.
                 var col = ball[rnd.Next(5)];
-                Decor(r, "GlowStick", pos, new Vector3(0.014f, 0.08f, 0.014f), Mat(col, emission: 2.2f, detailWeight: 0.15f), PrimitiveType.Capsule, (float)rnd.NextDouble() * 180f, 90f, 0);
+                Decor(r, "GlowStick", pos, new Vector3(0.014f, 0.08f, 0.014f), Mat(col, emission: 2.2f, smoothness: 0.15f), PrimitiveType.Capsule, (float)rnd.NextDouble() * 180f, 90f, 0);
             }
 
             // Wall art, sized by the picture's aspect.
@@ -350,11 +350,11 @@ namespace SyroNor
             // give 2.125 m but is clamped to 1.6 m.
             float wallArtW = Mathf.Clamp(wallArtSize * wallArtScale, 0.4f, 1.6f);
             Picture(r, "WallArt", new Vector3(-8.4f, 1.95f, 19.98f), 0, wallArtW, wallArtSize,
-                wallArtMat, Mat(Rgb(20, 20, 22), detailWeight: 0.6f), 0.035f);
+                wallArtMat, Mat(Rgb(20, 20, 22), smoothness: 0.6f), 0.035f);
             // Litter: a sneaker and a crushed cup.
             Sneaker(r, new Vector3(3.6f, RampLift, 6.4f), -35f, 0, Rgb(240, 240, 240));
             Decor(r, "CrushedCup", new Vector3(-7.7f, 0.03f, 15.2f), new Vector3(0.09f, 0.03f, 0.06f),
-                Mat(Rgb(230, 30, 40), detailWeight: 0.4f), PrimitiveType.Cylinder, 40, 80, 0);
+                Mat(Rgb(230, 30, 40), smoothness: 0.4f), PrimitiveType.Cylinder, 40, 80, 0);
         }
     }
 }

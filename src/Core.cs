@@ -46,6 +46,8 @@ using Il2CppTMPro;
 using Random = UnityEngine.Random;
 using Object = UnityEngine.Object;
 
+[assembly: MelonInfo(typeof(SyroNor.Core), "SyroNor", SyroNor.ModInfo.Version, SyroNor.ModInfo.Author)]
+
 namespace SyroNor;
 
 public partial class Core : MelonMod

@@ -1,0 +1,15 @@
+namespace SyroNor;
+
+public partial class Core
+{
+    internal enum GlassType
+    {
+        Mug,
+        Highball,
+        Rocks,
+        Martini,
+        Coupe,
+        SakeCup,
+        Shot
+    }
+}

@@ -1,0 +1,11 @@
+namespace SyroNor;
+
+public partial class Core
+{
+    internal class KaraokeSong
+    {
+        public string title;
+        public string parodyOf;
+        public string[] lines;
+    }
+}
