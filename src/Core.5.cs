@@ -239,7 +239,7 @@ public partial class Core : MelonMod
             // exception is only logged.
             instance2.ChangeCashBalance(0f - num, true, true);
             instance.AddItemToInventory(defaultInstance);
-            LoggerInstance.Msg($"Bought {deal.name} for ${deal.price}.");
+            LoggerInstance.Msg($"Bought {deal.name} for ${num}.");
             if (bartenderSpeech != null)
             {
                 Say(bartenderSpeech, "Bud: \"" + BudAfterSale[UnityEngine.Random.Range(0, BudAfterSale.Length)] + "\"", 6f);

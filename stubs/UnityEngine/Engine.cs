@@ -115,8 +115,12 @@ namespace StubHost
             Time.time += Time.deltaTime;
             Time.frameCount++;
             TakeInput();
+            InputTaken?.Invoke();
             ResumeDue(false);
         }
+
+        /// <summary>Runs each frame right after the input is taken in (the game's own input handling, e.g. the hotbar keys).</summary>
+        public static event System.Action InputTaken;
 
         /// <summary>Call before the mod's OnGUI: starts a fresh record of what is drawn.</summary>
         public static void BeginGui()

@@ -203,6 +203,16 @@ namespace Il2CppScheduleOne.PlayerScripts
 
         public void SetViewmodelVisible(bool visible) => ViewmodelVisible = visible;
 
+        /// <summary>The game's hotbar keys: 1-8 take that slot in hand, the same key again puts it away.</summary>
+        internal static void TakeHotbarKeys()
+        {
+            if (!InstanceExists) return;
+            PlayerInventory inv = Instance;
+            for (int i = 0; i < HotbarSlotCount; i++)
+                if (UnityEngine.Input.GetKeyDown(UnityEngine.KeyCode.Alpha1 + i))
+                    inv.equippedSlot = inv.equippedSlot == inv.hotbarSlots[i] ? null : inv.hotbarSlots[i];
+        }
+
         public uint GetAmountOfItem(string id)
         {
             uint n = 0;

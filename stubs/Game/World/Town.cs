@@ -75,6 +75,9 @@ namespace StubHost
             { "Dana", new[] { "combatboots", "cap" } },
         };
 
+        /// <summary>Who is inside which building when the town loads (their schedule's current stay).</summary>
+        static readonly (string who, string where)[] Staying = { ("Ray", "Bud's Bar"), ("Keith", "Bud's Bar"), ("Harold", "Church") };
+
         /// <summary>Forgets the town-wide lists of the previous scene.</summary>
         internal static void Clear()
         {
@@ -82,7 +85,6 @@ namespace StubHost
             Customer.LockedCustomers = new Il2CppSystem.Collections.Generic.List<Customer>();
             PoliceOfficer.Officers = new Il2CppSystem.Collections.Generic.List<PoliceOfficer>();
             LoadManager.LastPlayedGame = null;
-            Knocks.Clear();
         }
 
         internal static void Build()
@@ -97,8 +99,20 @@ namespace StubHost
             WeatherEffects();
             Assets();
             var npcController = Figures.Controller(false);
-            foreach (var p in People) Person(p, npcController);
+            var people = new Dictionary<string, NPC>();
+            foreach (var p in People) people[p.first] = Person(p, npcController);
             Officer(npcController);
+            // Where the day's schedules have people now: some are inside the buildings.
+            foreach (var (who, where) in Staying)
+            {
+                NPCEnterableBuilding building = null;
+                foreach (var b in Object.FindObjectsOfType<NPCEnterableBuilding>()) if (b.BuildingName == where) building = b;
+                NPC npc = people[who];
+                var stay = npc.Behaviour.gameObject.AddComponent<NPCEvent_StayInBuilding>();
+                stay.Building = building;
+                npc.Behaviour.ScheduleManager.ActiveAction = stay;
+                npc.EnterBuilding(building);
+            }
             BuildPlayer();
         }
 
@@ -344,20 +358,16 @@ namespace StubHost
             var io = intGo.AddComponent<InteractableObject>();
             io.MaxInteractionRange = 3f;
             door.IntObj = io;
-            // The game's own door behaviour: knock when allowed, else nothing to show.
+            // The game's own door prompt (until the mod takes the door): knock when allowed, else hidden.
             io.onHovered.AddListener(() =>
             {
                 if (door.CanKnock) { io.SetMessage("Knock"); io.SetInteractableState(InteractableObject.EInteractableState.Default); }
                 else io.SetInteractableState(InteractableObject.EInteractableState.Disabled);
             });
-            io.onInteractStart.AddListener(() => { if (door.CanKnock) Knocks.Add(name); });
 
             door.AccessPoint = Child(doorGo.transform, "AccessPoint", new Vector3(0f, 0f, -1.2f));
             building.Doors = new[] { door };
         }
-
-        /// <summary>The buildings knocked at (the game's own door use, before the mod takes the doors).</summary>
-        internal static readonly List<string> Knocks = new List<string>();
 
         static void WeatherEffects()
         {
@@ -468,6 +478,8 @@ namespace StubHost
             var player = go.AddComponent<Player>();
             go.AddComponent<PlayerMovement>();
             go.AddComponent<PlayerInventory>();
+            StubHost.Engine.InputTaken -= PlayerInventory.TakeHotbarKeys;
+            StubHost.Engine.InputTaken += PlayerInventory.TakeHotbarKeys;
             player.Clothing = go.AddComponent<PlayerClothing>();
 
             var camContainer = Child(go.transform, "CameraContainer", new Vector3(0f, EyeHeight, 0f));

@@ -64,5 +64,8 @@ namespace StubHost
         /// <summary>An animation clip with a name, a length in seconds and how fast its root moves (m/s).</summary>
         public static AnimationClip Clip(string name, float length, Vector3 averageSpeed = default) =>
             new AnimationClip { name = name, clipLength = length, rootSpeed = averageSpeed };
+
+        /// <summary>How many particles this system has emitted so far (Emit counts; nothing is simulated).</summary>
+        public static long Emitted(ParticleSystem ps) => ps.emitted;
     }
 }

@@ -1,0 +1,160 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Example;
+using Il2CppScheduleOne.NPCs;
+using Xunit;
+
+// Jobs 1 (scene load reset), 2 (doors) and 12 (progress file, F4, custom art, watchdog), through the start.
+public class DoorsAndProgressTests
+{
+    // Like Play.Script, but a step may also be a host action (Action) run between script lines, and
+    // the UserData folder can be filled before boot.
+    static string Run(Action<string> userData, params object[] steps)
+    {
+        var old = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            string dir = Directory.CreateTempSubdirectory("syronor").FullName;
+            MelonLoader.Utils.MelonEnvironment.UserDataDirectory = dir;
+            userData?.Invoke(dir);
+            Start.Boot();
+            foreach (var s in steps)
+                if (s is Action a) a(); else Start.Run((string)s);
+        }
+        finally { Console.SetOut(old); }
+        return output.ToString();
+    }
+
+    static int Count(string log, string text) => Regex.Matches(log, Regex.Escape(text)).Count;
+
+    static NPC Npc(string first) => UnityEngine.Object.FindObjectsOfType<NPC>().First(n => n.FirstName == first);
+
+    [Fact]
+    public void SceneLoadFindsTheDoorsAgainAndForgetsThePlayerInside()
+    {
+        string log = Run(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2",
+            (Action)(() => { StubHost.Game.LoadScene("Main"); Start.Mod.OnSceneWasLoaded(1, "Main"); Start.Frame(); }),
+            "key F9", "goto Bud's Bar", "use Enter Bud", "wait 0.2");
+        Assert.Equal(2, Count(log, "Bud's Bar: door found at"));
+        Assert.Equal(2, Count(log, "Nightclub: door found at"));
+        Assert.Equal(2, Count(log, "Progress loaded: SaveGame_1.txt"));   // progress re-read for the new scene
+        // F9 right after the load: the mod no longer counts the player as inside.
+        Assert.Equal(0, Count(log, "Player left: Bud's Bar."));
+        // The old interior is gone with the scene: the next entry builds it anew.
+        Assert.Equal(2, Count(log, "Bud's Bar: interior built"));
+        Assert.Equal(2, Count(log, "Player entered: Bud's Bar."));
+    }
+
+    [Fact]
+    public void DoorsShowOpeningHoursAndRefuseWhileClosed()
+    {
+        string log = Run(null, "time 1000", "goto Bud's Bar", "look", "use Closed",
+            "time 0130", "look", "time 1900", "goto Nightclub", "look", "time 0300", "look", "goto Church", "look");
+        Assert.Contains("  prompt: Closed (open 12:00 - 02:00) [not usable]", log);
+        Assert.Contains("  prompt: Enter Bud's Bar", log);  // 01:30, open across midnight
+        Assert.Contains("  prompt: Closed (open 20:00 - 04:00) [not usable]", log);
+        Assert.Contains("  prompt: Enter KONTROLLVERLUST", log);
+        Assert.Contains("  prompt: Enter church", log);
+        Assert.DoesNotContain("Player entered", log);
+    }
+
+    [Fact]
+    public void EnterLeaveByExitZoneReenterWithoutRebuildAndF9()
+    {
+        string log = Run(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2", "state", "look",
+            "use Leave the bar", "state", "use Enter Bud", "wait 0.2", "key F9", "state");
+        Assert.Equal(1, Count(log, "Bud's Bar: interior built"));
+        Assert.Equal(2, Count(log, "Player entered: Bud's Bar."));
+        Assert.Equal(2, Count(log, "Player left: Bud's Bar."));
+        Assert.Contains("  at (-1600, 301.1, -1498.9)", log);   // inside, at the interior's entrance
+        Assert.Contains("  prompt: Leave the bar", log);
+        Assert.Equal(2, Count(log, "  at (30, 0, -1.2)"));       // back at the door, both times
+    }
+
+    [Fact]
+    public void RainIsHiddenIndoorsAndBackOutside()
+    {
+        bool? inside = null, outside = null;
+        Func<bool> rainOn = () => UnityEngine.Object.FindObjectsOfType<UnityEngine.ParticleSystemRenderer>().Single(r => r.name == "Rain").enabled;
+        Run(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2", (Action)(() => inside = rainOn()),
+            "use Leave the bar", "wait 0.1", (Action)(() => outside = rainOn()));
+        Assert.False(inside);
+        Assert.True(outside);
+    }
+
+    [Fact]
+    public void GameNpcsInsideAreSeatedVisibleNewOnesComeInAndLeave()
+    {
+        bool raySeatedAndShown = false;
+        string log = Run(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 1",
+            (Action)(() =>
+            {
+                var ray = Npc("Ray");
+                raySeatedAndShown = ray.Avatar.gameObject.activeSelf && ray.Avatar.Animation.CurrentSeat != null;
+                // The game's schedules move people: Ray heads home, Frank comes in.
+                ray.Behaviour.ScheduleManager.ActiveAction = null;
+                ray.ExitBuilding();
+                Npc("Frank").EnterBuilding(UnityEngine.Object.FindObjectsOfType<Il2CppScheduleOne.Map.NPCEnterableBuilding>().First(b => b.BuildingName == "Bud's Bar"));
+            }),
+            "wait 12");
+        Assert.True(raySeatedAndShown);
+        Assert.Matches(@"Frank.* is coming into Bud's Bar\.", log);
+        Assert.Matches(@"Ray.* is leaving Bud's Bar\.", log);
+        Assert.DoesNotMatch(@"Keith.* is leaving", log);
+    }
+
+    [Fact]
+    public void ProgressFileIsReadPerSaveAndWrittenOnSave()
+    {
+        string file = null;
+        string log = Run(dir =>
+            {
+                Directory.CreateDirectory(Path.Combine(dir, "SyroNor"));
+                file = Path.Combine(dir, "SyroNor", "SaveGame_1.txt");
+                File.WriteAllLines(file, new[] { "loyal.stamps=4", "note=a=b" });
+            },
+            (Action)(() => File.Delete(file)), "save");
+        Assert.Contains("Progress loaded: SaveGame_1.txt (2 values).", log);
+        Assert.Equal(new[] { "loyal.stamps=4", "note=a=b" }, File.ReadAllLines(file).OrderBy(l => l).ToArray());
+    }
+
+    [Fact]
+    public void F4TogglesRecordingModeAndHidesTheHud()
+    {
+        bool hudDuring = true, hudAfter = false;
+        Func<bool> hud = () => Il2CppScheduleOne.UI.HUD.Instance.canvas.enabled;
+        string log = Run(null, "key F4", "wait 0.1", (Action)(() => hudDuring = hud()), "key F4", (Action)(() => hudAfter = hud()));
+        Assert.Contains("Recording mode (F4): ON - no game HUD, no compass", log);
+        Assert.Contains("Recording mode (F4): OFF", log);
+        Assert.False(hudDuring);
+        Assert.True(hudAfter);
+    }
+
+    [Fact]
+    public void CustomArtFromUserDataReplacesTheClubWallArt()
+    {
+        // A 3x2 PNG written by the engine's own encoder.
+        string log = Run(dir =>
+            {
+                var tex = new UnityEngine.Texture2D(3, 2, UnityEngine.TextureFormat.RGBA32, false);
+                var art = Path.Combine(dir, "SyroNor", "CustomArt");
+                Directory.CreateDirectory(art);
+                File.WriteAllBytes(Path.Combine(art, "club_wall_art.png"), (byte[])UnityEngine.ImageConversion.EncodeToPNG(tex));
+            },
+            "time 2300", "goto Nightclub", "use Enter", "wait 0.1");
+        Assert.Contains("Custom art: club_wall_art.png (3x2)", log);
+    }
+
+    [Fact]
+    public void WatchdogThreadRunsAfterTheFirstFrame()
+    {
+        Run(null, "wait 0.1");
+        var t = (System.Threading.Thread)typeof(SyroNor.Core).GetField("watchdog", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+        Assert.True(t != null && t.IsAlive && t.IsBackground);
+        Assert.Equal("SyroNor watchdog", t.Name);
+    }
+}
