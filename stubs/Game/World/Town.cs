@@ -41,11 +41,13 @@ namespace StubHost
         /// <summary>Height of the player's eyes (the camera) above the feet.</summary>
         internal const float EyeHeight = 1.65f;
 
-        internal static readonly (string name, Vector3 at, Vector3 size)[] Buildings =
+        // The nightclub stands where the mod dresses its outside (signs, queue, bass): its door in
+        // the east wall at (-43.55, -4.1, 157), facing +x.
+        internal static readonly (string name, Vector3 at, Vector3 size, float yaw)[] Buildings =
         {
-            ("Church", new Vector3(0f, 0f, 0f), new Vector3(14f, 9f, 20f)),
-            ("Bud's Bar", new Vector3(30f, 0f, 0f), new Vector3(12f, 5f, 10f)),
-            ("Nightclub", new Vector3(60f, 0f, 0f), new Vector3(16f, 7f, 14f)),
+            ("Church", new Vector3(0f, 0f, 0f), new Vector3(14f, 9f, 20f), 0f),
+            ("Bud's Bar", new Vector3(30f, 0f, 0f), new Vector3(12f, 5f, 10f), 0f),
+            ("Nightclub", new Vector3(-43.55f, -4.1f, 157f), new Vector3(14f, 7f, 17f), -90f),
         };
 
         internal static readonly Vector3 PlayerStart = new Vector3(30f, 0f, -14f);
@@ -95,7 +97,7 @@ namespace StubHost
             Managers();
             Ui();
             Ground();
-            foreach (var (name, at, size) in Buildings) Building(name, at, size);
+            foreach (var (name, at, size, yaw) in Buildings) Building(name, at, size, yaw);
             WeatherEffects();
             Assets();
             var npcController = Figures.Controller(false);
@@ -329,10 +331,11 @@ namespace StubHost
         /// the origin, with the interaction prompt at hand height and the access point 1.2 m out
         /// in the street, facing the door.
         /// </summary>
-        static void Building(string name, Vector3 at, Vector3 size)
+        static void Building(string name, Vector3 at, Vector3 size, float yaw)
         {
             var root = new GameObject(name);
             root.transform.position = at;
+            root.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
             var building = root.AddComponent<NPCEnterableBuilding>();
             building.BuildingName = name;
 
@@ -367,6 +370,16 @@ namespace StubHost
 
             door.AccessPoint = Child(doorGo.transform, "AccessPoint", new Vector3(0f, 0f, -1.2f));
             building.Doors = new[] { door };
+            if (name == "Nightclub") BuildingMusic(root.transform, size);
+        }
+
+        // The game's own music playing in the club building (a second of silence, looped).
+        static void BuildingMusic(Transform building, Vector3 size)
+        {
+            var music = Child(building, "Music", new Vector3(0f, 2f, size.z * 0.5f)).gameObject.AddComponent<AudioSource>();
+            music.clip = AudioClip.Create("nightclub_music_muffled", 44100, 1, 44100, false);
+            music.loop = true;
+            music.Play();
         }
 
         static void WeatherEffects()
@@ -397,6 +410,13 @@ namespace StubHost
             glass.SetColor("_BaseColor", new Color(0.37f, 0.22f, 0.08f, 0.9f));
             bottle.GetComponent<MeshRenderer>().sharedMaterial = glass;
             Engine.AddResource("Avatar/Equippables/Beer", beer);
+
+            // The game's jukebox prefab and the songs it holds (a second of silence each).
+            var juke = new GameObject("jukebox_built").AddComponent<Il2CppScheduleOne.ObjectScripts.Jukebox>();
+            juke.TrackList = System.Array.ConvertAll(new[] { ("Hillside Hoedown", "The Westville Pickers"), ("Neon Highway", "Kara Volt") },
+                t => new Il2CppScheduleOne.ObjectScripts.Jukebox.Track
+                { TrackName = t.Item1, ArtistName = t.Item2, Clip = AudioClip.Create(t.Item1, 44100, 1, 44100, false) });
+            Engine.AddResource("decoration/jukebox/jukebox_built", juke.gameObject);
         }
 
         // ---- people ----

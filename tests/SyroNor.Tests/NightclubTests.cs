@@ -1,0 +1,161 @@
+using System.Linq;
+using StubHost;
+using UnityEngine;
+using Object = UnityEngine.Object;
+using Xunit;
+
+// Nightclub jobs 8-11, played through the start.
+public class NightclubTests
+{
+    static readonly string[] Enter = { "time 2200", "goto Nightclub", "look", "use KONTROLLVERLUST", "wait 1" };
+
+    static string[] With(params string[] more) => Enter.Concat(more).ToArray();
+
+    static AudioSource Source(string name) =>
+        Object.FindObjectsOfType<AudioSource>().First(a => a.gameObject.name == name);
+
+    [Fact]
+    public void EnteringTheClubBuildsTheCrowd()
+    {
+        string log = Play.Script(With("look"));
+        Assert.Contains("  prompt: Enter KONTROLLVERLUST", log);
+        Assert.Matches(@"Nightclub: [1-9]\d* people inside \(looks copied from [1-9]\d* different NPCs\)", log);
+        Assert.Contains("Nightclub: the bouncer looks like Bruce.", log);
+        Assert.Contains("Nightclub: interior built", log);
+        Assert.Contains("Player entered: Nightclub.", log);
+        Assert.Contains("  prompt: Leave the club", log);
+    }
+
+    [Fact]
+    public void OutsideTheClubAtNightHasSignsQueueAndBass()
+    {
+        // The mod places the club's outside at the game map's club (ClubWorldCenter).
+        string log = Play.Script("time 2200", "at -48 -4 150", "wait 1");
+        Assert.Contains("Nightclub: neon signs at x=-43.55 / -60.45, 7 people in the queue.", log);
+        var bass = Source("ClubBass");
+        Assert.True(bass.isPlaying);
+        Assert.StartsWith("Kontrollverlust_", bass.clip.name);
+    }
+
+    [Fact]
+    public void MusicPlaysARenderedTrackAndTurnsHardAfterHalfPastMidnight()
+    {
+        Play.Script(With("wait 1"));
+        var music = Source("ClubMusic");
+        Assert.True(music.isPlaying);
+        Assert.Equal("Kontrollverlust_A", music.clip.name);
+        Assert.True(music.timeSamples > 32000);   // over a second of the track has played
+
+        Play.Script("time 0100", "goto Nightclub", "use KONTROLLVERLUST", "wait 1");
+        Assert.Equal("Kontrollverlust_E", Source("ClubMusic").clip.name);   // the first hard track
+    }
+
+    [Fact]
+    public void MusicIsMuffledInTheBackCorner()
+    {
+        // Club-local x > 3, z < 5 is a back corner: cutoff eases down to 900 Hz, volume to 0.32.
+        Play.Script(With("at -1696 301 -1498", "wait 1.5"));
+        var music = Source("ClubMusic");
+        Assert.Equal(900f, music.GetComponent<AudioLowPassFilter>().cutoffFrequency);
+        Assert.Equal(0.32f, music.volume, 2);
+    }
+
+    [Fact]
+    public void CoatCheckCharges2Dollars()
+    {
+        string log = Play.Script(With("at -1703 301 -1497.5", "look", "use Check your coat", "state", "look", "use Get your coat back", "state"));
+        Assert.Contains("  prompt: Check your coat ($2)", log);
+        Assert.Contains("cash $498 |", log);
+        Assert.Matches(@"prompt: Get your coat back \(ticket #\d+\)", log);
+        Assert.DoesNotContain("cash $496", log);   // getting it back is free
+    }
+
+    [Fact]
+    public void CoatCheckRefusedWithoutTwoDollars()
+    {
+        string log = Play.Script(With("cash 1", "at -1703 301 -1497.5", "use Check your coat", "state", "look"));
+        Assert.Contains("cash $1 |", log);
+        Assert.DoesNotContain("Get your coat back", log);
+    }
+
+    [Fact]
+    public void BarOrderOffers16DrinksChargesAndServes()
+    {
+        string log = Play.Script(With("at -1709.5 301 -1489", "use Order a drink", "screen", "click 1.", "wait 4", "state", "look"));
+        Assert.Contains("screen: Label: Bar: \"What are you having?\"", log);
+        Assert.Contains("screen: Button: 16.  ", log);
+        Assert.DoesNotContain("screen: Button: 17.  ", log);
+        Assert.Contains("screen: Button: 1.  Strobe Shot   -   $5", log);
+        Assert.Contains("cash $495 |", log);
+        Assert.Contains("  prompt: Take drink", log);
+    }
+
+    [Fact]
+    public void GOnTheDanceFloorDances()
+    {
+        string log = Play.Script(With("at -1702 300.1 -1489", "key G", "wait 1", "screen"));
+        Assert.Contains("Player dances (", log);
+        Assert.Contains("screen: Label: LMB - next dance    G - stop", log);
+    }
+
+    [Fact]
+    public void FogMachinesBurstAfterEntering()
+    {
+        // Emission is off: only a burst (8-15 s after entering) puts fog out.
+        Play.Script(With());
+        var fog = Object.FindObjectsOfType<ParticleSystem>().Where(p => p.gameObject.name == "FogLow").ToArray();
+        Assert.NotEmpty(fog);
+        Assert.All(fog, p => Assert.True(p.isPlaying));
+        Assert.All(fog, p => Assert.Equal(0L, Media.Emitted(p)));
+        Example.Start.Wait(16f);
+        Assert.All(fog, p => Assert.True(Media.Emitted(p) > 0));
+        Assert.Contains(Object.FindObjectsOfType<ParticleSystem>(), p => p.gameObject.name == "FogJet");
+    }
+
+    static bool InCigarette(Transform t)
+    {
+        for (; t != null; t = t.parent) if (t.name == "SyroNor_Cigarette") return true;
+        return false;
+    }
+
+    [Fact]
+    public void BumACigaretteAndSmokeIt()
+    {
+        string log = Play.Script(With("at -1691.35 301 -1485.8", "look", "use smoke to spare", "wait 1.5"));
+        Assert.Contains("  prompt: Got a smoke to spare?", log);
+        var paper = Object.FindObjectsOfType<Transform>().Single(t => t.name == "PaperPivot" && InCigarette(t));
+        Assert.Equal(1f, paper.localScale.z);
+        Example.Start.Run("mouse 1");   // right click: one 3.6 s puff burns a quarter of the paper
+        Example.Start.Wait(3.8f);
+        Assert.Equal(Mathf.Lerp(0.18f, 1f, 0.75f), paper.localScale.z, 3);
+    }
+
+    [Fact]
+    public void SellToAClubberOnTheDealScreen()
+    {
+        string log = Play.Script(With("give meth 3", "at -1692.4 301 -1485.3", "look", "use Sell meth", "offer meth 1 60", "state"));
+        Assert.Contains("  prompt: Sell meth", log);
+        Assert.Contains("Nightclub: sold meth to Frank for $60 (your price $70)", log);
+        Assert.Contains("cash $560 | 22:00 Monday (day 0) | inventory: meth x 2", log);
+    }
+
+    [Fact]
+    public void FlickAshAddsAshToTheTray()
+    {
+        string log = Play.Script(With("at -1690.7 300.5 -1482.5", "look"));
+        Assert.Contains("  prompt: Flick ash", log);
+        int before = Object.FindObjectsOfType<Transform>().Count(t => t.name == "Ash");
+        Example.Start.Run("use Flick ash");
+        Example.Start.Wait(0.1f);
+        Assert.Equal(before + 3, Object.FindObjectsOfType<Transform>().Count(t => t.name == "Ash"));
+    }
+
+    [Fact]
+    public void LateGuestsLookHighAndAt4TheClubCloses()
+    {
+        string log = Play.Script("time 0300", "goto Nightclub", "use KONTROLLVERLUST", "wait 1", "time 0405", "wait 3.5", "screen");
+        Assert.Matches(@"Nightclub: \w+ looks high on (Marijuana|Cocaine|Methamphetamine|Shrooms)", log);
+        Assert.Contains("Nightclub: closing time - the guests go home", log);
+        Assert.DoesNotContain("closing time", log.Substring(0, log.IndexOf("> time 0405")));
+    }
+}
