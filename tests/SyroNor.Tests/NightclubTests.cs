@@ -21,6 +21,8 @@ public class NightclubTests
         Assert.Contains("  prompt: Enter KONTROLLVERLUST", log);
         Assert.Matches(@"Nightclub: [1-9]\d* people inside \(looks copied from [1-9]\d* different NPCs\)", log);
         Assert.Contains("Nightclub: the bouncer looks like Bruce.", log);
+        // A shirt the game knows only through the newer avatar objects joins the wardrobe.
+        Assert.Contains("Wardrobe: found through the newer avatar objects: Flannel Shirt (layer)", log);
         Assert.Contains("Nightclub: interior built", log);
         Assert.Contains("Player entered: Nightclub.", log);
         Assert.Contains("  prompt: Leave the club", log);

@@ -205,6 +205,21 @@ namespace Il2CppScheduleOne.AvatarFramework
         public Texture2D Texture;
         public Object AvatarObjectEquivalent;
     }
+
+    /// <summary>
+    /// A wearable piece as the newer avatar data describes it, with no accessory or layer
+    /// pointing at it: its model or layer texture and how it is worn.
+    /// </summary>
+    public class AvatarObject : ScriptableObject
+    {
+        public string Name;
+        public string AssetPath;
+        public Il2CppScheduleOne.Clothing.EClothingSlot Slot;
+        public GameObject Prefab;
+        public Texture2D Texture;
+        public bool ShouldBlockHair;
+        public bool Colorable;
+    }
 }
 
 namespace Il2CppScheduleOne.AvatarFramework.Equipping

@@ -160,6 +160,10 @@ namespace StubHost
             AddClothing("jeans", "Jeans", EClothingSlot.Bottom, true, Layer("Jeans", "Avatar/Layers/Bottom/Jeans", new Color(0.2f, 0.3f, 0.5f)));
             foreach (var (id, name, slot, colorable, path, color, blocksHair) in Pieces)
                 AddClothing(id, name, slot, colorable, Piece(name, path, color, blocksHair, PieceBoxes(path)));
+            // A shirt known only through the newer avatar data.
+            var flannel = new Texture2D(32, 32, TextureFormat.RGBA32, false) { name = "Flannel Shirt" };
+            AddClothing("flannelshirt", "Flannel Shirt", EClothingSlot.Top, true, new AvatarObject
+            { Name = "Flannel Shirt", AssetPath = "Avatar/Layers/Top/FlannelShirt", Slot = EClothingSlot.Top, Texture = flannel, Colorable = true, name = "Flannel Shirt" });
         }
 
         /// <summary>The worn pieces of the game the town has (id, name, slot, colorable, asset path, colour, hides hair).</summary>

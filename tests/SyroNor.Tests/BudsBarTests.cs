@@ -1,0 +1,196 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+// Bud's Bar through the start: drinks, bottles, darts, last call.
+public class BudsBarTests
+{
+    // Inside the bar, standing at the counter in front of Bud (bar root at -1600, 300, -1500).
+    static readonly string[] AtTheBar = { "goto Bud's Bar", "use Bud", "wait 1", "at -1599 301.1 -1495.7" };
+
+    static string Run(string time, string cash, params string[] more)
+    {
+        var lines = new System.Collections.Generic.List<string> { "time " + time, "cash " + cash };
+        lines.AddRange(AtTheBar);
+        lines.AddRange(more);
+        return Play.Script(lines.ToArray());
+    }
+
+    static string After(string log, string marker) => log.Substring(log.LastIndexOf(marker));
+
+    // One drink per prep kind: 1 beer (PourBeer), 4 shaker (ShakeCocktail), 2 bottle (PourFromBottle).
+    [Theory]
+    [InlineData("Alpha1", "1.  A Cold One   -   $5", "cash $95")]
+    [InlineData("Alpha4", "4.  Fuck It! Martini   -   $12", "cash $88")]
+    [InlineData("Alpha2", "2.  Whisky for Alcoholics Who Pretend Dry Whisky Is Tasty   -   $8", "cash $92")]
+    public void BudMakesAndServesEachKindOfDrink(string key, string menuRow, string cashAfter)
+    {
+        string log = Run("1400", "100", "use Talk to Bud", "screen", "key " + key, "state", "look", "wait 16", "look");
+        Assert.Contains("screen: Button: " + menuRow, log);
+        Assert.Contains(cashAfter, log);
+        string served = After(log, "> look");
+        Assert.DoesNotContain("prompt: Take drink", log.Substring(0, log.LastIndexOf("> wait 16")));
+        Assert.Contains("prompt: Bud is busy [not usable]", log.Substring(log.IndexOf("> key")));
+        Assert.Contains("prompt: Take drink", served);
+        Assert.Contains("prompt: Talk to Bud", served);
+    }
+
+    [Fact]
+    public void HappyHourHalvesDrinkPricesRoundedUp()
+    {
+        string log = Run("1830", "100", "use Talk to Bud", "screen", "key Alpha1", "state");
+        Assert.Contains("screen: Button: 1.  A Cold One   -   $3 (happy hour)", log);
+        Assert.Contains("cash $97", log);
+    }
+
+    [Fact]
+    public void NoCashNoDrink()
+    {
+        string log = Run("1400", "2", "use Talk to Bud", "screen", "key Alpha1", "look", "state");
+        Assert.Contains("screen: Button (disabled): 1.  A Cold One   -   $5", log);
+        Assert.Contains("cash $2 ", log);
+        Assert.DoesNotContain("Bud is busy", log);
+    }
+
+    [Fact]
+    public void BuysTodaysDealBottleForCash()
+    {
+        string log = Run("1400", "1000", "look", "use Buy Ol' Man", "state");
+        Assert.Contains("prompt: Buy Ol' Man Jimmy's - $595 (TODAY'S DEAL)", log);
+        Assert.Contains("[SyroNor] Bought Ol' Man Jimmy's for $595.", log);
+        Assert.Contains("cash $405", log);
+        Assert.Contains("inventory: oldmanjimmys x 1", log);
+    }
+
+    [Fact]
+    public void BottleRefusedWithoutEnoughCash()
+    {
+        string log = Run("1400", "100", "look", "use Ol' Man", "state");
+        Assert.Contains("prompt: Ol' Man Jimmy's: $595 - not enough cash [not usable]", log);
+        Assert.DoesNotContain("Bought", log);
+        Assert.Contains("cash $100 ", log);
+        Assert.Contains("inventory: empty", log);
+    }
+
+    [Fact]
+    public void DartsTakesTheBetAndPlaysThreeDartsEach()
+    {
+        string log = Run("1400", "1000", "at -1599 301.1 -1494.5", "use Play darts", "screen", "click Bet $10", "state",
+            "aim 960 540", "mouse 0", "wait 2", "mouse 0", "wait 2", "mouse 0", "wait 12", "screen");
+        Assert.Contains("screen: Button: Bet $10", log);
+        Assert.Contains("cash $990", log);
+        string end = After(log, "> screen");
+        Assert.Matches(new Regex(@"screen: Label: You: \d+   \([^,()]+, [^,()]+, [^,()]+\)"), end);
+        Assert.Contains("screen: Button: Again ($10)", end);
+        Assert.True(end.Contains("You win $20!") || end.Contains("A tie - bet returned.") || end.Contains(" wins."));
+    }
+
+    [Fact]
+    public void LastCallThenClosingTime()
+    {
+        string log = Run("0140", "0", "wait 1", "time 0146", "wait 1", "time 0201", "wait 1");
+        Assert.DoesNotContain("last call at 140", log);
+        Assert.Contains("[SyroNor] Bud's Bar: last call at 146", log);
+        Assert.Contains("[SyroNor] Bud's Bar: closing time at 201", log);
+    }
+
+    // Nine paid drinks stamp the loyalty card; the tenth is free and clears the card.
+    [Fact]
+    public void TenthDrinkIsOnTheHouse()
+    {
+        var lines = new System.Collections.Generic.List<string>();
+        for (int i = 0; i < 13; i++) lines.AddRange(new[] { "use Talk to Bud", "screen", "key Alpha9", "state", "wait 15" });
+        string[] turns = Run("1400", "100", lines.ToArray()).Split("> use Talk to Bud");
+        int free = System.Array.FindIndex(turns, t => t.Contains("next drink FREE!"));
+        Assert.True(free > 9, "no free drink offered");
+        Assert.Contains("screen: Button: 9.  Just a Cola (Designated Driver)   -   FREE", turns[free]);
+        Assert.Contains("cash $73 ", turns[free - 1]);
+        Assert.Contains("cash $73 ", turns[free]);
+        Assert.Contains("\u25a1 \u25a1 \u25a1 \u25a1 \u25a1 \u25a1 \u25a1 \u25a1 \u25a1 \u25a1  (10th drink free)", turns[free + 1]);
+        Assert.Contains("cash $70 ", turns[free + 1]);
+    }
+
+    // A stool sitter orders on his own and Bud makes it.
+    [Fact]
+    public void StoolRegularOrdersFromBud()
+    {
+        var lines = new System.Collections.Generic.List<string>();
+        for (int i = 0; i < 70; i++) lines.AddRange(new[] { "wait 3", "screen" });
+        string log = Run("1400", "0", lines.ToArray());
+        Assert.Matches(new Regex(@"screen: Label: Bud: ""Another one, \w+\? Yeah, yeah, I know\."""), log);
+    }
+
+    // Bud's first job (6 Cuke for $50), the note on the bar (2 Flu Medicine for $45), a $10 rumour.
+    [Fact]
+    public void BudsFirstJobDailyRequestAndRumour()
+    {
+        string log = Run("1400", "100", "give cuke 6", "give flumedicine 2",
+            "use Talk to Bud", "click Need a hand", "use Talk to Bud", "screen", "click Give 6 Cuke", "state",
+            "use Talk to Bud", "click Give 2 x Flu", "state", "use Talk to Bud", "click Heard anything", "state",
+            "wait 1", "use Talk to Bud", "screen");
+        Assert.Contains("screen: Label: 1/5  Fridge Run: Bring Bud 6 cans of Cuke ($50)", log);
+        Assert.Contains("cash $150 | 14:00 Monday (day 0) | inventory: flumedicine x 2", log);
+        Assert.Contains("cash $195 | 14:00 Monday (day 0) | inventory: empty", log);
+        Assert.Contains("cash $185 ", log);
+        string end = After(log, "> screen");
+        Assert.Contains("screen: Label: 2/5  Good for Business:", end);
+        Assert.Contains("screen: Label: Done for today. Come back tomorrow.", end);
+        Assert.Contains("screen: Button (disabled): Rumors: nothing new this hour", end);
+    }
+
+    [Fact]
+    public void PoolTrickShotTakesTheBetAndCountsThreeShots()
+    {
+        string log = Run("1400", "100", "at -1600.95 301.1 -1494", "use Play pool", "click Bet $10", "state",
+            "aim 960 540", "mouse 0 1", "wait 8", "screen", "mouse 0 1", "wait 8", "mouse 0 1", "wait 10", "screen");
+        Assert.Contains("cash $90 ", log);
+        Assert.Matches(new Regex(@"screen: Label: Shots left: 2    Potted: \d/2    Bet: \$10"), log);
+        string end = After(log, "> screen");
+        Assert.Matches(new Regex(@"screen: Label: Potted \d of 3"), end);
+        Assert.Contains("screen: Button: Again ($10)", end);
+    }
+
+    // Five days of visits make a regular: bottles 10% off, stacking with the daily deal's 15%.
+    [Fact]
+    public void FifthVisitDayMakesARegularWithCheaperBottles()
+    {
+        var lines = new System.Collections.Generic.List<string> { "time 1400", "cash 1000" };
+        foreach (var d in new[] { "Monday", "Tuesday", "Wednesday", "Thursday", "Friday" })
+            lines.AddRange(new[] { "day " + d, "goto Bud's Bar", "use Bud", "wait 1", "key F9", "wait 1" });
+        lines.AddRange(AtTheBar);
+        lines.AddRange(new[] { "look", "use Talk to Bud", "screen" });
+        string log = Play.Script(lines.ToArray());
+        Assert.Contains("prompt: Buy Ol' Man Jimmy's - $630 (Bud's price)", log);
+        Assert.Contains("prompt: Buy Chateau La Peepee - $803 (TODAY'S DEAL)", log);
+        Assert.Contains("screen: Label: Regular: bottles 10% cheaper", log);
+    }
+
+    static int LastCash(string log) =>
+        int.Parse(Regex.Matches(log, @"\| cash \$(\d+) \|")[^1].Groups[1].Value);
+
+    // A finished song on karaoke night (Friday from 8 PM) pays $10 plus tips; any other night, nothing.
+    [Theory]
+    [InlineData("Friday", "2030", true)]
+    [InlineData("Monday", "1400", false)]
+    public void KaraokeSongPaysOnlyOnKaraokeNight(string day, string time, bool paid)
+    {
+        string log = Play.Script("day " + day, "time " + time, "cash 100", "goto Bud's Bar", "use Bud", "wait 1",
+            "at -1598.5 301.1 -1493", "use Pick up the mic", "screen", "click 1.", "wait 40", "state");
+        Assert.Contains("screen: Label: Meldanix Karaoke - pick a song", log);
+        Assert.Contains("screen: Button: 1.  <b>Like a Rolling Joint</b>", log);
+        if (paid) Assert.True(LastCash(log) >= 110, "cash " + LastCash(log));
+        else Assert.Equal(100, LastCash(log));
+    }
+
+    // The jukebox lists the game's songs; a pick costs $1 and plays; the playing one can't be paid for again.
+    [Fact]
+    public void JukeboxPlaysAPickedSongForADollar()
+    {
+        string log = Run("1400", "100", "at -1598.5 301.1 -1493", "use Choose a song", "screen", "click Neon", "state", "wait 2", "screen");
+        Assert.Contains("[SyroNor] Bud's Bar jukebox: 2 songs.", log);
+        Assert.Contains("screen: Button: Neon Highway - Kara Volt", log);
+        Assert.Contains("cash $99 ", log);
+        string end = After(log, "> screen");
+        Assert.Contains("screen: Label: Now playing: Neon Highway - Kara Volt", end);
+        Assert.Contains("screen: Button (disabled): \u25b6  Neon Highway - Kara Volt", end);
+    }
+}
