@@ -160,4 +160,15 @@ public class NightclubTests
         Assert.Contains("Nightclub: closing time - the guests go home", log);
         Assert.DoesNotContain("closing time", log.Substring(0, log.IndexOf("> time 0405")));
     }
+
+    [Fact]
+    public void OverThreeMinutesTheMusicBreaksDropsAndSpeaksAndTheQueueComesIn()
+    {
+        string log = Play.Script("time 0020", "goto Nightclub", "use KONTROLLVERLUST", "wait 200");
+        Assert.Contains("Nightclub: QUIET bars - the dancers pause", log);
+        Assert.Contains("Nightclub: the kick is back - dancing again", log);
+        Assert.Contains("Nightclub: vocal - ", log);
+        Assert.Contains("Nightclub: DROP - track ", log);
+        Assert.Matches(@"Nightclub: \w+ came in from the queue\.", log);
+    }
 }
