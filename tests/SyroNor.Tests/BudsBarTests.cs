@@ -1,4 +1,9 @@
+using System;
+using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
+using Example;
+using UnityEngine;
 using Xunit;
 
 // Bud's Bar through the start: drinks, bottles, darts, last call.
@@ -192,5 +197,117 @@ public class BudsBarTests
         string end = After(log, "> screen");
         Assert.Contains("screen: Label: Now playing: Neon Highway - Kara Volt", end);
         Assert.Contains("screen: Button (disabled): \u25b6  Neon Highway - Kara Volt", end);
+    }
+
+    // Like Play.Script, but a step may be a check (Action) run between script lines, and the
+    // UserData folder can be filled before boot.
+    static string Steps(Action<string> userData, params object[] steps)
+    {
+        var old = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            string dir = Directory.CreateTempSubdirectory("syronor").FullName;
+            MelonLoader.Utils.MelonEnvironment.UserDataDirectory = dir;
+            userData?.Invoke(dir);
+            Start.Boot();
+            foreach (var s in steps)
+                if (s is Action a) a(); else Start.Run((string)s);
+        }
+        finally { Console.SetOut(old); }
+        return output.ToString();
+    }
+
+    // A beer (mug, five sips): each right-click sip lowers the liquid a fifth, and the alcohol
+    // flushes the player's skin red.
+    [Fact]
+    public void SipsLowerTheHeldBeerAndFlushTheSkin()
+    {
+        Transform level = null;
+        var steps = new System.Collections.Generic.List<object> { "time 1400", "cash 100" };
+        steps.AddRange(AtTheBar);
+        steps.AddRange(new object[] { "use Talk to Bud", "key Alpha1", "wait 16",
+            (Action)(() => level = UnityEngine.Object.FindObjectsOfType<Transform>().Single(t => t.name == "DrinkZone").parent.Find("Level")),
+            "use Take drink", "mouse 1", "wait 3",
+            (Action)(() => Assert.Equal(0.8f, level.localScale.y, 3)),
+            "mouse 1", "wait 3",
+            (Action)(() => Assert.Equal(0.6f, level.localScale.y, 3)),
+            (Action)(() =>
+            {
+                var c = Il2CppScheduleOne.PlayerScripts.Player.Local.Avatar.Effects.SkinColorSmoother;
+                Assert.True(c.Value.g < c.Default.g * 0.9f && c.Value.r >= c.Default.r, "skin " + c.Value);
+            }) });
+        Steps(null, steps.ToArray());
+    }
+
+    static Action<string> Progress(params string[] values) => dir =>
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "SyroNor"));
+        File.WriteAllLines(Path.Combine(dir, "SyroNor", "SaveGame_1.txt"), values);
+    };
+
+    static float Bank() => Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Money.MoneyManager>.Instance.onlineBalance;
+
+    // After Bud's five jobs (bud.quest=7) the register takes cash; a day later 92% lands in the bank.
+    [Fact]
+    public void RegisterLaundersCashIntoTheBankADayLater()
+    {
+        float bank = -1f;
+        var steps = new System.Collections.Generic.List<object> { "time 1400", "cash 1000" };
+        steps.AddRange(AtTheBar);
+        steps.AddRange(new object[] { "use Launder cash", "click Launder it", "wait 0.1", "state", "screen",
+            "day Tuesday", "time 1401", "wait 3", "screen", (Action)(() => bank = Bank()) });
+        string log = Steps(Progress("bud.quest=7"), steps.ToArray());
+        Assert.Contains("[SyroNor] Laundering $1000 through Bud's Bar.", log);
+        Assert.Contains("cash $0 ", log);
+        string put = log.Substring(log.IndexOf("> screen"), log.LastIndexOf("> screen") - log.IndexOf("> screen"));
+        Assert.Contains("screen: Label: \u2022 $1,000  ->  $920 online in 24h 00m", put);
+        Assert.Contains("screen: Label: Nothing in the register right now.", After(log, "> screen"));
+        Assert.Equal(920f, bank);
+    }
+
+    // Before the jobs are done the register is only Bud's.
+    [Fact]
+    public void RegisterRefusesBeforeBudsJobsAreDone()
+    {
+        string log = Steps(Progress("bud.quest=5"), "time 1400", "goto Bud's Bar", "use Bud", "wait 1", "at -1599 301.1 -1495.7", "look");
+        Assert.Contains("prompt: Bud: \"Register's for paying customers.\" [not usable]", log);
+        Assert.DoesNotContain("prompt: Launder cash", log);
+    }
+
+    // The game completes a $120 deal with Ray, who sits in the bar: Bud pays 25% on top (40% in
+    // happy hour), and the deal counts toward Bud's second job.
+    [Theory]
+    [InlineData("1400", "cash $30 ")]
+    [InlineData("1830", "cash $48 ")]
+    public void DealWithABarCustomerPaysBudsBonus(string time, string cashAfter)
+    {
+        string file = null;
+        string log = Steps(dir => { Progress("bud.quest=2")(dir); file = Path.Combine(dir, "SyroNor", "SaveGame_1.txt"); },
+            "time " + time, "cash 0", "goto Bud's Bar", "use Bud", "wait 3",
+            (Action)(() =>
+            {
+                var ray = UnityEngine.Object.FindObjectsOfType<Il2CppScheduleOne.NPCs.NPC>().First(n => n.FirstName == "Ray");
+                var customer = ray.GetComponent<Il2CppScheduleOne.Economy.Customer>();
+                customer.CurrentContract = new GameObject("Contract").AddComponent<Il2CppScheduleOne.Quests.Contract>();
+                customer.CurrentContract.Payment = 120f;
+                customer.onDealCompleted.Invoke();
+            }),
+            "state", "save");
+        Assert.Contains(cashAfter, log);
+        Assert.Contains("bud.deals=1", File.ReadAllLines(file));
+    }
+
+    // Ray and Keith on their stools react to a picked song; with the start's fixed seed, six seconds
+    // in, the first pick earns a tip (seen from the door side, where their bubbles are in view).
+    [Fact]
+    public void JukeboxCrowdReactsAndTips()
+    {
+        string log = Play.Script("time 1400", "cash 100", "goto Bud's Bar", "use Bud", "wait 6",
+            "at -1598.5 301.1 -1493", "use Choose a song", "click Neon", "at -1600 301.1 -1499.5", "wait 0.1", "screen", "state");
+        var tip = Regex.Match(log, @"screen: Label: (Ray|Keith): ""Good taste! Here's \$(\d)\.""");
+        Assert.True(tip.Success, "no tip");
+        Assert.Contains("cash $" + (99 + int.Parse(tip.Groups[2].Value)) + " ", log);
     }
 }
