@@ -1,5 +1,9 @@
 using System;
 using System.Linq;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.PlayerScripts;
+using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 // Jobs 3 (church) and 7 (toilets), played through the start.
@@ -106,5 +110,55 @@ public class ChurchAndToiletTests
         Assert.Contains("  prompt: You need spray paint in your hand [not usable]", After(log, "look"));
         Assert.DoesNotContain("Spray paint", After(log, "screen"));
         Assert.Contains("inventory: spraypaint x 1", After(log, "state"));
+    }
+
+    [Fact]
+    public void OnAPewETogglesFirstPersonAtTheEyes()
+    {
+        // No `look` before `key E`: a hover in the last 0.25 s keeps E from toggling the view.
+        Play.Script(Script(IntoChurch, "at -1502.35 301 -1493.5", "use Sit", "wait 1", "key E", "wait 0.3"));
+        Transform cam = PlayerSingleton<PlayerCamera>.Instance.transform;
+        Vector3 eyes = Player.Local.Avatar.Eyes.transform.position;
+        // First person: the camera sits 0.06 m ahead of the eyes and the own body is hidden.
+        Assert.True(Vector3.Distance(cam.position, eyes) < 0.1f);
+        Assert.False(Player.Local.ThirdPersonMeshesVisible);
+        Example.Start.Run("key E");
+        Example.Start.Wait(0.3f);
+        // Back to the orbit camera, away from the head, and the body is shown again.
+        Assert.True(Vector3.Distance(cam.position, Player.Local.Avatar.Eyes.transform.position) > 0.3f);
+        Assert.True(Player.Local.ThirdPersonMeshesVisible);
+    }
+
+    [Fact]
+    public void WashingHandsRunsTheTapWithItsSoundUntilTheWashEnds()
+    {
+        Play.Script(Script(IntoBar, AtBarToilet, "use Wash hands", "wait 0.5"));
+        var taps = Object.FindObjectsOfType<Transform>().Where(t => t.name == "RunningWater").ToArray();
+        var running = taps.Where(t => t.Find("Stream").gameObject.activeSelf).ToArray();
+        Assert.Single(running);
+        Assert.True(running[0].GetComponent<AudioSource>().isPlaying);
+        Example.Start.Wait(5f);   // the wash lasts 4.5 s and keeps the tap on while it lasts
+        Assert.False(running[0].Find("Stream").gameObject.activeSelf);
+        Assert.False(running[0].GetComponent<AudioSource>().isPlaying);
+    }
+
+    [Fact]
+    public void TheBarToiletMirrorCameraRendersFromThePlayersReflection()
+    {
+        Play.Script(Script(IntoBar, AtBarToilet));
+        Transform glass = Object.FindObjectsOfType<Transform>().Single(t => t.name == "ToiletMirrorGlass");
+        Camera mirror = Object.FindObjectsOfType<Camera>().Single(c => c.name == "ToiletMirrorCamera");
+        Transform eye = Camera.main.transform;
+        eye.rotation = Quaternion.LookRotation(glass.position - eye.position);   // face the mirror
+        Example.Start.Frame();
+        Assert.True(mirror.enabled);
+        // The mirror camera stands at the eye reflected in the glass plane, looking out of it.
+        Vector3 n = -glass.forward;
+        Vector3 reflected = eye.position - 2f * Vector3.Dot(eye.position - glass.position, n) * n;
+        Assert.True(Vector3.Distance(reflected, mirror.transform.position) < 0.01f);
+        // Turned away, the mirror stops rendering.
+        eye.rotation = Quaternion.LookRotation(glass.position - eye.position) * Quaternion.Euler(0, 180, 0);
+        Example.Start.Frame();
+        Assert.False(mirror.enabled);
     }
 }

@@ -171,4 +171,75 @@ public class NightclubTests
         Assert.Contains("Nightclub: DROP - track ", log);
         Assert.Matches(@"Nightclub: \w+ came in from the queue\.", log);
     }
+
+    // Runs one script line in the town already booted and returns what it printed.
+    static string Run(string line)
+    {
+        var old = System.Console.Out;
+        var output = new System.IO.StringWriter();
+        System.Console.SetOut(output);
+        try { Example.Start.Run(line); }
+        finally { System.Console.SetOut(old); }
+        return output.ToString();
+    }
+
+    [Fact]
+    public void SomeAltAndRaveClubbersComeAsPunksInCombatBoots()
+    {
+        string log = Play.Script(With());
+        Assert.Matches(@"Nightclub: punk look \((mohawk|neon hair)\): .*Combat Boots", log);
+        Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "Garment_CombatBoots" && t.gameObject.activeInHierarchy);
+    }
+
+    [Fact]
+    public void SmokersTalkInSpeechBubblesOnlyWhileFacingThem()
+    {
+        string log = Play.Script(With("at -1691.35 301 -1485.8", "wait 6", "screen"));
+        // A bubble near the speaker is drawn at full size, 500x76.
+        Assert.Matches(@"screen: Label: [^\n]+ \[\d+,\d+ 500x76\]", log.Substring(log.LastIndexOf("> screen")));
+        Transform cam = Camera.main.transform;
+        cam.rotation = cam.rotation * Quaternion.Euler(0f, 180f, 0f);   // turn round
+        Example.Start.Frame();
+        Assert.DoesNotMatch(@"500x76", Run("screen"));
+    }
+
+    [Fact]
+    public void LightShowSwingsTheMovingHeadsAndSwitchesLasersOnAfterEightBars()
+    {
+        Play.Script(With());
+        var heads = Object.FindObjectsOfType<Transform>().Where(t => t.name == "MovingHead").ToArray();
+        Transform lasers = Object.FindObjectsOfType<Transform>().Single(t => t.name == "LaserBox").parent.Find("Lasers");   // inactive
+        Assert.NotEmpty(heads);
+        var before = heads.Select(h => h.localRotation).ToArray();
+        Assert.False(lasers.gameObject.activeSelf);   // bars 0-7 of 16: no lasers
+        Example.Start.Wait(13f);                      // 150 bpm: bar 8 starts 12.8 s into the track
+        Assert.All(heads.Zip(before), p => Assert.NotEqual(p.Second, p.First.localRotation));
+        Assert.True(lasers.gameObject.activeSelf);
+        Transform pivot = lasers.GetComponentsInChildren<Transform>().First(t => t.name == "LaserPivot");
+        Quaternion aim = pivot.localRotation;
+        Example.Start.Wait(0.3f);
+        Assert.NotEqual(aim, pivot.localRotation);
+    }
+
+    [Fact]
+    public void AManWalksToTheUrinalAndTheSkaterIsCheered()
+    {
+        Play.Script(With());
+        var people = Object.FindObjectsOfType<Transform>().Where(t => t.name.StartsWith("ClubPerson_")).ToArray();
+        // The urinals stand at club-local x 10.35, z 2.45 or 3.4; nobody is there at first.
+        bool AtUrinal(Transform p) => Mathf.Abs(p.localPosition.x - 10.35f) < 0.3f
+            && (Mathf.Abs(p.localPosition.z - 2.45f) < 0.3f || Mathf.Abs(p.localPosition.z - 3.4f) < 0.3f);
+        Assert.DoesNotContain(people, AtUrinal);
+        string log = "";
+        bool urinalUsed = false;
+        // Up to 150 s, until both were seen (a cheer needs a third landed trick attempt).
+        for (int s = 0; s < 150 && !(urinalUsed && log.Contains("cheers the skater")); s++)
+        {
+            log += Run("wait 1");
+            urinalUsed |= people.Any(AtUrinal);
+        }
+        Assert.True(urinalUsed);   // the first visit comes 15-25 s after entering
+        // Every third trick attempt that lands, a watcher or ramp sitter cheers the skater on.
+        Assert.Matches(@"Nightclub: \w+ \((watcher|rampsitter)\) cheers the skater: "".+"" \(attempt \d+\)", log);
+    }
 }

@@ -20,6 +20,8 @@ namespace StubHost
     /// </summary>
     internal static class Figures
     {
+        // The game's layered avatar shader (skin, clothing layers, face layers) that body and face wear.
+        const string AvatarShader = "Shader Graphs/Avatar";
         /// <summary>The game's face drawings by expression, as the town loaded them (Avatar/Layers/Face/Face_*).</summary>
         internal static readonly Dictionary<string, Texture2D> FaceTextures = new Dictionary<string, Texture2D>();
 
@@ -108,6 +110,13 @@ namespace StubHost
             ("RightArm_Hold_OpenHand", AnimatorControllerParameterType.Trigger), ("EndAction", AnimatorControllerParameterType.Trigger),
         };
 
+        // The NPC controller's base layer: "Standing" (idle and walking by Direction) and the poses its bools lead to.
+        static readonly (string parameter, string state)[] NpcPoseStates =
+        {
+            ("IsDancing1", "Dancing"), ("IsDancing2", "Shuffling"), ("IsDancing3", "House Dancing"), ("IsCasualSitting", "Sitting Idle"),
+            ("Sitting", "Sitting"), ("SkateIdle", "Skate Idle"), ("IsPissing", "Pissing"), ("IsVomiting", "Vomiting"),
+        };
+
         /// <summary>The animator controller of the town's characters (player: the player's own one).</summary>
         internal static RuntimeAnimatorController Controller(bool player)
         {
@@ -118,7 +127,8 @@ namespace StubHost
             var parameters = new AnimatorControllerParameter[table.Length];
             for (int i = 0; i < table.Length; i++) parameters[i] = new AnimatorControllerParameter { name = table[i].name, type = table[i].type };
             return Media.Controller(player ? "PlayerAnimator" : "NPCAnimator", clips,
-                new[] { "Base Layer", "Upper Body" }, new[] { player ? "MaleIdle" : "MaleIdle", "Empty" }, parameters);
+                new[] { "Base Layer", "Upper Body" }, new[] { player ? "MaleIdle" : "Standing", "Empty" }, parameters,
+                player ? null : NpcPoseStates);
         }
 
         /// <summary>
@@ -160,7 +170,7 @@ namespace StubHost
 
             // body
             var bodyContainer = Child(model.transform, "BodyContainer", Vector3.zero);
-            var bodyMat = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Body" };
+            var bodyMat = new Material(Shader.Find(AvatarShader)) { name = "Body" };
             bodyMat.SetColor("_BaseColor", skin);
             bodyMat.SetColor("_SkinColor", skin);
             bodyMat.SetColor("_Layer_1_Color", clothes);
@@ -173,7 +183,7 @@ namespace StubHost
             body.rootBone = bones["Hips"];
             body.sharedMaterial = bodyMat;
             // the face: a layer texture of the game's faces on the front of the head
-            var faceMat = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Face" };
+            var faceMat = new Material(Shader.Find(AvatarShader)) { name = "Face" };
             faceMat.SetColor("_Layer_0_Color", skin);
             if (FaceTextures.TryGetValue("Neutral", out Texture2D neutral)) faceMat.SetTexture("_Layer_1_Texture", neutral);
             var face = Child(bodyContainer, "Face", Vector3.zero).gameObject.AddComponent<SkinnedMeshRenderer>();

@@ -132,6 +132,8 @@ namespace UnityEngine
         internal string[] layerNames = { "Base Layer" };
         internal string[] defaultStates = { "" };
         internal AnimatorControllerParameter[] parameterList = new AnimatorControllerParameter[0];
+        /// <summary>The first layer's transitions: while a bool is true the layer goes to its state; when it turns false, back to the first state.</summary>
+        internal (string parameter, string state)[] boolStates = new (string, string)[0];
 
         internal RuntimeAnimatorController() { }
 
@@ -281,6 +283,19 @@ namespace UnityEngine
         /// <summary>There is no blending between states here: a state change is immediate.</summary>
         public bool IsInTransition(int layerIndex) => false;
 
+        // The controller's bool transitions on the first layer: from the first state into the state
+        // of a bool that is true, and out of a bool's state back to the first state once it is false.
+        void FollowBools()
+        {
+            if (states.Length == 0) return;
+            foreach (var (parameter, state) in controller.boolStates)
+            {
+                bool on = bools.TryGetValue(parameter, out bool b) && b;
+                if (on && states[0] == controller.defaultStates[0]) { Play(state, 0); return; }
+                if (!on && states[0] == state) { Play(controller.defaultStates[0], 0); return; }
+            }
+        }
+
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
             if (layerIndex < 0 || layerIndex >= states.Length) return default;
@@ -291,6 +306,7 @@ namespace UnityEngine
         public void Update(float deltaTime)
         {
             if (controller == null) return;
+            FollowBools();
             for (int i = 0; i < states.Length; i++)
                 stateTimes[i] += deltaTime * speed / controller.StateLength(states[i]);
         }

@@ -46,10 +46,11 @@ namespace StubHost
 
         /// <summary>
         /// A controller with these clips, layers (names; each starts in the state given at the same
-        /// index of firstStates) and parameters. Without layers it has one, "Base Layer".
+        /// index of firstStates) and parameters. Without layers it has one, "Base Layer". boolStates are
+        /// the first layer's transitions: a true bool leads from the first state to its state, false back.
         /// </summary>
         public static RuntimeAnimatorController Controller(string name, AnimationClip[] clips, string[] layers = null,
-            string[] firstStates = null, AnimatorControllerParameter[] parameters = null)
+            string[] firstStates = null, AnimatorControllerParameter[] parameters = null, (string parameter, string state)[] boolStates = null)
         {
             var c = new RuntimeAnimatorController { name = name };
             c.clips = clips != null ? (AnimationClip[])clips.Clone() : new AnimationClip[0];
@@ -58,6 +59,7 @@ namespace StubHost
             for (int i = 0; i < c.defaultStates.Length; i++)
                 c.defaultStates[i] = firstStates != null && i < firstStates.Length ? firstStates[i] : "";
             if (parameters != null) c.parameterList = (AnimatorControllerParameter[])parameters.Clone();
+            if (boolStates != null) c.boolStates = ((string, string)[])boolStates.Clone();
             return c;
         }
 

@@ -58,6 +58,16 @@ namespace UnityEngine
             return s;
         }
 
+        /// <summary>
+        /// Whether the shader has the property. Unity's own shaders (URP Lit and the like) have no
+        /// "_Layer_" properties: those belong to the game's layered avatar shader. Every other
+        /// property is declared by every shader here.
+        /// </summary>
+        public bool Declares(string property)
+        {
+            bool unitys = name.StartsWith("Universal Render Pipeline/") || name.StartsWith("Standard") || name.StartsWith("Unlit/") || name.StartsWith("Sprites/");
+            return !(unitys && property.StartsWith("_Layer_"));
+        }
     }
 
     /// <summary>Named values (floats, colours, vectors, textures) as a material or property block keeps them.</summary>
@@ -86,7 +96,7 @@ namespace UnityEngine
 
     /// <summary>
     /// A material keeps every value it is given, by property name. The stand-in's shaders declare
-    /// every property, so HasProperty is true for any name; unset values read as Unity's defaults
+    /// every property but the avatar's layers on Unity's own shaders (Shader.Declares); unset values read as Unity's defaults
     /// (0, black, no texture, scale 1, offset 0).
     /// </summary>
     public class Material : Object
@@ -149,7 +159,7 @@ namespace UnityEngine
             set => SetTextureOffset("_MainTex", value);
         }
 
-        public bool HasProperty(string name) => name != null;
+        public bool HasProperty(string name) => name != null && (shader == null || shader.Declares(name));
 
         public void SetFloat(string name, float value) => sheet.floats[name] = value;
 
