@@ -199,26 +199,6 @@ public class BudsBarTests
         Assert.Contains("screen: Button (disabled): \u25b6  Neon Highway - Kara Volt", end);
     }
 
-    // Like Play.Script, but a step may be a check (Action) run between script lines, and the
-    // UserData folder can be filled before boot.
-    static string Steps(Action<string> userData, params object[] steps)
-    {
-        var old = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            string dir = Directory.CreateTempSubdirectory("syronor").FullName;
-            MelonLoader.Utils.MelonEnvironment.UserDataDirectory = dir;
-            userData?.Invoke(dir);
-            Start.Boot();
-            foreach (var s in steps)
-                if (s is Action a) a(); else Start.Run((string)s);
-        }
-        finally { Console.SetOut(old); }
-        return output.ToString();
-    }
-
     // A beer (mug, five sips): each right-click sip lowers the liquid a fifth, and the alcohol
     // flushes the player's skin red.
     [Fact]
@@ -238,7 +218,7 @@ public class BudsBarTests
                 var c = Il2CppScheduleOne.PlayerScripts.Player.Local.Avatar.Effects.SkinColorSmoother;
                 Assert.True(c.Value.g < c.Default.g * 0.9f && c.Value.r >= c.Default.r, "skin " + c.Value);
             }) });
-        Steps(null, steps.ToArray());
+        Play.Steps(null, steps.ToArray());
     }
 
     static Action<string> Progress(params string[] values) => dir =>
@@ -258,7 +238,7 @@ public class BudsBarTests
         steps.AddRange(AtTheBar);
         steps.AddRange(new object[] { "use Launder cash", "click Launder it", "wait 0.1", "state", "screen",
             "day Tuesday", "time 1401", "wait 3", "screen", (Action)(() => bank = Bank()) });
-        string log = Steps(Progress("bud.quest=7"), steps.ToArray());
+        string log = Play.Steps(Progress("bud.quest=7"), steps.ToArray());
         Assert.Contains("[SyroNor] Laundering $1000 through Bud's Bar.", log);
         Assert.Contains("cash $0 ", log);
         string put = log.Substring(log.IndexOf("> screen"), log.LastIndexOf("> screen") - log.IndexOf("> screen"));
@@ -271,7 +251,7 @@ public class BudsBarTests
     [Fact]
     public void RegisterRefusesBeforeBudsJobsAreDone()
     {
-        string log = Steps(Progress("bud.quest=5"), "time 1400", "goto Bud's Bar", "use Bud", "wait 1", "at -1599 301.1 -1495.7", "look");
+        string log = Play.Steps(Progress("bud.quest=5"), "time 1400", "goto Bud's Bar", "use Bud", "wait 1", "at -1599 301.1 -1495.7", "look");
         Assert.Contains("prompt: Bud: \"Register's for paying customers.\" [not usable]", log);
         Assert.DoesNotContain("prompt: Launder cash", log);
     }
@@ -284,7 +264,7 @@ public class BudsBarTests
     public void DealWithABarCustomerPaysBudsBonus(string time, string cashAfter)
     {
         string file = null;
-        string log = Steps(dir => { Progress("bud.quest=2")(dir); file = Path.Combine(dir, "SyroNor", "SaveGame_1.txt"); },
+        string log = Play.Steps(dir => { Progress("bud.quest=2")(dir); file = Path.Combine(dir, "SyroNor", "SaveGame_1.txt"); },
             "time " + time, "cash 0", "goto Bud's Bar", "use Bud", "wait 3",
             (Action)(() =>
             {

@@ -9,26 +9,6 @@ using Xunit;
 // Jobs 1 (scene load reset), 2 (doors) and 12 (progress file, F4, custom art, watchdog), through the start.
 public class DoorsAndProgressTests
 {
-    // Like Play.Script, but a step may also be a host action (Action) run between script lines, and
-    // the UserData folder can be filled before boot.
-    static string Run(Action<string> userData, params object[] steps)
-    {
-        var old = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            string dir = Directory.CreateTempSubdirectory("syronor").FullName;
-            MelonLoader.Utils.MelonEnvironment.UserDataDirectory = dir;
-            userData?.Invoke(dir);
-            Start.Boot();
-            foreach (var s in steps)
-                if (s is Action a) a(); else Start.Run((string)s);
-        }
-        finally { Console.SetOut(old); }
-        return output.ToString();
-    }
-
     static int Count(string log, string text) => Regex.Matches(log, Regex.Escape(text)).Count;
 
     static NPC Npc(string first) => UnityEngine.Object.FindObjectsOfType<NPC>().First(n => n.FirstName == first);
@@ -36,7 +16,7 @@ public class DoorsAndProgressTests
     [Fact]
     public void SceneLoadFindsTheDoorsAgainAndForgetsThePlayerInside()
     {
-        string log = Run(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2",
+        string log = Play.Steps(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2",
             (Action)(() => { StubHost.Game.LoadScene("Main"); Start.Mod.OnSceneWasLoaded(1, "Main"); Start.Frame(); }),
             "key F9", "goto Bud's Bar", "use Enter Bud", "wait 0.2");
         Assert.Equal(2, Count(log, "Bud's Bar: door found at"));
@@ -52,7 +32,7 @@ public class DoorsAndProgressTests
     [Fact]
     public void DoorsShowOpeningHoursAndRefuseWhileClosed()
     {
-        string log = Run(null, "time 1000", "goto Bud's Bar", "look", "use Closed",
+        string log = Play.Steps(null, "time 1000", "goto Bud's Bar", "look", "use Closed",
             "time 0130", "look", "time 1900", "goto Nightclub", "look", "time 0300", "look", "goto Church", "look");
         Assert.Contains("  prompt: Closed (open 12:00 - 02:00) [not usable]", log);
         Assert.Contains("  prompt: Enter Bud's Bar", log);  // 01:30, open across midnight
@@ -65,7 +45,7 @@ public class DoorsAndProgressTests
     [Fact]
     public void EnterLeaveByExitZoneReenterWithoutRebuildAndF9()
     {
-        string log = Run(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2", "state", "look",
+        string log = Play.Steps(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2", "state", "look",
             "use Leave the bar", "state", "use Enter Bud", "wait 0.2", "key F9", "state");
         Assert.Equal(1, Count(log, "Bud's Bar: interior built"));
         Assert.Equal(2, Count(log, "Player entered: Bud's Bar."));
@@ -80,7 +60,7 @@ public class DoorsAndProgressTests
     {
         bool? inside = null, outside = null;
         Func<bool> rainOn = () => UnityEngine.Object.FindObjectsOfType<UnityEngine.ParticleSystemRenderer>().Single(r => r.name == "Rain").enabled;
-        Run(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2", (Action)(() => inside = rainOn()),
+        Play.Steps(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2", (Action)(() => inside = rainOn()),
             "use Leave the bar", "wait 0.1", (Action)(() => outside = rainOn()));
         Assert.False(inside);
         Assert.True(outside);
@@ -90,7 +70,7 @@ public class DoorsAndProgressTests
     public void GameNpcsInsideAreSeatedVisibleNewOnesComeInAndLeave()
     {
         bool raySeatedAndShown = false;
-        string log = Run(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 1",
+        string log = Play.Steps(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 1",
             (Action)(() =>
             {
                 var ray = Npc("Ray");
@@ -111,7 +91,7 @@ public class DoorsAndProgressTests
     public void ProgressFileIsReadPerSaveAndWrittenOnSave()
     {
         string file = null;
-        string log = Run(dir =>
+        string log = Play.Steps(dir =>
             {
                 Directory.CreateDirectory(Path.Combine(dir, "SyroNor"));
                 file = Path.Combine(dir, "SyroNor", "SaveGame_1.txt");
@@ -127,7 +107,7 @@ public class DoorsAndProgressTests
     {
         bool hudDuring = true, hudAfter = false;
         Func<bool> hud = () => Il2CppScheduleOne.UI.HUD.Instance.canvas.enabled;
-        string log = Run(null, "key F4", "wait 0.1", (Action)(() => hudDuring = hud()), "key F4", (Action)(() => hudAfter = hud()));
+        string log = Play.Steps(null, "key F4", "wait 0.1", (Action)(() => hudDuring = hud()), "key F4", (Action)(() => hudAfter = hud()));
         Assert.Contains("Recording mode (F4): ON - no game HUD, no compass", log);
         Assert.Contains("Recording mode (F4): OFF", log);
         Assert.False(hudDuring);
@@ -138,7 +118,7 @@ public class DoorsAndProgressTests
     public void CustomArtFromUserDataReplacesTheClubWallArt()
     {
         // A 3x2 PNG written by the engine's own encoder.
-        string log = Run(dir =>
+        string log = Play.Steps(dir =>
             {
                 var tex = new UnityEngine.Texture2D(3, 2, UnityEngine.TextureFormat.RGBA32, false);
                 var art = Path.Combine(dir, "SyroNor", "CustomArt");
@@ -152,7 +132,7 @@ public class DoorsAndProgressTests
     [Fact]
     public void WatchdogThreadRunsAfterTheFirstFrame()
     {
-        Run(null, "wait 0.1");
+        Play.Steps(null, "wait 0.1");
         var t = (System.Threading.Thread)typeof(SyroNor.Core).GetField("watchdog", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
         Assert.True(t != null && t.IsAlive && t.IsBackground);
         Assert.Equal("SyroNor watchdog", t.Name);
