@@ -50,11 +50,11 @@ public class VisibilityTests
     }
 
     [Fact]
-    public void AMissingMemberIsAFalseNotAnException()
+    public void NothingShownMeansNothingToRestore()
     {
+        var a = FarAvatar(out _, out _);
         Assert.Equal(0f, Visibility.Show(null));
-        Assert.False(Compat.TryGet(new object(), "_visibilityRangeSqr", out float _));
-        Assert.False(Compat.TryGet(new GameObject("x"), "name", out int _));
-        Compat.Call(new object(), "NoSuchMethod");
+        Visibility.Restore(a, 0f);
+        Assert.True(a.IsCulled);
     }
 }
