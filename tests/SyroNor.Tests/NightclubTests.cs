@@ -31,9 +31,9 @@ public class NightclubTests
     [Fact]
     public void OutsideTheClubAtNightHasSignsQueueAndBass()
     {
-        // The mod places the club's outside at the game map's club (ClubWorldCenter).
-        string log = Play.Script("time 2200", "at -48 -4 150", "wait 1");
+        string log = Play.Script("time 2200", "goto Nightclub", "wait 1");
         Assert.Contains("Nightclub: neon signs at x=-43.55 / -60.45, 7 people in the queue.", log);
+        Assert.Contains("Nightclub: the game's music \"nightclub_music_muffled\" at the building is replaced by the club's.", log);
         var bass = Source("ClubBass");
         Assert.True(bass.isPlaying);
         Assert.StartsWith("Kontrollverlust_", bass.clip.name);
