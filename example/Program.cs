@@ -15,6 +15,7 @@ namespace Example;
 /// sets up its town), then runs frames of 1/30 s while it reads player actions, one a line:
 ///   wait S | time HHMM | day NAME | cash N | give ID N | goto NAME | at X Y Z | look | use TEXT
 ///   key NAME | mouse B [S] | aim X Y | click TEXT | offer ID N PRICE | save | screen | state
+///   deal NAME PAY | npc NAME enter BUILDING | npc NAME leave | scene NAME | turn DEG [PITCH]
 /// '#' starts a comment.
 /// </summary>
 public static class Start
@@ -37,8 +38,14 @@ public static class Start
         var asm = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "SyroNor.dll"));
         Mod = Loader.Load(asm);
         Mod.OnInitializeMelon();
-        Game.LoadScene("Main");
-        Mod.OnSceneWasLoaded(1, "Main");
+        LoadScene("Main");
+    }
+
+    /// <summary>The loader loads a scene: the game sets it up, then the mod's OnSceneWasLoaded and a frame.</summary>
+    public static void LoadScene(string name)
+    {
+        Game.LoadScene(name);
+        Mod.OnSceneWasLoaded(name == "Main" ? 1 : 0, name);
         Frame();
     }
 
@@ -101,6 +108,10 @@ public static class Start
                 foreach (var s in Engine.Drawn) Console.WriteLine("  screen: " + s);
                 break;
             case "state": Console.WriteLine("  " + Game.State()); break;
+            case "deal": Game.Deal(w[1], F(w[2])); Frame(); break;
+            case "npc": Game.MoveNpc(w[1], w[2] == "enter" ? string.Join(" ", w.Skip(3)) : null); Frame(); break;
+            case "scene": LoadScene(w[1]); break;
+            case "turn": Game.Turn(F(w[1]), w.Length > 2 ? F(w[2]) : 0f); Frame(); break;
             default: Console.WriteLine("  unknown command: " + w[0]); break;
         }
     }

@@ -429,7 +429,8 @@ namespace SyroNor
                     bool free = (s.role == "dancer" && s.pmKind != 2 && s.move != 10)
                         || s.role == "drinker" || s.role == "watcher" || s.role == "walltalker";
                     // Guests standing above the club floor level are skipped.
-                    if (!free || s.holder.localPosition.y > 0.1f) continue;
+                    // Only a guest the club's buyers could be (a Customer is found) begs.
+                    if (!free || s.holder.localPosition.y > 0.1f || CustomerOf(s) == null) continue;
                     float dist = Vector3.Distance(s.holder.position, player);
                     // Only guests between 2 m and 14 m from the player are picked.
                     if (dist < 2f || dist > 14f) continue;

@@ -293,6 +293,13 @@ namespace SyroNor
         private void OnEnterClub()
         {
             clubEnteredAt = Time.time;
+            // The inside music takes up the current track (a drop outside changes only the bass),
+            // with the hour rule of BuildClubMusic.
+            if (clubMusic != null)
+            {
+                if (ClubHardHour() != TechnoTrack.IsHard(clubTrack)) clubTrack = ClubHardHour() ? 4 : 0;
+                if (clubMusic.clip != TechnoClip(clubTrack)) { clubMusic.clip = TechnoClip(clubTrack); clubMusic.Play(); }
+            }
             ClubPerson bouncer = FindClubRole("bouncer");
             if (bouncer != null) bouncer.nextLine = Time.time + 0.6f;
         }

@@ -21,6 +21,7 @@ namespace StubHost
             var mod = (MelonMod)Activator.CreateInstance(info.SystemType, true);
             mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             MelonLogger.Default = new MelonLogger.Instance(info.Name);
+            System.IO.Directory.CreateDirectory(MelonLoader.Utils.MelonEnvironment.UserDataDirectory);
             return mod;
         }
     }

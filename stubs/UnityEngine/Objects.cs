@@ -178,7 +178,19 @@ namespace UnityEngine
             for (int i = due.Count - 1; i >= 0; i--) DestroyNow(due[i]);
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
+        /// <summary>Keeps a root GameObject (or the root one of a component) through scene changes; assets outlive scenes anyway.</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null && go.transform.parent == null) go.keepOnLoad = true;
+        }
+
+        /// <summary>A scene change: destroys every live root GameObject of the scene (with its hierarchy) not kept by DontDestroyOnLoad.</summary>
+        internal static void DestroyScene()
+        {
+            foreach (Object o in all.ToArray())
+                if (o is GameObject g && Alive(g) && !g.isAsset && !g.keepOnLoad && g.transform.parent == null) DestroyNow(g);
+        }
 
         // ---- lookup ----
 
@@ -420,6 +432,9 @@ namespace UnityEngine
             tr.MarkDead();
             base.OnDestroyed();
         }
+
+        /// <summary>Set by DontDestroyOnLoad: a scene change leaves this root object alive.</summary>
+        internal bool keepOnLoad;
 
         /// <summary>Marks this hierarchy as a resource (prefab): out of the scene and out of FindObjectsOfType.</summary>
         internal void MarkAsset()

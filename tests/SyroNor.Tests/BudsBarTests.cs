@@ -133,8 +133,8 @@ public class BudsBarTests
             "use Talk to Bud", "click Give 2 x Flu", "state", "use Talk to Bud", "click Heard anything", "state",
             "wait 1", "use Talk to Bud", "screen");
         Assert.Contains("screen: Label: 1/5  Fridge Run: Bring Bud 6 cans of Cuke ($50)", log);
-        Assert.Contains("cash $150 | 14:00 Monday (day 0) | inventory: flumedicine x 2", log);
-        Assert.Contains("cash $195 | 14:00 Monday (day 0) | inventory: empty", log);
+        Assert.Contains("cash $150 | bank $0 | 14:00 Monday (day 0) | inventory: flumedicine x 2", log);
+        Assert.Contains("cash $195 | bank $0 | 14:00 Monday (day 0) | inventory: empty", log);
         Assert.Contains("cash $185 ", log);
         string end = After(log, "> screen");
         Assert.Contains("screen: Label: 2/5  Good for Business:", end);
@@ -227,24 +227,21 @@ public class BudsBarTests
         File.WriteAllLines(Path.Combine(dir, "SyroNor", "SaveGame_1.txt"), values);
     };
 
-    static float Bank() => Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Money.MoneyManager>.Instance.onlineBalance;
-
     // After Bud's five jobs (bud.quest=7) the register takes cash; a day later 92% lands in the bank.
     [Fact]
     public void RegisterLaundersCashIntoTheBankADayLater()
     {
-        float bank = -1f;
         var steps = new System.Collections.Generic.List<object> { "time 1400", "cash 1000" };
         steps.AddRange(AtTheBar);
         steps.AddRange(new object[] { "use Launder cash", "click Launder it", "wait 0.1", "state", "screen",
-            "day Tuesday", "time 1401", "wait 3", "screen", (Action)(() => bank = Bank()) });
+            "day Tuesday", "time 1401", "wait 3", "screen", "state" });
         string log = Play.Steps(Progress("bud.quest=7"), steps.ToArray());
         Assert.Contains("[SyroNor] Laundering $1000 through Bud's Bar.", log);
         Assert.Contains("cash $0 ", log);
         string put = log.Substring(log.IndexOf("> screen"), log.LastIndexOf("> screen") - log.IndexOf("> screen"));
         Assert.Contains("screen: Label: \u2022 $1,000  ->  $920 online in 24h 00m", put);
         Assert.Contains("screen: Label: Nothing in the register right now.", After(log, "> screen"));
-        Assert.Equal(920f, bank);
+        Assert.Contains("| bank $920 |", log);
     }
 
     // Before the jobs are done the register is only Bud's.
@@ -265,17 +262,9 @@ public class BudsBarTests
     {
         string file = null;
         string log = Play.Steps(dir => { Progress("bud.quest=2")(dir); file = Path.Combine(dir, "SyroNor", "SaveGame_1.txt"); },
-            "time " + time, "cash 0", "goto Bud's Bar", "use Bud", "wait 3",
-            (Action)(() =>
-            {
-                var ray = UnityEngine.Object.FindObjectsOfType<Il2CppScheduleOne.NPCs.NPC>().First(n => n.FirstName == "Ray");
-                var customer = ray.GetComponent<Il2CppScheduleOne.Economy.Customer>();
-                customer.CurrentContract = new GameObject("Contract").AddComponent<Il2CppScheduleOne.Quests.Contract>();
-                customer.CurrentContract.Payment = 120f;
-                customer.onDealCompleted.Invoke();
-            }),
-            "state", "save");
+            "time " + time, "cash 0", "goto Bud's Bar", "use Bud", "wait 3", "deal Ray 120", "state", "save");
         Assert.Contains(cashAfter, log);
+        Assert.Contains("(game) notification: Bud's Bar | +$" + cashAfter.Substring(6).Trim() + " bar bonus - Ray paid extra", log);
         Assert.Contains("bud.deals=1", File.ReadAllLines(file));
     }
 

@@ -17,9 +17,9 @@ public class DoorsAndProgressTests
     public void SceneLoadFindsTheDoorsAgainAndForgetsThePlayerInside()
     {
         string log = Play.Steps(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2",
-            (Action)(() => { StubHost.Game.LoadScene("Main"); Start.Mod.OnSceneWasLoaded(1, "Main"); Start.Frame(); }),
-            "key F9", "goto Bud's Bar", "use Enter Bud", "wait 0.2");
+            "scene Menu", "scene Main", "key F9", "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2");
         Assert.Equal(2, Count(log, "Bud's Bar: door found at"));
+        Assert.Equal(2, Count(log, "Church: door found at"));
         Assert.Equal(2, Count(log, "Nightclub: door found at"));
         Assert.Equal(2, Count(log, "Progress loaded: SaveGame_1.txt"));   // progress re-read for the new scene
         // F9 right after the load: the mod no longer counts the player as inside.
@@ -58,12 +58,8 @@ public class DoorsAndProgressTests
     [Fact]
     public void RainIsHiddenIndoorsAndBackOutside()
     {
-        bool? inside = null, outside = null;
-        Func<bool> rainOn = () => UnityEngine.Object.FindObjectsOfType<UnityEngine.ParticleSystemRenderer>().Single(r => r.name == "Rain").enabled;
-        Play.Steps(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2", (Action)(() => inside = rainOn()),
-            "use Leave the bar", "wait 0.1", (Action)(() => outside = rainOn()));
-        Assert.False(inside);
-        Assert.True(outside);
+        string log = Play.Script("time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2", "state", "use Leave the bar", "wait 0.1", "state");
+        Assert.Matches(@"(?s)rain hidden.*rain shown", log);
     }
 
     [Fact]
@@ -75,12 +71,9 @@ public class DoorsAndProgressTests
             {
                 var ray = Npc("Ray");
                 raySeatedAndShown = ray.Avatar.gameObject.activeSelf && ray.Avatar.Animation.CurrentSeat != null;
-                // The game's schedules move people: Ray heads home, Frank comes in.
-                ray.Behaviour.ScheduleManager.ActiveAction = null;
-                ray.ExitBuilding();
-                Npc("Frank").EnterBuilding(UnityEngine.Object.FindObjectsOfType<Il2CppScheduleOne.Map.NPCEnterableBuilding>().First(b => b.BuildingName == "Bud's Bar"));
             }),
-            "wait 12");
+            // The game's schedules move people: Ray heads home, Frank comes in.
+            "npc Ray leave", "npc Frank enter Bud's Bar", "wait 12");
         Assert.True(raySeatedAndShown);
         Assert.Matches(@"Frank.* is coming into Bud's Bar\.", log);
         Assert.Matches(@"Ray.* is leaving Bud's Bar\.", log);
@@ -105,13 +98,10 @@ public class DoorsAndProgressTests
     [Fact]
     public void F4TogglesRecordingModeAndHidesTheHud()
     {
-        bool hudDuring = true, hudAfter = false;
-        Func<bool> hud = () => Il2CppScheduleOne.UI.HUD.Instance.canvas.enabled;
-        string log = Play.Steps(null, "key F4", "wait 0.1", (Action)(() => hudDuring = hud()), "key F4", (Action)(() => hudAfter = hud()));
+        string log = Play.Script("key F4", "wait 0.1", "state", "key F4", "state");
         Assert.Contains("Recording mode (F4): ON - no game HUD, no compass", log);
         Assert.Contains("Recording mode (F4): OFF", log);
-        Assert.False(hudDuring);
-        Assert.True(hudAfter);
+        Assert.Matches(@"(?s)HUD hidden.*HUD shown", log);
     }
 
     [Fact]

@@ -42,11 +42,14 @@ public class NightclubTests
     [Fact]
     public void MusicPlaysARenderedTrackAndTurnsHardAfterHalfPastMidnight()
     {
-        Play.Script(With("wait 1"));
-        var music = Source("ClubMusic");
-        Assert.True(music.isPlaying);
-        Assert.Equal("Kontrollverlust_A", music.clip.name);
-        Assert.True(music.timeSamples > 32000);   // over a second of the track has played
+        Play.Steps(null, With("wait 1").Cast<object>().Append((System.Action)(() =>
+        {
+            var music = Source("ClubMusic");
+            Assert.True(music.isPlaying);
+            Assert.Equal("Kontrollverlust_A", music.clip.name);
+            Assert.True(music.timeSamples > 32000);   // over a second of the track has played
+        })).Concat(new object[] { "key F9", "time 0100", "use KONTROLLVERLUST", "wait 1" }).ToArray());
+        Assert.Equal("Kontrollverlust_E", Source("ClubMusic").clip.name);   // back in after 0:30: the hour's track
 
         Play.Script("time 0100", "goto Nightclub", "use KONTROLLVERLUST", "wait 1");
         Assert.Equal("Kontrollverlust_E", Source("ClubMusic").clip.name);   // the first hard track
@@ -138,7 +141,7 @@ public class NightclubTests
         string log = Play.Script(With("give meth 3", "at -1692.4 301 -1485.3", "look", "use Sell meth", "offer meth 1 60", "state"));
         Assert.Contains("  prompt: Sell meth", log);
         Assert.Contains("Nightclub: sold meth to Frank for $60 (your price $70)", log);
-        Assert.Contains("cash $560 | 22:00 Monday (day 0) | inventory: meth x 2", log);
+        Assert.Contains("cash $560 | bank $0 | 22:00 Monday (day 0) | inventory: meth x 2", log);
     }
 
     [Fact]
@@ -162,14 +165,17 @@ public class NightclubTests
     }
 
     [Fact]
-    public void OverThreeMinutesTheMusicBreaksDropsAndSpeaksAndTheQueueComesIn()
+    public void OverFiveMinutesTheMusicBreaksDropsAndSpeaksTheQueueComesInAndACustomerBegs()
     {
-        string log = Play.Script("time 0020", "goto Nightclub", "use KONTROLLVERLUST", "wait 200");
+        string log = Play.Script("time 0020", "give meth 1", "goto Nightclub", "use KONTROLLVERLUST", "wait 318", "use Sell", "offer meth 1 60");
         Assert.Contains("Nightclub: QUIET bars - the dancers pause", log);
         Assert.Contains("Nightclub: the kick is back - dancing again", log);
         Assert.Contains("Nightclub: vocal - ", log);
         Assert.Contains("Nightclub: DROP - track ", log);
         Assert.Matches(@"Nightclub: \w+ came in from the queue\.", log);
+        // After five minutes a guest who can buy runs up to beg; selling opens the deal screen.
+        Assert.Matches(@"Nightclub: \w+ runs up to the player to beg", log);
+        Assert.Contains("(game) success chance shown", log);
     }
 
     // Runs one script line in the town already booted and returns what it printed.

@@ -1,6 +1,6 @@
 // Stand-in for the game: the host's controls over the stand-in game (load a scene, set the clock,
 // day and cash, give items, move the player, look at and use prompts, offer on the deal screen,
-// save, report the state), for running the mod outside the game.
+// complete a deal, move NPCs in and out, turn, save, report the state), for running the mod outside the game.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,13 +9,18 @@ using System.Text;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Doors;
+using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.NPCs;
+using Il2CppScheduleOne.NPCs.Schedules;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.Quests;
+using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Handover;
 using UnityEngine;
 
@@ -28,9 +33,13 @@ namespace StubHost
     /// </summary>
     public static class Game
     {
-        /// <summary>Sets the active scene; scene "Main" builds the town (call Engine.Reset before).</summary>
+        /// <summary>
+        /// Loads a scene: the old scene's objects are destroyed (all but those kept by
+        /// DontDestroyOnLoad), then scene "Main" builds the town.
+        /// </summary>
         public static void LoadScene(string name)
         {
+            UnityEngine.Object.DestroyScene();
             Engine.ActiveSceneName = name;
             Town.Clear();
             if (name == "Main") Town.Build();
@@ -155,6 +164,48 @@ namespace StubHost
             screen.Submit(price);
         }
 
+        /// <summary>
+        /// The game completes a deal with the customer of this first name for this payment: the
+        /// customer's contract carries the payment and its deal-completed event fires.
+        /// </summary>
+        public static void Deal(string firstName, float payment)
+        {
+            NPC npc = Person(firstName);
+            Customer customer = npc == null ? null : npc.GetComponent<Customer>();
+            if (customer == null) { Console.WriteLine("  (game) no customer \"" + firstName + "\""); return; }
+            if (customer.CurrentContract == null) customer.CurrentContract = new GameObject("Contract").AddComponent<Contract>();
+            customer.CurrentContract.Payment = payment;
+            customer.onDealCompleted.Invoke();
+        }
+
+        /// <summary>
+        /// The schedule moves an NPC into the game building of this name (null: out of the one it
+        /// is in); its stay there is its active schedule entry.
+        /// </summary>
+        public static void MoveNpc(string firstName, string buildingName)
+        {
+            NPC npc = Person(firstName);
+            if (npc == null) { Console.WriteLine("  (game) no NPC \"" + firstName + "\""); return; }
+            NPCScheduleManager schedule = npc.Behaviour.ScheduleManager;
+            if (buildingName == null) { schedule.ActiveAction = null; npc.ExitBuilding(); return; }
+            NPCEnterableBuilding building = UnityEngine.Object.FindObjectsOfType<NPCEnterableBuilding>()
+                .FirstOrDefault(b => string.Equals(b.BuildingName, buildingName, StringComparison.OrdinalIgnoreCase));
+            if (building == null) { Console.WriteLine("  (game) no building \"" + buildingName + "\""); return; }
+            var stay = npc.Behaviour.gameObject.GetComponent<NPCEvent_StayInBuilding>() ?? npc.Behaviour.gameObject.AddComponent<NPCEvent_StayInBuilding>();
+            stay.Building = building;
+            schedule.ActiveAction = stay;
+            npc.EnterBuilding(building);
+        }
+
+        /// <summary>Turns the player right by deg (left when negative) and the camera up by pitch (down when negative).</summary>
+        public static void Turn(float deg, float pitch)
+        {
+            Transform body = Movement().transform;
+            body.rotation = Quaternion.Euler(0f, deg, 0f) * body.rotation;
+            PlayerCamera cam = PlayerSingleton<PlayerCamera>.InstanceExists ? PlayerSingleton<PlayerCamera>.Instance : null;
+            if (cam != null) cam.transform.localRotation = cam.transform.localRotation * Quaternion.Euler(-pitch, 0f, 0f);
+        }
+
         /// <summary>The game saves: the save manager's save-complete event fires.</summary>
         public static void Save()
         {
@@ -173,7 +224,8 @@ namespace StubHost
             }
             else sb.Append("no player");
             if (NetworkSingleton<MoneyManager>.InstanceExists)
-                sb.Append(" | cash $").Append(NetworkSingleton<MoneyManager>.Instance.cashBalance.ToString("0.##", CultureInfo.InvariantCulture));
+                sb.Append(" | cash $").Append(NetworkSingleton<MoneyManager>.Instance.cashBalance.ToString("0.##", CultureInfo.InvariantCulture))
+                  .Append(" | bank $").Append(NetworkSingleton<MoneyManager>.Instance.onlineBalance.ToString("0.##", CultureInfo.InvariantCulture));
             if (NetworkSingleton<TimeManager>.InstanceExists)
             {
                 TimeManager t = NetworkSingleton<TimeManager>.Instance;
@@ -187,6 +239,9 @@ namespace StubHost
                     if (s.ItemInstance != null) items.Add(s.ItemInstance.ID + " x " + s.Quantity);
                 sb.Append(" | inventory: ").Append(items.Count == 0 ? "empty" : string.Join(", ", items));
             }
+            if (Singleton<HUD>.InstanceExists) sb.Append(" | HUD ").Append(Singleton<HUD>.Instance.canvas.enabled ? "shown" : "hidden");
+            ParticleSystemRenderer rain = UnityEngine.Object.FindObjectsOfType<ParticleSystemRenderer>().FirstOrDefault(r => r.name == "Rain");
+            if (rain != null) sb.Append(" | rain ").Append(rain.enabled ? "shown" : "hidden");
             return sb.ToString();
         }
 
@@ -226,6 +281,9 @@ namespace StubHost
                 default: return io.message;
             }
         }
+
+        static NPC Person(string firstName) => UnityEngine.Object.FindObjectsOfType<NPC>()
+            .FirstOrDefault(n => string.Equals(n.FirstName, firstName, StringComparison.OrdinalIgnoreCase));
 
         static TimeManager Clock() => NetworkSingleton<TimeManager>.Instance ?? throw new InvalidOperationException("no TimeManager: load scene \"Main\" first");
 

@@ -13,7 +13,7 @@ namespace Il2CppScheduleOne.UI
         public Canvas canvas;
     }
 
-    /// <summary>The pop-up notifications; each one sent is kept, newest last.</summary>
+    /// <summary>The pop-up notifications; each one sent is kept, newest last, and printed as it is sent.</summary>
     public class NotificationsManager : Singleton<NotificationsManager>
     {
         public class Notification
@@ -29,6 +29,7 @@ namespace Il2CppScheduleOne.UI
         public void SendNotification(string title, string subtitle, Sprite icon, float duration = 5f, bool playSound = true)
         {
             Sent.Add(new Notification { Title = title, Subtitle = subtitle, Icon = icon, Duration = duration });
+            System.Console.WriteLine("  (game) notification: " + title + " | " + subtitle);
         }
     }
 }
