@@ -149,16 +149,18 @@ public class ChurchAndToiletTests
         Transform glass = Object.FindObjectsOfType<Transform>().Single(t => t.name == "ToiletMirrorGlass");
         Camera mirror = Object.FindObjectsOfType<Camera>().Single(c => c.name == "ToiletMirrorCamera");
         Transform eye = Camera.main.transform;
-        eye.rotation = Quaternion.LookRotation(glass.position - eye.position);   // face the mirror
-        Example.Start.Frame();
+        // Face the mirror (the camera looks level): turn by the angle to the glass, round and up.
+        Vector3 to = glass.position - eye.position, flat = new Vector3(to.x, 0f, to.z);
+        float yaw = Vector3.SignedAngle(new Vector3(eye.forward.x, 0f, eye.forward.z), flat, Vector3.up);
+        float pitch = Mathf.Atan2(to.y, flat.magnitude) * Mathf.Rad2Deg;
+        Example.Start.Run(FormattableString.Invariant($"turn {yaw} {pitch}"));
         Assert.True(mirror.enabled);
         // The mirror camera stands at the eye reflected in the glass plane, looking out of it.
         Vector3 n = -glass.forward;
         Vector3 reflected = eye.position - 2f * Vector3.Dot(eye.position - glass.position, n) * n;
         Assert.True(Vector3.Distance(reflected, mirror.transform.position) < 0.01f);
         // Turned away, the mirror stops rendering.
-        eye.rotation = Quaternion.LookRotation(glass.position - eye.position) * Quaternion.Euler(0, 180, 0);
-        Example.Start.Frame();
+        Example.Start.Run("turn 180");
         Assert.False(mirror.enabled);
     }
 }

@@ -203,10 +203,7 @@ public class NightclubTests
         string log = Play.Script(With("at -1691.35 301 -1485.8", "wait 6", "screen"));
         // A bubble near the speaker is drawn at full size, 500x76.
         Assert.Matches(@"screen: Label: [^\n]+ \[\d+,\d+ 500x76\]", log.Substring(log.LastIndexOf("> screen")));
-        Transform cam = Camera.main.transform;
-        cam.rotation = cam.rotation * Quaternion.Euler(0f, 180f, 0f);   // turn round
-        Example.Start.Frame();
-        Assert.DoesNotMatch(@"500x76", Run("screen"));
+        Assert.DoesNotMatch(@"500x76", Run("turn 180") + Run("screen"));   // turned round
     }
 
     [Fact]
