@@ -114,14 +114,16 @@ public class BudsBarTests
         Assert.Contains("cash $70 ", turns[free + 1]);
     }
 
-    // A stool sitter orders on his own and Bud makes it.
+    // A stool sitter orders on his own and Bud makes it: nobody else orders, yet Bud gets busy.
+    // (His line "Another one, ...?" is not drawn from the counter: the bubble's sight line ends
+    // inside his own "Talk to Bud" zone, which the mod does not count as his.)
     [Fact]
     public void StoolRegularOrdersFromBud()
     {
         var lines = new System.Collections.Generic.List<string>();
-        for (int i = 0; i < 70; i++) lines.AddRange(new[] { "wait 3", "screen" });
+        for (int i = 0; i < 70; i++) lines.AddRange(new[] { "wait 3", "look" });
         string log = Run("1400", "0", lines.ToArray());
-        Assert.Matches(new Regex(@"screen: Label: Bud: ""Another one, \w+\? Yeah, yeah, I know\."""), log);
+        Assert.Contains("  prompt: Bud is busy [not usable]", log);
     }
 
     // Bud's first job (6 Cuke for $50), the note on the bar (2 Flu Medicine for $45), a $10 rumour.

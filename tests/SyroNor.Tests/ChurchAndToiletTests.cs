@@ -28,7 +28,7 @@ public class ChurchAndToiletTests
         string log = Play.Script(Script(IntoChurch,
             "at -1500 301 -1488", "look", "use Pray", "wait 0.5", "screen", "key Space", "wait 2", "screen",
             "at -1506 301 -1489.4", "look", "use Pray", "wait 0.5", "screen", "key E", "wait 2", "screen",
-            "at -1502.35 301 -1493.5", "use Sit", "wait 1", "state", "look", "key Space", "wait 0.5", "state",
+            "at -1501.9 300 -1493.5", "use Sit", "wait 1", "state", "look", "key Space", "wait 0.5", "state",
             "at -1506 301 -1489.4", "give spraypaint 2", "look", "key Alpha1", "look", "use Paint graffiti", "wait 0.5", "screen",
             "aim 960 540", "mouse 0 0.5", "click Done", "wait 0.2", "state"));
         // Altar: kneels, prayer text stays while kneeling, Space stands and the text goes.
@@ -41,11 +41,12 @@ public class ChurchAndToiletTests
         Assert.Contains("screen: Label: ✝  ", After(log, "screen", 2));
         Assert.NotEqual(After(log, "screen", 0), After(log, "screen", 2));
         Assert.DoesNotContain("✝", After(log, "screen", 3));
-        // Pew: seated on the pew's line (z 6.02 inside), prompts off while seated, Space puts the
-        // player at the pew end.
-        Assert.Contains("at (-1502.35, 301.1, -1493.98)", After(log, "state", 0));
+        // Pew: seated on the pew's line (z 6.02 inside), the capsule on the floor under the seat,
+        // prompts off while seated; Space puts the player on the floor at the nearer pew end, the
+        // free one on the aisle.
+        Assert.Contains("at (-1501.9, 300, -1493.98) eyes 1.65 m up", After(log, "state", 0));
         Assert.Contains("Sit [not usable]", After(log, "look", 2));
-        Assert.Contains("at (-1504.25, 301.1, -1493.98)", After(log, "state", 1));
+        Assert.Contains("at (-1500.45, 300, -1493.98) eyes 1.65 m up", After(log, "state", 1));
         // Chapel painting: hidden without the can in hand, sprayed with it; the can is used up.
         Assert.DoesNotContain("graffiti", After(log, "look", 3));
         Assert.DoesNotContain("spray paint", After(log, "look", 3));
@@ -132,7 +133,9 @@ public class ChurchAndToiletTests
     [Fact]
     public void WashingHandsRunsTheTapWithItsSoundUntilTheWashEnds()
     {
-        Play.Script(Script(IntoBar, AtBarToilet, "use Wash hands", "wait 0.5"));
+        // From a metre away the player first steps up to the basin: 0.55 m from it, where he stood.
+        string log = Play.Script(Script(IntoBar, "at -1598.2 300 -1499.58", "use Wash hands", "wait 0.5", "state"));
+        Assert.Contains("at (-1597.73, 300, -1499.58)", log);
         var taps = Object.FindObjectsOfType<Transform>().Where(t => t.name == "RunningWater").ToArray();
         var running = taps.Where(t => t.Find("Stream").gameObject.activeSelf).ToArray();
         Assert.Single(running);

@@ -50,7 +50,7 @@ public class DoorsAndProgressTests
         Assert.Equal(1, Count(log, "Bud's Bar: interior built"));
         Assert.Equal(2, Count(log, "Player entered: Bud's Bar."));
         Assert.Equal(2, Count(log, "Player left: Bud's Bar."));
-        Assert.Contains("  at (-1600, 301.1, -1498.9)", log);   // inside, at the interior's entrance
+        Assert.Contains("  at (-1600, 300, -1498.9) eyes 1.65 m up", log);   // inside, at the interior's entrance, on the floor
         Assert.Contains("  prompt: Leave the bar", log);
         Assert.Equal(2, Count(log, "  at (30, 0, -1.2)"));       // back at the door, both times
     }

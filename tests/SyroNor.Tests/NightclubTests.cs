@@ -173,6 +173,8 @@ public class NightclubTests
         Assert.Contains("Nightclub: vocal - ", log);
         Assert.Contains("Nightclub: DROP - track ", log);
         Assert.Matches(@"Nightclub: \w+ came in from the queue\.", log);
+        // The seated guests (sofas, bar stools, ramp edge, the sleeper) find their seats under them.
+        Assert.DoesNotContain("had no seat under them", log);
         // After five minutes a guest who can buy runs up to beg; selling opens the deal screen.
         Assert.Matches(@"Nightclub: \w+ runs up to the player to beg", log);
         Assert.Contains("(game) success chance shown", log);
@@ -200,7 +202,8 @@ public class NightclubTests
     [Fact]
     public void SmokersTalkInSpeechBubblesOnlyWhileFacingThem()
     {
-        string log = Play.Script(With("at -1691.35 301 -1485.8", "wait 6", "screen"));
+        // Where the smokers who talk are in sight (the others' bodies are solid and hide a speaker).
+        string log = Play.Script(With("at -1692 300 -1485.4", "wait 6", "screen"));
         // A bubble near the speaker is drawn at full size, 500x76.
         Assert.Matches(@"screen: Label: [^\n]+ \[\d+,\d+ 500x76\]", log.Substring(log.LastIndexOf("> screen")));
         Assert.DoesNotMatch(@"500x76", Run("turn 180") + Run("screen"));   // turned round
@@ -244,5 +247,22 @@ public class NightclubTests
         Assert.True(urinalUsed);   // the first visit comes 15-25 s after entering
         // Every third trick attempt that lands, a watcher or ramp sitter cheers the skater on.
         Assert.Matches(@"Nightclub: \w+ \((watcher|rampsitter)\) cheers the skater: "".+"" \(attempt \d+\)", log);
+    }
+
+    [Fact]
+    public void TheCrowdRunsOnTheGameClipsFromTheStartAt23()
+    {
+        // In a process of its own, as a player starts it: the mod tests clip sampling once per
+        // process, so in this test process only the first club entry would log it.
+        string dir = Directory.CreateTempSubdirectory("syronor").FullName;
+        var info = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "Example.exe" : "Example"))
+        { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = dir };
+        info.Environment["SYRONOR_USERDATA"] = dir;
+        using var start = System.Diagnostics.Process.Start(info);
+        start.StandardInput.Write("time 2300\ngoto Nightclub\nuse Enter\nwait 1\n");
+        start.StandardInput.Close();
+        string log = start.StandardOutput.ReadToEnd();
+        start.WaitForExit();
+        Assert.Contains("Nightclub: game animations on the people: yes", log);
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the game: the character figures of the stand-in town (a humanoid bone hierarchy, a
-// skinned body, eyes, an animator with named clips, the avatar's parts and its biped IK), for
-// running the mod outside the game.
+// skinned body, eyes, an animator with named clips of placeholder motion, the avatar's parts and
+// its biped IK), for running the mod outside the game.
 using System.Collections.Generic;
 using Il2CppRootMotion.FinalIK;
 using Il2CppScheduleOne.AvatarFramework;
@@ -76,17 +76,51 @@ namespace StubHost
             return s;
         }
 
-        /// <summary>The clips every character's animator holds (name, seconds, root speed m/s forward).</summary>
-        static readonly (string name, float length, float speed)[] ClipTable =
+        /// <summary>The clips every character's animator holds (name, seconds, root speed m/s forward, loops).</summary>
+        static readonly (string name, float length, float speed, bool loop)[] ClipTable =
         {
-            ("MaleIdle", 4f, 0f), ("FemaleIdle", 4f, 0f), ("BasicMotions@Walk01 - Forwards", 1.1f, 1.4f), ("Run", 0.8f, 4f),
-            ("House Dancing", 8f, 0f), ("Shuffling", 6f, 0f), ("Silly Dancing", 7f, 0f),
-            ("Sitting", 5f, 0f), ("Sitting Idle", 6f, 0f), ("Stand up from back", 3f, 0f),
-            ("ConversationGesture1", 3f, 0f), ("Thumbs Up", 1.5f, 0f), ("Nod", 1f, 0f), ("DisagreeWave", 2f, 0f),
-            ("GrabItem", 1.2f, 0f), ("Snort", 2f, 0f), ("Eat", 2.5f, 0f), ("Smoke", 6f, 0f), ("Drink", 3f, 0f),
-            ("Typing", 4f, 0f), ("PourItem", 2.5f, 0f), ("Pissing", 8f, 0f), ("NewPissing", 8f, 0f),
-            ("Vomiting", 4f, 0f), ("NewVomiting", 4f, 0f), ("Skateboard_Idle", 4f, 0f),
+            ("MaleIdle", 4f, 0f, true), ("FemaleIdle", 4f, 0f, true), ("BasicMotions@Walk01 - Forwards", 1.1f, 1.4f, true), ("Run", 0.8f, 4f, true),
+            ("House Dancing", 8f, 0f, true), ("Shuffling", 6f, 0f, true), ("Silly Dancing", 7f, 0f, true),
+            ("Sitting", 5f, 0f, true), ("Sitting Idle", 6f, 0f, true), ("Stand up from back", 3f, 0f, false),
+            ("ConversationGesture1", 3f, 0f, false), ("Thumbs Up", 1.5f, 0f, false), ("Nod", 1f, 0f, false), ("DisagreeWave", 2f, 0f, false),
+            ("GrabItem", 1.2f, 0f, false), ("Snort", 2f, 0f, false), ("Eat", 2.5f, 0f, false), ("Smoke", 6f, 0f, true), ("Drink", 3f, 0f, false),
+            ("Typing", 4f, 0f, true), ("PourItem", 2.5f, 0f, false), ("Pissing", 8f, 0f, true), ("NewPissing", 8f, 0f, true),
+            ("Vomiting", 4f, 0f, true), ("NewVomiting", 4f, 0f, true), ("Skateboard_Idle", 4f, 0f, true),
         };
+
+        /// <summary>
+        /// Placeholder motion, not the game's art: every clip turns these bones (local axis, degrees)
+        /// back and forth once over its length, each bone at its own phase, shifted per clip.
+        /// </summary>
+        static readonly (string bone, Vector3 axis, float degrees)[] ClipBones =
+        {
+            ("Spine", Vector3.right, 3f), ("UpperChest", Vector3.up, 4f), ("Head", Vector3.right, 5f),
+            ("LeftUpperArm", Vector3.forward, 6f), ("RightUpperArm", Vector3.forward, -6f),
+            ("LeftLowerArm", Vector3.up, 8f), ("RightLowerArm", Vector3.up, -8f),
+        };
+
+        /// <summary>Keys per bone curve (both ends included, so a looping clip joins up).</summary>
+        const int ClipKeys = 9;
+
+        static AnimationClip PlaceholderClip(int index)
+        {
+            var (name, length, speed, loop) = ClipTable[index];
+            AnimationClip clip = Media.Clip(name, length, new Vector3(0f, 0f, speed), loop);
+            for (int b = 0; b < ClipBones.Length; b++)
+            {
+                var (bone, axis, degrees) = ClipBones[b];
+                float phase = index + b * 2f * Mathf.PI / ClipBones.Length;
+                var times = new float[ClipKeys];
+                var rotations = new Quaternion[ClipKeys];
+                for (int k = 0; k < ClipKeys; k++)
+                {
+                    times[k] = length * k / (ClipKeys - 1);
+                    rotations[k] = Quaternion.AngleAxis(degrees * Mathf.Sin(2f * Mathf.PI * k / (ClipKeys - 1) + phase), axis);
+                }
+                Media.RotationKeys(clip, bone, times, rotations);
+            }
+            return clip;
+        }
 
         static readonly (string name, AnimatorControllerParameterType type)[] NpcParameters =
         {
@@ -121,8 +155,7 @@ namespace StubHost
         internal static RuntimeAnimatorController Controller(bool player)
         {
             var clips = new AnimationClip[ClipTable.Length];
-            for (int i = 0; i < clips.Length; i++)
-                clips[i] = Media.Clip(ClipTable[i].name, ClipTable[i].length, new Vector3(0f, 0f, ClipTable[i].speed));
+            for (int i = 0; i < clips.Length; i++) clips[i] = PlaceholderClip(i);
             var table = player ? PlayerParameters : NpcParameters;
             var parameters = new AnimatorControllerParameter[table.Length];
             for (int i = 0; i < table.Length; i++) parameters[i] = new AnimatorControllerParameter { name = table[i].name, type = table[i].type };

@@ -91,16 +91,16 @@ namespace StubHost
             Vector3 look = target - stand;
             look.y = 0f;
             Quaternion facing = look.sqrMagnitude > 1e-6f ? Quaternion.LookRotation(look.normalized) : door.transform.rotation;
-            Movement().Teleport(stand, facing, false);
+            Movement().Teleport(stand + Vector3.up * PlayerMovement.CentreHeight, facing, false);
             PlayerCamera cam = PlayerSingleton<PlayerCamera>.InstanceExists ? PlayerSingleton<PlayerCamera>.Instance : null;
             if (cam != null) cam.transform.localRotation = Quaternion.identity;
         }
 
-        /// <summary>Puts the player's feet at this point, keeping the facing.</summary>
+        /// <summary>Puts the player's feet at this point (the capsule's centre above it), keeping the facing.</summary>
         public static void Teleport(Vector3 position)
         {
             PlayerMovement move = Movement();
-            move.Teleport(position, move.transform.rotation, false);
+            move.Teleport(position + Vector3.up * PlayerMovement.CentreHeight, move.transform.rotation, false);
         }
 
         /// <summary>
@@ -219,8 +219,12 @@ namespace StubHost
             var sb = new StringBuilder();
             if (PlayerSingleton<PlayerMovement>.InstanceExists)
             {
-                Vector3 p = PlayerSingleton<PlayerMovement>.Instance.transform.position;
-                sb.Append("at (").Append(F(p.x)).Append(", ").Append(F(p.y)).Append(", ").Append(F(p.z)).Append(')');
+                // The feet (below the capsule's centre) and the height of the eyes (the camera's own
+                // place on the player, also while an override has moved the camera) above them.
+                Vector3 p = PlayerSingleton<PlayerMovement>.Instance.transform.position - Vector3.up * PlayerMovement.CentreHeight;
+                Vector3 eyes = PlayerSingleton<PlayerCamera>.InstanceExists ? PlayerSingleton<PlayerCamera>.Instance.EyePosition : Eye();
+                sb.Append("at (").Append(F(p.x)).Append(", ").Append(F(p.y)).Append(", ").Append(F(p.z)).Append(')')
+                  .Append(" eyes ").Append(F(eyes.y - p.y)).Append(" m up");
             }
             else sb.Append("no player");
             if (NetworkSingleton<MoneyManager>.InstanceExists)
@@ -254,7 +258,7 @@ namespace StubHost
         {
             Camera cam = Camera.main;
             if (cam != null) return cam.transform.position;
-            return Movement().transform.position + Vector3.up * Town.EyeHeight;
+            return Movement().transform.position + Vector3.up * (Town.EyeHeight - PlayerMovement.CentreHeight);
         }
 
         /// <summary>Live, active interactables within their own reach of the eye, nearest first.</summary>

@@ -130,6 +130,10 @@ namespace Il2CppScheduleOne.PlayerScripts
             transform.rotation = rot;
         }
 
+        /// <summary>Where the player's eyes are: the camera's own place on the player, also while an override has moved it.</summary>
+        internal Vector3 EyePosition =>
+            transformOverridden && transform.parent != null ? transform.parent.TransformPoint(savedLocalPosition) : transform.position;
+
         public void StopTransformOverride(float lerpTime, bool reenableCameraLook = true, bool returnToOriginalRotation = true)
         {
             if (transformOverridden)
@@ -159,15 +163,39 @@ namespace Il2CppScheduleOne.PlayerScripts
         }
     }
 
-    /// <summary>The player's walking. Teleport puts the player at a pose at once.</summary>
+    /// <summary>
+    /// The player's walking: the game's capsule controller. The position is the capsule's centre,
+    /// CentreHeight above the feet. Teleport puts the capsule at a pose at once; each frame the
+    /// capsule settles onto the first collider below it, and stays where it is over nothing.
+    /// </summary>
     public class PlayerMovement : PlayerSingleton<PlayerMovement>
     {
+        /// <summary>Height of the capsule's centre above the feet.</summary>
+        internal const float CentreHeight = 1f;
+
         public bool CanMove { get; set; } = true;
 
+        /// <summary>Puts the capsule's centre at this point.</summary>
         public void Teleport(Vector3 position, Quaternion rotation, bool keepVelocity = false)
         {
             transform.position = position;
             transform.rotation = rotation;
+        }
+
+        /// <summary>
+        /// The controller's step, run each frame: straight down from the centre onto the first
+        /// solid collider (the player's own body and triggers left out), the centre CentreHeight
+        /// above it.
+        /// </summary>
+        internal static void Settle()
+        {
+            if (!InstanceExists) return;
+            PlayerMovement m = Instance;
+            if (!m.isActiveAndEnabled) return;
+            Transform t = m.transform;
+            Vector3 c = t.position;
+            if (Physics.Nearest(c, Vector3.down, float.PositiveInfinity, ~0, QueryTriggerInteraction.Ignore, t, out RaycastHit hit))
+                t.position = new Vector3(c.x, hit.point.y + CentreHeight, c.z);
         }
     }
 

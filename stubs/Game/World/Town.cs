@@ -42,14 +42,15 @@ namespace StubHost
         internal const float EyeHeight = 1.65f;
 
         // The nightclub stands where the mod dresses its outside (signs, queue, bass): its door in
-        // the east wall at (-43.55, -4.1, 157), facing +x.
+        // the east wall at (-43.55, -4.1, 157), facing +x, its west wall at x -60.45.
         internal static readonly (string name, Vector3 at, Vector3 size, float yaw)[] Buildings =
         {
             ("Church", new Vector3(0f, 0f, 0f), new Vector3(14f, 9f, 20f), 0f),
             ("Bud's Bar", new Vector3(30f, 0f, 0f), new Vector3(12f, 5f, 10f), 0f),
-            ("Nightclub", new Vector3(-43.55f, -4.1f, 157f), new Vector3(14f, 7f, 17f), -90f),
+            ("Nightclub", new Vector3(-43.55f, -4.1f, 157f), new Vector3(14f, 7f, 16.9f), -90f),
         };
 
+        /// <summary>Where the player's feet are at the start (his position, the capsule's centre, is above them).</summary>
         internal static readonly Vector3 PlayerStart = new Vector3(30f, 0f, -14f);
 
         /// <summary>The save folder the town's game is loaded from.</summary>
@@ -328,6 +329,11 @@ namespace StubHost
             ground.name = "Ground";
             ground.transform.position = new Vector3(30f, 0f, 0f);
             ground.transform.localScale = new Vector3(20f, 1f, 20f);
+            // The street at the nightclub, lower down.
+            var street = GameObject.CreatePrimitive(PrimitiveType.Plane);
+            street.name = "Ground";
+            street.transform.position = new Vector3(-52f, -4.1f, 157f);
+            street.transform.localScale = new Vector3(6f, 1f, 6f);
         }
 
         /// <summary>
@@ -496,23 +502,28 @@ namespace StubHost
 
         static void BuildPlayer()
         {
+            // The player's object is the capsule controller: its position is the capsule's centre.
+            // It has no collider here, so the mod's queries never meet the player's own body.
             var go = new GameObject("Player");
             go.layer = PlayerLayer;
-            go.transform.position = PlayerStart;
+            go.transform.position = PlayerStart + Vector3.up * PlayerMovement.CentreHeight;
             var player = go.AddComponent<Player>();
             go.AddComponent<PlayerMovement>();
             go.AddComponent<PlayerInventory>();
             StubHost.Engine.InputTaken -= PlayerInventory.TakeHotbarKeys;
             StubHost.Engine.InputTaken += PlayerInventory.TakeHotbarKeys;
+            StubHost.Engine.InputTaken -= PlayerMovement.Settle;
+            StubHost.Engine.InputTaken += PlayerMovement.Settle;
             player.Clothing = go.AddComponent<PlayerClothing>();
 
-            var camContainer = Child(go.transform, "CameraContainer", new Vector3(0f, EyeHeight, 0f));
+            var camContainer = Child(go.transform, "CameraContainer", new Vector3(0f, EyeHeight - PlayerMovement.CentreHeight, 0f));
             camContainer.gameObject.AddComponent<PlayerCamera>();
             var camGo = new GameObject("Main Camera") { tag = "MainCamera" };
             camGo.transform.SetParent(camContainer, false);
             camGo.AddComponent<Camera>().fieldOfView = 70f;
 
             player.Avatar = Figures.Build(go.transform, "Player", new Color(0.88f, 0.72f, 0.6f), new Color(0.8f, 0.8f, 0.85f), 0f, Figures.Controller(true));
+            player.Avatar.transform.localPosition = Vector3.down * PlayerMovement.CentreHeight; // the body stands on the feet
             foreach (var l in player.Avatar.GetComponentsInChildren<Transform>(true)) l.gameObject.layer = PlayerLayer;
 
             // dressed: shirt, jeans, sneakers, jacket

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): Animator with humanoid bone lookup, controller states and parameters, clips, avatars and human poses, for running the mod outside the game. Nothing is animated by itself.
+// Stand-in for the Unity engine (UnityEngine): Animator with humanoid bone lookup, controller states and parameters, clips, avatars and human poses, for running the mod outside the game. Nothing is animated by itself; a sampled clip sets its bones' rotations.
 using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -104,11 +104,35 @@ namespace UnityEngine
         internal string BoneName(HumanBodyBones bone) => boneNames.TryGetValue(bone, out string n) ? n : bone.ToString();
     }
 
-    /// <summary>An animation. It has a name and a length; sampling poses nothing by itself.</summary>
+    /// <summary>
+    /// One animated transform of a clip: its local rotation at key times (seconds, rising). Between
+    /// keys it turns by slerp; before the first and after the last key it holds that key.
+    /// </summary>
+    internal sealed class RotationCurve
+    {
+        internal string transformName;
+        internal float[] times;
+        internal Quaternion[] rotations;
+
+        internal Quaternion Evaluate(float time)
+        {
+            int last = times.Length - 1;
+            if (time <= times[0]) return rotations[0];
+            if (time >= times[last]) return rotations[last];
+            int k = 0;
+            while (times[k + 1] < time) k++;
+            float span = times[k + 1] - times[k];
+            return span > 0f ? Quaternion.Slerp(rotations[k], rotations[k + 1], (time - times[k]) / span) : rotations[k + 1];
+        }
+    }
+
+    /// <summary>An animation: a name, a length and the rotation curves of the transforms it moves.</summary>
     public sealed class AnimationClip : Object
     {
         internal float clipLength;
         internal Vector3 rootSpeed;
+        internal bool looping;
+        internal readonly List<RotationCurve> curves = new List<RotationCurve>();
 
         internal AnimationClip() { }
 
@@ -118,10 +142,32 @@ namespace UnityEngine
         /// <summary>How fast the clip's root moves, in metres per second of a rig of human scale 1.</summary>
         public Vector3 averageSpeed => rootSpeed;
 
-        /// <summary>Puts the GameObject in the pose at this time. The stand-in's clips carry no curves, so the bones stay as they are.</summary>
+        /// <summary>
+        /// Puts the GameObject in the pose at this time: each curve sets the local rotation of the
+        /// transform of its name at or under go. A looping clip wraps the time into its length, any
+        /// other clip clamps it to [0, length]. Transforms the clip has no curve for stay as they are.
+        /// </summary>
         public void SampleAnimation(GameObject go, float time)
         {
             if (go == null) throw new ArgumentNullException(nameof(go));
+            if (curves.Count == 0) return;
+            float t = clipLength <= 0f ? 0f : looping ? Mathf.Repeat(time, clipLength) : Mathf.Clamp(time, 0f, clipLength);
+            foreach (RotationCurve c in curves)
+            {
+                Transform bone = Find(go.transform, c.transformName);
+                if (bone != null) bone.localRotation = c.Evaluate(t);
+            }
+        }
+
+        static Transform Find(Transform root, string name)
+        {
+            if (root.name == name) return root;
+            for (int i = 0; i < root.childCount; i++)
+            {
+                Transform found = Find(root.GetChild(i), name);
+                if (found != null) return found;
+            }
+            return null;
         }
     }
 

@@ -63,9 +63,20 @@ namespace StubHost
             return c;
         }
 
-        /// <summary>An animation clip with a name, a length in seconds and how fast its root moves (m/s).</summary>
-        public static AnimationClip Clip(string name, float length, Vector3 averageSpeed = default) =>
-            new AnimationClip { name = name, clipLength = length, rootSpeed = averageSpeed };
+        /// <summary>An animation clip with a name, a length in seconds, how fast its root moves (m/s) and whether it loops.</summary>
+        public static AnimationClip Clip(string name, float length, Vector3 averageSpeed = default, bool loop = false) =>
+            new AnimationClip { name = name, clipLength = length, rootSpeed = averageSpeed, looping = loop };
+
+        /// <summary>
+        /// Gives a clip a rotation curve: the local rotation of the transform of this name (at or
+        /// under the sampled GameObject) at each key time, times in seconds and rising.
+        /// </summary>
+        public static void RotationKeys(AnimationClip clip, string transformName, float[] times, Quaternion[] localRotations)
+        {
+            if (times == null || localRotations == null || times.Length == 0 || times.Length != localRotations.Length)
+                throw new System.ArgumentException("RotationKeys: one rotation per key time, at least one key.");
+            clip.curves.Add(new RotationCurve { transformName = transformName, times = (float[])times.Clone(), rotations = (Quaternion[])localRotations.Clone() });
+        }
 
         /// <summary>How many particles this system has emitted so far (Emit counts; nothing is simulated).</summary>
         public static long Emitted(ParticleSystem ps) => ps.emitted;

@@ -245,6 +245,8 @@ namespace UnityEngine
         internal Vector3[] RawNormals => norms;
         internal BoneWeight[] RawWeights => weights;
         internal Matrix4x4[] RawBindposes => binds;
+        /// <summary>The index lists themselves (one per submesh); a new list whenever the triangles change.</summary>
+        internal List<int[]> RawSubMeshes => subMeshes;
 
         protected override Object CloneObject()
         {
