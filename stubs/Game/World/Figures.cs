@@ -119,6 +119,12 @@ namespace StubHost
                 }
                 Media.RotationKeys(clip, bone, times, rotations);
             }
+            // As a humanoid clip poses the whole body, the other bones below the hips (not the eyes
+            // and jaw) are held at rest.
+            foreach (var (joint, _, _, human) in Skeleton)
+                if (human > (int)HumanBodyBones.Hips && (human < (int)HumanBodyBones.LeftEye || human > (int)HumanBodyBones.Jaw)
+                    && System.Array.FindIndex(ClipBones, c => c.bone == joint) < 0)
+                    Media.RotationKeys(clip, joint, new[] { 0f, length }, new[] { Quaternion.identity, Quaternion.identity });
             return clip;
         }
 
@@ -151,6 +157,12 @@ namespace StubHost
             ("Sitting", "Sitting"), ("SkateIdle", "Skate Idle"), ("IsPissing", "Pissing"), ("IsVomiting", "Vomiting"),
         };
 
+        // The NPC controller's states that play a clip of another name.
+        static readonly (string state, string clip)[] NpcStateClips =
+        {
+            ("Standing", "MaleIdle"), ("Dancing", "Silly Dancing"), ("Skate Idle", "Skateboard_Idle"), ("Get Up (Back)", "Stand up from back"),
+        };
+
         /// <summary>The animator controller of the town's characters (player: the player's own one).</summary>
         internal static RuntimeAnimatorController Controller(bool player)
         {
@@ -161,7 +173,7 @@ namespace StubHost
             for (int i = 0; i < table.Length; i++) parameters[i] = new AnimatorControllerParameter { name = table[i].name, type = table[i].type };
             return Media.Controller(player ? "PlayerAnimator" : "NPCAnimator", clips,
                 new[] { "Base Layer", "Upper Body" }, new[] { player ? "MaleIdle" : "Standing", "Empty" }, parameters,
-                player ? null : NpcPoseStates);
+                player ? null : NpcPoseStates, player ? null : NpcStateClips);
         }
 
         /// <summary>

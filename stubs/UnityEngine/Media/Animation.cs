@@ -152,22 +152,17 @@ namespace UnityEngine
             if (go == null) throw new ArgumentNullException(nameof(go));
             if (curves.Count == 0) return;
             float t = clipLength <= 0f ? 0f : looping ? Mathf.Repeat(time, clipLength) : Mathf.Clamp(time, 0f, clipLength);
+            var byName = new Dictionary<string, Transform>();
+            Collect(go.transform, byName);
             foreach (RotationCurve c in curves)
-            {
-                Transform bone = Find(go.transform, c.transformName);
-                if (bone != null) bone.localRotation = c.Evaluate(t);
-            }
+                if (byName.TryGetValue(c.transformName, out Transform bone)) bone.localRotation = c.Evaluate(t);
         }
 
-        static Transform Find(Transform root, string name)
+        /// <summary>The transforms at and under root by name, the first of a name in depth-first order.</summary>
+        static void Collect(Transform root, Dictionary<string, Transform> byName)
         {
-            if (root.name == name) return root;
-            for (int i = 0; i < root.childCount; i++)
-            {
-                Transform found = Find(root.GetChild(i), name);
-                if (found != null) return found;
-            }
-            return null;
+            byName.TryAdd(root.name, root);
+            for (int i = 0; i < root.childCount; i++) Collect(root.GetChild(i), byName);
         }
     }
 
@@ -185,12 +180,19 @@ namespace UnityEngine
 
         public Il2CppReferenceArray<AnimationClip> animationClips => clips;
 
-        internal float StateLength(string state)
+        /// <summary>The states that play a clip of another name (a state plays the clip of its own name otherwise).</summary>
+        internal (string state, string clip)[] stateClips = new (string, string)[0];
+
+        /// <summary>The clip a state plays, or null.</summary>
+        internal AnimationClip StateClip(string state)
         {
+            foreach (var (s, c) in stateClips) if (s == state) state = c;
             foreach (AnimationClip c in clips)
-                if (c != null && c.name == state && c.length > 0f) return c.length;
-            return 1f;
+                if (c != null && c.name == state && c.length > 0f) return c;
+            return null;
         }
+
+        internal float StateLength(string state) => StateClip(state)?.length ?? 1f;
     }
 
     /// <summary>Where one layer of an Animator is: the state and how far through it (1 = one full play).</summary>
@@ -348,13 +350,14 @@ namespace UnityEngine
             return new AnimatorStateInfo { layer = controller.layerNames[layerIndex], state = states[layerIndex], time = stateTimes[layerIndex] };
         }
 
-        /// <summary>Moves every layer's state time on by deltaTime (times speed).</summary>
+        /// <summary>Moves every layer's state time on by deltaTime (times speed), then poses the rig with the first layer's clip at its time.</summary>
         public void Update(float deltaTime)
         {
             if (controller == null) return;
             FollowBools();
             for (int i = 0; i < states.Length; i++)
                 stateTimes[i] += deltaTime * speed / controller.StateLength(states[i]);
+            if (states.Length > 0) controller.StateClip(states[0])?.SampleAnimation(gameObject, stateTimes[0] * controller.StateLength(states[0]));
         }
 
         protected override Component CloneComponent()

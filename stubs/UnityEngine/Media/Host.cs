@@ -50,7 +50,8 @@ namespace StubHost
         /// the first layer's transitions: a true bool leads from the first state to its state, false back.
         /// </summary>
         public static RuntimeAnimatorController Controller(string name, AnimationClip[] clips, string[] layers = null,
-            string[] firstStates = null, AnimatorControllerParameter[] parameters = null, (string parameter, string state)[] boolStates = null)
+            string[] firstStates = null, AnimatorControllerParameter[] parameters = null, (string parameter, string state)[] boolStates = null,
+            (string state, string clip)[] stateClips = null)
         {
             var c = new RuntimeAnimatorController { name = name };
             c.clips = clips != null ? (AnimationClip[])clips.Clone() : new AnimationClip[0];
@@ -60,6 +61,7 @@ namespace StubHost
                 c.defaultStates[i] = firstStates != null && i < firstStates.Length ? firstStates[i] : "";
             if (parameters != null) c.parameterList = (AnimatorControllerParameter[])parameters.Clone();
             if (boolStates != null) c.boolStates = ((string, string)[])boolStates.Clone();
+            if (stateClips != null) c.stateClips = ((string, string)[])stateClips.Clone();
             return c;
         }
 
