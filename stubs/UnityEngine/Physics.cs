@@ -337,7 +337,7 @@ namespace UnityEngine
             return Math.Min(Math.Min(f1, f2), Math.Min(PointBoxSq(p, h), PointBoxSq(q, h)));
         }
 
-        static float PointBoxSq(Vector3 p, Vector3 h)
+        internal static float PointBoxSq(Vector3 p, Vector3 h)
         {
             float s = 0f;
             for (int i = 0; i < 3; i++)
@@ -603,38 +603,28 @@ namespace UnityEngine
             Matrix4x4 toWorld = tr.localToWorldMatrix;
             Bounds world = Renderer.TransformBox(s.box, toWorld);
             Vector3 lo = Vector3.Min(a, b) - Vector3.one * radius, hi = Vector3.Max(a, b) + Vector3.one * radius;
-            Vector3 wlo = world.min, whi = world.max;
-            if (hi.x < wlo.x || hi.y < wlo.y || hi.z < wlo.z || lo.x > whi.x || lo.y > whi.y || lo.z > whi.z) return false;
+            if (Apart(lo, hi, world.min, world.max)) return false;
             Vector3[] v = s.verts;
             int[] tri = s.tris;
             float rr = radius * radius;
             for (int i = 0; i + 2 < tri.Length; i += 3)
             {
                 Vector3 p = toWorld.MultiplyPoint3x4(v[tri[i]]), q = toWorld.MultiplyPoint3x4(v[tri[i + 1]]), r = toWorld.MultiplyPoint3x4(v[tri[i + 2]]);
-                Vector3 tlo = Vector3.Min(p, Vector3.Min(q, r)), thi = Vector3.Max(p, Vector3.Max(q, r));
-                if (hi.x < tlo.x || hi.y < tlo.y || hi.z < tlo.z || lo.x > thi.x || lo.y > thi.y || lo.z > thi.z) continue;
+                if (Apart(lo, hi, Vector3.Min(p, Vector3.Min(q, r)), Vector3.Max(p, Vector3.Max(q, r)))) continue;
                 if (Physics.SegmentTriangleSq(a, b, p, q, r) <= rr) return true;
             }
             return false;
         }
 
+        /// <summary>Whether the boxes lo-hi and blo-bhi (both lined up with the axes) are apart.</summary>
+        static bool Apart(Vector3 lo, Vector3 hi, Vector3 blo, Vector3 bhi) =>
+            hi.x < blo.x || hi.y < blo.y || hi.z < blo.z || lo.x > bhi.x || lo.y > bhi.y || lo.z > bhi.z;
+
         /// <summary>Whether the ray o + t d, 0 &lt;= t &lt;= max, passes through the box lo-hi.</summary>
         static bool BoxReached(Vector3 o, Vector3 d, Vector3 lo, Vector3 hi, float max)
         {
-            float tmin = 0f, tmax = max;
-            for (int i = 0; i < 3; i++)
-            {
-                if (Math.Abs(d[i]) < 1e-12f)
-                {
-                    if (o[i] < lo[i] || o[i] > hi[i]) return false;
-                    continue;
-                }
-                float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
-                tmin = Math.Max(tmin, Math.Min(t1, t2));
-                tmax = Math.Min(tmax, Math.Max(t1, t2));
-                if (tmin > tmax) return false;
-            }
-            return true;
+            Vector3 c = (lo + hi) * 0.5f, h = (hi - lo) * 0.5f;
+            return Physics.PointBoxSq(o - c, h) == 0f || Physics.RayBox(o - c, d, h, max, out _, out _);
         }
     }
 

@@ -81,8 +81,7 @@ namespace StubHost
         /// </summary>
         public static void GoToDoor(string buildingName)
         {
-            NPCEnterableBuilding building = UnityEngine.Object.FindObjectsOfType<NPCEnterableBuilding>()
-                .FirstOrDefault(b => b != null && string.Equals(b.BuildingName, buildingName, StringComparison.OrdinalIgnoreCase));
+            NPCEnterableBuilding building = Building(buildingName);
             if (building == null) { Console.WriteLine("  (game) no building \"" + buildingName + "\""); return; }
             StaticDoor door = building.Doors == null ? null : building.Doors.FirstOrDefault(d => d != null && d.IntObj != null);
             if (door == null) { Console.WriteLine("  (game) \"" + buildingName + "\" has no door"); return; }
@@ -188,13 +187,9 @@ namespace StubHost
             if (npc == null) { Console.WriteLine("  (game) no NPC \"" + firstName + "\""); return; }
             NPCScheduleManager schedule = npc.Behaviour.ScheduleManager;
             if (buildingName == null) { schedule.ActiveAction = null; npc.ExitBuilding(); return; }
-            NPCEnterableBuilding building = UnityEngine.Object.FindObjectsOfType<NPCEnterableBuilding>()
-                .FirstOrDefault(b => string.Equals(b.BuildingName, buildingName, StringComparison.OrdinalIgnoreCase));
+            NPCEnterableBuilding building = Building(buildingName);
             if (building == null) { Console.WriteLine("  (game) no building \"" + buildingName + "\""); return; }
-            var stay = npc.Behaviour.gameObject.GetComponent<NPCEvent_StayInBuilding>() ?? npc.Behaviour.gameObject.AddComponent<NPCEvent_StayInBuilding>();
-            stay.Building = building;
-            schedule.ActiveAction = stay;
-            npc.EnterBuilding(building);
+            Town.Stay(npc, building);
         }
 
         /// <summary>Turns the player right by deg (left when negative) and the camera up by pitch (down when negative).</summary>
@@ -285,6 +280,10 @@ namespace StubHost
                 default: return io.message;
             }
         }
+
+        /// <summary>The live game building of this name (any case), or null.</summary>
+        internal static NPCEnterableBuilding Building(string name) => UnityEngine.Object.FindObjectsOfType<NPCEnterableBuilding>()
+            .FirstOrDefault(b => b != null && string.Equals(b.BuildingName, name, StringComparison.OrdinalIgnoreCase));
 
         static NPC Person(string firstName) => UnityEngine.Object.FindObjectsOfType<NPC>()
             .FirstOrDefault(n => string.Equals(n.FirstName, firstName, StringComparison.OrdinalIgnoreCase));

@@ -106,17 +106,17 @@ namespace StubHost
             foreach (var p in People) people[p.first] = Person(p, npcController);
             Officer(npcController);
             // Where the day's schedules have people now: some are inside the buildings.
-            foreach (var (who, where) in Staying)
-            {
-                NPCEnterableBuilding building = null;
-                foreach (var b in Object.FindObjectsOfType<NPCEnterableBuilding>()) if (b.BuildingName == where) building = b;
-                NPC npc = people[who];
-                var stay = npc.Behaviour.gameObject.AddComponent<NPCEvent_StayInBuilding>();
-                stay.Building = building;
-                npc.Behaviour.ScheduleManager.ActiveAction = stay;
-                npc.EnterBuilding(building);
-            }
+            foreach (var (who, where) in Staying) Stay(people[who], Game.Building(where));
             BuildPlayer();
+        }
+
+        /// <summary>The schedule keeps the NPC in the building: its stay there is its active entry, and it goes in.</summary>
+        internal static void Stay(NPC npc, NPCEnterableBuilding building)
+        {
+            var stay = npc.Behaviour.gameObject.GetComponent<NPCEvent_StayInBuilding>() ?? npc.Behaviour.gameObject.AddComponent<NPCEvent_StayInBuilding>();
+            stay.Building = building;
+            npc.Behaviour.ScheduleManager.ActiveAction = stay;
+            npc.EnterBuilding(building);
         }
 
         // ---- layers ----
