@@ -510,7 +510,7 @@ namespace SyroNor
             skLookSide = 0f; skZc = RampZ; skD = 0f; skDA = 1f; skYaw = 0f; skZTop = RampZ;
             rampRoot = null; smokeFan = null;
             clubRoot = null; laserGroup = null; clubEnteredAt = -1; bartender = null; bartenderSpeech = null; materials.Clear();
-            hiddenRain.Clear(); rainRenderers.Clear(); rainHidden = false;
+            hiddenRain.Clear(); rainRenderers.Clear(); rainHidden = false; nextRainSearch = 0f;
             rangeChangedCamera = null; savedPosition = Vector3.zero;
         }
 

@@ -235,8 +235,8 @@ public partial class Core : MelonMod
     }
 
     // Bubbles would otherwise show through walls. A ray from the camera to just below the anchor
-    // hides the bubble when something solid is in the way; glass, windows, panes and the speaker's
-    // own colliders don't count.
+    // hides the bubble when something solid is in the way; glass, windows, panes, the speaker's
+    // own colliders and the invisible hover boxes (ClickZone, Zone) don't count.
     private static bool SpeakerVisible(Vector3 from, Transform anchor)
     {
         Vector3 to = anchor.position - Vector3.up * 0.45f;
@@ -258,6 +258,7 @@ public partial class Core : MelonMod
             if (n.Contains("glass") || n.Contains("window") || n.Contains("pane")) continue;
             var r = h.collider.GetComponent<Renderer>();
             if (r != null && r.sharedMaterial != null && r.sharedMaterial.name.ToLowerInvariant().Contains("glass")) continue;
+            if (r == null && h.collider.GetComponent<Il2CppScheduleOne.Interaction.InteractableObject>() != null) continue;
             return false;
         }
         return true;

@@ -376,6 +376,9 @@ namespace SyroNor
             // The nearest exit spot may be occupied or off the map (sofa against a
             // wall) - take an exit at a standable, free spot instead, so the player never
             // lands in the floor or on a body
+            // The seat's colliders come back before the exit search, so the seat itself is not
+            // taken for a free spot.
+            if (s != null) foreach (var c in s.colliders) if (c != null) c.enabled = true;
             if (s != null && s.exits != null && s.exits.Length > 0)
             {
                 // First the exit closest to the player is taken. The fallback search runs only
@@ -410,9 +413,6 @@ namespace SyroNor
                 }
                 player.Teleport(spot + Vector3.up * 1.1f, player.transform.rotation, false);
             }
-            // The seat's colliders come back only after the teleport, so the player is not pushed
-            // by them on the way out.
-            if (s != null) foreach (var c in s.colliders) if (c != null) c.enabled = true;
             player.CanMove = true;
         }
 

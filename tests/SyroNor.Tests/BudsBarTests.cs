@@ -50,10 +50,15 @@ public class BudsBarTests
     [Fact]
     public void NoCashNoDrink()
     {
-        string log = Run("1400", "2", "use Talk to Bud", "screen", "key Alpha1", "look", "state");
+        string log = Run("1400", "2", "turn 90", "use Talk to Bud", "screen", "key Alpha1", "wait 0.5", "screen", "look", "state",
+            "at -1598 300 -1499.2", "turn -90", "wait 0.5", "screen");
         Assert.Contains("screen: Button (disabled): 1.  A Cold One   -   $5", log);
         Assert.Contains("cash $2 ", log);
         Assert.DoesNotContain("Bud is busy", log);
+        // Facing Bud, his refusal shows: his "Talk to Bud" box does not hide him. From the toilet
+        // the wall hides it.
+        Assert.Contains("screen: Label: Bud: \"No cash, no drink.", log.Substring(log.IndexOf("> key Alpha1")));
+        Assert.DoesNotContain("Bud: ", After(log, "> screen"));
     }
 
     [Fact]
@@ -114,16 +119,14 @@ public class BudsBarTests
         Assert.Contains("cash $70 ", turns[free + 1]);
     }
 
-    // A stool sitter orders on his own and Bud makes it: nobody else orders, yet Bud gets busy.
-    // (His line "Another one, ...?" is not drawn from the counter: the bubble's sight line ends
-    // inside his own "Talk to Bud" zone, which the mod does not count as his.)
+    // A stool sitter orders on his own and Bud takes it up: nobody else orders, yet Bud answers him.
     [Fact]
     public void StoolRegularOrdersFromBud()
     {
-        var lines = new System.Collections.Generic.List<string>();
-        for (int i = 0; i < 70; i++) lines.AddRange(new[] { "wait 3", "look" });
+        var lines = new System.Collections.Generic.List<string> { "turn 90" };
+        for (int i = 0; i < 70; i++) lines.AddRange(new[] { "wait 3", "screen" });
         string log = Run("1400", "0", lines.ToArray());
-        Assert.Contains("  prompt: Bud is busy [not usable]", log);
+        Assert.Contains("screen: Label: Bud: \"Another one, ", log);
     }
 
     // Bud's first job (6 Cuke for $50), the note on the bar (2 Flu Medicine for $45), a $10 rumour.
@@ -132,12 +135,13 @@ public class BudsBarTests
     {
         string log = Run("1400", "100", "give cuke 6", "give flumedicine 2",
             "use Talk to Bud", "click Need a hand", "use Talk to Bud", "screen", "click Give 6 Cuke", "state",
-            "use Talk to Bud", "click Give 2 x Flu", "state", "use Talk to Bud", "click Heard anything", "state",
-            "wait 1", "use Talk to Bud", "screen");
+            "use Talk to Bud", "click Give 2 x Flu", "state", "turn 90", "use Talk to Bud", "click Heard anything", "state",
+            "wait 0.5", "screen", "wait 1", "use Talk to Bud", "screen");
         Assert.Contains("screen: Label: 1/5  Fridge Run: Bring Bud 6 cans of Cuke ($50)", log);
         Assert.Contains("cash $150 | bank $0 | 14:00 Monday (day 0) | inventory: flumedicine x 2", log);
         Assert.Contains("cash $195 | bank $0 | 14:00 Monday (day 0) | inventory: empty", log);
         Assert.Contains("cash $185 ", log);
+        Assert.Contains("screen: Label: Bud: \"", After(log, "> wait 0.5").Split("> wait 1")[0]);   // the rumour, on show
         string end = After(log, "> screen");
         Assert.Contains("screen: Label: 2/5  Good for Business:", end);
         Assert.Contains("screen: Label: Done for today. Come back tomorrow.", end);

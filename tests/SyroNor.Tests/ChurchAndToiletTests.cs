@@ -29,6 +29,7 @@ public class ChurchAndToiletTests
             "at -1500 301 -1488", "look", "use Pray", "wait 0.5", "screen", "key Space", "wait 2", "screen",
             "at -1506 301 -1489.4", "look", "use Pray", "wait 0.5", "screen", "key E", "wait 2", "screen",
             "at -1501.9 300 -1493.5", "use Sit", "wait 1", "state", "look", "key Space", "wait 0.5", "state",
+            "at -1502.35 301 -1493.5", "use Sit", "wait 1", "key Space", "wait 0.5", "state",
             "at -1506 301 -1489.4", "give spraypaint 2", "look", "key Alpha1", "look", "use Paint graffiti", "wait 0.5", "screen",
             "aim 960 540", "mouse 0 0.5", "click Done", "wait 0.2", "state"));
         // Altar: kneels, prayer text stays while kneeling, Space stands and the text goes.
@@ -43,16 +44,17 @@ public class ChurchAndToiletTests
         Assert.DoesNotContain("✝", After(log, "screen", 3));
         // Pew: seated on the pew's line (z 6.02 inside), the capsule on the floor under the seat,
         // prompts off while seated; Space puts the player on the floor at the nearer pew end, the
-        // free one on the aisle.
+        // free one on the aisle; from the middle too, past the seat.
         Assert.Contains("at (-1501.9, 300, -1493.98) eyes 1.65 m up", After(log, "state", 0));
         Assert.Contains("Sit [not usable]", After(log, "look", 2));
         Assert.Contains("at (-1500.45, 300, -1493.98) eyes 1.65 m up", After(log, "state", 1));
+        Assert.Contains("at (-1500.35, 300, -1493.98) eyes 1.65 m up", After(log, "state", 2));
         // Chapel painting: hidden without the can in hand, sprayed with it; the can is used up.
         Assert.DoesNotContain("graffiti", After(log, "look", 3));
         Assert.DoesNotContain("spray paint", After(log, "look", 3));
         Assert.Contains("  prompt: Paint graffiti", After(log, "look", 4));
         Assert.Contains("screen: Button: Done", After(log, "screen", 4));
-        Assert.Contains("inventory: spraypaint x 1", After(log, "state", 2));
+        Assert.Contains("inventory: spraypaint x 1", After(log, "state", 3));
     }
 
     [Fact]
@@ -120,8 +122,11 @@ public class ChurchAndToiletTests
         Play.Script(Script(IntoChurch, "at -1502.35 301 -1493.5", "use Sit", "wait 1", "key E", "wait 0.3"));
         Transform cam = PlayerSingleton<PlayerCamera>.Instance.transform;
         Vector3 eyes = Player.Local.Avatar.Eyes.transform.position;
-        // First person: the camera sits 0.06 m ahead of the eyes and the own body is hidden.
+        Transform head = Player.Local.Avatar.GetComponentsInChildren<Transform>().First(t => t.name == "Head");
+        // First person: the camera sits 0.06 m ahead of the eyes, at the head well above the seat,
+        // and the own body is hidden.
         Assert.True(Vector3.Distance(cam.position, eyes) < 0.1f);
+        Assert.True(Vector3.Distance(cam.position, head.position) < 0.2f && cam.position.y > 301f);
         Assert.False(Player.Local.ThirdPersonMeshesVisible);
         Example.Start.Run("key E");
         Example.Start.Wait(0.3f);

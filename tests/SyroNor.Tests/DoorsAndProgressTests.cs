@@ -17,7 +17,7 @@ public class DoorsAndProgressTests
     public void SceneLoadFindsTheDoorsAgainAndForgetsThePlayerInside()
     {
         string log = Play.Steps(null, "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2",
-            "scene Menu", "scene Main", "key F9", "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2");
+            "scene Menu", "scene Main", "key F9", "time 1400", "goto Bud's Bar", "use Enter Bud", "wait 0.2", "state");
         Assert.Equal(2, Count(log, "Bud's Bar: door found at"));
         Assert.Equal(2, Count(log, "Church: door found at"));
         Assert.Equal(2, Count(log, "Nightclub: door found at"));
@@ -27,6 +27,8 @@ public class DoorsAndProgressTests
         // The old interior is gone with the scene: the next entry builds it anew.
         Assert.Equal(2, Count(log, "Bud's Bar: interior built"));
         Assert.Equal(2, Count(log, "Player entered: Bud's Bar."));
+        // The rain search starts anew: inside again, the town's rain is hidden at once.
+        Assert.Contains("| rain hidden", log);
     }
 
     [Fact]
