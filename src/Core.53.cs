@@ -373,12 +373,12 @@ namespace SyroNor
                 Player.Local.Avatar.transform.localPosition = savedAvatarPos;
                 Player.Local.Avatar.transform.localRotation = savedAvatarRot;
             }
-            // The nearest exit spot may be occupied or off the map (sofa against a
-            // wall) - take an exit at a standable, free spot instead, so the player never
-            // lands in the floor or on a body
             // The seat's colliders come back before the exit search, so the seat itself is not
             // taken for a free spot.
             if (s != null) foreach (var c in s.colliders) if (c != null) c.enabled = true;
+            // The nearest exit spot may be occupied or off the map (sofa against a
+            // wall) - take an exit at a standable, free spot instead, so the player never
+            // lands in the floor or on a body
             if (s != null && s.exits != null && s.exits.Length > 0)
             {
                 // First the exit closest to the player is taken. The fallback search runs only

@@ -257,7 +257,7 @@ namespace StubHost
             var vomit = Child(bones["Head"], "VomitParticles", new Vector3(0f, 0f, 0.1f)).gameObject.AddComponent<ParticleSystem>();
             avatar.Effects.VomitParticles = vomit;
             // the eye controller sits between the eyes, on the head bone, as on the game's avatars
-            avatar.Eyes = Child(bones["Head"], "Eyes", new Vector3(0f, 0.075f, 0.085f)).gameObject.AddComponent<EyeController>();
+            avatar.Eyes = Child(bones["Head"], "Eyes", (bones["LeftEye"].localPosition + bones["RightEye"].localPosition) / 2f).gameObject.AddComponent<EyeController>();
             avatar.Eyes._leftEye = leftEye;
             avatar.EmotionManager = root.AddComponent<AvatarEmotionManager>();
             foreach (var (preset, expression, top, bottom) in new[] { ("Neutral", "Neutral", 0.5f, 0.5f), ("Happy", "Smile", 0.45f, 0.6f),
