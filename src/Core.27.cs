@@ -428,7 +428,7 @@ namespace SyroNor
                     // Falls back through the clips to MaleIdle when one is missing.
                     v.clip = ClubClip("Pissing") ?? ClubClip("NewPissing") ?? ClubClip("MaleIdle");
                     Face(v, 90f);                                 // the wall: into the stainless bowl
-                    v.tsUntil = Time.time + UnityEngine.Random.Range(SmokeZ0, CD);
+                    v.tsUntil = Time.time + UnityEngine.Random.Range(14f, 20f);
                     v.ts = 41; break;
                 case 41:   // done: back into the club corner
                     if (Time.time < v.tsUntil) return;
