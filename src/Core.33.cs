@@ -162,6 +162,7 @@ namespace SyroNor
             float w = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((Time.time - p.anchorAt) / 0.6f));
             if (!p.anchorHips && w < 1f && p.hips != null)
             {
+                p.look.localPosition = p.lookRest;
                 Vector3 to = p.holder.parent != null ? p.holder.parent.TransformPoint(p.hipsTarget) : p.hipsTarget;
                 p.look.position += (to - p.hips.position) * (1f - w); // let go of the seat/place gradually
             }
@@ -191,7 +192,7 @@ namespace SyroNor
                     }
                 }
             }
-            else p.look.localPosition = p.lookRest;
+            else if (w >= 1f || p.hips == null) p.look.localPosition = p.lookRest;
         }
 
         /// <summary>
@@ -442,7 +443,7 @@ namespace SyroNor
             }
             p.seatChecked = true;
             if (grounded) return;
-            LoggerInstance.Warning($"Nightclub: {p.role} at {p.holder.parent.InverseTransformPoint(place)} had no seat under them - standing instead.");
+            LoggerInstance.Warning($"Nightclub: {p.role} at {(p.holder.parent != null ? p.holder.parent.InverseTransformPoint(place) : place)} had no seat under them - standing instead.");
             p.anchorHips = false;
             // Without a seat they stand idle and make a conversation gesture every 8 s.
             p.clip = ClubClip("MaleIdle"); p.alt = ClubClip("ConversationGesture1"); p.altEvery = 8f;

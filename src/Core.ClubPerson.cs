@@ -124,7 +124,7 @@ public partial class Core
         public Vector3 hipsTarget;
         public bool anchorHips;
         public bool anchorWas;
-        public float anchorAt;
+        public float anchorAt = -1f;   // negative until anchorHips first changes: full weight, no easing
         public bool casualSit;
         public int casualMiss;
         public bool sitForced;

@@ -15,6 +15,28 @@ public class NightclubTests
         Object.FindObjectsOfType<AudioSource>().First(a => a.gameObject.name == name);
 
     [Fact]
+    public void AWaiterLeavingHisPlaceEasesOffItInsteadOfJumping()
+    {
+        // About 70 s in, a waiter gets up from the toilet seat: the body eases off it over 0.6 s.
+        Play.Script(With("wait 68"));
+        var looks = Object.FindObjectsOfType<Transform>()
+            .Where(t => t.name == "CharacterLook" && t.parent != null && t.parent.name == "ClubPerson_waiter").ToArray();
+        Assert.NotEmpty(looks);
+        var last = looks.Select(l => l.localPosition).ToArray();
+        float jump = 0f;
+        for (int f = 0; f < 6 * 30; f++)
+        {
+            Example.Start.Frame();
+            for (int i = 0; i < looks.Length; i++)
+            {
+                jump = Mathf.Max(jump, Vector3.Distance(looks[i].localPosition, last[i]));
+                last[i] = looks[i].localPosition;
+            }
+        }
+        Assert.True(jump < 0.2f, $"a waiter's body jumped {jump} m in one frame");
+    }
+
+    [Fact]
     public void EnteringTheClubBuildsTheCrowd()
     {
         string log = Play.Script(With("look"));
