@@ -385,7 +385,7 @@ namespace SyroNor
             camDistance = Vector3.Distance(camPos, OrbitCenter());
             camPitch = Mathf.Asin(from.y) * Mathf.Rad2Deg;
             camYaw   = Mathf.Atan2(-from.x, -from.z) * Mathf.Rad2Deg;
-            orbitFrom = Time.time + ToiletWallX;
+            orbitFrom = Time.time + 1.05f;
 
             lp.SetThirdPersonMeshesVisibility(true);
             if (PlayerSingleton<PlayerInventory>.InstanceExists)
@@ -437,7 +437,7 @@ namespace SyroNor
             camYaw += drag.x * 2.5f;
             camPitch = Mathf.Clamp(camPitch - drag.y * 2.5f, -10f, 70f);
             if (openUi == null)
-                camDistance = Mathf.Clamp(camDistance - MouseInput.ScrollWheel() * 0.5f, ClubWalkSpeed, 4f);
+                camDistance = Mathf.Clamp(camDistance - MouseInput.ScrollWheel() * 0.5f, 1.2f, 4f);
 
             // When several modes are on, kneeling wins, then washing, then dancing, then sitting.
             Vector3 center = kneeling ? OrbitCenter()
