@@ -418,7 +418,7 @@ public partial class Core : MelonMod
     {
         // sx works out to -2.92, and both the screen and the projector are placed from it.
         float sx = 2.9f - 5.82f;
-        karaokeScreen = Group(r, "KaraokeScreen", new Vector3(sx + 0.01f, ToiletWallZ, 6.9f), BudHomeYaw);
+        karaokeScreen = Group(r, "KaraokeScreen", new Vector3(sx + 0.01f, 1.78f, 6.9f), -90f);
         building!.DontMerge.Add(karaokeScreen);
         Decor(karaokeScreen, "ScreenCase", new Vector3(0f, 0.7f, -0.04f), new Vector3(2.04f, 0.08f, 0.08f), bBlack, PrimitiveType.Cube, 0, 0, 0);
         Decor(karaokeScreen, "ScreenCloth", new Vector3(0f, 0f, -0.012f), new Vector3(1.9f, 1.32f, 1f), Mat(Rgb(16, 20, 52), null, 1f, 1, 0.9f, null, 0.15f), PrimitiveType.Quad, 0, 0, 0);

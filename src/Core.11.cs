@@ -81,7 +81,7 @@ namespace SyroNor
             GUIStyle row = new GUIStyle(uiRow) { padding = new RectOffset(14, 10, 2, 2), fontSize = 18, richText = true };
             for (int i = 0; i < Songs.Length; i++)
             {
-                if (GUI.Button(new Rect(r.x + CD, y, r.width - 40f, rowH),
+                if (GUI.Button(new Rect(r.x + 20f, y, r.width - 40f, rowH),
                     (i + 1) + ".  <b>" + Songs[i].title + "</b>", row))
                 {
                     CloseUi();
@@ -215,8 +215,8 @@ namespace SyroNor
                 nextCheer = Time.time + UnityEngine.Random.Range(4f, 8f);
                 foreach (Visitor v in visitors.Values)
                 {
-                    // Each seated visitor cheers with chance TourFrameGap.
-                    if (v.npc == null || v.state != VisitorState.Sitting || UnityEngine.Random.value >= TourFrameGap) continue;
+                    // Each seated visitor cheers with chance 0.35.
+                    if (v.npc == null || v.state != VisitorState.Sitting || UnityEngine.Random.value >= 0.35f) continue;
                     Transform head = HeadOf(v.npc);
                     if (head != null) Say(head, Cheers[UnityEngine.Random.Range(0, Cheers.Length)], 3f);
                 }
@@ -429,10 +429,10 @@ namespace SyroNor
             // example (1,0,0)×(0,1,0) = (0,0,1).
             Vector3 fwd = Vector3.Cross(side, up).normalized;
             Vector3 eyes = avatar.Eyes != null ? avatar.Eyes.transform.position : rightShoulder.position + up * 0.25f;
-            Vector3 mouth = eyes - up * 0.09f + fwd * CigPaperLen;
-            // When the camera is within TourFrameGap of the eyes, the mic top sits lower and
+            Vector3 mouth = eyes - up * 0.09f + fwd * 0.07f;
+            // When the camera is within 0.35 of the eyes, the mic top sits lower and
             // further forward than in the other case.
-            Vector3 micTop = (Camera.main != null && Vector3.Distance(Camera.main.transform.position, eyes) < TourFrameGap
+            Vector3 micTop = (Camera.main != null && Vector3.Distance(Camera.main.transform.position, eyes) < 0.35f
                                  ? mouth - up * 0.1f + fwd * 0.14f
                                  : mouth + fwd * 0.05f) + up * Tune("mic.sing_up", 0.13f);
             Vector3 micUp = (up - fwd * Tune("mic.sing_back", 0.15f) + side * Tune("mic.sing_out", 0.12f)).normalized;

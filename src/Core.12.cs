@@ -527,7 +527,7 @@ public partial class Core : MelonMod
             Decor(bo, "TokkuriBand", new Vector3(0, 0.075f, 0), new Vector3(0.1f, 0.012f, 0.1f),
                 Mat(Rgb(40, 60, 130), null, 1f, 1f, 0f, null, 0.6f), PrimitiveType.Cylinder, 0f, 0f, 0f);
         }
-        else LabeledBottle(bo, Vector3.zero, Mathf.Clamp(kind, 0, 5), BudHomeYaw);
+        else LabeledBottle(bo, Vector3.zero, Mathf.Clamp(kind, 0, 5), -90f);
         return bo;
     }
 
@@ -599,7 +599,7 @@ public partial class Core : MelonMod
         var fetch = new Vector3(MixSpot.x, 0f, home.z);
         yield return BudWalk(job, fetch, BudHomeYaw + 180f);
         yield return ReachTo(job, budRight, () => vessel.TransformPoint(grip), 0.4f);
-        yield return MoveObject(job, vessel, () => bartender.TransformPoint(carry), TourFrameGap, budRight, grip);
+        yield return MoveObject(job, vessel, () => bartender.TransformPoint(carry), 0.35f, budRight, grip);
         yield return BudWalk(job, MixSpot, BudHomeYaw, vessel, carry, grip);
         if (!JobAlive(job)) yield break;
 
@@ -624,9 +624,9 @@ public partial class Core : MelonMod
         if (garnish != null) garnish.SetActive(true);
 
         // Upright in the hand again, back to the back bar and set down where it came from.
-        yield return MoveObject(job, vessel, () => bartender.TransformPoint(carry), TourFrameGap, budRight, grip);
+        yield return MoveObject(job, vessel, () => bartender.TransformPoint(carry), 0.35f, budRight, grip);
         yield return BudWalk(job, fetch, BudHomeYaw + 180f, vessel, carry, grip);
-        yield return MoveObject(job, vessel, () => vessel.parent.TransformPoint(home), TourFrameGap, budRight, grip, vessel.parent.rotation);
+        yield return MoveObject(job, vessel, () => vessel.parent.TransformPoint(home), 0.35f, budRight, grip, vessel.parent.rotation);
         if (!JobAlive(job)) yield break;
         vessel.localPosition = home;
         vessel.localRotation = Quaternion.identity;

@@ -84,14 +84,14 @@ public partial class Core : MelonMod
         float z = StoolZ[Mathf.Clamp(slot, 0, StoolZ.Length - 1)];
         var carry = new Vector3(0.12f, 1.12f, 0.35f);
         yield return ReachTo(job, budRight, () => drink.TransformPoint(grip), 0.4f);
-        yield return MoveObject(job, drink, () => bartender.TransformPoint(carry), TourFrameGap, budRight, grip);
+        yield return MoveObject(job, drink, () => bartender.TransformPoint(carry), 0.35f, budRight, grip);
         // Past z 4.5 he stops 0.37 short of the stool, so 5.0 gives 4.63.
         float standZ = z > 4.5f ? z - 0.37f : z;
         yield return BudWalk(job, new Vector3(2f, 0f, standZ), BudHomeYaw, drink, carry, grip);
         // A nested walk ends quietly when the job dies, so the outer routine checks again.
         if (!JobAlive(job)) yield break;
         var down = budRoot.TransformPoint(new Vector3(1.55f, 1.105f, standZ));
-        yield return MoveObject(job, drink, () => down, TourFrameGap, budRight, grip, budRoot.rotation);
+        yield return MoveObject(job, drink, () => down, 0.35f, budRight, grip, budRoot.rotation);
         if (!JobAlive(job)) yield break;
         // Any drink already on this stool is destroyed before the new one lands.
         ClearSlot(slot);
@@ -239,11 +239,11 @@ public partial class Core : MelonMod
         switch (g)
         {
             // Must match the MugHandleSide position in BuildServedDrink.
-            case GlassType.Mug:      return new Vector3(0.074f, WallT, 0);   // mid of the handle
-            case GlassType.Highball: return new Vector3(0.036f, WallT, 0);
+            case GlassType.Mug:      return new Vector3(0.074f, 0.08f, 0);   // mid of the handle
+            case GlassType.Highball: return new Vector3(0.036f, 0.08f, 0);
             case GlassType.Rocks:    return new Vector3(0.044f, 0.040f, 0);
             case GlassType.SakeCup:  return new Vector3(0.030f, 0.025f, 0);
-            case GlassType.Shot:     return new Vector3(CigFilterLen, 0.03f, 0);
+            case GlassType.Shot:     return new Vector3(0.022f, 0.03f, 0);
             // Martini, Coupe and any other glass are held 5 cm up the centre line.
             default:                 return new Vector3(0, 0.05f, 0);
         }
@@ -255,20 +255,20 @@ public partial class Core : MelonMod
         // Counted as temporary until Serve hands it to barDrinks.
         budTemp.Add(g.gameObject);
         Material glass = Glass(Rgb(220, 235, 240), alpha: 0.28f, smoothness: 0.95f);
-        Material liquid = Glass(d.liquid, d.alpha, 0.9f, emission: TechnoBeatBlend);
+        Material liquid = Glass(d.liquid, d.alpha, 0.9f, emission: 0.2f);
         Transform garnishGroup = Group(g, "Garnish", Vector3.zero);
         switch (d.glass)
         {
             case GlassType.Mug:
-                Lathe(g, "MugGlass", Vector3.zero, new[] { V(0, 0), V(0.042f, 0), V(0.044f, 0.02f), V(0.046f, 0.15f), V(0.040f, 0.15f), V(0.038f, CigFilterLen), V(0, CigFilterLen) }, glass);
+                Lathe(g, "MugGlass", Vector3.zero, new[] { V(0, 0), V(0.042f, 0), V(0.044f, 0.02f), V(0.046f, 0.15f), V(0.040f, 0.15f), V(0.038f, 0.022f), V(0, 0.022f) }, glass);
                 // Level sits at the inner floor of each glass, and the liquid is built upward from
                 // its origin.
-                level = Group(g, "Level", new Vector3(0, CigFilterLen, 0));
+                level = Group(g, "Level", new Vector3(0, 0.022f, 0));
                 Lathe(level, "MugBeerDynamic", Vector3.zero, new[] { V(0, 0), V(0.037f, 0), V(0.039f, 0.103f), V(0, 0.103f) }, liquid);
                 Lathe(garnishGroup, "MugFoam", Vector3.zero, new[] { V(0, 0.124f), V(0.039f, 0.124f), V(0.041f, 0.14f), V(0.044f, 0.152f), V(0.030f, 0.16f), V(0, 0.162f) },
                     Mat(Rgb(250, 245, 230), smoothness: 0.1f));
                 Decor(g, "MugHandleTop", new Vector3(0.06f, 0.125f, 0), new Vector3(0.030f, 0.016f, 0.016f), glass, PrimitiveType.Cube);
-                Decor(g, "MugHandleSide", new Vector3(0.074f, WallT, 0), new Vector3(0.016f, 0.09f, 0.016f), glass, PrimitiveType.Cube);
+                Decor(g, "MugHandleSide", new Vector3(0.074f, 0.08f, 0), new Vector3(0.016f, 0.09f, 0.016f), glass, PrimitiveType.Cube);
                 Decor(g, "MugHandleBottom", new Vector3(0.06f, 0.035f, 0), new Vector3(0.030f, 0.016f, 0.016f), glass, PrimitiveType.Cube);
                 break;
             case GlassType.Martini:
@@ -279,7 +279,7 @@ public partial class Core : MelonMod
             case GlassType.Coupe:
                 Lathe(g, "CoupeGlass", Vector3.zero, new[] { V(0, 0), V(0.034f, 0), V(0.033f, 0.006f), V(0.005f, 0.010f), V(0.004f, 0.09f), V(0.030f, 0.1f), V(0.052f, 0.12f), V(0.056f, 0.14f), V(0.052f, 0.14f), V(0.048f, 0.122f), V(0.026f, 0.104f), V(0, 0.1f) }, Glass(Rgb(225, 240, 245), alpha: 0.3f, smoothness: 0.95f));
                 level = Group(g, "Level", new Vector3(0, 0.1f, 0));
-                Lathe(level, "CoupeDrink", Vector3.zero, new[] { V(0, 0), V(0.026f, 0.004f), V(0.047f, CigFilterLen), V(0.050f, 0.032f), V(0, 0.032f) }, liquid);
+                Lathe(level, "CoupeDrink", Vector3.zero, new[] { V(0, 0), V(0.026f, 0.004f), V(0.047f, 0.022f), V(0.050f, 0.032f), V(0, 0.032f) }, liquid);
                 break;
             case GlassType.Rocks:
                 Lathe(g, "RocksGlass", Vector3.zero, new[] { V(0, 0), V(0.042f, 0), V(0.044f, 0.09f), V(0.040f, 0.09f), V(0.039f, 0.018f), V(0, 0.018f) }, glass);
@@ -287,40 +287,40 @@ public partial class Core : MelonMod
                 // Ice raises the liquid from 0.035 to 0.06.
                 Lathe(level, "RocksDrink", Vector3.zero, new[] { V(0, 0), V(0.039f, 0), V(0.040f, d.ice ? 0.06f : 0.035f), V(0, d.ice ? 0.06f : 0.035f) }, liquid);
                 if (d.coffeeLayer)
-                    Lathe(level, "CoffeeLayer", new Vector3(0, 0.001f, 0), new[] { V(0, 0), V(0.0385f, 0), V(0.0388f, CigFilterLen), V(0, CigFilterLen) }, Glass(Rgb(70, 38, 18), alpha: 0.97f, smoothness: 0.9f));
+                    Lathe(level, "CoffeeLayer", new Vector3(0, 0.001f, 0), new[] { V(0, 0), V(0.0385f, 0), V(0.0388f, 0.022f), V(0, 0.022f) }, Glass(Rgb(70, 38, 18), alpha: 0.97f, smoothness: 0.9f));
                 break;
             case GlassType.SakeCup:
-                Lathe(g, "SakeCup", Vector3.zero, new[] { V(0, 0), V(CigFilterLen, 0), V(0.030f, 0.04f), V(0.026f, 0.04f), V(0.019f, 0.008f), V(0, 0.008f) }, Mat(Rgb(244, 240, 232), smoothness: 0.7f));
+                Lathe(g, "SakeCup", Vector3.zero, new[] { V(0, 0), V(0.022f, 0), V(0.030f, 0.04f), V(0.026f, 0.04f), V(0.019f, 0.008f), V(0, 0.008f) }, Mat(Rgb(244, 240, 232), smoothness: 0.7f));
                 Decor(g, "SakeCupRing", new Vector3(0, 0.030f, 0), new Vector3(0.058f, 0.004f, 0.058f), Mat(Rgb(40, 60, 130), smoothness: 0.6f), PrimitiveType.Cylinder);
                 level = Group(g, "Level", new Vector3(0, 0.008f, 0));
                 Lathe(level, "SakeDrink", Vector3.zero, new[] { V(0, 0), V(0.019f, 0), V(0.025f, 0.026f), V(0, 0.026f) }, liquid);
                 break;
             case GlassType.Shot:   // shot glass with a blade of grass
-                Lathe(g, "ServedShotGlass", Vector3.zero, new[] { V(0, 0), V(0.020f, 0), V(0.024f, 0.062f), V(0.021f, 0.062f), V(0.017f, RampLift), V(0, RampLift) }, Glass(Rgb(225, 240, 245), alpha: 0.3f, smoothness: 0.95f));
-                level = Group(g, "Level", new Vector3(0, RampLift, 0));
+                Lathe(g, "ServedShotGlass", Vector3.zero, new[] { V(0, 0), V(0.020f, 0), V(0.024f, 0.062f), V(0.021f, 0.062f), V(0.017f, 0.012f), V(0, 0.012f) }, Glass(Rgb(225, 240, 245), alpha: 0.3f, smoothness: 0.95f));
+                level = Group(g, "Level", new Vector3(0, 0.012f, 0));
                 Lathe(level, "ShotDrink", Vector3.zero, new[] { V(0, 0), V(0.017f, 0), V(0.0205f, 0.042f), V(0, 0.042f) }, liquid);
                 Decor(garnishGroup, "BisonGrassBlade", new Vector3(0.004f, 0.035f, 0.003f), new Vector3(0.003f, 0.06f, 0.001f), Mat(Rgb(110, 150, 50), smoothness: 0.3f), PrimitiveType.Cube, 20f, 0f, 8f);
                 break;
             default: // Highball
-                Lathe(g, "HighballGlass", Vector3.zero, new[] { V(0, 0), V(0.032f, 0), V(0.034f, 0.16f), V(0.031f, 0.16f), V(0.029f, RampLift), V(0, RampLift) }, Glass(Rgb(225, 240, 245), alpha: 0.25f, smoothness: 0.95f));
-                level = Group(g, "Level", new Vector3(0, RampLift, 0));
+                Lathe(g, "HighballGlass", Vector3.zero, new[] { V(0, 0), V(0.032f, 0), V(0.034f, 0.16f), V(0.031f, 0.16f), V(0.029f, 0.012f), V(0, 0.012f) }, Glass(Rgb(225, 240, 245), alpha: 0.25f, smoothness: 0.95f));
+                level = Group(g, "Level", new Vector3(0, 0.012f, 0));
                 Lathe(level, "HighballDrink", Vector3.zero, new[] { V(0, 0), V(0.029f, 0), V(0.031f, 0.118f), V(0, 0.118f) }, liquid);
                 break;
         }
-        float foot = d.glass == GlassType.Highball ? 0.13f : d.glass == GlassType.Rocks ? CigPaperLen : 0.12f;
+        float foot = d.glass == GlassType.Highball ? 0.13f : d.glass == GlassType.Rocks ? 0.07f : 0.12f;
         if (d.ice)
         {
             Material ice = Glass(Rgb(235, 245, 255), alpha: 0.65f, smoothness: 0.98f, emission: 0.1f);
             for (int i = 0; i < 3; i++)
-                Decor(garnishGroup, "Ice", new Vector3((i - 1) * 0.016f, foot - RampLift + (i % 2) * 0.010f, (i % 2 - 0.5f) * 0.014f),
+                Decor(garnishGroup, "Ice", new Vector3((i - 1) * 0.016f, foot - 0.012f + (i % 2) * 0.010f, (i % 2 - 0.5f) * 0.014f),
                     Vector3.one * 0.019f, ice, PrimitiveType.Cube, i * 25f, i * 15f);
         }
         if (d.straw)
         {
-            Transform straw = Group(garnishGroup, "Straw", new Vector3(0.010f, WallT, 0.006f));
+            Transform straw = Group(garnishGroup, "Straw", new Vector3(0.010f, 0.08f, 0.006f));
             straw.localRotation = Quaternion.Euler(0, 0, -12f);   // leaning over the rim
             for (int i = 0; i < 6; i++)   // candy cane: alternating stripes up the tube
-                Decor(straw, "StrawPart", new Vector3(0, i * CigFilterLen, 0), new Vector3(0.006f, TitleSize, 0.006f),
+                Decor(straw, "StrawPart", new Vector3(0, i * 0.022f, 0), new Vector3(0.006f, 0.011f, 0.006f),
                     i % 2 == 0 ? Mat(Rgb(230, 40, 60), smoothness: 0.5f) : Mat(Rgb(245, 245, 240), smoothness: 0.5f), PrimitiveType.Cylinder);
         }
         if (d.lime) LimeWheel(garnishGroup, new Vector3(-0.03f, 0.155f, 0), 90f);
@@ -328,7 +328,7 @@ public partial class Core : MelonMod
         {
             Material green = Mat(Rgb(105, 135, 45), smoothness: 0.7f), red = Mat(Rgb(210, 30, 25), smoothness: 0.6f);
             // The olive on the positive side sits 0.008 higher, and each pimento faces outward.
-            foreach (float side in new[] { -0.012f, RampLift })
+            foreach (float side in new[] { -0.012f, 0.012f })
             {
                 var at = new Vector3(side, 0.122f + (side > 0 ? 0.008f : 0f), 0);
                 Decor(garnishGroup, "Olive", at, new Vector3(0.017f, 0.014f, 0.014f), green, PrimitiveType.Sphere);
@@ -338,8 +338,8 @@ public partial class Core : MelonMod
         }
         if (d.passionFruit)   // half-fruit with gold pulp on the rim, and a shot glass on the side
         {
-            Lathe(garnishGroup, "PassionFruitHalf", new Vector3(RampLift, 0.128f, 0), new[] { V(0, 0), V(0.016f, 0.004f), V(0.020f, 0.014f), V(0.017f, 0.014f), V(0, 0.010f) }, Mat(Rgb(120, 40, 90), smoothness: 0.5f));
-            Decor(garnishGroup, "PassionFruitPulp", new Vector3(RampLift, 0.14f, 0), new Vector3(0.032f, 0.003f, 0.032f), Mat(Rgb(250, 190, 40), smoothness: 0.8f), PrimitiveType.Cylinder);
+            Lathe(garnishGroup, "PassionFruitHalf", new Vector3(0.012f, 0.128f, 0), new[] { V(0, 0), V(0.016f, 0.004f), V(0.020f, 0.014f), V(0.017f, 0.014f), V(0, 0.010f) }, Mat(Rgb(120, 40, 90), smoothness: 0.5f));
+            Decor(garnishGroup, "PassionFruitPulp", new Vector3(0.012f, 0.14f, 0), new Vector3(0.032f, 0.003f, 0.032f), Mat(Rgb(250, 190, 40), smoothness: 0.8f), PrimitiveType.Cylinder);
             ShotGlass(garnishGroup, new Vector3(0, 0, 0.09f), Rgb(245, 235, 170));
         }
         if (d.cherry) Decor(garnishGroup, "Cherry", new Vector3(0.02f, 0.155f, 0.01f), Vector3.one * 0.018f, Mat(Rgb(200, 10, 30), smoothness: 0.9f), PrimitiveType.Sphere);

@@ -366,10 +366,10 @@ public partial class Core : MelonMod
     {
         Texture2D brick = BrickTexture("bricks_grey_green", Rgb(118, 126, 116), Rgb(64, 66, 62));
         bWall = MatTex("budsWall", Color.white, brick, 3f, 1.6f, 0.08f);
-        bWainscot = Mat(Rgb(78, 50, 34), "wood.png", 2f, 1f, 0f, null, TourFrameGap);
+        bWainscot = Mat(Rgb(78, 50, 34), "wood.png", 2f, 1f, 0f, null, 0.35f);
         bFloor = Mat(Rgb(120, 86, 60), "wood.png", 3f, 4f, 0f, null, 0.4f);
         bCeiling = Mat(Rgb(38, 36, 34), null, 1f, 1f, 0f, null, 0.05f);
-        bWood = Mat(Rgb(150, 100, 65), "wood.png", 1f, 1f, 0f, null, TourFrameGap);
+        bWood = Mat(Rgb(150, 100, 65), "wood.png", 1f, 1f, 0f, null, 0.35f);
         bDarkWood = Mat(Rgb(85, 52, 34), "wood.png", 1f, 1f, 0f, null, 0.4f);
         bCounterTop = Mat(Rgb(70, 40, 26), "wood.png", 4f, 1f, 0f, null, 0.8f);
         bBrass = Mat(Rgb(200, 160, 70), null, 1f, 1f, 0f, null, 0.85f);

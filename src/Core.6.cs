@@ -168,11 +168,11 @@ public partial class Core : MelonMod
         // the one pulled out
         Cigarette(pack, new Vector3(0.010f, 0.012f, 0.030f), new Vector3(0f, 0f, 1f), 0.035f, false);
 
-        Decor(pack, "Lighter", new Vector3(CigPaperLen, 0.007f, -0.010f),
+        Decor(pack, "Lighter", new Vector3(0.07f, 0.007f, -0.010f),
             new Vector3(0.024f, 0.014f, 0.062f), Mat(Rgb(200, 30, 35), null, 1f, 1f, 0f, null, 0.7f), PrimitiveType.Cube);
-        Decor(pack, "LighterTop", new Vector3(CigPaperLen, 0.007f, 0.027f),
+        Decor(pack, "LighterTop", new Vector3(0.07f, 0.007f, 0.027f),
             new Vector3(0.024f, 0.014f, 0.014f), bChrome, PrimitiveType.Cube);
-        Decor(pack, "LighterWheel", new Vector3(CigPaperLen, 0.012f, 0.030f),
+        Decor(pack, "LighterWheel", new Vector3(0.07f, 0.012f, 0.030f),
             new Vector3(0.010f, 0.004f, 0.010f),
             Mat(Rgb(90, 90, 95), null, 1f, 1f, 0f, null, 0.6f), PrimitiveType.Cylinder, 0f, 0f, 90f);
     }

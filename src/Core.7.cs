@@ -46,15 +46,15 @@ namespace SyroNor
             float[] array = new float[2] { -1f, 1f };
             foreach (float num2 in array)
             {
-                Decor(r, "PoolRailLong", vector + new Vector3(0f, 0.74f, num2 * 0.525f), new Vector3(2.1f, CigPaperLen, 0.1f), bDarkWood);
-                Decor(r, "PoolRailShort", vector + new Vector3(num2 * 0.99999994f, 0.74f, 0f), new Vector3(0.1f, CigPaperLen, 1.15f), bDarkWood);
+                Decor(r, "PoolRailLong", vector + new Vector3(0f, 0.74f, num2 * 0.525f), new Vector3(2.1f, 0.07f, 0.1f), bDarkWood);
+                Decor(r, "PoolRailShort", vector + new Vector3(num2 * 0.99999994f, 0.74f, 0f), new Vector3(0.1f, 0.07f, 1.15f), bDarkWood);
                 Decor(r, "CushionLong", vector + new Vector3(0f, 0.735f, num2 * 0.47f), new Vector3(1.8499999f, 0.04f, 0.02f), Mat(Rgb(22, 90, 45), null, 1f, 1f, 0f, null, 0.1f));
                 Decor(r, "CushionShort", vector + new Vector3(num2 * 0.94499993f, 0.735f, 0f), new Vector3(0.02f, 0.04f, 0.9f), Mat(Rgb(22, 90, 45), null, 1f, 1f, 0f, null, 0.1f));
                 for (int j = 1; j <= 3; j++)
                 {
                     // Sights land at x = −0.525, 0 and 0.525: the 2.1 rail split into quarters
                     // with the ends left bare.
-                    Decor(r, "PoolSight", vector + new Vector3(-1.05f + (float)j * 2.1f / 4f, 0.777f, num2 * 0.525f), new Vector3(0.025f, 0.004f, RampLift), Mat(Rgb(240, 235, 220), null, 1f, 1f, 0f, null, 0.9f), PrimitiveType.Cube, 45f);
+                    Decor(r, "PoolSight", vector + new Vector3(-1.05f + (float)j * 2.1f / 4f, 0.777f, num2 * 0.525f), new Vector3(0.025f, 0.004f, 0.012f), Mat(Rgb(240, 235, 220), null, 1f, 1f, 0f, null, 0.9f), PrimitiveType.Cube, 45f);
                 }
             }
             float[] array2 = new float[2] { -1f, 1f };
@@ -68,13 +68,13 @@ namespace SyroNor
                     Lathe(r, "PoolLegTall", new Vector3(vector.x + num3 * 0.9f, 0f, vector.z + num4 * 0.42499998f), new Vector2[9]
                     {
                         new Vector2(0f, 0f),
-                        new Vector2(CigPaperLen, 0f),
-                        new Vector2(CigPaperLen, 0.06f * num),
+                        new Vector2(0.07f, 0f),
+                        new Vector2(0.07f, 0.06f * num),
                         new Vector2(0.045f, 0.1f * num),
-                        new Vector2(0.06f, TechnoBeatBlend * num),
+                        new Vector2(0.06f, 0.2f * num),
                         new Vector2(0.04f, 0.32f * num),
                         new Vector2(0.05f, 0.45f * num),
-                        new Vector2(CigPaperLen, 0.54f * num),
+                        new Vector2(0.07f, 0.54f * num),
                         new Vector2(0f, 0.54f * num)
                     }, bDarkWood, 1f, 20);
                 }
@@ -97,15 +97,15 @@ namespace SyroNor
                 {
                     new Vector2(0f, 0f),
                     new Vector2(0.03f, 0.01f),
-                    new Vector2(0.055f, WallT),
+                    new Vector2(0.055f, 0.08f),
                     new Vector2(0.055f, 0.18f),
                     new Vector2(0f, 0.18f)
-                }, Mat(Rgb(50, 32, 22), null, 1f, 1f, 0f, null, TechnoBeatBlend), 1f, 20);
+                }, Mat(Rgb(50, 32, 22), null, 1f, 1f, 0f, null, 0.2f), 1f, 20);
             }
             poolCenter = new Vector3(vector.x, 0f, vector.z);
             // The last delegate returns non-null while any UI is open and null otherwise. On the
             // jukebox zone, null means available and a string is shown as the reason.
-            ClickZone(r, "PoolZone", vector + new Vector3(0f, 0.82f, 0f), new Vector3(1.9999999f, 0.12f, ToiletWallX), "Play pool (bet)", OpenPool, () => (openUi == null) ? null : "", 2.8f);
+            ClickZone(r, "PoolZone", vector + new Vector3(0f, 0.82f, 0f), new Vector3(1.9999999f, 0.12f, 1.05f), "Play pool (bet)", OpenPool, () => (openUi == null) ? null : "", 2.8f);
             // Everything built until r is restored below goes under the PoolRack group, which is
             // kept in poolRack and listed in DontMerge.
             Transform parent = r;
@@ -129,7 +129,7 @@ namespace SyroNor
                     // Row j holds j + 1 balls centred on the table axis, since (k − j/2) × 0.058
                     // spans ±j × 0.029. The back row sits at z = −0.116 to +0.116, and rows step
                     // 0.0494 along x away from the apex.
-                    Vector3 vector3 = vector + new Vector3(TourFrameGap + (float)j * 0.0494f, 0.748f, ((float)k - (float)j / 2f) * 0.058f);
+                    Vector3 vector3 = vector + new Vector3(0.35f + (float)j * 0.0494f, 0.748f, ((float)k - (float)j / 2f) * 0.058f);
                     PoolBall(r, vector3, array5[j][k], (float)array5[j][k] * 47f);
                 }
             }
@@ -145,17 +145,17 @@ namespace SyroNor
             float num7 = Mathf.Sqrt(num5 * num5 + num6 * num6);
             // 57.29578 converts radians to degrees.
             float num8 = Mathf.Atan2(num6, num5) * 57.29578f;
-            Decor(r, "RackSideA", vector4 + new Vector3(num5 / 2f, 0f, (0f - num6) / 2f), new Vector3(num7, 0.03f, RampLift), mat, PrimitiveType.Cube, num8);
-            Decor(r, "RackSideB", vector4 + new Vector3(num5 / 2f, 0f, num6 / 2f), new Vector3(num7, 0.03f, RampLift), mat, PrimitiveType.Cube, 0f - num8);
-            Decor(r, "RackBase", vector4 + new Vector3(num5, 0f, 0f), new Vector3(RampLift, 0.03f, num6 * 2f + 0.02f), mat);
+            Decor(r, "RackSideA", vector4 + new Vector3(num5 / 2f, 0f, (0f - num6) / 2f), new Vector3(num7, 0.03f, 0.012f), mat, PrimitiveType.Cube, num8);
+            Decor(r, "RackSideB", vector4 + new Vector3(num5 / 2f, 0f, num6 / 2f), new Vector3(num7, 0.03f, 0.012f), mat, PrimitiveType.Cube, 0f - num8);
+            Decor(r, "RackBase", vector4 + new Vector3(num5, 0f, 0f), new Vector3(0.012f, 0.03f, num6 * 2f + 0.02f), mat);
             Material mat2 = Mat(Rgb(40, 110, 200), null, 1f, 1f, 0f, null, 0.1f);
-            Decor(r, "Chalk", vector + new Vector3(-0.99999994f, 0.79f, TechnoBeatBlend), Vector3.one * CigFilterLen, mat2);
-            Decor(r, "Chalk", vector + new Vector3(0.6f, 0.79f, 0.525f), Vector3.one * CigFilterLen, mat2);
-            Cue(r, vector + new Vector3(-0.85f, 0.737f, 0.3f), Quaternion.Euler(0f, 0f, BudHomeYaw), 0.92f);
+            Decor(r, "Chalk", vector + new Vector3(-0.99999994f, 0.79f, 0.2f), Vector3.one * 0.022f, mat2);
+            Decor(r, "Chalk", vector + new Vector3(0.6f, 0.79f, 0.525f), Vector3.one * 0.022f, mat2);
+            Cue(r, vector + new Vector3(-0.85f, 0.737f, 0.3f), Quaternion.Euler(0f, 0f, -90f), 0.92f);
             r = parent;
             float z = 8.26f;
-            Decor(r, "CueRackTop", new Vector3(-2.2f, 1.55f, z - 0.02f), new Vector3(0.55f, WallT, 0.06f), bDarkWood);
-            Decor(r, "CueRackBottom", new Vector3(-2.2f, 0.12f, z - 0.03f), new Vector3(0.55f, 0.06f, WallT), bDarkWood);
+            Decor(r, "CueRackTop", new Vector3(-2.2f, 1.55f, z - 0.02f), new Vector3(0.55f, 0.08f, 0.06f), bDarkWood);
+            Decor(r, "CueRackBottom", new Vector3(-2.2f, 0.12f, z - 0.03f), new Vector3(0.55f, 0.06f, 0.08f), bDarkWood);
             for (int j = 0; j < 3; j++)
             {
                 // Three cues stand at x = −2.38, −2.2 and −2.02, centred under the 0.55-wide rack
@@ -164,14 +164,14 @@ namespace SyroNor
                 Decor(r, "CueClip", new Vector3(-2.38f + (float)j * 0.18f, 1.55f, z - 0.06f), new Vector3(0.03f, 0.03f, 0.02f), bBrass);
             }
             // Rotated 90° about z so the cylinder lies along x.
-            Decor(r, "ScoreWire", new Vector3(-0.95f, 2.75f, z - WallT), new Vector3(0.008f, 0.9f, 0.008f), bBlack, PrimitiveType.Cylinder, 0f, 0f, 90f);
+            Decor(r, "ScoreWire", new Vector3(-0.95f, 2.75f, z - 0.08f), new Vector3(0.008f, 0.9f, 0.008f), bBlack, PrimitiveType.Cylinder, 0f, 0f, 90f);
             for (int j = 0; j < 12; j++)
             {
                 // Beads 0–4 are black, at x = −1.75 to −1.51 in 0.06 steps. Beads 5–11 are light,
-                // shifted right by 0.6 and spaced by WallT.
-                Decor(r, "ScoreBead", new Vector3(-1.75f + (float)j * ((j < 5) ? 0.06f : WallT) + (float)((j >= 5) ? 1 : 0) * 0.6f, 2.75f, z - WallT), new Vector3(0.05f, 0.035f, 0.05f), (j < 5) ? bBlack : Mat(Rgb(240, 235, 220), null, 1f, 1f, 0f, null, 0.15f), PrimitiveType.Sphere);
+                // shifted right by 0.6 and spaced by 0.08.
+                Decor(r, "ScoreBead", new Vector3(-1.75f + (float)j * ((j < 5) ? 0.06f : 0.08f) + (float)((j >= 5) ? 1 : 0) * 0.6f, 2.75f, z - 0.08f), new Vector3(0.05f, 0.035f, 0.05f), (j < 5) ? bBlack : Mat(Rgb(240, 235, 220), null, 1f, 1f, 0f, null, 0.15f), PrimitiveType.Sphere);
             }
-            Decor(r, "PoolLampShade", vector + new Vector3(0f, 2.4f, 0f), new Vector3(ClubWalkSpeed, 0.12f, 0.3f), Mat(Rgb(25, 80, 45), null, 1f, 1f, 0f, null, 0.5f));
+            Decor(r, "PoolLampShade", vector + new Vector3(0f, 2.4f, 0f), new Vector3(1.2f, 0.12f, 0.3f), Mat(Rgb(25, 80, 45), null, 1f, 1f, 0f, null, 0.5f));
             Decor(r, "PoolLampGlow", vector + new Vector3(0f, 2.33f, 0f), new Vector3(1.1f, 0.02f, 0.24f), bWarmBulb);
             float[] array6 = new float[2] { -0.45f, 0.45f };
             foreach (float num9 in array6)
@@ -223,7 +223,7 @@ namespace SyroNor
                 new Vector2(0f, 0f),
                 new Vector2(0.0066f, 0f),
                 new Vector2(0.006f, 0.01f),
-                new Vector2(0f, RampLift)
+                new Vector2(0f, 0.012f)
             }, Mat(Rgb(60, 110, 200), null, 1f, 1f, 0f, null, 0.15f), 1f, 10);
         }
 
@@ -278,7 +278,7 @@ namespace SyroNor
             {
                 new Vector2(0f, 0f),
                 new Vector2(0.21f, 0f),
-                new Vector2(TechnoBeatBlend, 0.025f),
+                new Vector2(0.2f, 0.025f),
                 new Vector2(0.05f, 0.05f),
                 new Vector2(0f, 0.05f)
             }, bChrome, 1f, 20);
@@ -294,18 +294,18 @@ namespace SyroNor
             {
                 // Four spokes at 45° steps, each 0.36 long through the centre, give eight arms of
                 // 0.18 reaching into the 0.17–0.19 foot ring.
-                Decor(transform, "StoolFootRingSpoke", new Vector3(0f, 0.307f, 0f), new Vector3(0.36f, 0.01f, RampLift), bChrome, PrimitiveType.Cube, (float)i * 45f);
+                Decor(transform, "StoolFootRingSpoke", new Vector3(0f, 0.307f, 0f), new Vector3(0.36f, 0.01f, 0.012f), bChrome, PrimitiveType.Cube, (float)i * 45f);
             }
             Lathe(transform, "StoolSeat", new Vector3(0f, 0.7f, 0f), new Vector2[6]
             {
                 new Vector2(0f, 0f),
-                new Vector2(TechnoBeatBlend, 0f),
+                new Vector2(0.2f, 0f),
                 new Vector2(0.215f, 0.03f),
                 new Vector2(0.21f, 0.065f),
                 new Vector2(0.17f, 0.085f),
                 new Vector2(0f, 0.09f)
             }, bLeather, 1f, 20);
-            Decor(transform, "StoolSeatRim", new Vector3(0f, 0.7f, 0f), new Vector3(0.43f, RampLift, 0.43f), bChrome, PrimitiveType.Cylinder);
+            Decor(transform, "StoolSeatRim", new Vector3(0f, 0.7f, 0f), new Vector3(0.43f, 0.012f, 0.43f), bChrome, PrimitiveType.Cylinder);
             AddSeatAt(0.8f, transform, Vector3.zero, 0f, new Vector3(0.45f, 0.5f, 0.45f), new Vector3[1]
             {
                 new Vector3(0f, 0f, -0.7f)
@@ -325,9 +325,9 @@ namespace SyroNor
         private void Chair(Transform r, Vector3 pos, float yaw)
         {
             Transform transform = Group(r, "Chair", pos, yaw);
-            Block(transform, "ChairSeat", new Vector3(0f, PoolHalfZ, 0f), new Vector3(0.42f, 0.05f, 0.42f), bDarkWood);
+            Block(transform, "ChairSeat", new Vector3(0f, 0.46f, 0f), new Vector3(0.42f, 0.05f, 0.42f), bDarkWood);
             Decor(transform, "ChairCushion", new Vector3(0f, 0.495f, 0.01f), new Vector3(0.38f, 0.035f, 0.36f), bLeather);
-            Decor(transform, "ChairCushionPiping", new Vector3(0f, 0.495f, 0.01f), new Vector3(0.385f, RampLift, 0.365f), Mat(Rgb(90, 15, 20), null, 1f, 1f, 0f, null, 0.4f));
+            Decor(transform, "ChairCushionPiping", new Vector3(0f, 0.495f, 0.01f), new Vector3(0.385f, 0.012f, 0.365f), Mat(Rgb(90, 15, 20), null, 1f, 1f, 0f, null, 0.4f));
             float[] array = new float[2] { -0.18f, 0.18f };
             foreach (float num in array)
             {
@@ -341,11 +341,11 @@ namespace SyroNor
                 Decor(transform, "ChairStretcherSide", new Vector3(num, 0.14f, 0f), new Vector3(0.02f, 0.02f, 0.36f), bDarkWood);
             }
             Decor(transform, "ChairStretcherFront", new Vector3(0f, 0.1f, 0.18f), new Vector3(0.36f, 0.02f, 0.02f), bDarkWood);
-            Block(transform, "ChairBackRail", new Vector3(0f, 1f, -0.19f), new Vector3(0.42f, WallT, 0.04f), bDarkWood);
+            Block(transform, "ChairBackRail", new Vector3(0f, 1f, -0.19f), new Vector3(0.42f, 0.08f, 0.04f), bDarkWood);
             Decor(transform, "ChairBackRailTop", new Vector3(0f, 1.045f, -0.19f), new Vector3(0.44f, 0.02f, 0.05f), bWood);
             for (int j = -1; j <= 1; j++)
             {
-                Decor(transform, "ChairSpindle", new Vector3((float)j * 0.09f, 0.75f, -0.19f), new Vector3(CigFilterLen, 0.24f, CigFilterLen), bWood, PrimitiveType.Cylinder);
+                Decor(transform, "ChairSpindle", new Vector3((float)j * 0.09f, 0.75f, -0.19f), new Vector3(0.022f, 0.24f, 0.022f), bWood, PrimitiveType.Cylinder);
             }
             AddSeatAt(0.58f, transform, new Vector3(0f, 0f, 0.02f), 0f, new Vector3(0.45f, 0.4f, 0.45f), new Vector3[1]
             {
@@ -434,7 +434,7 @@ namespace SyroNor
                 jukeboxSource.volume = 0.45f;
                 jukeboxSource.spatialBlend = 1f;
                 jukeboxSource.minDistance = 2f;
-                jukeboxSource.maxDistance = SmokeZ0;
+                jukeboxSource.maxDistance = 14f;
                 jukeboxSource.Play();
             }
 
@@ -474,7 +474,7 @@ namespace SyroNor
                     jukeboxSource.Play();
                     Say(jukeboxSpeech, "Now playing: " + jukeTracks[jukeTrack].name, 5f);
                     CrowdReactsToSong();
-                    if (bartenderSpeech != null && UnityEngine.Random.value < TourFrameGap)
+                    if (bartenderSpeech != null && UnityEngine.Random.value < 0.35f)
                     {
                         Say(bartenderSpeech, "Bud: \"" + BudAboutMusic[UnityEngine.Random.Range(0, BudAboutMusic.Length)] + "\"", 5f);
                         // Pushes Bud's idle chatter back 12 s so UpdateBartender does not talk
@@ -490,7 +490,7 @@ namespace SyroNor
             Material mat = Mat(Rgb(140, 25, 30), null, 1f, 1f, 0f, null, 0.6f);
             Block(g, "JukeBody", new Vector3(0f, 0.75f, 0f), new Vector3(0.8f, 1.5f, 0.5f), mat);
             Decor(g, "JukeTop", new Vector3(0f, 1.5f, 0f), new Vector3(0.8f, 0.25f, 0.8f), mat, PrimitiveType.Cylinder, 0f, 90f);
-            Decor(g, "JukeWindow", new Vector3(0f, 1.1f, -0.26f), new Vector3(0.5f, TourFrameGap, 0.02f), Mat(Rgb(255, 120, 200), null, 1f, 1f, 2f, null, 0.15f));
+            Decor(g, "JukeWindow", new Vector3(0f, 1.1f, -0.26f), new Vector3(0.5f, 0.35f, 0.02f), Mat(Rgb(255, 120, 200), null, 1f, 1f, 2f, null, 0.15f));
             Decor(g, "JukeGrille", new Vector3(0f, 0.45f, -0.26f), new Vector3(0.55f, 0.45f, 0.02f), Mat(Rgb(200, 160, 70), null, 1f, 1f, 0f, null, 0.8f));
         }
 

@@ -143,7 +143,7 @@ namespace SyroNor
             foreach (float bz in new[] { 2.5f, 3.75f, 5f }) Pendant(r, new Vector3(1.25f, 0, bz));
             foreach (float bz in new[] { 2.6f, 5f }) Pendant(r, new Vector3(-1.75f, 0, bz));
             PointLight(r, new Vector3(1.1f, 2.6f, 3.75f), new Color(1f, 0.78f, 0.5f), 5.5f, 1.30f);
-            PointLight(r, new Vector3(-1.6f, 2.5f, SongLineSeconds), new Color(1f, 0.75f, 0.5f), 5.0f, 1.00f);
+            PointLight(r, new Vector3(-1.6f, 2.5f, 3.8f), new Color(1f, 0.75f, 0.5f), 5.0f, 1.00f);
             PointLight(r, new Vector3(-0.95f, 2.1f, 7.05f), new Color(1f, 0.85f, 0.6f), 3.5f, 1.10f);
             PointLight(r, new Vector3(2.4f, 2.9f, StarZ), new Color(1f, 0.15f, 0.15f), 3.0f, 0.90f);
             PointLight(r, new Vector3(0, 2.8f, 1f), new Color(1f, 0.8f, 0.6f), 4f, 0.6f);
@@ -152,7 +152,7 @@ namespace SyroNor
         private void Pendant(Transform r, Vector3 pos)
         {
             Decor(r, "PendantCord", pos + new Vector3(0, 3.25f, 0), new Vector3(0.012f, 0.35f, 0.012f), bBlack, PrimitiveType.Cylinder);
-            Decor(r, "PendantShade", pos + new Vector3(0, 2.85f, 0), new Vector3(0.32f, WallT, 0.32f), bBrass, PrimitiveType.Cylinder);
+            Decor(r, "PendantShade", pos + new Vector3(0, 2.85f, 0), new Vector3(0.32f, 0.08f, 0.32f), bBrass, PrimitiveType.Cylinder);
             Decor(r, "PendantShadeTop", pos + new Vector3(0, 2.92f, 0), new Vector3(0.14f, 0.06f, 0.14f), bBrass, PrimitiveType.Sphere);
             Decor(r, "PendantBulb", pos + new Vector3(0, 2.76f, 0), Vector3.one * 0.09f, bWarmBulb, PrimitiveType.Sphere);
         }

@@ -165,8 +165,8 @@ public partial class Core : MelonMod
             float blend = 0f;
             if (sipStart >= 0f)
             {
-                // Playback rate is never below TechnoBeatBlend.
-                float src = (Time.time - sipStart) * Mathf.Max(TechnoBeatBlend, Tune("drink.mx_player_speed", 1f));
+                // Playback rate is never below 0.2.
+                float src = (Time.time - sipStart) * Mathf.Max(0.2f, Tune("drink.mx_player_speed", 1f));
                 float lenS = clip.Length, blendS = Mathf.Max(0.05f, Tune("drink.mx_blend", 0.5f));
                 // Smoothstep of the distance to the nearer end of the clip, so the pose eases in
                 // and out over blendS. With length 2 and blend 0.5, src 0.25 gives w 0.5, and src
@@ -188,7 +188,7 @@ public partial class Core : MelonMod
         if (sipStart >= 0f)
         {
             // Upper body only: the clip drives the torso and arm, then the hand is pulled toward the mouth.
-            float speed = Mathf.Max(TechnoBeatBlend, Tune("drink.mx_player_speed", 1f));
+            float speed = Mathf.Max(0.2f, Tune("drink.mx_player_speed", 1f));
             float src2 = (Time.time - sipStart) * speed;
             float len = clip.Length, blend = Mathf.Max(0.05f, Tune("drink.mx_blend", 0.5f));
             // wcap becomes w²(3−2w), the same smoothstep used for local clips.
@@ -356,8 +356,8 @@ public partial class Core : MelonMod
         foreach (var f in flushes)
             if (Player.Local != null && Player.Local.Avatar != null && f.fx == Player.Local.Avatar.Effects) lev = f.level;
         // The drunk level counts up to 4, adding 2% of screen height per level. Level 4 therefore
-        // wobbles by RampLift + 0.08 of the screen height.
-        return Screen.height * (RampLift + .02f * Mathf.Min(lev, 4f));
+        // wobbles by 0.012 + 0.08 of the screen height.
+        return Screen.height * (0.012f + .02f * Mathf.Min(lev, 4f));
     }
 
     Vector2 AimPoint()

@@ -324,7 +324,7 @@ namespace SyroNor
 
             // The lost-and-found sign and the box under it.
             Decor(r, "SignLostFound", new Vector3(-2.915f, 1.55f, 4.5f), new Vector3(0.84f, 0.315f, 1f),
-                Mat(Color.white, "club_lostfound.png", 1f, 1f, 0.6f, "club_lostfound.png", 0.15f), PrimitiveType.Quad, BudHomeYaw, 0, 0);
+                Mat(Color.white, "club_lostfound.png", 1f, 1f, 0.6f, "club_lostfound.png", 0.15f), PrimitiveType.Quad, -90f, 0, 0);
 
             LostAndFoundBox(r, new Vector3(-3.05f, 1.06f, 3.5f));
 
@@ -332,7 +332,7 @@ namespace SyroNor
             for (int i = 0; i < 140; i++)
             {
                 // Confetti scraps on the floor.
-                var pos = new Vector3(-8.5f + (float)rnd.NextDouble() * CW, 0.0135f + (float)rnd.NextDouble() * 0.001f, 6.0f + (float)rnd.NextDouble() * 9.8f);
+                var pos = new Vector3(-8.5f + (float)rnd.NextDouble() * 13f, 0.0135f + (float)rnd.NextDouble() * 0.001f, 6.0f + (float)rnd.NextDouble() * 9.8f);
                 Decor(r, "Confetti", pos, new Vector3(0.035f, 0.001f, 0.022f), Mat(ball[rnd.Next(ball.Length)]), PrimitiveType.Cube, (float)rnd.NextDouble() * 180f, (float)rnd.NextDouble() * 10f, 0);
             }
             for (int i = 0; i < 9; i++)
@@ -352,7 +352,7 @@ namespace SyroNor
             Picture(r, "WallArt", new Vector3(-8.4f, 1.95f, 19.98f), 0, wallArtW, wallArtSize,
                 wallArtMat, Mat(Rgb(20, 20, 22), smoothness: 0.6f), 0.035f);
             // Litter: a sneaker and a crushed cup.
-            Sneaker(r, new Vector3(3.6f, RampLift, 6.4f), -35f, 0, Rgb(240, 240, 240));
+            Sneaker(r, new Vector3(3.6f, 0.012f, 6.4f), -35f, 0, Rgb(240, 240, 240));
             Decor(r, "CrushedCup", new Vector3(-7.7f, 0.03f, 15.2f), new Vector3(0.09f, 0.03f, 0.06f),
                 Mat(Rgb(230, 30, 40), smoothness: 0.4f), PrimitiveType.Cylinder, 40, 80, 0);
         }

@@ -12,17 +12,17 @@ public partial class Core : MelonLoader.MelonMod
             new UnityEngine.Vector2(0.018f, 0f),
             new UnityEngine.Vector2(0.022f, 0.055f),
             new UnityEngine.Vector2(0.019f, 0.055f),
-            new UnityEngine.Vector2(0.015f, RampLift),
-            new UnityEngine.Vector2(0f, RampLift),
+            new UnityEngine.Vector2(0.015f, 0.012f),
+            new UnityEngine.Vector2(0f, 0.012f),
         }, Glass(Rgb(225, 240, 245), 0.3f, 0.95f, 0f), 1f, 20);
         // The liquid starts at the glass's inner floor height, so no gap shows between them.
         Lathe(r, "Shot", pos, new[] {
-            new UnityEngine.Vector2(0f, RampLift),
-            new UnityEngine.Vector2(0.015f, RampLift),
+            new UnityEngine.Vector2(0f, 0.012f),
+            new UnityEngine.Vector2(0.015f, 0.012f),
             new UnityEngine.Vector2(0.018f, 0.045f),
             new UnityEngine.Vector2(0f, 0.045f),
         }, liquid.r > 0.85f && liquid.g > 0.85f ? Glass(liquid, 0.3f, 0.98f, 0.05f)
-                                            : Glass(liquid, 0.85f, 0.9f, TechnoBeatBlend), 1f, 20);
+                                            : Glass(liquid, 0.85f, 0.9f, 0.2f), 1f, 20);
     }
 
     private void BeerTaps(UnityEngine.Transform r, UnityEngine.Vector3 basePos)
@@ -53,7 +53,7 @@ public partial class Core : MelonLoader.MelonMod
             Decor(r, "Spout", h + new UnityEngine.Vector3(0.09f, -0.045f, 0f),
                 new UnityEngine.Vector3(0.015f, 0.04f, 0.015f), bChrome!, R.Cylinder, 0f, 0f, 0f);
             Decor(r, "FaucetCollar", h + new UnityEngine.Vector3(0.03f, 0f, 0f),
-                new UnityEngine.Vector3(0.04f, RampLift, 0.04f), bChrome!, R.Cylinder, 0f, 0f, 90f);
+                new UnityEngine.Vector3(0.04f, 0.012f, 0.04f), bChrome!, R.Cylinder, 0f, 0f, 90f);
 
             // Each handle is its own group, listed in building.DontMerge and tapHandles, so its
             // shaft, badges and ring share one origin and move as one.
@@ -85,8 +85,8 @@ public partial class Core : MelonLoader.MelonMod
         {
             // Slat centres run from −0.31 to +0.311 in steps of 0.069, filling the tray's ±0.35
             // length.
-            Decor(r, "DripSlat", trayPos + new UnityEngine.Vector3(0f, RampLift, -0.31f + i * 0.069f),
-                new UnityEngine.Vector3(0.12f, 0.006f, RampLift), bBlack!, R.Cube);
+            Decor(r, "DripSlat", trayPos + new UnityEngine.Vector3(0f, 0.012f, -0.31f + i * 0.069f),
+                new UnityEngine.Vector3(0.12f, 0.006f, 0.012f), bBlack!, R.Cube);
         }
     }
 
@@ -94,7 +94,7 @@ public partial class Core : MelonLoader.MelonMod
     {
         // Back bar, north end: the cabinet run with its counter top.
         float backX = 2.95f;
-        float barZ = StarZ;
+        float barZ = 3.9f;
         float barLen = 4f;
         float cabX = backX - 0.25f;
         Block(r, "BackCabinet", new UnityEngine.Vector3(cabX, 0.47f, barZ),
@@ -112,7 +112,7 @@ public partial class Core : MelonLoader.MelonMod
             // The cabinet front is at cabX − 0.225. The 0.02 door sits flush on it, the panel
             // stands just proud of the door, and the knob stands proud of the panel.
             Decor(r, "CabinetDoor", new UnityEngine.Vector3(cabX - 0.235f, 0.47f, dz),
-                new UnityEngine.Vector3(0.02f, 0.75f, barLen / 4f - WallT), bWood!, R.Cube);
+                new UnityEngine.Vector3(0.02f, 0.75f, barLen / 4f - 0.08f), bWood!, R.Cube);
             Decor(r, "CabinetDoorPanel", new UnityEngine.Vector3(cabX - 0.247f, 0.47f, dz),
                 new UnityEngine.Vector3(0.008f, 0.55f, barLen / 4f - 0.26f), bDarkWood!, R.Cube);
             // The knob is barLen/8 − 0.12 = 0.38 from the door centre, near one edge.
@@ -120,7 +120,7 @@ public partial class Core : MelonLoader.MelonMod
                 UnityEngine.Vector3.one * 0.03f, bBrass!, R.Sphere);
         }
         // The fridge, glowing, with two shelves of beer.
-        var fridge = new UnityEngine.Vector3(cabX - 0.02f, 0f, SmokeX0);
+        var fridge = new UnityEngine.Vector3(cabX - 0.02f, 0f, 5.4f);
         Decor(r, "FridgeGlow", fridge + new UnityEngine.Vector3(-0.215f, 0.45f, 0f),
             new UnityEngine.Vector3(0.01f, 0.6f, 0.6f),
             Mat(Rgb(200, 230, 255), null, 1f, 1f, 0.8f, null, 0.15f)!, R.Cube);
@@ -148,13 +148,13 @@ public partial class Core : MelonLoader.MelonMod
         Decor(r, "Mirror", new UnityEngine.Vector3(mirrorX, 1.75f, barZ),
             new UnityEngine.Vector3(0.02f, 1.3f, barLen - 0.4f), bMirror!, R.Cube);
         Decor(r, "MirrorFrameTop", new UnityEngine.Vector3(backX - 0.04f, 2.43f, barZ),
-            new UnityEngine.Vector3(0.05f, WallT, barLen - 0.3f), bDarkWood!, R.Cube);
+            new UnityEngine.Vector3(0.05f, 0.08f, barLen - 0.3f), bDarkWood!, R.Cube);
         Decor(r, "MirrorFrameBottom", new UnityEngine.Vector3(backX - 0.04f, 1.07f, barZ),
-            new UnityEngine.Vector3(0.05f, WallT, barLen - 0.3f), bDarkWood!, R.Cube);
+            new UnityEngine.Vector3(0.05f, 0.08f, barLen - 0.3f), bDarkWood!, R.Cube);
         foreach (float side in new[] { -1f, 1f })
         {
             Decor(r, "MirrorFrameSide", new UnityEngine.Vector3(backX - 0.04f, 1.75f, barZ + side * (barLen / 2f - 0.17f)),
-                new UnityEngine.Vector3(0.05f, 1.44f, WallT), bDarkWood!, R.Cube);
+                new UnityEngine.Vector3(0.05f, 1.44f, 0.08f), bDarkWood!, R.Cube);
         }
 
         // Shelves: glass on brass brackets, game bottles and labelled bottles on both.
@@ -171,8 +171,8 @@ public partial class Core : MelonLoader.MelonMod
             {
                 // The brackets also start from a fixed z: 2.2 + i × 3.4 / 3 gives 2.2, 3.33, 4.47
                 // and 5.6.
-                Decor(r, "ShelfBracket", new UnityEngine.Vector3(backX - WallT, shelfY - 0.05f, 2.2f + i * (barLen - 0.6f) / 3f),
-                    new UnityEngine.Vector3(0.12f, WallT, 0.015f), bBrass!, R.Cube);
+                Decor(r, "ShelfBracket", new UnityEngine.Vector3(backX - 0.08f, shelfY - 0.05f, 2.2f + i * (barLen - 0.6f) / 3f),
+                    new UnityEngine.Vector3(0.12f, 0.08f, 0.015f), bBrass!, R.Cube);
             }
             // There are sixteen slots per shelf (z = 2.25, 2.46 … 5.40; the next, 5.61, fails the
             // test), so each shelf holds at most sixteen bottles.
@@ -188,7 +188,7 @@ public partial class Core : MelonLoader.MelonMod
                 if (built++ % 3 == 1)
                 {
                     // Every third bottle is one of the labelled ones.
-                    LabeledBottle(r, pos, labeled++ % 5, BudHomeYaw);
+                    LabeledBottle(r, pos, labeled++ % 5, -90f);
                 }
                 else
                 {
@@ -206,7 +206,7 @@ public partial class Core : MelonLoader.MelonMod
         for (int i = 0; i < 9; i++)
         {
             LabeledBottle(r, new UnityEngine.Vector3(cabX - 0.1f, 0.98f, 2.1f + i * 0.17f),
-                i % 5, BudHomeYaw);
+                i % 5, -90f);
         }
         // Six coloured glasses in a row.
         var shotCol = new[] { Rgb(255, 80, 80), Rgb(80, 200, 255), Rgb(120, 255, 120),
@@ -215,7 +215,7 @@ public partial class Core : MelonLoader.MelonMod
         {
             // The profile runs down to −0.105, so a glass centred at 1.085 has its base at 0.98 on
             // the cabinet top. The row covers z 4.15 to 4.80, clear of the shaker at 5.1.
-            var g = new UnityEngine.Vector3(cabX - WallT, 1.085f, 4.15f + i * 0.13f);
+            var g = new UnityEngine.Vector3(cabX - 0.08f, 1.085f, 4.15f + i * 0.13f);
             Lathe(r, "ColorGlass", g, new[] {
                 new UnityEngine.Vector2(0f, -0.105f),
                 new UnityEngine.Vector2(0.03f, -0.105f), new UnityEngine.Vector2(0.034f, 0f),
@@ -324,12 +324,12 @@ public partial class Core : MelonLoader.MelonMod
         {
             Decor(g, "OwnBottleLabel", new UnityEngine.Vector3(0f, paper / 2f + 0.015f, 0f),
                 new UnityEngine.Vector3(radius * 2f + 0.003f, paper / 2f, radius * 2f + 0.003f),
-                Mat(UnityEngine.Color.white, labels[kind], 3f, 1f, 0f, null, TechnoBeatBlend)!, R.Cylinder);
+                Mat(UnityEngine.Color.white, labels[kind], 3f, 1f, 0f, null, 0.2f)!, R.Cylinder);
         }
 
         // The cap is the neck diameter plus 0.006, sitting 0.008 above the neck top.
         Decor(g, "OwnBottleCap", new UnityEngine.Vector3(0f, neckTopY + 0.008f, 0f),
-            new UnityEngine.Vector3(B[B.Length - 2].x * 2f + 0.006f, RampLift, B[B.Length - 2].x * 2f + 0.006f),
+            new UnityEngine.Vector3(B[B.Length - 2].x * 2f + 0.006f, 0.012f, B[B.Length - 2].x * 2f + 0.006f),
             Mat(cap[kind], null, 1f, 1f, 0f, null, 0.6f)!, R.Cylinder);
         // A blade of grass inside the first bottle.
         if (kind == 0)
@@ -363,7 +363,7 @@ public partial class Core : MelonLoader.MelonMod
         // The 0.073 label is just wider than the 0.072 bottle. It spans y 0.02 to 0.16, below the
         // 0.17 shoulder.
         Decor(r, "BottleLabel", pos + new UnityEngine.Vector3(0f, 0.09f, 0f),
-            new UnityEngine.Vector3(0.073f, 0.07f, 0.073f), Mat(Rgb(235, 225, 190), null, 1f, 1f, 0f, null, TechnoBeatBlend)!, R.Cylinder);
+            new UnityEngine.Vector3(0.073f, 0.07f, 0.073f), Mat(Rgb(235, 225, 190), null, 1f, 1f, 0f, null, 0.2f)!, R.Cylinder);
     }
 
     // A five-pointed neon star: ten points alternating outer and inner radius,
@@ -402,7 +402,7 @@ public partial class Core : MelonLoader.MelonMod
         {
             Decor(r, "NeonScrew",
                 center + new UnityEngine.Vector3(0.018f,
-                    (c < 2 ? 1f : -1f) * radius * ToiletWallX, ((c % 2 == 0) ? 1f : -1f) * radius * ToiletWallX),
+                    (c < 2 ? 1f : -1f) * radius * 1.05f, ((c % 2 == 0) ? 1f : -1f) * radius * 1.05f),
                 UnityEngine.Vector3.one * 0.02f, bChrome!, R.Sphere);
         }
     }
@@ -421,21 +421,21 @@ public partial class Core : MelonLoader.MelonMod
                 new UnityEngine.Vector2(0f, 0f), new UnityEngine.Vector2(0.25f, 0f), new UnityEngine.Vector2(0.25f, 0.02f),
                 new UnityEngine.Vector2(0.06f, 0.06f), new UnityEngine.Vector2(0.04f, 0.1f),
                 new UnityEngine.Vector2(0.035f, 0.66f),
-                new UnityEngine.Vector2(CigPaperLen, 0.71f), new UnityEngine.Vector2(0f, 0.71f),
+                new UnityEngine.Vector2(0.07f, 0.71f), new UnityEngine.Vector2(0f, 0.71f),
             }, bBlack!, 1f, 20);
             Lathe(r, "CandleGlass", tabPos + new UnityEngine.Vector3(-0.1f, 0.77f, -0.05f), new[] {
                 new UnityEngine.Vector2(0f, 0f), new UnityEngine.Vector2(0.035f, 0f),
                 new UnityEngine.Vector2(0.04f, 0.08f), new UnityEngine.Vector2(0.036f, 0.08f),
                 new UnityEngine.Vector2(0f, 0.01f),
-            }, Glass(Rgb(220, 30, 30), 0.6f, 0.9f, ClubWalkSpeed), 1f, 20);
+            }, Glass(Rgb(220, 30, 30), 0.6f, 0.9f, 1.2f), 1f, 20);
             Decor(r, "Candle", tabPos + new UnityEngine.Vector3(-0.1f, 0.8f, -0.05f),
                 new UnityEngine.Vector3(0.05f, 0.02f, 0.05f),
                 Mat(Rgb(245, 235, 210), null, 1f, 1f, 0f, null, 0.15f)!, R.Cylinder);
             Decor(r, "CandleFlame", tabPos + new UnityEngine.Vector3(-0.1f, 0.833f, -0.05f),
-                new UnityEngine.Vector3(RampLift, CigFilterLen, RampLift), bNeonYellow!, R.Sphere);
+                new UnityEngine.Vector3(0.012f, 0.022f, 0.012f), bNeonYellow!, R.Sphere);
             // Chairs sit 0.62 either side of the post along z.
             Chair(r, tabPos + new UnityEngine.Vector3(0f, 0f, -0.62f), 0f);
-            Chair(r, tabPos + new UnityEngine.Vector3(0f, 0f, 0.62f), JukeboxYaw);
+            Chair(r, tabPos + new UnityEngine.Vector3(0f, 0f, 0.62f), 180f);
         }
 
         // Props on the first table top.
@@ -457,21 +457,21 @@ public partial class Core : MelonLoader.MelonMod
         var black = bBlack!;
 
         // The house rules.
-        Picture(r, "HouseRules", new UnityEngine.Vector3(wallX, 1.95f, ToiletWallX),
-            BudHomeYaw, PoolHalfZ, 0.58f, Mat(UnityEngine.Color.white, "budsbar_house_rules.jpg", 1f, 1f, 0f, null, 0.25f)!, wood, 0.03f);
+        Picture(r, "HouseRules", new UnityEngine.Vector3(wallX, 1.95f, 1.05f),
+            -90f, 0.46f, 0.58f, Mat(UnityEngine.Color.white, "budsbar_house_rules.jpg", 1f, 1f, 0f, null, 0.25f)!, wood, 0.03f);
 
         // Posters.
-        Picture(r, "PosterBeer", new UnityEngine.Vector3(wallX, 2.05f, 2.6f), BudHomeYaw, 0.5f, 0.7f,
+        Picture(r, "PosterBeer", new UnityEngine.Vector3(wallX, 2.05f, 2.6f), -90f, 0.5f, 0.7f,
             Mat(UnityEngine.Color.white, "budsbar_poster_beer.jpg", 1f, 1f, 0f, null, 0.1f)!, black, 0.025f);
-        Picture(r, "PosterPool", new UnityEngine.Vector3(wallX, 2.05f, 5f), BudHomeYaw, 0.5f, 0.7f,
+        Picture(r, "PosterPool", new UnityEngine.Vector3(wallX, 2.05f, 5f), -90f, 0.5f, 0.7f,
             Mat(UnityEngine.Color.white, "budsbar_poster_pool.jpg", 1f, 1f, 0f, null, 0.1f)!, black, 0.025f);
         Picture(r, "PosterDarts", new UnityEngine.Vector3(2.2f, 2.4f, 8.28f), 0f, 0.4f, 0.5f,
             Mat(UnityEngine.Color.white, "budsbar_poster_darts.jpg", 1f, 1f, 0f, null, 0.1f)!, wood, 0.025f);
 
         // Guest photo with its plaque.
-        photoGuest = Picture(r, "PhotoGuest", new UnityEngine.Vector3(wallX, 2.05f, 3.8f), BudHomeYaw, 0.36f, 0.26f,
+        photoGuest = Picture(r, "PhotoGuest", new UnityEngine.Vector3(wallX, 2.05f, 3.8f), -90f, 0.36f, 0.26f,
             Mat(Rgb(70, 95, 140), null, 1f, 1f, 0f, null, 0.3f)!, gold, 0.03f);
-        Picture(r, "PlaqueGuest", new UnityEngine.Vector3(wallX, 1.83f, 3.8f), BudHomeYaw, 0.32f, 0.08f,
+        Picture(r, "PlaqueGuest", new UnityEngine.Vector3(wallX, 1.83f, 3.8f), -90f, 0.32f, 0.08f,
             Mat(UnityEngine.Color.white, "budsbar_plaque_guest.png", 1f, 1f, 0f, null, 0.6f)!, wood, 0.006f);
 
         // Employee photo with its plaque on the opposite wall.
