@@ -316,7 +316,7 @@ namespace SyroNor
                 if (GUI.Button(sw, GUIContent.none, GUIStyle.none)) sprayColor = i;
                 x += sz + 8f;
             }
-            x += SmokeZ0;
+            x += 14f;
             GUIStyle tog = new GUIStyle(uiRow) { alignment = TextAnchor.MiddleCenter, padding = new RectOffset(2, 2, 2, 2), fontSize = 18 };
             // Only three names exist, so SprayBrushes must not hold more than three sizes.
             string[] names = { "Thin", "Medium", "Fat" };
@@ -398,7 +398,7 @@ namespace SyroNor
                 b.L(0.45f, 0.65f),
                 b.L(1f, 0.65f),
                 b.L(2f, 0.62f),
-                b.L(2f, ClubWalkSpeed)   // toilet stall
+                b.L(2f, 1.2f)   // toilet stall
             };
             w.kneelSpot = "toilet";
             // Claiming the spot blocks further visitors and the player, who check takenKneelSpots
@@ -539,7 +539,7 @@ namespace SyroNor
         {
             if (current == null) return;
             // Bud comments only if the kneel started, and then 70% of the time.
-            if (PlayerThrowUpAt(current.L(2f, ClubWalkSpeed), 90f, "toilet", PlayerVomitTexts)
+            if (PlayerThrowUpAt(current.L(2f, 1.2f), 90f, "toilet", PlayerVomitTexts)
                 && bartenderSpeech != null && UnityEngine.Random.value < 0.7f)
                 BudSays("I heard that! Don't miss the bowl!", 5f);
         }
@@ -593,7 +593,7 @@ namespace SyroNor
                 InsideDoor = new Vector3(0f, 0.0f, 0.3f),
                 SeatHipHeight = 0.58f,
                 EnclosureCenter = new Vector3(-1.5f, 3f, 8f),
-                EnclosureSize = new Vector3(CW, 6.5f, CD - 3f),
+                EnclosureSize = new Vector3(13f, 6.5f, 20f - 3f),
                 IsChurch = true,
                 Build = BuildChurch,
                 Route = (b, m) =>

@@ -23,9 +23,9 @@ namespace SyroNor {
             mRed = Mat(Rgb(150, 20, 28), null, 1f, 1f, 0f, null, 0.1f); mVelvet = Mat(Rgb(120, 16, 30), null, 1f, 1f, 0f, null, 0.05f);
             mWhite = Mat(Rgb(245, 242, 232), null, 1f, 1f, 0f, null, 0.1f);
             mMarble = Mat(Rgb(232, 228, 218), null, 1f, 1f, 0f, null, 0.6f);
-            mStone = Mat(Rgb(170, 162, 150), null, 1f, 1f, 0f, null, TechnoBeatBlend);
+            mStone = Mat(Rgb(170, 162, 150), null, 1f, 1f, 0f, null, 0.2f);
             mWater = Mat(Rgb(90, 140, 190), null, 1f, 1f, 0f, null, 0.95f);
-            mWax = Mat(Rgb(245, 238, 215), null, 1f, 1f, 0f, null, TechnoBeatBlend);
+            mWax = Mat(Rgb(245, 238, 215), null, 1f, 1f, 0f, null, 0.2f);
             mFlame = Mat(Rgb(255, 175, 60), null, 1f, 1f, 4f, null, 0.15f);
             mBrass = Mat(Rgb(200, 160, 70), null, 1f, 1f, 0f, null, 0.85f);
             mIron = Mat(Rgb(40, 38, 36), null, 1f, 1f, 0f, null, 0.4f);
@@ -45,15 +45,15 @@ namespace SyroNor {
         {
             // One slab per shell face at face center, with a gap in the left
             // wall below the section over the chapel.
-            Block(r, "Floor", new Vector3(0f, -0.1f, 8f), new Vector3(9f, TechnoBeatBlend, 16f), mFloor);
-            Block(r, "WallRight", new Vector3(4.6f, 3f, 8f), new Vector3(TechnoBeatBlend, 6f, 16.4f), mWall);
-            Block(r, "WallAltar", new Vector3(0f, 3f, 16.1f), new Vector3(9.4f, 6f, TechnoBeatBlend), mWall);
-            Block(r, "WallEntrance", new Vector3(0f, 3f, -0.1f), new Vector3(9.4f, 6f, TechnoBeatBlend), mWall);
+            Block(r, "Floor", new Vector3(0f, -0.1f, 8f), new Vector3(9f, 0.2f, 16f), mFloor);
+            Block(r, "WallRight", new Vector3(4.6f, 3f, 8f), new Vector3(0.2f, 6f, 16.4f), mWall);
+            Block(r, "WallAltar", new Vector3(0f, 3f, 16.1f), new Vector3(9.4f, 6f, 0.2f), mWall);
+            Block(r, "WallEntrance", new Vector3(0f, 3f, -0.1f), new Vector3(9.4f, 6f, 0.2f), mWall);
             // WallLeftA spans z -0.2 to 8.4, and the piece over the chapel covers 8.4 to 12.8 only
             // above y 3.7, which leaves an opening below it.
-            Block(r, "WallLeftA", new Vector3(-4.6f, 3f, 4.1f), new Vector3(TechnoBeatBlend, 6f, 8.6f), mWall);
-            Block(r, "WallLeftB", new Vector3(-4.6f, 3f, 14.5f), new Vector3(TechnoBeatBlend, 6f, RampDepth), mWall);
-            Block(r, "WallLeftOverChapel", new Vector3(-4.6f, 4.85f, 10.6f), new Vector3(TechnoBeatBlend, 2.3f, 4.4f), mWall);
+            Block(r, "WallLeftA", new Vector3(-4.6f, 3f, 4.1f), new Vector3(0.2f, 6f, 8.6f), mWall);
+            Block(r, "WallLeftB", new Vector3(-4.6f, 3f, 14.5f), new Vector3(0.2f, 6f, 3.4f), mWall);
+            Block(r, "WallLeftOverChapel", new Vector3(-4.6f, 4.85f, 10.6f), new Vector3(0.2f, 2.3f, 4.4f), mWall);
 
             // Pilasters between the wall bays.
             foreach (var c in new[] { 1.3f, 4.75f, 8.25f, 11.75f, 15.3f })
@@ -68,8 +68,8 @@ namespace SyroNor {
             // chapel opening.
             Wainscot(r, new Vector3(-4.48f, 0f, 4.1f), 8.2f, true, 1);
             Wainscot(r, new Vector3(-4.48f, 0f, 14.5f), 3f, true, 1);
-            Wainscot(r, new Vector3(-2.85f, 0f, 0.02f), SkatePeriod, false, 1);
-            Wainscot(r, new Vector3(2.85f, 0f, 0.02f), SkatePeriod, false, 1);
+            Wainscot(r, new Vector3(-2.85f, 0f, 0.02f), 3.3f, false, 1);
+            Wainscot(r, new Vector3(2.85f, 0f, 0.02f), 3.3f, false, 1);
         }
         // Wainscot boards + cap and baseboard along a wall face, stiles every meter.
         void Wainscot(Transform r, Vector3 center, float length, bool alongZ, int side)
@@ -80,7 +80,7 @@ namespace SyroNor {
             // boards. Use -1 on the right wall and 1 on the left and entrance walls, which pushes
             // them toward the room.
             Vector3 off = (alongZ ? Vector3.right : Vector3.forward) * (0.03f * side);
-            Vector3 cap = alongZ ? new Vector3(WallT, 0.06f, length) : new Vector3(length, 0.06f, WallT);
+            Vector3 cap = alongZ ? new Vector3(0.08f, 0.06f, length) : new Vector3(length, 0.06f, 0.08f);
             Decor(r, "WainscotCap", center + new Vector3(0, 1.12f, 0) + off, cap, mWood);
             Decor(r, "WainscotBase", center + new Vector3(0, 0.06f, 0) + off, cap, mWood);
             // This gives seg + 1 stiles with one at each end. Length 16 gives 17 stiles 1 m apart,
@@ -108,7 +108,7 @@ namespace SyroNor {
             float[] lw = { 3f, 6.5f, 14.3f };
             string[] lt = { "window_purple", "window_green", "window_blue" };
             int li;
-            for (li = 0; li < lt.Length; li++) StainedGlass(r, new Vector3(-4.47f, 3.5f, lw[li]), BudHomeYaw, lt[li]);
+            for (li = 0; li < lt.Length; li++) StainedGlass(r, new Vector3(-4.47f, 3.5f, lw[li]), -90f, lt[li]);
         }
         void StainedGlass(Transform r, Vector3 pos, float rotY, string texture)
         {
@@ -118,20 +118,20 @@ namespace SyroNor {
             // Sign makes the sill step 0.06 toward the room on either wall. The y offset of -1.33
             // puts it just under the pane's bottom edge, which is 1.3 below centre.
             var sill = pos.x - Mathf.Sign(pos.x) * 0.06f;
-            Decor(r, "WindowSill", new Vector3(sill, pos.y - 1.33f, pos.z), new Vector3(0.14f, WallT, 1.5f), mStone);
+            Decor(r, "WindowSill", new Vector3(sill, pos.y - 1.33f, pos.z), new Vector3(0.14f, 0.08f, 1.5f), mStone);
         }
 
         // Ceiling slab, dark wood beams every bay, cornices along both side
         // walls, and two gold candle chandeliers, each with a warm point light.
         void BuildCeiling(Transform r)
         {
-            Block(r, "Ceiling", new Vector3(0f, 6.1f, 8f), new Vector3(9.4f, TechnoBeatBlend, 16.4f), mCeiling);
+            Block(r, "Ceiling", new Vector3(0f, 6.1f, 8f), new Vector3(9.4f, 0.2f, 16.4f), mCeiling);
             // The beams use the same z values as the pilasters, so they line up bay for bay.
             foreach (var c in new[] { 1.3f, 4.75f, 8.25f, 11.75f, 15.3f })
                 Decor(r, "Beam", new Vector3(0f, 5.85f, c), new Vector3(9f, 0.3f, 0.3f), mDarkWood);
 
-            Decor(r, "CorniceR", new Vector3(4.4f, BarWidth, 8f), new Vector3(0.25f, TechnoBeatBlend, 16f), mDarkWood);
-            Decor(r, "CorniceL", new Vector3(-4.4f, BarWidth, 8f), new Vector3(0.25f, TechnoBeatBlend, 16f), mDarkWood);
+            Decor(r, "CorniceR", new Vector3(4.4f, 5.9f, 8f), new Vector3(0.25f, 0.2f, 16f), mDarkWood);
+            Decor(r, "CorniceL", new Vector3(-4.4f, 5.9f, 8f), new Vector3(0.25f, 0.2f, 16f), mDarkWood);
             // Both chandeliers hang at beam positions 4.75 and 11.75.
             foreach (var g in new[] { 4.75f, 11.75f })
             {
@@ -160,9 +160,9 @@ namespace SyroNor {
         // pews, and NPC seats on every pew.
         void BuildPews(Transform r)
         {
-            Decor(r, "Carpet", new Vector3(0f, 0.01f, 6.45f), new Vector3(RampFlat, 0.02f, 11.7f), mRed);
-            Decor(r, "CarpetEdgeL", new Vector3(-0.68f, RampLift, 6.45f), new Vector3(0.06f, CigFilterLen, 11.7f), mGold);
-            Decor(r, "CarpetEdgeR", new Vector3(0.68f, RampLift, 6.45f), new Vector3(0.06f, CigFilterLen, 11.7f), mGold);
+            Decor(r, "Carpet", new Vector3(0f, 0.01f, 6.45f), new Vector3(1.4f, 0.02f, 11.7f), mRed);
+            Decor(r, "CarpetEdgeL", new Vector3(-0.68f, 0.012f, 6.45f), new Vector3(0.06f, 0.022f, 11.7f), mGold);
+            Decor(r, "CarpetEdgeR", new Vector3(0.68f, 0.012f, 6.45f), new Vector3(0.06f, 0.022f, 11.7f), mGold);
 
             foreach (var m in new[] { 3f, 4.5f, 6f, 7.5f, 9f, 10.5f })
             {
@@ -217,18 +217,18 @@ namespace SyroNor {
         void Pew(Transform r, Vector3 pos, bool isBackRow)
         {
             var g = Group(r, "Pew", pos);
-            Block(g, "Seat", new Vector3(0f, 0.45f, 0f), new Vector3(2.7f, CigPaperLen, 0.45f), mWood);
+            Block(g, "Seat", new Vector3(0f, 0.45f, 0f), new Vector3(2.7f, 0.07f, 0.45f), mWood);
             Block(g, "Back", new Vector3(0f, 0.8f, -0.24f), new Vector3(2.7f, 0.6f, 0.05f), mWood, PrimitiveType.Cube, 0f, -8f, 0f);
             Decor(g, "BackRail", new Vector3(0f, 1.11f, -0.28f), new Vector3(2.76f, 0.06f, 0.1f), mDarkWood);   // rail cap
-            Decor(g, "SeatSkirt", new Vector3(0f, 0.36f, TechnoBeatBlend), new Vector3(2.7f, 0.12f, 0.03f), mDarkWood);
+            Decor(g, "SeatSkirt", new Vector3(0f, 0.36f, 0.2f), new Vector3(2.7f, 0.12f, 0.03f), mDarkWood);
             foreach (var s in new[] { -1f, 1f })
             {
                 // The ends sit at ±1.39, just past the seat's 1.35 half-length. The panel and
                 // cross stand farther out at 1.43 and 1.44.
-                Block(g, "End", new Vector3(s * 1.39f, 0.52f, -0.04f), new Vector3(CigPaperLen, 1.04f, 0.62f), mDarkWood);
+                Block(g, "End", new Vector3(s * 1.39f, 0.52f, -0.04f), new Vector3(0.07f, 1.04f, 0.62f), mDarkWood);
                 Decor(g, "EndCap", new Vector3(s * 1.39f, 1.06f, -0.04f), new Vector3(0.11f, 0.05f, 0.68f), mDarkWood);
                 Decor(g, "EndScroll", new Vector3(s * 1.39f, 1.07f, 0.27f), new Vector3(0.11f, 0.11f, 0.11f), mDarkWood, PrimitiveType.Sphere);
-                Decor(g, "EndPanel", new Vector3(s * 1.43f, 0.55f, -0.04f), new Vector3(RampLift, 0.62f, 0.4f), mWood);
+                Decor(g, "EndPanel", new Vector3(s * 1.43f, 0.55f, -0.04f), new Vector3(0.012f, 0.62f, 0.4f), mWood);
                 Decor(g, "EndCross", new Vector3(s * 1.44f, 0.62f, -0.04f), new Vector3(0.01f, 0.26f, 0.05f), mGold);
                 Decor(g, "EndCross2", new Vector3(s * 1.44f, 0.67f, -0.04f), new Vector3(0.01f, 0.05f, 0.16f), mGold);
             }
@@ -251,8 +251,8 @@ namespace SyroNor {
                 // steps.
                 for (si = 0; si < studs.Length; si++)
                     Hymnal(g, new Vector3(studs[si], 0.61f, -0.34f), si % 3 == 1 ? Mat(Rgb(30, 50, 110), null, 1f, 1f, 0f, null, 0.3f) : mVelvet, (si * 37 % 9 - 4) * 1.5f);
-                Decor(g, "Kneeler", new Vector3(0f, 0.13f, -0.62f), new Vector3(2.6f, CigPaperLen, 0.17f), mVelvet);
-                Decor(g, "KneelerSupport", new Vector3(0f, CigPaperLen, -0.5f), new Vector3(2.6f, 0.04f, 0.04f), mDarkWood);
+                Decor(g, "Kneeler", new Vector3(0f, 0.13f, -0.62f), new Vector3(2.6f, 0.07f, 0.17f), mVelvet);
+                Decor(g, "KneelerSupport", new Vector3(0f, 0.07f, -0.5f), new Vector3(2.6f, 0.04f, 0.04f), mDarkWood);
             }
         }
     }

@@ -76,10 +76,10 @@ namespace SyroNor
 
             Material backWood = Mat(Rgb(75, 45, 32), "wood.png", 2f, 2f, 0f, null, 0.35f);
             Decor(r, "Reredos", new Vector3(0f, 3.3f, 15.93f), new Vector3(4.2f, 4.2f, 0.12f), backWood);
-            Decor(r, "ReredosTop", new Vector3(0f, 5.43f, 15.86f), new Vector3(4.45f, 0.14f, WallT), mGold);
-            Decor(r, "ReredosBottom", new Vector3(0f, 1.18f, 15.86f), new Vector3(4.45f, 0.14f, WallT), mGold);
-            Decor(r, "ReredosSideL", new Vector3(-2.15f, 3.3f, 15.86f), new Vector3(0.14f, 4.3f, WallT), mGold);
-            Decor(r, "ReredosSideR", new Vector3(2.15f, 3.3f, 15.86f), new Vector3(0.14f, 4.3f, WallT), mGold);
+            Decor(r, "ReredosTop", new Vector3(0f, 5.43f, 15.86f), new Vector3(4.45f, 0.14f, 0.08f), mGold);
+            Decor(r, "ReredosBottom", new Vector3(0f, 1.18f, 15.86f), new Vector3(4.45f, 0.14f, 0.08f), mGold);
+            Decor(r, "ReredosSideL", new Vector3(-2.15f, 3.3f, 15.86f), new Vector3(0.14f, 4.3f, 0.08f), mGold);
+            Decor(r, "ReredosSideR", new Vector3(2.15f, 3.3f, 15.86f), new Vector3(0.14f, 4.3f, 0.08f), mGold);
             Decor(r, "ReredosInner", new Vector3(0f, 3.3f, 15.865f), new Vector3(3.7f, 3.7f, 0.01f), Mat(Rgb(55, 30, 22), null, 1f, 1f, 0f, null, 0.3f));
             foreach (float x in new float[] { -1f, 1f })
             {
@@ -125,7 +125,7 @@ namespace SyroNor
             AddSeat(chair, new Vector3(0f, 0f, 0.02f), 0f, new Vector3(0.6f, 0.3f, 0.5f),
                 new Vector3[] { new Vector3(0f, 0f, 0.9f) });
 
-            foreach (float x in new float[] { -1f * StarZ, 1f * StarZ })
+            foreach (float x in new float[] { -1f * 3.9f, 1f * 3.9f })
                 Flowers(r, new Vector3(x, 0.3f, 13.5f), 1f);
         }
 
@@ -259,7 +259,7 @@ namespace SyroNor
                 Mat(Rgb(30, 25, 20), null, 1f, 1f, 0f, null, 0.15f));
             // A quad is 1 × 1, so w and h are the picture size in metres.
             chapelPicture = Decor(r, "Painting", pos + new Vector3(0.025f, 0f, 0f), new Vector3(w, h, 1f),
-                Mat(Color.white, file, 1f, 1f, 0f, null, 0.25f), PrimitiveType.Quad, BudHomeYaw);
+                Mat(Color.white, file, 1f, 1f, 0f, null, 0.25f), PrimitiveType.Quad, -90f);
             // The picture is kept in chapelPicture and added to building.DontMerge.
             building.DontMerge.Add(chapelPicture.transform);
             float a = 0.09f;

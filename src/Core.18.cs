@@ -91,7 +91,7 @@ namespace SyroNor
                 Vector3 p = new(Mathf.Cos(a) * 1.14f, 2.6f + Mathf.Sin(a) * 1.14f, 0.06f);
                 Decor(r, "DoorArchStone", p, new(0.28f, 0.37f, 0.12f), i % 2 == 0 ? mStone : mMarble, PrimitiveType.Cube, 0f, 0f, angle);
             }
-            Decor(r, "DoorKeystone", new(0f, 3.76f, WallT), new(0.3f, 0.42f, 0.15f), mMarble, PrimitiveType.Cube, 0f, 0f, 0f);
+            Decor(r, "DoorKeystone", new(0f, 3.76f, 0.08f), new(0.3f, 0.42f, 0.15f), mMarble, PrimitiveType.Cube, 0f, 0f, 0f);
 
             // A dark wooden tympanum inside the arch, with gold rays fanning out over it.
             Decor(r, "DoorTympanum", new(0f, 2.6f, 0.02f), new(2f, 0.02f, 2f), mDarkWood, PrimitiveType.Cylinder, 0f, 90f, 0f);
@@ -107,7 +107,7 @@ namespace SyroNor
             // A gold cross above the door.
             Decor(r, "DoorCrossV", new(0f, 2.9f, 0.045f), new(0.07f, 0.4f, 0.015f), mGold, PrimitiveType.Cube, 0f, 0f, 0f);
             Decor(r, "DoorCrossH", new(0f, 2.98f, 0.045f), new(0.26f, 0.07f, 0.015f), mGold, PrimitiveType.Cube, 0f, 0f, 0f);
-            Decor(r, "DoorHeader", new(0f, 2.62f, WallT), new(2f, 0.1f, 0.1f), mDarkWood, PrimitiveType.Cube, 0f, 0f, 0f);
+            Decor(r, "DoorHeader", new(0f, 2.62f, 0.08f), new(2f, 0.1f, 0.1f), mDarkWood, PrimitiveType.Cube, 0f, 0f, 0f);
 
             // A dark backing fills the doorway behind the leaves.
             Decor(r, "DoorOpening", new(0f, 1.3f, 0.012f), new(2f, 2.6f, 0.01f),
@@ -331,7 +331,7 @@ namespace SyroNor
         {
             GameObject picture = chapelPicture;
             GameObject white = Decor(r, "ChapelCanvasWhite", pos + new Vector3(0.027f, 0f, 0f), new(w, h, 1f),
-                Mat(Rgb(246, 244, 238), null, 1f, 1f, 0f, null, 0.1f), PrimitiveType.Quad, BudHomeYaw, 0f, 0f);
+                Mat(Rgb(246, 244, 238), null, 1f, 1f, 0f, null, 0.1f), PrimitiveType.Quad, -90f, 0f, 0f);
             // Kept out of merging, like the door leaves, because refresh switches it on and off.
             building.DontMerge.Add(white.transform);
             SprayCanvas canvas = null;
@@ -348,7 +348,7 @@ namespace SyroNor
                 {
                     if (picture != null) picture.SetActive(false);
                     if (white != null) white.SetActive(true);
-                }, refresh, true, BudHomeYaw);
+                }, refresh, true, -90f);
             // This runs once the canvas is assigned, so the picture and white layers start out
             // matching whatever the canvas already holds.
             refresh();
