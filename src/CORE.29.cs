@@ -294,11 +294,11 @@ namespace SyroNor
             float gR = Ground(new Vector3(-62.5f, 0f, 157.4f));
             // A wall hit is accepted only within 1.2 m of the fallback x. Otherwise the fallback
             // is used.
-            float xL = WallSurface(new Vector3(-36f, gL + StarZ, 157f), Vector3.left, -43.55f);
-            float xR = WallSurface(new Vector3(-68f, gR + StarZ, 157.3f), Vector3.right, -60.45f);
+            float xL = WallSurface(new Vector3(-36f, gL + 3.9f, 157f), Vector3.left, -43.55f);
+            float xR = WallSurface(new Vector3(-68f, gR + 3.9f, 157.3f), Vector3.right, -60.45f);
 
-            ClubSign(root, new Vector3(xL + 0.3f, gL + StarZ, 157f), BudHomeYaw);
-            ClubSign(root, new Vector3(xR - 0.3f, gR + StarZ, 157.3f), 90f);
+            ClubSign(root, new Vector3(xL + 0.3f, gL + 3.9f, 157f), -90f);
+            ClubSign(root, new Vector3(xR - 0.3f, gR + 3.9f, 157.3f), 90f);
             var bassGo = new GameObject("ClubBass");
             bassGo.transform.SetParent(root, false);
             bassGo.transform.position = new Vector3(ClubWorldCenter.x, gL + 2f, ClubWorldCenter.z);
@@ -338,7 +338,7 @@ namespace SyroNor
 
             // The queue: slots from the door along the wall, alternating slightly.
             queueSlots.Clear(); shadesQueue = 0;
-            queueDoorPoint = new Vector3(xL + TourFrameGap, gL, 157f);
+            queueDoorPoint = new Vector3(xL + 0.35f, gL, 157f);
             queueOutsideBuilding = b;
             ClubRopes(root, xL, gL);
             if (clubLookSources.Count == 0) PrepareClubLooks();
@@ -360,7 +360,7 @@ namespace SyroNor
                     // The priest look is used only in slot 2, and only while Walter is not inside.
                     // Every other slot gets its outfit.
                     var look = !(i == priestAt && !priestInside && !clubEntered.Contains("Walter")) ? null : PriestLook();
-                    var p = AddClubPerson(clubQueueRoot, "queue", pos, JukeboxYaw + Random.Range(-25f, 25f), 0f,
+                    var p = AddClubPerson(clubQueueRoot, "queue", pos, 180f + Random.Range(-25f, 25f), 0f,
                                           look != null ? "priest" : outfits[i], look != null ? 0.300f: Random.value * 0.6f, 1f, look);
                     if (p == null) continue;
                     // Queue people are kept only in clubQueue.
@@ -376,9 +376,9 @@ namespace SyroNor
 
         private static float Ground(Vector3 p)
         {
-            // The ray is cast from height CD downward for 40 m and ignores triggers. A miss yields
+            // The ray is cast from height 20 downward for 40 m and ignores triggers. A miss yields
             // -4.
-            if (Physics.Raycast(new Vector3(p.x, CD, p.z), Vector3.down, out RaycastHit hit, 40f, ~0,
+            if (Physics.Raycast(new Vector3(p.x, 20f, p.z), Vector3.down, out RaycastHit hit, 40f, ~0,
                                 QueryTriggerInteraction.Ignore)) return hit.point.y;
             return -4f;
         }
@@ -438,10 +438,10 @@ namespace SyroNor
                 p.glanceUntil = Time.time + Random.Range(2.5f, 6f);
                 float r = Random.value;
                 bool playerNear = (cam - p.head.position).sqrMagnitude < 36f;
-                // A player within 6 m (36 is 6 squared) is looked at when r < TourFrameGap.
+                // A player within 6 m (36 is 6 squared) is looked at when r < 0.35.
                 // Otherwise r gives door 55 %, person in front 20 %, side 13 % and straight ahead
                 // 12 %.
-                p.glance = !playerNear || r >= TourFrameGap ? r < 0.55f ? 2 : r < 0.75f ? 3 : r < 0.88f ? 4 : 0 : 1;
+                p.glance = !playerNear || r >= 0.35f ? r < 0.55f ? 2 : r < 0.75f ? 3 : r < 0.88f ? 4 : 0 : 1;
             }
             int i = clubQueue.IndexOf(p);
             Vector3 target;
@@ -479,7 +479,7 @@ namespace SyroNor
                     Turn(p.head, p.holder.up, 35f * Mathf.Sin(t * 0.35f + p.phase));   // idly looking around
                     Turn(p.hips, p.holder.forward, 3f * Mathf.Sin(t * 0.8f + p.phase));   // and leaning a little to the side
                     // Every 14 s both hands come up in front of the chest for 5 s.
-                    if (Mathf.Repeat(t + p.phase, SmokeZ0) < 5f)
+                    if (Mathf.Repeat(t + p.phase, 14f) < 5f)
                     {
                         var up = p.holder.up; var fwd = p.holder.forward; var rt = p.holder.right;
                         var c = p.chest.position;

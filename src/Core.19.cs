@@ -132,7 +132,7 @@ namespace SyroNor
             float[] xs = { -6f, 2f };
             for (int i = 0; i < 2; i++)
             {
-                var fm = Group(root, "FogMachine", new Vector3(xs[i], 0f, 15.45f), JukeboxYaw + (i == 0 ? -12f : 12f));
+                var fm = Group(root, "FogMachine", new Vector3(xs[i], 0f, 15.45f), 180f + (i == 0 ? -12f : 12f));
                 Soft(fm, "FogHousing", new Vector3(0f, 0.135f, 0f), new Vector3(0.25f, 0.22f, 0.45f), 0.02f, housing, 0f, 0f, 0f, 0f, 0);
                 Decor(fm, "FogFront", new Vector3(0f, 0.135f, 0.226f), new Vector3(0.21f, 0.18f, 0.004f), panel, PrimitiveType.Cube, 0f, 0f, 0f);
                 // The lathe is built along local Y, and 90 degrees about X points it out through

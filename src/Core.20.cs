@@ -505,13 +505,13 @@ namespace SyroNor
             Decor(r, "DoorPushBar", new Vector3(0f, 1.05f, 0.06f), new Vector3(0.9f, 0.05f, 0.05f),
                 cChrome, PrimitiveType.Cube, 0f, 0f, 0f);
             foreach (float s in new[] { -1f, 1f })
-                Decor(r, "DoorFrame", new Vector3(s * 0.62f, 1.15f, 0.02f), new Vector3(0.06f, 2.32f, WallT),
+                Decor(r, "DoorFrame", new Vector3(s * 0.62f, 1.15f, 0.02f), new Vector3(0.06f, 2.32f, 0.08f),
                     cSteel, PrimitiveType.Cube, 0f, 0f, 0f);
-            Decor(r, "DoorFrameTop", new Vector3(0f, 2.33f, 0.02f), new Vector3(1.3f, 0.06f, WallT),
+            Decor(r, "DoorFrameTop", new Vector3(0f, 2.33f, 0.02f), new Vector3(1.3f, 0.06f, 0.08f),
                 cSteel, PrimitiveType.Cube, 0f, 0f, 0f);
             // --- exit sign above the door, with a zone to leave the club ---
             Decor(r, "ExitSign", new Vector3(0f, 2.62f, 0.03f), new Vector3(0.48f, 0.18f, 1f),
-                Mat(Color.white, "club_exit.png", 1f, 1f, 1.2f, "club_exit.png", 0.15f), PrimitiveType.Quad, JukeboxYaw, 0f, 0f);
+                Mat(Color.white, "club_exit.png", 1f, 1f, 1.2f, "club_exit.png", 0.15f), PrimitiveType.Quad, 180f, 0f, 0f);
             Zone(r, "ExitZone", new Vector3(0f, 1.2f, 0.25f), new Vector3(1.4f, 2.3f, 0.35f),
                 building.ExitText, () => Exit(), 3f);
             // --- neon strokes along the side walls ---
@@ -530,11 +530,11 @@ namespace SyroNor
             }
             // --- framed posters on the inner wall ---
             Material ph = cBlack;
-            Picture(r, "PosterA", new Vector3(-6f, 1.7f, 5.08f), JukeboxYaw, 0.6f, 0.85f,
+            Picture(r, "PosterA", new Vector3(-6f, 1.7f, 5.08f), 180f, 0.6f, 0.85f,
                 Mat(Color.white, "club_poster_a.jpg", 1f, 1f, 0f, null, 0.2f), ph, 0.015f);
-            Picture(r, "PosterB", new Vector3(-7f, 1.7f, 5.08f), JukeboxYaw, 0.6f, 0.85f,
+            Picture(r, "PosterB", new Vector3(-7f, 1.7f, 5.08f), 180f, 0.6f, 0.85f,
                 Mat(Color.white, "club_poster_b.jpg", 1f, 1f, 0f, null, 0.2f), ph, 0.015f);
-            Picture(r, "PosterC", new Vector3(-8f, 1.7f, 5.08f), JukeboxYaw, 0.6f, 0.85f,
+            Picture(r, "PosterC", new Vector3(-8f, 1.7f, 5.08f), 180f, 0.6f, 0.85f,
                 Mat(Color.white, "club_poster_c.jpg", 1f, 1f, 0f, null, 0.2f), ph, 0.015f);
             // "No photos" signs
             var noPhoto = CutoutMat("club_nophotos.png", 0.3f);

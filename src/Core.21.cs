@@ -11,7 +11,7 @@ namespace SyroNor
             Box(r, "FoyerWallRight", new Vector3(2.925f, 0f, 0f), new Vector3(WcWomenX0, LowCeil, 5f), cWall);
 
             // Burgundy carpet runner
-            Decor(r, "Carpet", new Vector3(0f, 0.006f, 2.6f), new Vector3(RampFlat, RampLift, 4.6f), Mat(Rgb(110, 14, 30), null, 1f, 1f, 0f, null, 0.05f));
+            Decor(r, "Carpet", new Vector3(0f, 0.006f, 2.6f), new Vector3(1.4f, 0.012f, 4.6f), Mat(Rgb(110, 14, 30), null, 1f, 1f, 0f, null, 0.05f));
 
             for (int i = 0; i < 3; i++)
             {
@@ -48,14 +48,14 @@ namespace SyroNor
             }
 
             // House rules picture on the right wall, in a black frame
-            Picture(r, "HouseRules", new Vector3(2.85f, 1.6f, 3.6f), 90f, 0.5f, 0.71f, Mat(Color.white, "club_rules.png", 1f, 1f, 0f, null, TechnoBeatBlend), cBlack, 0.015f);
+            Picture(r, "HouseRules", new Vector3(2.85f, 1.6f, 3.6f), 90f, 0.5f, 0.71f, Mat(Color.white, "club_rules.png", 1f, 1f, 0f, null, 0.2f), cBlack, 0.015f);
             // glowing club logo over the far opening
             Decor(r, "FoyerLogo", new Vector3(0f, 2.95f, 4.91f), new Vector3(1.8f, 0.45f, 1f), NeonMat("club_logo.png", 2.2f), PrimitiveType.Quad);
-            PointLight(r, new Vector3(0f, 2.7f, 2.4f), new Color(1f, TourFrameGap, 0.65f), 5f, 0.9f);
+            PointLight(r, new Vector3(0f, 2.7f, 2.4f), new Color(1f, 0.35f, 0.65f), 5f, 0.9f);
 
             // Bouncer's podium by the right wall
-            Transform pod = Group(r, "BouncerPodium", new Vector3(2.45f, 0f, 1.6f), BudHomeYaw);
-            Block(pod, "PodiumBody", new Vector3(0f, 0.5f, 0f), new Vector3(0.5f, 1f, TourFrameGap), cBlack, PrimitiveType.Cube);
+            Transform pod = Group(r, "BouncerPodium", new Vector3(2.45f, 0f, 1.6f), -90f);
+            Block(pod, "PodiumBody", new Vector3(0f, 0.5f, 0f), new Vector3(0.5f, 1f, 0.35f), cBlack, PrimitiveType.Cube);
             // Dark glossy top with a chrome front edge
             Decor(pod, "PodiumTop", new Vector3(0f, 1.03f, 0.02f), new Vector3(0.56f, 0.04f, 0.42f), Mat(Rgb(30, 30, 34), null, 1f, 1f, 0f, null, 0.8f));
             // The top is centred at z 0.02 and 0.42 deep, so its front face is at 0.23. This 6 mm
@@ -63,8 +63,8 @@ namespace SyroNor
             Decor(pod, "PodiumTopEdge", new Vector3(0f, 1.03f, 0.232f), new Vector3(0.56f, 0.04f, 0.006f), cChrome);
             Decor(pod, "PodiumLed", new Vector3(0f, 0.05f, 0.176f), new Vector3(0.48f, 0.015f, 0.01f), cNeonPink); // neon LED strip on the front panel
             // glowing club logo on the front panel
-            Decor(pod, "PodiumLogo", new Vector3(0f, 0.6f, 0.177f), new Vector3(0.44f, 0.22f, 1f), NeonMat("club_logo.png", 1.4f), PrimitiveType.Quad, JukeboxYaw);
-            Decor(pod, "PodiumShelf", new Vector3(0f, 0.75f, -0.18f), new Vector3(PoolHalfZ, 0.02f, 0.06f), Mat(Rgb(30, 30, 34), null, 1f, 1f, 0f, null, 0.6f));
+            Decor(pod, "PodiumLogo", new Vector3(0f, 0.6f, 0.177f), new Vector3(0.44f, 0.22f, 1f), NeonMat("club_logo.png", 1.4f), PrimitiveType.Quad, 180f);
+            Decor(pod, "PodiumShelf", new Vector3(0f, 0.75f, -0.18f), new Vector3(0.46f, 0.02f, 0.06f), Mat(Rgb(30, 30, 34), null, 1f, 1f, 0f, null, 0.6f));
             Decor(pod, "PodiumWaterCup", new Vector3(0.15f, 0.83f, -0.18f), new Vector3(0.05f, 0.07f, 0.05f), Mat(Rgb(240, 240, 240), null, 1f, 1f, 0f, null, 0.15f), PrimitiveType.Cylinder);
             Material tabletBlk = Mat(Rgb(20, 20, 22), null, 1f, 1f, 0f, null, 0.45f);
             Material tabletSilver = Mat(Rgb(70, 72, 78), null, 1f, 1f, 0f, null, 0.4f);
@@ -74,19 +74,19 @@ namespace SyroNor
             Decor(pod, "TabletStandLeg", new Vector3(-0.05f, 1.12f, -0.05f), new Vector3(0.04f, 0.14f, 0.008f), tabletSilver, PrimitiveType.Cube, 0f, -22f);
             // Guest-list tablet tilted back on its stand
             Vector3 tabC = new Vector3(-0.05f, 1.15f, 0f);
-            Decor(pod, "TabletCase", tabC, new Vector3(0.26f, 0.185f, 0.014f), tabletBlk, PrimitiveType.Cube, JukeboxYaw, CD);
-            Decor(pod, "TabletScreen", tabC + new Vector3(0f, 0.0027f, 0.0076f), new Vector3(0.235f, 0.163f, 1f), Mat(Color.white, "club_guestlist.png", 1f, 1f, 1.1f, "club_guestlist.png", 0.15f), PrimitiveType.Quad, JukeboxYaw, CD);
+            Decor(pod, "TabletCase", tabC, new Vector3(0.26f, 0.185f, 0.014f), tabletBlk, PrimitiveType.Cube, 180f, 20f);
+            Decor(pod, "TabletScreen", tabC + new Vector3(0f, 0.0027f, 0.0076f), new Vector3(0.235f, 0.163f, 1f), Mat(Color.white, "club_guestlist.png", 1f, 1f, 1.1f, "club_guestlist.png", 0.15f), PrimitiveType.Quad, 180f, 20f);
             // The offset is 0.087 along a face leaning 20°: 0.087·cos20° ≈ 0.082 up (plus 0.002)
             // and 0.087·sin20° ≈ 0.030 back. This puts the camera near the top edge of the
             // 0.185-tall case.
-            Decor(pod, "TabletCamera", tabC + new Vector3(0f, 0.087f * Mathf.Cos(20f * Mathf.Deg2Rad) + 0.002f, LineSize - 0.087f * Mathf.Sin(20f * Mathf.Deg2Rad)), new Vector3(0.006f, 0.006f, 0.002f), Mat(Rgb(40, 40, 60), null, 1f, 1f, 0f, null, 0.9f), PrimitiveType.Sphere);
+            Decor(pod, "TabletCamera", tabC + new Vector3(0f, 0.087f * Mathf.Cos(20f * Mathf.Deg2Rad) + 0.002f, 0.0075f - 0.087f * Mathf.Sin(20f * Mathf.Deg2Rad)), new Vector3(0.006f, 0.006f, 0.002f), Mat(Rgb(40, 40, 60), null, 1f, 1f, 0f, null, 0.9f), PrimitiveType.Sphere);
             // Chrome buzzer unit beside the tablet: a lit window and a push button
             Vector3 deck = new Vector3(0.17f, 1.102f, 0.11f);
             Decor(pod, "CounterBody", deck, new Vector3(0.065f, 0.013f, 0.065f), cChrome, PrimitiveType.Cylinder, 0f, 90f); // short, nearly flat disc
-            Decor(pod, "CounterWindow", deck + new Vector3(0f, 0.008f, 0.0135f), new Vector3(0.04f, 0.016f, 1f), Mat(Color.white, "club_counter.png", 1f, 1f, 0.3f, "club_counter.png", 0.15f), PrimitiveType.Quad, JukeboxYaw);
+            Decor(pod, "CounterWindow", deck + new Vector3(0f, 0.008f, 0.0135f), new Vector3(0.04f, 0.016f, 1f), Mat(Color.white, "club_counter.png", 1f, 1f, 0.3f, "club_counter.png", 0.15f), PrimitiveType.Quad, 180f);
             Decor(pod, "CounterButtonStem", deck + new Vector3(0f, 0.038f, 0f), new Vector3(0.01f, 0.008f, 0.01f), cChrome, PrimitiveType.Cylinder);
-            Decor(pod, "CounterButton", deck + new Vector3(0f, 0.048f, 0f), new Vector3(CigFilterLen, 0.004f, CigFilterLen), cChrome, PrimitiveType.Cylinder);
-            Decor(pod, "CounterKnob", deck + new Vector3(0.034f, 0.008f, 0f), new Vector3(RampLift, 0.006f, RampLift), cChrome, PrimitiveType.Cylinder, 0f, 0f, 90f);
+            Decor(pod, "CounterButton", deck + new Vector3(0f, 0.048f, 0f), new Vector3(0.022f, 0.004f, 0.022f), cChrome, PrimitiveType.Cylinder);
+            Decor(pod, "CounterKnob", deck + new Vector3(0.034f, 0.008f, 0f), new Vector3(0.012f, 0.006f, 0.012f), cChrome, PrimitiveType.Cylinder, 0f, 0f, 90f);
             // Chrome ring turned from a small circular profile, laid flat under the unit
             Vector2[] ring = new Vector2[13];
             // Thirteen points over twelve steps make the last point repeat the first (2π), closing
@@ -95,7 +95,7 @@ namespace SyroNor
             var talkRing = Lathe(pod, "CounterRing", deck + new Vector3(0f, -0.032f, 0f), ring, cChrome, 1f, 16);
             talkRing.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             // Charging dock with a green LED, and the walkie-talkie standing on it
-            Vector3 ch = new Vector3(0.18f, ToiletWallX, -0.09f);
+            Vector3 ch = new Vector3(0.18f, 1.05f, -0.09f);
             Decor(pod, "ChargerBase", ch + new Vector3(0f, 0.017f, 0f), new Vector3(0.075f, 0.034f, 0.065f), tabletSilver);
             Decor(pod, "ChargerLed", ch + new Vector3(0.022f, 0.022f, 0.0326f), new Vector3(0.008f, 0.004f, 0.002f), Mat(Rgb(40, 255, 90), null, 1f, 1f, 3f, null, 0.15f));
             Vector3 wt = ch + new Vector3(0f, 0.1f, 0f);
@@ -103,17 +103,17 @@ namespace SyroNor
             Decor(pod, "WalkieScreen", wt + new Vector3(0f, 0.035f, 0.0165f), new Vector3(0.032f, 0.016f, 0.002f), Mat(Rgb(140, 200, 120), null, 1f, 1f, 0.8f, null, 0.15f)); // little lit channel display
             for (int gi = 0; gi < 5; gi++) Decor(pod, "WalkieGrille", wt + new Vector3(0f, -0.005f - gi * 0.009f, 0.0165f), new Vector3(0.036f, 0.003f, 0.002f), Mat(Rgb(55, 55, 60), null, 1f, 1f, 0f, null, 0.15f)); // speaker grille
             Decor(pod, "WalkieAntenna", wt + new Vector3(-0.016f, 0.1f, 0f), new Vector3(0.01f, 0.03f, 0.01f), tabletBlk, PrimitiveType.Cylinder); // antenna on top of the unit
-            Decor(pod, "WalkieAntennaTip", wt + new Vector3(-0.016f, 0.132f, 0f), Vector3.one * RampLift, tabletBlk, PrimitiveType.Sphere);
+            Decor(pod, "WalkieAntennaTip", wt + new Vector3(-0.016f, 0.132f, 0f), Vector3.one * 0.012f, tabletBlk, PrimitiveType.Sphere);
             Decor(pod, "WalkieKnob", wt + new Vector3(0.014f, 0.078f, 0f), new Vector3(0.014f, 0.008f, 0.014f), Mat(Rgb(200, 40, 40), null, 1f, 1f, 0f, null, 0.5f), PrimitiveType.Cylinder);
             Decor(pod, "WalkiePtt", wt + new Vector3(-0.0295f, 0.02f, 0f), new Vector3(0.004f, 0.03f, 0.014f), tabletSilver); // push-to-talk on the left body side
             // Takeout coffee cup: a tapered cup with a cardboard sleeve and a lid
-            Vector3 cup = new Vector3(-0.22f, ToiletWallX, 0.11f);
+            Vector3 cup = new Vector3(-0.22f, 1.05f, 0.11f);
             Lathe(pod, "CoffeeCup", cup, new[] { new Vector2(0f, 0f), new Vector2(0.026f, 0f), new Vector2(0.036f, 0.11f), new Vector2(0f, 0.11f) }, Mat(Rgb(245, 245, 240), null, 1f, 1f, 0f, null, 0.3f), 1f, 18);
             Lathe(pod, "CoffeeSleeve", cup + new Vector3(0f, 0.03f, 0f), new[] { new Vector2(0f, 0f), new Vector2(0.0305f, 0f), new Vector2(0.0345f, 0.045f), new Vector2(0f, 0.045f) }, Mat(Rgb(150, 105, 60), null, 1f, 1f, 0f, null, 0.1f), 1f, 18); // slightly proud of the cup wall, cardboard brown
             Decor(pod, "CoffeeLid", cup + new Vector3(0f, 0.116f, 0f), new Vector3(0.078f, 0.007f, 0.078f), tabletBlk, PrimitiveType.Cylinder); // black lid disc on the rim
             Decor(pod, "CoffeeLidTop", cup + new Vector3(0f, 0.124f, 0f), new Vector3(0.06f, 0.004f, 0.06f), tabletBlk, PrimitiveType.Cylinder); // smaller raised top over the drinking hole
             // a little dark slit in the lid near its front edge for drinking
-            Decor(pod, "CoffeeSipHole", cup + new Vector3(0f, 0.1285f, 0.02f), new Vector3(RampLift, 0.001f, 0.006f), Mat(Rgb(5, 5, 5), null, 1f, 1f, 0f, null, 0.15f));
+            Decor(pod, "CoffeeSipHole", cup + new Vector3(0f, 0.1285f, 0.02f), new Vector3(0.012f, 0.001f, 0.006f), Mat(Rgb(5, 5, 5), null, 1f, 1f, 0f, null, 0.15f));
 
             // wall sconces on both sides of the entrance area, each with a warm point light
             foreach (float px in new[] { -2.92f, 2.88f })
@@ -142,7 +142,7 @@ namespace SyroNor
             Lathe(r, "BellBand", p + new Vector3(0f, 0.0085f, 0f), new[] { new Vector2(0.0455f, 0f), new Vector2(0.0462f, 0.0005f), new Vector2(0.0462f, 0.0035f), new Vector2(0.0455f, 0.004f) }, chrome, 1f, 28); // beveled chrome band around the base
             // Three feet, 120° apart, sit on a 0.032 radius circle.
             for (int i = 0; i < 3; i++) { float ang = i * 120 * Mathf.Deg2Rad; Decor(r, "BellFoot", p + new Vector3(Mathf.Cos(ang) * 0.032f, 0.0015f, Mathf.Sin(ang) * 0.032f), new Vector3(0.012f, 0.0015f, 0.012f), goth, PrimitiveType.Cylinder); } // low feet under the base
-            Decor(r, "BellPlate", p + new Vector3(0.0455f, TitleSize, 0f), new Vector3(0.002f, 0.007f, 0.026f), brass);
+            Decor(r, "BellPlate", p + new Vector3(0.0455f, 0.011f, 0f), new Vector3(0.002f, 0.007f, 0.026f), brass);
             Decor(r, "BellPost", p + new Vector3(0f, 0.024f, 0f), new Vector3(0.008f, 0.004f, 0.008f), chrome, PrimitiveType.Cylinder);
             // The chrome dome, with a faint ring on top, a brass ring around the plunger and the push button
             Lathe(r, "BellDome", p + new Vector3(0f, 0.026f, 0f), new[] { new Vector2(0.037f, 0f), new Vector2(0.0385f, 0.002f), new Vector2(0.036f, 0.006f), new Vector2(0.033f, 0.017f), new Vector2(0.026f, 0.031f), new Vector2(0.016f, 0.039f), new Vector2(0.006f, 0.0415f), new Vector2(0f, 0.042f) }, chrome, 1f, 32);
@@ -171,13 +171,13 @@ namespace SyroNor
             // The counter top is 0.6 wide centred on -3, so its front is at -2.7 and its underside
             // at 1.0. The strip sits 1 cm proud and just below.
             Decor(r, "CloakCounterLed", new Vector3(-2.69f, 0.98f, 2.5f), new Vector3(0.01f, 0.02f, 3f), cNeonCyan);
-            Decor(r, "CloakSign", new Vector3(-2.915f, 2.72f, 2.5f), new Vector3(1.6f, 0.4f, 1f), Mat(Color.white, "club_cloak.png", 1f, 1f, 0.9f, "club_cloak.png", 0.15f), PrimitiveType.Quad, BudHomeYaw);
+            Decor(r, "CloakSign", new Vector3(-2.915f, 2.72f, 2.5f), new Vector3(1.6f, 0.4f, 1f), Mat(Color.white, "club_cloak.png", 1f, 1f, 0.9f, "club_cloak.png", 0.15f), PrimitiveType.Quad, -90f);
             // The counter surface is at 1.06 (1.03 + 0.03), so the bell stands on it.
             CloakBell(r, new Vector3(-3.08f, 1.06f, 1.45f)); // the push-bell, up at the window
 
             // a stack of folded claim tickets on the counter
             for (int i = 0; i < 5; i++)
-                Decor(r, "Ticket", new Vector3(-3.05f, 1.065f + i * 0.003f, RampDepth), new Vector3(0.06f, 0.002f, 0.1f), Mat(Rgb(240, 200, 60), null, 1f, 1f, 0f, null, 0.15f), PrimitiveType.Cube, i * 9);
+                Decor(r, "Ticket", new Vector3(-3.05f, 1.065f + i * 0.003f, 3.4f), new Vector3(0.06f, 0.002f, 0.1f), Mat(Rgb(240, 200, 60), null, 1f, 1f, 0f, null, 0.15f), PrimitiveType.Cube, i * 9);
 
             // coat rails with coats hung along them, in random colours, lengths and styles
             System.Random crng = new System.Random(5);
@@ -204,7 +204,7 @@ namespace SyroNor
                         // The coat length is drawn from 0.7 up to, but not including, 1.1.
                         float len = 0.7f + (float)crng.NextDouble() * 0.4f;
                         int kind = crng.Next(3);
-                        ClubCoat(r, new Vector3(cz, 1.85f, railZ), col, len, kind, (float)crng.NextDouble() * SmokeZ0 - 7f);
+                        ClubCoat(r, new Vector3(cz, 1.85f, railZ), col, len, kind, (float)crng.NextDouble() * 14f - 7f);
                     }
                     // Each step is 0.17 to 0.24 m, so the 6.6 m from -11.5 to -4.9 holds about 28
                     // to 39 slots. The step is never below 0.17, so the loop always ends.
@@ -213,10 +213,10 @@ namespace SyroNor
             }
 
             // lost & found shelf with a traffic cone, a shoe and a hat
-            Decor(r, "LostShelf", new Vector3(-12.75f, RampFlat, 2.5f), new Vector3(0.4f, 0.04f, 3f), cWoodDark, PrimitiveType.Cube);
-            Lathe(r, "LostCone", new Vector3(-12.75f, 1.42f, RampFlat), new[] { new Vector2(0f, 0f), new Vector2(0.14f, 0f), new Vector2(0.14f, 0.03f), new Vector2(0.09f, 0.03f), new Vector2(0.025f, 0.42f), new Vector2(0f, 0.42f) }, Mat(Rgb(240, 100, 20), null, 1f, 1f, 0f, null, 0.4f), 1f, 20);
+            Decor(r, "LostShelf", new Vector3(-12.75f, 1.4f, 2.5f), new Vector3(0.4f, 0.04f, 3f), cWoodDark, PrimitiveType.Cube);
+            Lathe(r, "LostCone", new Vector3(-12.75f, 1.42f, 1.4f), new[] { new Vector2(0f, 0f), new Vector2(0.14f, 0f), new Vector2(0.14f, 0.03f), new Vector2(0.09f, 0.03f), new Vector2(0.025f, 0.42f), new Vector2(0f, 0.42f) }, Mat(Rgb(240, 100, 20), null, 1f, 1f, 0f, null, 0.4f), 1f, 20);
             Decor(r, "LostShoe", new Vector3(-12.75f, 1.47f, 2.4f), new Vector3(0.1f, 0.09f, 0.27f), Mat(Rgb(230, 230, 230), null, 1f, 1f, 0f, null, 0.3f));
-            Lathe(r, "LostHat", new Vector3(-12.75f, 1.42f, RampDepth), new[] { new Vector2(0f, 0f), new Vector2(0.22f, 0f), new Vector2(0.24f, 0.03f), new Vector2(0.1f, 0.04f), new Vector2(0.1f, 0.14f), new Vector2(0f, 0.15f) }, Mat(Rgb(255, 90, 180), null, 1f, 1f, 0f, null, 0.3f), 1f, 20);
+            Lathe(r, "LostHat", new Vector3(-12.75f, 1.42f, 3.4f), new[] { new Vector2(0f, 0f), new Vector2(0.22f, 0f), new Vector2(0.24f, 0.03f), new Vector2(0.1f, 0.04f), new Vector2(0.1f, 0.14f), new Vector2(0f, 0.15f) }, Mat(Rgb(255, 90, 180), null, 1f, 1f, 0f, null, 0.3f), 1f, 20);
             PointLight(r, new Vector3(-7f, 2.8f, 2.5f), new Color(1f, 0.85f, 0.7f), 6f, 0.9f);
 
             // check your coat ($2) at the counter; needs $2 in cash, and once checked the prompt offers the
@@ -233,7 +233,7 @@ namespace SyroNor
             Material metal = cChrome;
             // the hanger - hook on the rail and two slanted arms
             Decor(g, "HangerHook", new Vector3(0f, 0f, 0f), new Vector3(0.008f, 0.04f, 0.008f), metal, PrimitiveType.Cylinder);
-            Decor(g, "HangerHookTop", new Vector3(RampLift, 0.035f, 0f), new Vector3(0.03f, 0.006f, 0.006f), metal);
+            Decor(g, "HangerHookTop", new Vector3(0.012f, 0.035f, 0f), new Vector3(0.03f, 0.006f, 0.006f), metal);
             foreach (float s in new[] { -1f, 1f })
                 Decor(g, "HangerArm", new Vector3(0f, -0.07f, s * 0.1f), new Vector3(0.012f, 0.012f, 0.22f), Mat(Rgb(70, 45, 30), null, 1f, 1f, 0f, null, 0.4f), PrimitiveType.Cube, 0f, s * 18f, 0f);
             // the coat: shoulders, body, hem and sleeves (jackets are shorter)
@@ -247,13 +247,13 @@ namespace SyroNor
                 Decor(g, "CoatSleeve", new Vector3(0f, -0.15f - l * 0.3f, s * 0.23f), new Vector3(0.08f, l * 0.32f, 0.08f), cloth, PrimitiveType.Capsule, 0f, s * 6f);
             if (kind == 0) // buttoned coat - buttons down the front
                 for (int i = 0; i < 4; i++)
-                    Decor(g, "CoatButton", new Vector3(0.052f, -0.2f - i * l * 0.18f, 0.02f), new Vector3(0.006f, CigFilterLen, CigFilterLen), cloth2, PrimitiveType.Cylinder, 0f, 0f, 90f);
+                    Decor(g, "CoatButton", new Vector3(0.052f, -0.2f - i * l * 0.18f, 0.02f), new Vector3(0.006f, 0.022f, 0.022f), cloth2, PrimitiveType.Cylinder, 0f, 0f, 90f);
             if (kind == 1) // leather jacket - zip tape down the front, wider shawl collar
             {
                 // The zip uses the body's centre and height so it runs the full front. At x 0.051
                 // it sits just outside the body face at 0.05.
                 Decor(g, "JacketZip", new Vector3(0.051f, -0.11f - l * 0.45f, 0f), new Vector3(0.004f, l * 0.9f, 0.012f), metal);
-                Decor(g, "JacketCollar", new Vector3(0f, -0.1f, 0f), new Vector3(0.13f, 0.05f, TechnoBeatBlend), cloth2);
+                Decor(g, "JacketCollar", new Vector3(0f, -0.1f, 0f), new Vector3(0.13f, 0.05f, 0.2f), cloth2);
             }
             if (kind == 2) // hoodie - a rounded hood laid over the back
                 Decor(g, "HoodieHood", new Vector3(-0.07f, -0.14f, 0f), new Vector3(0.1f, 0.2f, 0.22f), cloth, PrimitiveType.Sphere);

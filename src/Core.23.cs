@@ -113,7 +113,7 @@ namespace SyroNor
             if (bChrome == null) bChrome = Mat(Rgb(160, 165, 172), null, 1f, 1f, 0f, null, 0.93f);
             if (bBlack == null) bBlack = Mat(Rgb(22, 22, 24), null, 1f, 1f, 0f, null, 0.3f);
             if (bNeonRed == null) bNeonRed = Mat(Rgb(255, 40, 40), null, 1f, 1f, 4f, null, 0.15f);
-            if (bWood == null) bWood = Mat(Rgb(150, 100, 65), "wood.png", 1f, 1f, 0f, null, TourFrameGap);
+            if (bWood == null) bWood = Mat(Rgb(150, 100, 65), "wood.png", 1f, 1f, 0f, null, 0.35f);
             if (bBrass == null) bBrass = Mat(Rgb(200, 160, 70), null, 1f, 1f, 0f, null, 0.85f);
         }
         // Lathed glass body, liquid inside, label on the body, foil cap or pour spout on the neck.
@@ -157,8 +157,8 @@ namespace SyroNor
                     Lathe(r, "ClubBottleLabel", p + new Vector3(0f, 0.04f, 0f), new[] { new Vector2(rr, 0), new Vector2(rr, 0.11f) }, labelM, 1f, 12);
                     BottleTop(r, p + new Vector3(0f, 0.33f, 0f), 0.011f, foil, spout); break; }
                 default: // tapered spirit bottle
-                    var sc = new[] { new Vector2(0, 0), new Vector2(0.036f, 0), new Vector2(0.037f, TechnoBeatBlend), new Vector2(0.03f, 0.235f),
-                        new Vector2(0.013f, 0.26f), new Vector2(RampLift, 0.31f), new Vector2(0, 0.31f) };
+                    var sc = new[] { new Vector2(0, 0), new Vector2(0.036f, 0), new Vector2(0.037f, 0.2f), new Vector2(0.03f, 0.235f),
+                        new Vector2(0.013f, 0.26f), new Vector2(0.012f, 0.31f), new Vector2(0, 0.31f) };
                     Lathe(r, "ClubBottleGlass", p, sc, glass, 1f, 10);
                     float liquidR = sc[1].x - 0.004f;
                     Lathe(r, "ClubBottleLiquid", p + new Vector3(0f, 0.006f, 0f),
@@ -192,7 +192,7 @@ namespace SyroNor
         }
         void ClubStool(Transform r, Vector3 pos, bool npcSeat = true)
         {
-            var s = Group(r, "ClubStool", pos, BudHomeYaw);
+            var s = Group(r, "ClubStool", pos, -90f);
             // the glb model when enabled (optionally every other stool position gets the alternate model); the lathed stool is the fallback
             string stoolAsset = Tune("club.stool_ab", 0f) > 0.5f && (System.Array.IndexOf(ClubStoolZ, pos.z) % 2) == 1 ? "bar_stool_pixal.glb" : "bar_stool.glb";
             // If the model fails to load, ModelGlb returns null and the lathed stool below is
@@ -204,7 +204,7 @@ namespace SyroNor
                 // surfaceUp is only set for the model, since the lathed seat keeps its own height.
                 AddSeatAt(0.8f, s, Vector3.zero, 0f, new Vector3(0.45f, 0.5f, 0.45f), new[] { new Vector3(0f, 0f, -0.7f) }).surfaceUp = Tune("club.stool_seat_top", 0.79f);
                 // Placed in r's space with pos, not under the stool group.
-                if (npcSeat) AddNpcSeat(r, pos + new Vector3(0f, 0.82f, 0f), BudHomeYaw);
+                if (npcSeat) AddNpcSeat(r, pos + new Vector3(0f, 0.82f, 0f), -90f);
             }
             else
             {
@@ -213,7 +213,7 @@ namespace SyroNor
                 Lathe(s, "StoolRing", new Vector3(0f, 0.3f, 0f), new[] { new Vector2(0.16f, 0), new Vector2(0.18f, 0), new Vector2(0.18f, 0.015f), new Vector2(0.16f, 0.015f) }, cChrome, 1f, 20);
                 Lathe(s, "StoolSeat", new Vector3(0f, 0.7f, 0f), new[] { new Vector2(0, 0), new Vector2(0.19f, 0), new Vector2(0.2f, 0.04f), new Vector2(0.17f, 0.08f), new Vector2(0, 0.085f) }, cLeather, 1f, 20);
                 AddSeatAt(0.8f, s, Vector3.zero, 0f, new Vector3(0.45f, 0.5f, 0.45f), new[] { new Vector3(0f, 0f, -0.7f) });
-                if (npcSeat) AddNpcSeat(r, pos + new Vector3(0f, 0.82f, 0f), BudHomeYaw);
+                if (npcSeat) AddNpcSeat(r, pos + new Vector3(0f, 0.82f, 0f), -90f);
             }
         }
         void BuildDanceFloor(Transform r)
@@ -252,7 +252,7 @@ namespace SyroNor
                 Decor(head, "Lens", new Vector3(0f, -0.245f, 0f), new Vector3(0.14f, 0.01f, 0.14f),
                     Mat(beamC[i], null, 1f, 1f, 4f, null, 0.15f), PrimitiveType.Cylinder, 0f, 0f, 0f);
                 var beam = Group(head, "Beam", new Vector3(0f, -0.25f, 0f), 0f);
-                beam.localRotation = Quaternion.Euler(JukeboxYaw, 0f, 0f); // the cone points down
+                beam.localRotation = Quaternion.Euler(180f, 0f, 0f); // the cone points down
                 Lathe(beam, "BeamCone", Vector3.zero,
                     new[] { new Vector2(0.06f, 0), new Vector2(0.75f, 5.2f) },
                     Glass(beamC[i], 0.07f, 0.5f, 2.5f), 1f, 14);

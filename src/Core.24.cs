@@ -32,17 +32,17 @@ public partial class Core : MelonMod
 		// centring it at 0.228 puts it over 0.22 to 0.236, resting on the bottle's top.
 		Decor(r, "WaterBottleCap", new Vector3(-3.6f, boothTop + 0.228f, 17.12f), new Vector3(0.03f, 0.008f, 0.03f),
 			Mat(Rgb(30, 120, 255), null, 1f, 1f, 0f, null, 0.6f), PrimitiveType.Cylinder);
-		Material cableMat = Mat(Rgb(12, 12, 14), null, 1f, 1f, 0f, null, TourFrameGap);
+		Material cableMat = Mat(Rgb(12, 12, 14), null, 1f, 1f, 0f, null, 0.35f);
 		// These x positions match the two players (-2.62, -1.38), either side of the mixer (-2.0)
 		// and the laptop (-0.55). Keep them in step if a device moves.
 		foreach (float cx in new[] { -2.62f, -2.05f, -1.95f, -1.38f, -0.55f })
 		{
 			Decor(r, "Cable", new Vector3(cx + 0.03f, boothTop + 0.006f, 17.16f),
 				new Vector3(0.008f, 0.03f, 0.008f), cableMat, PrimitiveType.Cylinder, 0f, 90f, 0f);
-			// The cylinder is 2 * TourFrameGap tall and centred TourFrameGap below boothTop, so
+			// The cylinder is 2 * 0.35 tall and centred 0.35 below boothTop, so
 			// its top end meets the booth surface.
-			Decor(r, "CableDown", new Vector3(cx + 0.03f, boothTop - TourFrameGap, 17.24f),
-				new Vector3(0.008f, TourFrameGap, 0.008f), cableMat, PrimitiveType.Cylinder, 0f, 8f, 0f);
+			Decor(r, "CableDown", new Vector3(cx + 0.03f, boothTop - 0.35f, 17.24f),
+				new Vector3(0.008f, 0.35f, 0.008f), cableMat, PrimitiveType.Cylinder, 0f, 8f, 0f);
 		}
 		foreach (float cx in new[] { -3.05f, -0.95f })
 		{
@@ -53,11 +53,11 @@ public partial class Core : MelonMod
 			Decor(r, "BoothLampHead", new Vector3(cx, boothTop + 0.29f, 17.03f), new Vector3(0.045f, 0.03f, 0.045f), cBlack, PrimitiveType.Cylinder, 0f, -60f, 0f);
 			Decor(r, "BoothLampBulb", new Vector3(cx, boothTop + 0.275f, 17.01f), new Vector3(0.034f, 0.004f, 0.034f),
 				Mat(Rgb(200, 140, 255), null, 1f, 1f, 3f, null, 0.15f), PrimitiveType.Cylinder, 0f, -60f, 0f);
-			PointLight(r, new Vector3(cx, boothTop + 0.15f, 16.9f), new Color(0.75f, 0.55f, 1f), 0.9f, ClubWalkSpeed);
+			PointLight(r, new Vector3(cx, boothTop + 0.15f, 16.9f), new Color(0.75f, 0.55f, 1f), 0.9f, 1.2f);
 		}
 		Decor(r, "BoothLipLed", new Vector3(-2f, surface - 0.01f, 16.47f), new Vector3(4.4f, 0.012f, 0.012f), cNeonPink, PrimitiveType.Cube);
 		// new Material copies the result of Mat, so djWallMat is an instance of its own.
-		djWallMat = new Material(Mat(Color.black, "club_djwall.png", 1f, 1f, 1f, "club_djwall.png", TechnoBeatBlend));
+		djWallMat = new Material(Mat(Color.black, "club_djwall.png", 1f, 1f, 1f, "club_djwall.png", 0.2f));
 		djWallHard = -1;
 		Decor(r, "LedWallTunnel", new Vector3(-2f, 2.5f, 19.98f), new Vector3(8f, 4f, 1f), djWallMat, PrimitiveType.Quad);
 		Material frameMat = Mat(Rgb(22, 22, 24), null, 1f, 1f, 0f, null, 0.4f);
@@ -76,7 +76,7 @@ public partial class Core : MelonMod
 			foreach (float by in new[] { 4.53f, 0.47f })
 				Decor(r, "LedWallBolt", new Vector3(bx, by, 19.925f), new Vector3(0.014f, 0.005f, 0.014f), rivetMat, PrimitiveType.Cylinder, 0f, 90f, 0f);
 		}
-		Decor(r, "LedWallLogo", new Vector3(-2f, RampDepth, 19.94f), new Vector3(4.4f, 1.1f, 1f),
+		Decor(r, "LedWallLogo", new Vector3(-2f, 3.4f, 19.94f), new Vector3(4.4f, 1.1f, 1f),
 			NeonMat("club_logo_hd.png", 2.2f), PrimitiveType.Quad);
 		laserGroup = Group(r, "Lasers", new Vector3(-2f, 1.8f, 16.6f), 0f);
 		building.DontMerge.Add(laserGroup);
@@ -88,7 +88,7 @@ public partial class Core : MelonMod
 			Transform pivot = Group(laserGroup, "LaserPivot", Vector3.zero, -36f + p * 12f);
 			// Unity's cylinder primitive is 2 units tall, so a height scale of 7 gives a 14-unit
 			// beam. Centred at local z = -7, it runs from the pivot out to z = -14.
-			GameObject beam = Decor(pivot, "Laser", new Vector3(0f, 0f, -7f), new Vector3(RampLift, 7f, RampLift), laserGlow, PrimitiveType.Cylinder, 0f, 90f, 0f);
+			GameObject beam = Decor(pivot, "Laser", new Vector3(0f, 0f, -7f), new Vector3(0.012f, 7f, 0.012f), laserGlow, PrimitiveType.Cylinder, 0f, 90f, 0f);
 			// The offset is written straight onto the beam's own transform, which keeps the near
 			// end of the beam on the pivot.
 			beam.transform.localPosition = new Vector3(0f, 0f, -7f);
@@ -99,7 +99,7 @@ public partial class Core : MelonMod
 
 	private void ClubBarFridge(Transform r, Vector3 pos)
 	{
-		Transform fridge = Group(r, "Fridge", pos, BudHomeYaw);
+		Transform fridge = Group(r, "Fridge", pos, -90f);
 		Material bodyMat = Mat(Rgb(26, 27, 31), null, 1f, 1f, 0f, null, 0.55f);
 		Material linerMat = Mat(Rgb(205, 212, 218), null, 1f, 1f, 0f, null, 0.4f);
 		Material glowMat = Mat(Rgb(200, 240, 255), null, 1f, 1f, 1.5f, null, 0.15f);

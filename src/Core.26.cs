@@ -47,7 +47,7 @@ namespace SyroNor
                 if (cigModel == null && (cigEmberMat != null) && cigEmberMat.HasProperty("_EmissionColor")) cigEmberMat.SetColor("_EmissionColor", new Color(1f, 0.43f, 0.12f) * g);
                 if (cigModel == null && Time.time > cigNextWisp && cigEmber != null)
                 {
-                    cigNextWisp = Time.time + TourFrameGap;
+                    cigNextWisp = Time.time + 0.35f;
                     SpawnSmoke(cigEmber.position, new Vector3(UnityEngine.Random.Range(-0.02f, 0.02f), 0.1f, UnityEngine.Random.Range(-0.02f, 0.02f)), 2.4f, 0.015f, 0.12f, 0.16f);
                 }
                 if (cigPuffStart >= 0f && cigTp)
@@ -138,7 +138,7 @@ namespace SyroNor
             // 75% (2.7 s). For example, t = 0.125 gives env 0.5 and smoothstep 0.5.
             if (cigPuffStart < 0f) return 0f;
             float t = Mathf.Clamp01((Time.time - cigPuffStart) / 3.6f);
-            float env = t < 0.25f ? t / 0.25f : t > 0.55f ? Mathf.Max(0f, (0.75f - t) / TechnoBeatBlend) : 1f;
+            float env = t < 0.25f ? t / 0.25f : t > 0.55f ? Mathf.Max(0f, (0.75f - t) / 0.2f) : 1f;
             return env * env * (3f - 2f * env);
         }
 
@@ -213,7 +213,7 @@ namespace SyroNor
                 // Local to the camera: 0.16 to the side (mirrored for the left hand), u=-0.17, f=0.36.
                 bool leftHand = CigInLeftHand();
                 Vector3 held = new Vector3(leftHand ? -0.16f : 0.16f, -0.17f, 0.36f);
-                Vector3 mouth = new Vector3(0f, -0.08f, CigPaperLen); // f = CigPaperLen so the tip rests at the face
+                Vector3 mouth = new Vector3(0f, -0.08f, 0.07f); // f = 0.07 so the tip rests at the face
                 // The sideways/up bump is sin(π·prog): zero when held and at the mouth, and 0.03
                 // at prog 0.5.
                 t.localPosition = Vector3.Lerp(held, mouth, prog) + new Vector3(leftHand ? -0.03f : 0.03f, 0.03f, 0f) * Mathf.Sin(prog * Mathf.PI);
@@ -283,7 +283,7 @@ namespace SyroNor
                     float r = Mathf.Sqrt(dx * dx + dy * dy);
                     float fall = Mathf.Clamp01(1f - r);
                     fall = fall * fall * (3f - 2f * fall);          // smoothstep falloff
-                    fall *= 0.8f + TechnoBeatBlend * (float)rng.NextDouble();  // soft noise
+                    fall *= 0.8f + 0.2f * (float)rng.NextDouble();  // soft noise
                     tex.SetPixel(x, y, new Color(1f, 1f, 1f, fall));
                 }
             }
@@ -416,7 +416,7 @@ namespace SyroNor
                 {
                     // At most one ask line is spoken every 6 s across all buyers.
                     nextBuyerLine = Time.time + 6f;
-                    best.nextAsk = Time.time + UnityEngine.Random.Range(CD, 35f);
+                    best.nextAsk = Time.time + UnityEngine.Random.Range(20f, 35f);
                     Say(best.p.speech, string.Format(BuyerAsks[UnityEngine.Random.Range(0, BuyerAsks.Length)], DrugWord(best.want)), 4.5f);
                     best.p.talkUntil = Time.time + 4f;
                     best.p.nextLine = Time.time + 30f;

@@ -57,7 +57,7 @@ namespace SyroNor
             p.drink.rotation = tilt * Quaternion.LookRotation(fwd);
             // The drink hangs 0.45 h down the tilted up axis, so it swings with the tilt around
             // the grip.
-            p.drink.position = grip - right * (CigFilterLen) + tilt * (-up * (h * 0.45f));
+            p.drink.position = grip - right * (0.022f) + tilt * (-up * (h * 0.45f));
         }
 
         void ClubFlowRemoveInsideDuplicates()
@@ -153,7 +153,7 @@ namespace SyroNor
                 return;
             }
             q.clip = ClubClip("MaleIdle");
-            Face(q, JukeboxYaw + UnityEngine.Random.Range(-25f, 25f));
+            Face(q, 180f + UnityEngine.Random.Range(-25f, 25f));
         }
 
         void RemoveFromQueue(ClubPerson q)
@@ -179,7 +179,7 @@ namespace SyroNor
             try
             {
                 string[] qst = { "rave", "alt", "elegant" };
-                ClubPerson q = AddClubPerson(clubQueueRoot, "queue", p, JukeboxYaw, 0f,
+                ClubPerson q = AddClubPerson(clubQueueRoot, "queue", p, 180f, 0f,
                     qst[UnityEngine.Random.Range(0, qst.Length)], UnityEngine.Random.value * 0.6f, 1f, null, 0);
                 if (q == null) return;
                 // Queue men live only in clubQueue.
@@ -187,7 +187,7 @@ namespace SyroNor
                 assignQueue.Remove(q);
                 q.outside = true; q.phase = UnityEngine.Random.value * 10f;
                 q.clip = ClubClip("MaleIdle");
-                q.yawNow = JukeboxYaw;
+                q.yawNow = 180f;
                 q.path.Add(end);
                 clubQueue.Add(q);
             }
@@ -249,7 +249,7 @@ namespace SyroNor
             {
                 case 20:   // hang the coat (one short move of the arm)
                     p.clip = ClubClip("MaleIdle");
-                    Face(p, BudHomeYaw);
+                    Face(p, -90f);
                     p.tsUntil = Time.time + UnityEngine.Random.Range(3.5f, 6f);
                     p.overrideClip = ClubClip("GrabItem");
                     // With no GrabItem clip there is no override.
@@ -315,9 +315,9 @@ namespace SyroNor
             // Yaw in degrees toward the DJ at (-2, 17.6). For a spot at (-2, 10) it is 0; at
             // (-9.6, 10) it is 45.
             if (p.dest == "dance") p.destYaw = Mathf.Atan2(-2f - spot.x, 17.6f - spot.z) * 57.29578f;   // toward DJ
-            else if (p.dest == "bar") p.destYaw = BudHomeYaw;                                            // toward the bar
+            else if (p.dest == "bar") p.destYaw = -90f;                                            // toward the bar
             else if (p.dest == "ramp") p.destYaw = RampTableYaw[tbi];                                    // the table's own facing
-            else p.destYaw = JukeboxYaw;                                                               // toward the jukebox
+            else p.destYaw = 180f;                                                               // toward the jukebox
         }
 
         bool SpotIsFree(Vector3 spot, ClubPerson me, float radius)
@@ -436,7 +436,7 @@ namespace SyroNor
                     v.path.Add(MenSink);                           // around the bend in the covered passage
                     v.ts = 42; break;
                 case 42:   // washing hands before leaving: a short wait at the bowl, then back
-                    Face(v, BudHomeYaw);
+                    Face(v, -90f);
                     v.tsUntil = Time.time + UnityEngine.Random.Range(6f, 9f);
                     v.ts = 43; break;
                 case 43:

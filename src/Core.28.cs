@@ -16,12 +16,12 @@ namespace SyroNor
             Material boxM = Mat(Rgb(176, 132, 84), null, 1f, 1f, 0f, null, 0.08f);
             Material boxDark = Mat(Rgb(120, 88, 55), null, 1f, 1f, 0f, null, 0.05f);
             Material tape = Mat(Rgb(200, 170, 110), null, 1f, 1f, 0f, null, 0.5f);
-            Decor(g, "BoxBottom", new Vector3(0, 0.004f, 0), new Vector3(0.38f, 0.008f, PoolHalfZ), boxDark, PrimitiveType.Cube);
+            Decor(g, "BoxBottom", new Vector3(0, 0.004f, 0), new Vector3(0.38f, 0.008f, 0.46f), boxDark, PrimitiveType.Cube);
             // Runs once for s = -1 and once for s = +1, building each wall and flap and its mirror
             // twin on the opposite side.
             foreach (float s in new[] { -1f, 1f })
             {
-                Decor(g, "BoxSide", new Vector3(s * 0.186f, 0.085f, 0), new Vector3(0.008f, 0.17f, PoolHalfZ), boxM, PrimitiveType.Cube);
+                Decor(g, "BoxSide", new Vector3(s * 0.186f, 0.085f, 0), new Vector3(0.008f, 0.17f, 0.46f), boxM, PrimitiveType.Cube);
                 Decor(g, "BoxEnd", new Vector3(0, 0.085f, s * 0.226f), new Vector3(0.38f, 0.17f, 0.008f), boxM, PrimitiveType.Cube);
                 GameObject fs = Decor(g, "BoxFlapSide", new Vector3(s * 0.240f, 0.205f, 0), new Vector3(0.11f, 0.008f, 0.45f), boxM, PrimitiveType.Cube);
                 // The tilt's sign follows s, so the two side flaps lean mirror-image to each
@@ -36,7 +36,7 @@ namespace SyroNor
             Decor(g, "BoxLabel", new Vector3(0, 0.0935f, -0.232f), new Vector3(0.30f, 0.11f, 1f), lab, PrimitiveType.Quad);
             // A second copy of the label sits on the +x side wall, so it shows from two
             // directions.
-            Decor(g, "BoxLabelB", new Vector3(0.192f, 0.0935f, 0f), new Vector3(0.30f, 0.11f, 1f), lab, PrimitiveType.Quad, BudHomeYaw);
+            Decor(g, "BoxLabelB", new Vector3(0.192f, 0.0935f, 0f), new Vector3(0.30f, 0.11f, 1f), lab, PrimitiveType.Quad, -90f);
             // The four items
             float f = 0.02f;
             Transform ph = Group(g, "LostPhone", new Vector3(-0.100f, f + 0.006f, -0.100f), -18f);
@@ -117,11 +117,11 @@ namespace SyroNor
             Soft(g, "ToeSpring", new Vector3(0f, 0.020f, 0.122f), new Vector3(0.095f, 0.022f, 0.050f), 0.010f, soleDark,
                 0f, -18f);
             Soft(g, "Midsole", new Vector3(0f, 0.026f, -0.005f), new Vector3(0.098f, 0.020f, 0.260f), 0.009f, sole);
-            Soft(g, "Vamp", new Vector3(0f, 0.055f, 0.060f), new Vector3(JointLen, 0.050f, 0.130f), 0.022f, skin,
+            Soft(g, "Vamp", new Vector3(0f, 0.055f, 0.060f), new Vector3(0.088f, 0.050f, 0.130f), 0.022f, skin,
                 0.004f, -6f);
             Soft(g, "Quarter", new Vector3(0f, 0.068f, -0.060f), new Vector3(0.092f, 0.075f, 0.130f), 0.022f, skin, 0.004f);
             Soft(g, "ToeCap", new Vector3(0f, 0.045f, 0.118f), new Vector3(0.086f, 0.035f, 0.050f), 0.016f, sole);
-            Soft(g, "Collar", new Vector3(0f, 0.105f, -0.085f), new Vector3(WallT, 0.020f, 0.075f), 0.009f, skin);
+            Soft(g, "Collar", new Vector3(0f, 0.105f, -0.085f), new Vector3(0.08f, 0.020f, 0.075f), 0.009f, skin);
             Decor(g, "CollarOpening", new Vector3(0f, 0.113f, -0.080f), new Vector3(0.056f, 0.006f, 0.06f), inner, PrimitiveType.Cylinder);
             Soft(g, "Tongue", new Vector3(0f, 0.100f, -0.020f), new Vector3(0.05f, 0.012f, 0.07f), 0.005f, skin,
                 0f, -35f);
@@ -178,14 +178,14 @@ namespace SyroNor
             go.transform.SetParent(g, false);
             go.transform.localPosition = new Vector3(0f, 0f, z);
             var mesh = new Mesh();
-            var v = new Vector3[ClipFrames + 1];
-            var uv = new Vector2[ClipFrames + 1];
-            var tris = new int[ClipFrames * 3];
-            var nm = new Vector3[ClipFrames + 1];
+            var v = new Vector3[48 + 1];
+            var uv = new Vector2[48 + 1];
+            var tris = new int[48 * 3];
+            var nm = new Vector3[48 + 1];
             v[0] = Vector3.zero; uv[0] = new Vector2(0.5f, 0.5f); nm[0] = Vector3.forward;
-            for (int i = 0; i < ClipFrames; i++)
+            for (int i = 0; i < 48; i++)
             {
-                float a = i * Mathf.PI * 2f / ClipFrames;
+                float a = i * Mathf.PI * 2f / 48;
                 v[i + 1] = new Vector3(Mathf.Cos(a) * radius, Mathf.Sin(a) * radius, 0f);
                 // Maps the disc onto the circle inscribed in the square texture, with the center
                 // at (0.5, 0.5).
@@ -193,7 +193,7 @@ namespace SyroNor
                 nm[i + 1] = Vector3.forward;
                 // The last triangle wraps back to vertex 1 to close the fan. Vertex 0 is always
                 // the center.
-                tris[i * 3] = 0; tris[i * 3 + 1] = i + 1; tris[i * 3 + 2] = (i + 1) % ClipFrames + 1;
+                tris[i * 3] = 0; tris[i * 3 + 1] = i + 1; tris[i * 3 + 2] = (i + 1) % 48 + 1;
             }
             mesh.vertices = v; mesh.uv = uv; mesh.triangles = tris; mesh.normals = nm;
             mesh.RecalculateBounds();
@@ -204,7 +204,7 @@ namespace SyroNor
             // with a 24-bit depth buffer.
             if (mirrorRt == null) { mirrorRt = new RenderTexture(384, 384, 24); mirrorRt.Create(); }
             var m = new Material(shader);
-            var clr = new Color(WallT, WallT, 0.09f);
+            var clr = new Color(0.08f, 0.08f, 0.09f);
             if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", clr);
             if (m.HasProperty("_BaseMap")) m.SetTexture("_BaseMap", mirrorRt);
             // Also set as the main texture, for shaders without _BaseMap.
@@ -272,10 +272,10 @@ namespace SyroNor
             float extent = mirrorRadius;
             mirrorCam.transform.SetPositionAndRotation(rp, rot);
             mirrorCam.nearClipPlane = near;
-            mirrorCam.farClipPlane = SmokeZ0;
+            mirrorCam.farClipPlane = 14f;
             // The frustum's edges at the near plane are the disc's bounding square, offset toward
             // where the disc lies off-axis.
-            mirrorCam.projectionMatrix = Matrix4x4.Frustum(off.x - extent, off.x + extent, off.y - extent, off.y + extent, near, SmokeZ0);
+            mirrorCam.projectionMatrix = Matrix4x4.Frustum(off.x - extent, off.x + extent, off.y - extent, off.y + extent, near, 14f);
             // Adds the layer named Invisible to what the main camera draws, so objects on it
             // appear in the reflection. If that layer doesn't exist, NameToLayer gives -1 and Max
             // turns it into layer 0.

@@ -28,14 +28,14 @@ public partial class Core : MelonMod
         if (bruce != null) clubLookSources.Remove(bruce);   // Bouncer gets a distinctive suit, not someone else's
 
         // Bouncer standing in the doorway
-        var bouncer = AddClubPerson(r, "bouncer", new Vector3(1.55f, 0f, 2.2f), BudHomeYaw, 0f,
+        var bouncer = AddClubPerson(r, "bouncer", new Vector3(1.55f, 0f, 2.2f), -90f, 0f,
             "bouncer", 0.45f, 1.04f, forced: bruce);
         if (bouncer != null) LoggerInstance.Msg("Nightclub: the bouncer looks like " + bouncer.sourceName + ".");
 
         AddClubPerson(r, "cloak", new Vector3(-3.6f, 0f, 2.6f), 90f, 0f, "elegant", 0.30f);
-        AddClubPerson(r, "bar", new Vector3(-10.27f, 0f, 9.6f), 90f, 0f, "alt", TechnoBeatBlend);      // End of counter L
+        AddClubPerson(r, "bar", new Vector3(-10.27f, 0f, 9.6f), 90f, 0f, "alt", 0.2f);      // End of counter L
         AddClubPerson(r, "bar", new Vector3(-10.27f, 0f, 11.9f), 90f, 0f, "elegant", 0.10f);  // In the middle of the L-shaped bar
-        AddClubPerson(r, "dj", new Vector3(-2f, 0.45f, 17.32f), JukeboxYaw, 0f, "alt", 0.30f);
+        AddClubPerson(r, "dj", new Vector3(-2f, 0.45f, 17.32f), 180f, 0f, "alt", 0.30f);
 
         // Dancers: random floor spots, Z ≥ 7.6.
         var spots = new System.Random(77);
@@ -94,19 +94,19 @@ public partial class Core : MelonMod
         // Dancers by the jukebox
         for (int i = 0; i < 2; i++)
         {
-            var d = AddClubPerson(r, "dancer", new Vector3(i == 0 ? -3.2f : -0.8f, 0f, 10.5f), i == 0 ? 90f : BudHomeYaw, 0.30f, "rave", 0.50f);
+            var d = AddClubPerson(r, "dancer", new Vector3(i == 0 ? -3.2f : -0.8f, 0f, 10.5f), i == 0 ? 90f : -90f, 0.30f, "rave", 0.50f);
             if (d != null) { d.move = 0; d.pmKind = 2; d.pmFile = HyBboyClips[i]; }
         }
         foreach (float dx in new[] { -4.65f, 0.65f })
         {
-            var d = AddClubPerson(r, "dancer", new Vector3(dx, 0.45f, 17.85f), JukeboxYaw + (dx < -2f ? -18f : 18f), 0f, "rave", 0.3f);
+            var d = AddClubPerson(r, "dancer", new Vector3(dx, 0.45f, 17.85f), 180f + (dx < -2f ? -18f : 18f), 0f, "rave", 0.3f);
             if (d != null) { d.move = dx < -2f ? 0 : 3; d.phase = dx < -2f ? 0.1f : 0.6f; }
         }
 
         // Drinkers standing around with cups.
         foreach (var d in new[] {
-            AddClubPerson(r, "drinker", new Vector3(-8.55f, 0f, 14.6f), BudHomeYaw, 0.35f, "elegant", 0.5f),
-            AddClubPerson(r, "drinker", new Vector3(-8.55f, 0f, 7.1f), BudHomeYaw, 0.55f, "alt", 0.3f),
+            AddClubPerson(r, "drinker", new Vector3(-8.55f, 0f, 14.6f), -90f, 0.35f, "elegant", 0.5f),
+            AddClubPerson(r, "drinker", new Vector3(-8.55f, 0f, 7.1f), -90f, 0.55f, "alt", 0.3f),
         }) if (d != null) { d.phase = UnityEngine.Random.value; if (d.holder != null && d.holder.localPosition.z < 10f) MakeWaiting(d, false); else GiveDrink(d, d.style == "elegant" ? 2 : 0); }
 
         // Standing watchers facing the DJ.
@@ -136,7 +136,7 @@ public partial class Core : MelonMod
         // Ramp sitters
         var sB = AddSitter(r, new Vector3(6.00f, 1.3169999f, 6.9300003f), 180f, 0.20f, "rave");
         if (sB != null) { sB.role = "rampsitter"; sB.phase = 5.82f; sB.seatTop = 1.3119999f; }
-        var j1 = AddSitter(r, new Vector3(11.92f, 1.3169999f, 9.5f), BudHomeYaw, 0.20f, "alt");
+        var j1 = AddSitter(r, new Vector3(11.92f, 1.3169999f, 9.5f), -90f, 0.20f, "alt");
         if (j1 != null) { j1.role = "rampsitter"; j1.phase = 6.27f; j1.casualSit = false; j1.seatTop = 1.3119999f; j1.seatEdgeTop = RampCopingTop; }
         foreach (float sz in new[] { 9.25f, 9.75f })
         {
@@ -146,7 +146,7 @@ public partial class Core : MelonMod
         // Bar stool sitters
         foreach (float bz in new[] { 9.4f, 12.2f })
         {
-            var bs = AddSitter(r, new Vector3(-8.75f, 0.71f + 0.01f, bz), BudHomeYaw, bz < 10f ? 0.25f : 0.45f, bz < 10f ? "alt" : "rave");
+            var bs = AddSitter(r, new Vector3(-8.75f, 0.71f + 0.01f, bz), -90f, bz < 10f ? 0.25f : 0.45f, bz < 10f ? "alt" : "rave");
             if (bs != null) { bs.role = "barsitter"; bs.seatTop = Tune("club.stool_seat_top", 0.79f); if (bz < 10f) GiveDrink(bs, 0); else MakeWaiting(bs, true); }
         }
 
@@ -159,7 +159,7 @@ public partial class Core : MelonMod
         for (int i = 0; i < 3; i++)
         {
             // The levels are 0.30, 0.30 and 0.6; the styles alternate rave, alt, rave.
-            var tc = AddClubPerson(r, "waiter", ToiletSlot(i), 180f, i < 2 ? 0.30f : 0.6f, i % 2 == 0 ? "rave" : "alt", TechnoBeatBlend + i * 0.1f);
+            var tc = AddClubPerson(r, "waiter", ToiletSlot(i), 180f, i < 2 ? 0.30f : 0.6f, i % 2 == 0 ? "rave" : "alt", 0.2f + i * 0.1f);
             if (tc != null) { tc.yawNow = 180f; toiletLine.Add(tc); }
         }
 
@@ -175,28 +175,28 @@ public partial class Core : MelonMod
         if (sk != null) { AttachSkateboard(sk); SkaterHelmet(sk); }
 
         // Sleeper on the couch
-        var sleeper = AddSitter(r, new Vector3(-11.2f, 0.56f, 19.38f), JukeboxYaw, 0f, "elegant");
-        if (sleeper != null) { sleeper.role = "sleeper"; sleeper.casualSit = false; sleeper.hipsTarget.y = 0.6f; sleeper.seatTop = PoolHalfZ; CloseEyesOf(sleeper.look); }
+        var sleeper = AddSitter(r, new Vector3(-11.2f, 0.56f, 19.38f), 180f, 0f, "elegant");
+        if (sleeper != null) { sleeper.role = "sleeper"; sleeper.casualSit = false; sleeper.hipsTarget.y = 0.6f; sleeper.seatTop = 0.46f; CloseEyesOf(sleeper.look); }
 
-        var tg = AddClubPerson(r, "hugger", new Vector3(3.6f, 0f, 14.95f), 0f, 0f, "rave", TechnoBeatBlend);
+        var tg = AddClubPerson(r, "hugger", new Vector3(3.6f, 0f, 14.95f), 0f, 0f, "rave", 0.2f);
         if (tg != null) { tg.speed = 0.75f; }
 
         // Couch sitters
-        GiveDrink(AddSitter(r, new Vector3(-9f, 0.5f, 19.5f), JukeboxYaw, 0.75f, "rave"), 1);
+        GiveDrink(AddSitter(r, new Vector3(-9f, 0.5f, 19.5f), 180f, 0.75f, "rave"), 1);
         AddSitter(r, new Vector3(-12.5f, 0.5f, 16.2f), 90f, 0.60f, "alt");
 
-        var uuu = AddSitter(r, new Vector3(10.70f, 0.5f, 19.5f), JukeboxYaw, 0.35f, "alt");
+        var uuu = AddSitter(r, new Vector3(10.70f, 0.5f, 19.5f), 180f, 0.35f, "alt");
         GiveDrink(uuu, 2);
         if (uuu != null) { uuu.faza = true; uuu.nextLine = Time.time + 6f; }
-        AddSitter(r, new Vector3(12.5f, 0.5f, 17.4f), BudHomeYaw, 0.55f, "elegant");
+        AddSitter(r, new Vector3(12.5f, 0.5f, 17.4f), -90f, 0.55f, "elegant");
 
         // Watchers by the ramp table
-        AddClubPerson(r, "watcher", new Vector3(12.25f, 1.3f, 7.6f), BudHomeYaw, 0.25f, "rave", TechnoBeatBlend);
+        AddClubPerson(r, "watcher", new Vector3(12.25f, 1.3f, 7.6f), -90f, 0.25f, "rave", 0.2f);
         GiveDrink(AddClubPerson(r, "watcher", RampTableSpots[1], RampTableYaw[1], 0.50f, "alt", 0.4f), 0);
-        AddClubPerson(r, "watcher", RampTableSpots[0], RampTableYaw[0], TourFrameGap, "alt", 0.3f);
+        AddClubPerson(r, "watcher", RampTableSpots[0], RampTableYaw[0], 0.35f, "alt", 0.3f);
 
         // Wall talker in the corridor
-        var ww = AddClubPerson(r, "walltalker", new Vector3(12.58f, 0f, 12.45f), 90f, TechnoBeatBlend, "alt", TourFrameGap);
+        var ww = AddClubPerson(r, "walltalker", new Vector3(12.58f, 0f, 12.45f), 90f, 0.2f, "alt", 0.35f);
         if (ww != null) ww.nextLine = Time.time + 5f;
 
         clubInsideRoot = r;
@@ -244,7 +244,7 @@ public partial class Core : MelonMod
     {
         // Yaw(b - a) turns a toward b, and vice versa below.
         var pa = AddClubPerson(r, "talker", a, Yaw(b - a), minLevel, styleA, 0.3f);
-        var pb = AddClubPerson(r, "talker", b, Yaw(a - b), minLevel, styleB, TechnoBeatBlend);
+        var pb = AddClubPerson(r, "talker", b, Yaw(a - b), minLevel, styleB, 0.2f);
         if (pa != null) pa.lookAt = mid;
         if (pb != null) pb.lookAt = mid;
     }
@@ -339,7 +339,7 @@ public partial class Core : MelonMod
                 p.altEvery = 5f + (float)rnd.NextDouble() * 4f;
                 break;
             case "bar": p.clip = ClubClip("MaleIdle"); p.alt = null; break;
-            case "dj": p.clip = ClubClip("Typing"); p.speed = ClubWalkSpeed; break;
+            case "dj": p.clip = ClubClip("Typing"); p.speed = 1.2f; break;
             case "watcher": p.clip = ClubClip("MaleIdle"); p.alt = ClubClip("Thumbs Up"); p.altEvery = 15f; break;
             case "walltalker": p.clip = ClubClip("MaleIdle"); p.alt = ClubClip("ConversationGesture1"); p.altEvery = 1f; break;
             case "sitter": case "sleeper": case "barsitter": case "rampsitter": p.clip = ClubClip("Sitting Idle"); if (p.role == "sleeper") p.speed = 0.4f; break;

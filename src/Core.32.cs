@@ -209,7 +209,7 @@ namespace SyroNor
                             // overwrites any reply still pending.
                             foreach (var o in clubPeople) if (o != who && o.lookAt == who.lookAt && o.speech != null && o.holder != null && o.holder.gameObject.activeInHierarchy && Time.time > o.talkUntil) { smokeReplyBy = o; smokeReplyAt = Time.time + 2.6f; break; }
                         }
-                        who.nextLine = Time.time + (who.tripping ? Random.Range(9f, 16f) : Random.Range(SmokeZ0, 30f));
+                        who.nextLine = Time.time + (who.tripping ? Random.Range(9f, 16f) : Random.Range(14f, 30f));
                     }
                 }
             }
@@ -219,7 +219,7 @@ namespace SyroNor
             {
                 if (smokeReplyBy.speech != null) Say(smokeReplyBy.speech, SmokeReplies[Random.Range(0, SmokeReplies.Length)], 3.5f);
                 smokeReplyBy.talkUntil = Time.time + 3.5f;
-                smokeReplyBy.nextLine = Time.time + Random.Range(10f, CD);
+                smokeReplyBy.nextLine = Time.time + Random.Range(10f, 20f);
                 smokeReplyBy = null;
             }
             foreach (var p in clubPeople)
@@ -248,7 +248,7 @@ namespace SyroNor
                 p.talkUntil = Time.time + 3.5f;
                 // Taking the max with smokeNextAt queues these bubbles after any already
                 // scheduled, so they don't overlap.
-                smokeRoomBubbleUntil = Mathf.Max(smokeNextAt, Time.time + BubbleSeconds(line, 3.5f) + TourFrameGap);
+                smokeRoomBubbleUntil = Mathf.Max(smokeNextAt, Time.time + BubbleSeconds(line, 3.5f) + 0.35f);
                 smokeNextAt = smokeRoomBubbleUntil;
                 p.nextLine = Time.time + Random.Range(7f, 12f);
             }
@@ -259,7 +259,7 @@ namespace SyroNor
                 sleeper.nextLine = Time.time + Random.Range(26f, 34f);
             }
             ClubPerson bouncer = FindClubRole("bouncer");
-            if (bouncer != null && Camera.main != null && Time.time > bouncer.nextLine && Vector3.Distance(Camera.main.transform.position, bouncer.holder.position) < LowCeil)
+            if (bouncer != null && Camera.main != null && Time.time > bouncer.nextLine && Vector3.Distance(Camera.main.transform.position, bouncer.holder.position) < 3.2f)
             {
                 bool justIn = clubEnteredAt > 0f && Time.time - clubEnteredAt < 15f;
                 Say(bouncer.speech, justIn ? BouncerGreet[Random.Range(0, BouncerGreet.Length)] : BouncerIdle[Random.Range(0, BouncerIdle.Length)], 5f);

@@ -292,7 +292,7 @@ namespace SyroNor
             // The locomotion blend: the walking clip in 'Direction' so it eases into and out of his speed rather than flipping
             // on the instant he moves.
             float dir = walking ? Mathf.Clamp01(p.walkV / ClubWalkSpeed) : 0f;
-            if (walking && p.walkV < 0.05f && p.path.Count > 0) dir = TourFrameGap; // a dawdling frame keeps the stride moving
+            if (walking && p.walkV < 0.05f && p.path.Count > 0) dir = 0.35f; // a dawdling frame keeps the stride moving
             // At 4 units per second, Direction goes from 0 to 1 in 0.25 s.
             a.SetFloat("Direction", Mathf.MoveTowards(a.GetFloat("Direction"), dir, Time.deltaTime * 4f)); // eased
             a.SetFloat("Strafe", 0f);
@@ -387,11 +387,11 @@ namespace SyroNor
                         float v = p.poseB.muscles[i];
                         lo[i] = Mathf.Min(lo[i], v); hi[i] = Mathf.Max(hi[i], v); sum[i] += v;
                     }
-                    if (p.poseB.bodyPosition.y > TechnoBeatBlend) keep[n] = true;
+                    if (p.poseB.bodyPosition.y > 0.2f) keep[n] = true;
                 }
                 // A muscle counts as moving if it swings by more than 0.03 over the sampled
-                // frames, or if its mean sits past WallT.
-                for (int i = 0; i < n; i++) keep[i] = (hi[i] - lo[i]) > 0.03f || Mathf.Abs(sum[i] / 8f) > WallT;
+                // frames, or if its mean sits past 0.08.
+                for (int i = 0; i < n; i++) keep[i] = (hi[i] - lo[i]) > 0.03f || Mathf.Abs(sum[i] / 8f) > 0.08f;
                 var mn = UnityEngine.HumanTrait.MuscleName;
                 bool inPlace = c.name.StartsWith("Pissing") || c.name.Contains("Vomit") || c.name == "Typing";
                 for (int side = 0; side < 2; side++)

@@ -107,7 +107,7 @@ namespace SyroNor
             // On the last leg the ceiling falls with the square root of the distance left, so he
             // eases in rather than braking at the point.
             if (p.path.Count == 1) // the final stretch ramps down
-                target = Mathf.Min(target, Mathf.Sqrt(LowCeil * left));
+                target = Mathf.Min(target, Mathf.Sqrt(3.2f * left));
 
             // left is at least 0.04 here, so this never divides by zero.
             Vector3 steerDir = to / left;
@@ -116,7 +116,7 @@ namespace SyroNor
             // short of him, and say excuse me when close.
             bool stopped = false;
             Vector3 local;
-            bool westOfWall = pos.x > 3f && pos.z < SmokeX0; // the east passage, between the two walls
+            bool westOfWall = pos.x > 3f && pos.z < 5.4f; // the east passage, between the two walls
             // After 5 s stopped, the player check is skipped for 4 s so he moves on past.
             bool curfewing = p.waitPlayer && Time.time - p.waitSince > 5f; // waited long enough: pass regardless for a while
             if (curfewing) p.passUntil = Time.time + 4f;
@@ -193,7 +193,7 @@ namespace SyroNor
                 float side = Vector3.Dot(d, left) >= 0f ? -1f : 1f;
                 // Pushed to the side away from the other, harder the closer: with a range of 0.7,
                 // someone 0.35 m off gives half the push.
-                push += left * side * Tune("walk.avoid_push", ClubWalkSpeed) * (1f - dist / range);
+                push += left * side * Tune("walk.avoid_push", 1.2f) * (1f - dist / range);
             }
             // Several neighbours add up before the clamp.
             return Vector3.ClampMagnitude(push, 1f);
@@ -241,8 +241,8 @@ namespace SyroNor
                 // Measured once, with the first caller's humanScale standing for everybody.
                 float cps = clip != null ? clip.averageSpeed.magnitude * (p.an != null ? p.an.humanScale : 1f) : 0f;
                 // For example, a clip covering 2 m/s against a walk speed of 1 m/s plays at x0.5,
-                // kept between 0.4 and RampFlat.
-                if (cps > TechnoBeatBlend) walkRate = Mathf.Clamp(ClubWalkSpeed / cps, 0.4f, RampFlat);
+                // kept between 0.4 and 1.4.
+                if (cps > 0.2f) walkRate = Mathf.Clamp(ClubWalkSpeed / cps, 0.4f, 1.4f);
                 LoggerInstance.Msg($"Nightclub: the walk clip moves {cps:F2} m/s - played at x{walkRate:F2}");
             }
             catch (Exception e) { LoggerInstance.Warning("Nightclub: walk speed unknown (" + e.Message + ")"); }
@@ -275,7 +275,7 @@ namespace SyroNor
                     if (p.clip == WalkClip())
                     {
                         p.clip = ClubClip("MaleIdle");
-                        Face(p, JukeboxYaw);
+                        Face(p, 180f);
                     }
                     break;
                 case 1: // reached the stall: close the door behind him, settle on the seat
@@ -291,7 +291,7 @@ namespace SyroNor
                     {
                         // Each missing clip falls through to the next name.
                         p.clip = ClubClip("Vomiting") ?? ClubClip("NewVomiting") ?? ClubClip("MaleIdle");
-                        Face(p, JukeboxYaw);
+                        Face(p, 180f);
                     }
                     else if (s != null)
                     {
@@ -354,11 +354,11 @@ namespace SyroNor
                     break;
                 case 5: // at his spot outside: stand about, with a gesture now and then
                     p.ts = 6;
-                    p.tsUntil = Time.time + UnityEngine.Random.Range(CD, 35f);
+                    p.tsUntil = Time.time + UnityEngine.Random.Range(20f, 35f);
                     p.clip = ClubClip("MaleIdle");
                     p.alt = ClubClip("ConversationGesture1");
                     p.altEvery = 6f;
-                    Face(p, BudHomeYaw);
+                    Face(p, -90f);
                     break;
                 case 6: // done outside: back into the line
                     if (Time.time < p.tsUntil) return;
@@ -399,7 +399,7 @@ namespace SyroNor
                 case "rampsitter": // watches the skater most of the time, otherwise his mate
                     FitSeat(p);
                     // Smoking for 70% of each cycle, and always while skState is 1 or 2.
-                    bool smoking = Mathf.Repeat(t * CigPaperLen + p.phase, 1f) < 0.7f || skState == 1 || skState == 2;
+                    bool smoking = Mathf.Repeat(t * 0.07f + p.phase, 1f) < 0.7f || skState == 1 || skState == 2;
                     ClubPerson mate = null;
                     // The mate is the first other rampsitter found.
                     foreach (var q in clubPeople)
@@ -432,8 +432,8 @@ namespace SyroNor
                         if (stepIn != 0f) p.look.position += fwd * stepIn * blend; // step in toward the counter
                         if (p.spine != null) Turn(p.spine, side, Tune("bar.wipe_spine2", 12f) * blend);
                         if (p.chest != null) Turn(p.chest, side, Tune("bar.wipe_chest2", 5f) * blend);
-                        Vector3 wr = ctop + fwd * WallT + side * (WallT + 0.1f * Mathf.Sin(t * 2.6f))
-                            + fwd * (CigPaperLen * Mathf.Cos(t * 2.6f));
+                        Vector3 wr = ctop + fwd * 0.08f + side * (0.08f + 0.1f * Mathf.Sin(t * 2.6f))
+                            + fwd * (0.07f * Mathf.Cos(t * 2.6f));
                         BlendIK(p, true, wr, side * 0.5f - up * 0.5f, blend);
                         BlendIK(p, false, ctop - side * 0.24f, -side * 0.5f - up * 0.5f, blend);
                         Turn(p.head, side, 18f * blend);
@@ -446,9 +446,9 @@ namespace SyroNor
                         if (p.chest != null) Turn(p.chest, side, Tune("bar.lean_chest2", 4f) * blend);
                         float hands_apart = Tune("bar.lean_hands_apart", 0.24f), hands_back = Tune("bar.lean_hands_back", 0.04f);
                         BlendIK(p, true, ctop + side * (hands_apart + nod) - fwd * hands_back,
-                            side * 0.8f - up * TechnoBeatBlend - fwd * TechnoBeatBlend, blend);
+                            side * 0.8f - up * 0.2f - fwd * 0.2f, blend);
                         BlendIK(p, false, ctop - side * (hands_apart - nod) - fwd * hands_back,
-                            -side * 0.8f - up * TechnoBeatBlend - fwd * TechnoBeatBlend, blend);
+                            -side * 0.8f - up * 0.2f - fwd * 0.2f, blend);
                     }
                     else if (task == 3) // drink: off the counter, at his mouth and back
                     {

@@ -98,7 +98,7 @@ namespace SyroNor
                     break;
                 case "smoker":
                     float st = Mathf.Repeat(t + p.phase, 7f);
-                    float lift = (st < 1f) ? st : (st < 2.6f) ? 1f : ((st < RampDepth) ? 1f - (st - 2.6f) / 0.8f : 0f);
+                    float lift = (st < 1f) ? st : (st < 2.6f) ? 1f : ((st < 3.4f) ? 1f - (st - 2.6f) / 0.8f : 0f);
                     lift = Mathf.SmoothStep(0f, 1f, lift);
                     r = p.chest.position;
                     Vector3 mouth = p.head.position + fwd * 0.12f - up * 0.06f; // up by the mouth
@@ -133,7 +133,7 @@ namespace SyroNor
                     LimbIK(p.rUp, p.rLow, p.rHand, r + right * 0.05f + fwd * 0.25f - up * 0.3f, right * 0.5f - up * 0.4f);
                     break;
                 case "watcher":
-                    if (skaterBoard != null) LookToward(p, skaterBoard.position + Vector3.up * ClubWalkSpeed, 15f, 80f);
+                    if (skaterBoard != null) LookToward(p, skaterBoard.position + Vector3.up * 1.2f, 15f, 80f);
                     Turn(p.head, right, 5f * bob);
                     break;
                 case "skater":
@@ -150,7 +150,7 @@ namespace SyroNor
             // the body follows the board: feet on the trucks while riding, flat on the deck in the air
             Transform deck = skaterBoard.parent; // the ramp's space
             Vector3 dup = skaterBoard.up, drt = skaterBoard.right;
-            bool air = skState == 1 && skT > WallT && skT < 0.88f;
+            bool air = skState == 1 && skT > 0.08f && skT < 0.88f;
             float crouch = Tune("skater.crouch", 0.17f) + skCrouch * Tune("skater.pump", 1f);
             // Knees overwrites look.localPosition from lookRest, so this drop survives only if it
             // runs after Knees.

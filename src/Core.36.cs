@@ -39,7 +39,7 @@ public partial class Core : MelonMod
                 Say(watcher.speech,
                     UnityEngine.Random.value < 0.7f ? "Do a kickflip!" : "Kickflip! Come on!",
                     3f);
-            skTrickAt = Time.time + ClubWalkSpeed;
+            skTrickAt = Time.time + 1.2f;
             skTrick = 0;
             if (skater.speech != null)
                 MelonCoroutines.Start(SayLater(skater.speech,
@@ -86,18 +86,18 @@ public partial class Core : MelonMod
                 break;
             case 5:
                 skT += dt;
-                // hopW rises from 0 to 1 over TourFrameGap, holds for 1 s, then falls. Clamp01
+                // hopW rises from 0 to 1 over 0.35, holds for 1 s, then falls. Clamp01
                 // below keeps a negative hopW from pushing the board past the start point.
-                float hopW = skT < TourFrameGap ? skT / TourFrameGap
-                           : skT < (TourFrameGap + 1f)
+                float hopW = skT < 0.35f ? skT / 0.35f
+                           : skT < (0.35f + 1f)
                              ? 1f
-                             : 1f - (skT - (TourFrameGap + 1f)) / TourFrameGap;
+                             : 1f - (skT - (0.35f + 1f)) / 0.35f;
                 crouchT = hopW > 0.9f ? 0.03f : 0.12f;
                 // Only 45% of the way toward the stand point is used, so this rises partway up and
                 // drops back without reaching the deck.
                 PlaceAtTop(skStallSide,
                     0.45f * Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(hopW)));
-                if (skT >= TourFrameGap + 1.35f) { skState = 0; SkFromTop(); }
+                if (skT >= 0.35f + 1.35f) { skState = 0; SkFromTop(); }
                 break;
             case 0:
             case 1:
@@ -171,10 +171,10 @@ public partial class Core : MelonMod
                     // Max(0.1, skA) avoids dividing by zero.
                     crouchT = 0.04f + 0.11f * Mathf.Pow(
                         Mathf.Clamp01(1f - Mathf.Abs(x) / Mathf.Max(0.1f, skA)), 2f);
-                    // A pending trick only starts once the rider is within TourFrameGap of the
+                    // A pending trick only starts once the rider is within 0.35 of the
                     // centre. Resetting skTrickAt to -1 marks the trick as consumed.
                     if (skState == 0 && skTrickAt > 0f && Time.time > skTrickAt
-                        && Mathf.Abs(x) < TourFrameGap)
+                        && Mathf.Abs(x) < 0.35f)
                     {
                         skState = 1; skT = 0f; skTrickAt = -1f; skAttempts++;
                         // A kickflip lands 85% of the time and a shove 97% of the time.
@@ -189,7 +189,7 @@ public partial class Core : MelonMod
                         skT += dt / 0.72f;
                         float p = Mathf.Clamp01(skT);
                         flip = Mathf.Sin(p * Mathf.PI) * (skTrick == 0 ? 0.4f : 0.3f);
-                        flipY = Mathf.SmoothStep(0f, skTrick == 0 ? 360f : JukeboxYaw,
+                        flipY = Mathf.SmoothStep(0f, skTrick == 0 ? 360f : 180f,
                                                  Mathf.Clamp01((p - 0.1f) / 0.62f));
                         crouchT = p < 0.12f ? 0.16f
                                 : p > 0.85f ? 0.13f : 0.09f;
@@ -260,7 +260,7 @@ public partial class Core : MelonMod
                     skState = 0; skStepT = 0f;
                     // Keeping skA above |landU| keeps the Asin argument within -1..1, so the ride
                     // resumes from where the rider stands.
-                    skA = Mathf.Max(TourFrameGap, Mathf.Abs(landU) + 0.02f);
+                    skA = Mathf.Max(0.35f, Mathf.Abs(landU) + 0.02f);
                     skNextA = Mathf.Min(SkateNormA, skA + 0.45f);
                     skTheta = Mathf.Asin(Mathf.Clamp(landU / skA, -1f, 1f));
                     skater.holder.rotation = board.rotation * SkaterStance;
@@ -330,7 +330,7 @@ public partial class Core : MelonMod
         skZc = SkZ(u);
         skD = 0f;
         skater.holder.rotation = board.rotation
-            * Quaternion.Euler(0f, UnityEngine.Random.value < 0.5f ? 0f : JukeboxYaw, 0f);
+            * Quaternion.Euler(0f, UnityEngine.Random.value < 0.5f ? 0f : 180f, 0f);
         skater.holder.position = board.TransformPoint(
             new Vector3(RampX + su, RampLift, skZc));
         var getUp = GetUpClip();
@@ -340,7 +340,7 @@ public partial class Core : MelonMod
         skater.overrideUntil = skater.overrideStart
             + (getUp != null ? getUp.length : 1.5f);
         skCrouch = 0f;
-        skaterBoard.localRotation = Quaternion.Euler(JukeboxYaw, 0f, 0f);
+        skaterBoard.localRotation = Quaternion.Euler(180f, 0f, 0f);
 
         if (skater.speech != null)
             MelonCoroutines.Start(SayLater(skater.speech,

@@ -41,14 +41,14 @@ public partial class Core : MelonMod
             // Creation order matters: the folded towel is child 0 and the hanging towel child 1 of
             // the rig, which is how the polishing code finds them again.
             towel.SetParent(rig, false);
-            Soft(towel, "RagFold", new Vector3(0f, 0f, 0f), new Vector3(0.16f, RampLift, 0.12f), 0.005f, cloth, 0.002f, 0f, 8f);
-            Soft(towel, "RagFoldTop", new Vector3(0.01f, TitleSize, -0.005f), new Vector3(0.13f, RampLift, 0.1f), 0.005f, cloth, 0.003f, 0f, -6f, 3f);
+            Soft(towel, "RagFold", new Vector3(0f, 0f, 0f), new Vector3(0.16f, 0.012f, 0.12f), 0.005f, cloth, 0.002f, 0f, 8f);
+            Soft(towel, "RagFoldTop", new Vector3(0.01f, 0.011f, -0.005f), new Vector3(0.13f, 0.012f, 0.1f), 0.005f, cloth, 0.003f, 0f, -6f, 3f);
             Soft(towel, "RagCorner", new Vector3(0.085f, 0.004f, 0.05f), new Vector3(0.05f, 0.004f, 0.04f), 0.002f, cloth, 0f, 0f, 35f, -4f);
             // hanging part of the towel, shown while polishing
             GameObject hang = new GameObject("RagHanging"); hang.layer = floorLayer; hang.transform.SetParent(rig, false);
             hang.AddComponent<MeshFilter>().sharedMesh = HangingTowelMesh();
             hang.AddComponent<MeshRenderer>().sharedMaterial = cloth;
-            Soft(hang.transform, "RagPinch", new Vector3(0f, -0.01f, 0f), new Vector3(0.035f, 0.03f, 0.03f), RampLift, cloth, 0.004f, 0f, 20f);
+            Soft(hang.transform, "RagPinch", new Vector3(0f, -0.01f, 0f), new Vector3(0.035f, 0.03f, 0.03f), 0.012f, cloth, 0.004f, 0f, 20f);
             p.rag = rig;
             // polishing glass: drinking-glass profile, turned in the hand
             GameObject glass = Lathe(p.holder.parent, "BarPolishGlass", Vector3.zero, new[] {
@@ -91,7 +91,7 @@ public partial class Core : MelonMod
             {
                 // resting: the folded towel held just below the hand
                 p.rag.position = hp.position - Vector3.up * Tune("bar.rag_down", 0.045f);
-                p.rag.rotation = p.holder.rotation * Quaternion.Euler(0f, CD * Mathf.Sin(Time.time * 2f), 0f);
+                p.rag.rotation = p.holder.rotation * Quaternion.Euler(0f, 20f * Mathf.Sin(Time.time * 2f), 0f);
             }
         }
 

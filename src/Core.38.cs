@@ -69,8 +69,8 @@ public partial class Core : MelonMod
             Decor(r, "WcFloor", new UnityEngine.Vector3(mx, 0.004f, WallZ * 0.5f), new UnityEngine.Vector3(span, 0.008f, WallZ), cTileWall, PrimitiveType.Cube);
             // The offsets differ per section and per wall, so neighbouring walls never show the
             // same texture alignment.
-            GraffitiWall(r, tag, new UnityEngine.Vector3(mx, 0f, 0.006f), JukeboxYaw, span, LowCeil, s * 0.37f);
-            GraffitiWall(r, tag, new UnityEngine.Vector3(x0 + 0.006f, 0f, WallZ * 0.5f), BudHomeYaw, WallZ, LowCeil, s * 0.21f + 0.5f);
+            GraffitiWall(r, tag, new UnityEngine.Vector3(mx, 0f, 0.006f), 180f, span, LowCeil, s * 0.37f);
+            GraffitiWall(r, tag, new UnityEngine.Vector3(x0 + 0.006f, 0f, WallZ * 0.5f), -90f, WallZ, LowCeil, s * 0.21f + 0.5f);
             GraffitiWall(r, tag, new UnityEngine.Vector3(x1 - 0.006f, 0f, WallZ * 0.5f), 90f, WallZ, LowCeil, s * 0.53f + 0.2f);
             // Each graffiti panel sits 6 mm in front of its wall plane, which keeps it from
             // z-fighting with the wall.
@@ -83,9 +83,9 @@ public partial class Core : MelonMod
             GraffitiWall(r, tag, new UnityEngine.Vector3((hyphyX[s].y + x1) * 0.5f, 0f, WindowZ), 0f, x1 - hyphyX[s].y, LowCeil, 0.7f);
             GraffitiWall(r, tag, new UnityEngine.Vector3((hyphyX[s].x + hyphyX[s].y) * 0.5f, 2.2f, WindowZ), 0f, hyphyX[s].y - hyphyX[s].x, 1f, 0.4f);
         }
-        Decor(r, "WcSignWomen", new UnityEngine.Vector3(5.1f, 2.55f, 5.085f), new UnityEngine.Vector3(0.9f, 0.3f, 1), Mat(UnityEngine.Color.white, "club_wc_women.png", 1, 1, 0.8f, "club_wc_women.png", 0.15f), PrimitiveType.Quad, JukeboxYaw);
-        Decor(r, "WcSignMen", new UnityEngine.Vector3(RampX, 2.55f, 5.085f), new UnityEngine.Vector3(0.9f, 0.3f, 1), Mat(UnityEngine.Color.white, "club_wc_men.png", 1, 1, 0.8f, "club_wc_men.png", 0.15f), PrimitiveType.Quad, JukeboxYaw);
-        Decor(r, "WcSignAll", new UnityEngine.Vector3(11.95f, 2.55f, 5.085f), new UnityEngine.Vector3(1.2f, 0.3f, 1), Mat(UnityEngine.Color.white, "club_wc_all.png", 1, 1, 0.8f, "club_wc_all.png", 0.15f), PrimitiveType.Quad, JukeboxYaw);
+        Decor(r, "WcSignWomen", new UnityEngine.Vector3(5.1f, 2.55f, 5.085f), new UnityEngine.Vector3(0.9f, 0.3f, 1), Mat(UnityEngine.Color.white, "club_wc_women.png", 1, 1, 0.8f, "club_wc_women.png", 0.15f), PrimitiveType.Quad, 180f);
+        Decor(r, "WcSignMen", new UnityEngine.Vector3(9.1f, 2.55f, 5.085f), new UnityEngine.Vector3(0.9f, 0.3f, 1), Mat(UnityEngine.Color.white, "club_wc_men.png", 1, 1, 0.8f, "club_wc_men.png", 0.15f), PrimitiveType.Quad, 180f);
+        Decor(r, "WcSignAll", new UnityEngine.Vector3(11.95f, 2.55f, 5.085f), new UnityEngine.Vector3(1.2f, 0.3f, 1), Mat(UnityEngine.Color.white, "club_wc_all.png", 1, 1, 0.8f, "club_wc_all.png", 0.15f), PrimitiveType.Quad, 180f);
         AllGendersDoor(r, graffiti);
         // Women: two stalls, a double sink counter and a pink neon strip.
         StallRow(r, WcWomenX0, 6.95f, 2, graffiti, paint);
@@ -93,13 +93,13 @@ public partial class Core : MelonMod
         WcLights(r, new UnityEngine.Vector3(5.0f, 3.18f, 2.7f), 3.7f, new UnityEngine.Color(1f, 0.72f, 0.9f), cNeonPink);
         // Men: two stalls, two urinals with dividers, a single sink and a cyan neon strip.
         StallRow(r, 7.05f, 10.9f, 2, graffiti, paint);
-        foreach (float z in new[] { 2.45f, RampDepth }) Urinal(r, new UnityEngine.Vector3(10.9f, 0, z), 90f, paint);
-        foreach (float z in new[] { 1.95f, 2.925f, StarZ }) UrinalDivider(r, new UnityEngine.Vector3(10.9f, 0f, z), BudHomeYaw);
-        SinkCounter(r, new UnityEngine.Vector3(7.05f, 0, 3.15f), BudHomeYaw, 1, paint, false);
+        foreach (float z in new[] { 2.45f, 3.4f }) Urinal(r, new UnityEngine.Vector3(10.9f, 0, z), 90f, paint);
+        foreach (float z in new[] { 1.95f, 2.925f, 3.9f }) UrinalDivider(r, new UnityEngine.Vector3(10.9f, 0f, z), -90f);
+        SinkCounter(r, new UnityEngine.Vector3(7.05f, 0, 3.15f), -90f, 1, paint, false);
         WcLights(r, new UnityEngine.Vector3(9f, 3.18f, 2.7f), 3.7f, new UnityEngine.Color(0.72f, 0.88f, 1f), cNeonCyan);
         // All genders: one toilet, paper holder, sink and a violet neon strip.
         ClubToilet(r, new UnityEngine.Vector3(12.35f, 0f, 0.02f), 0f, paint);
-        PaperHolder(r, new UnityEngine.Vector3(12.95f, 0.75f, 0.75f), BudHomeYaw);
+        PaperHolder(r, new UnityEngine.Vector3(12.95f, 0.75f, 0.75f), -90f);
         SinkCounter(r, new UnityEngine.Vector3(CW, 0, 3.35f), 90f, 1, paint, false);
         WcLights(r, new UnityEngine.Vector3(12f, 3.18f, 2.5f), 1.8f, new UnityEngine.Color(0.85f, 0.75f, 1f), Mat(Rgb(170, 90, 255), null, 1f, 1f, 4f, null, 0.15f));
     }
@@ -175,7 +175,7 @@ public partial class Core : MelonMod
         UnityEngine.Material art = Mat(UnityEngine.Color.white, "club_graffiti_door.jpg", 1f, 1f, 0f, null, 0.2f);
         // Quads are one-sided, so each face gets its own art quad. Each sits 1 mm outside the 4 cm
         // leaf's half-thickness.
-        Decor(hinge, "AllDoorArtOut", new UnityEngine.Vector3(lx * 0.5f, 1.075f, 0.021f), new UnityEngine.Vector3(lx - 0.05f, 2.05f, 1f), art, PrimitiveType.Quad, JukeboxYaw, 0, 0);
+        Decor(hinge, "AllDoorArtOut", new UnityEngine.Vector3(lx * 0.5f, 1.075f, 0.021f), new UnityEngine.Vector3(lx - 0.05f, 2.05f, 1f), art, PrimitiveType.Quad, 180f, 0, 0);
         Decor(hinge, "AllDoorArtIn", new UnityEngine.Vector3(lx * 0.5f, 1.075f, -0.021f), new UnityEngine.Vector3(lx - 0.05f, 2.05f, 1f), art, PrimitiveType.Quad);
         // Steel kick plates low on both faces.
         Decor(hinge, "AllDoorKickPlate", new UnityEngine.Vector3(lx * 0.5f, 0.12f, 0.023f), new UnityEngine.Vector3(lx - 0.08f, 0.18f, 0.004f), cSteel, PrimitiveType.Cube);
@@ -190,7 +190,7 @@ public partial class Core : MelonMod
             Decor(hinge, "AllDoorLockRose",  new UnityEngine.Vector3(lx - 0.08f,        1.13f, hs * 0.025f), new UnityEngine.Vector3(0.045f, 0.005f, 0.045f), cChrome, PrimitiveType.Cylinder, 0f, 90f, 0f);
         }
         Decor(hinge, "AllDoorVacant", new UnityEngine.Vector3(lx - 0.08f, 1.13f, 0.029f), new UnityEngine.Vector3(0.026f, 0.012f, 0.002f), Mat(Rgb(40, 200, 80), null, 1f, 1f, 0.8f, null, 0.15f), PrimitiveType.Cube);
-        Decor(hinge, "AllDoorSticker", new UnityEngine.Vector3(lx * 0.5f, 1.55f, 0.0225f), new UnityEngine.Vector3(0.22f, 0.055f, 1f), Mat(UnityEngine.Color.white, "club_wc_all.png", 1, 1, 0.4f, "club_wc_all.png", 0.15f), PrimitiveType.Quad, JukeboxYaw);
+        Decor(hinge, "AllDoorSticker", new UnityEngine.Vector3(lx * 0.5f, 1.55f, 0.0225f), new UnityEngine.Vector3(0.22f, 0.055f, 1f), Mat(UnityEngine.Color.white, "club_wc_all.png", 1, 1, 0.4f, "club_wc_all.png", 0.15f), PrimitiveType.Quad, 180f);
 
         // The stop sits just past the leaf's free edge at the open angle e. At yaw θ, local +x
         // maps to (cos θ, 0, −sin θ). With e = 70 that is about x 11.87, z 4.10. Move it whenever
@@ -249,7 +249,7 @@ public partial class Core : MelonMod
             // the front line, entry 0.35 inside it, and seat at bowl height over the toilet.
             clubStalls.Add(new ClubStall { door = door, women = x0 < 7f, front = new UnityEngine.Vector3(dx, 0f, 1.7f + 0.85f), entry = new UnityEngine.Vector3(dx, 0f, 1.7f - 0.35f), inside = new UnityEngine.Vector3(doorx, 0f, 0.92f), seat = new UnityEngine.Vector3(doorx, 0.50f, 0.36f) });
             UnityEngine.Material paper = Mat(UnityEngine.Color.white, "club_graffiti_door.jpg", 1f, 1f, 0f, null, 0.4f);
-            Decor(h, "StallDoorArtOut", new UnityEngine.Vector3(0.425f, 1.125f, 0.016f), new UnityEngine.Vector3(0.81f, 1.87f, 1f), paper, PrimitiveType.Quad, JukeboxYaw, 0, 0);
+            Decor(h, "StallDoorArtOut", new UnityEngine.Vector3(0.425f, 1.125f, 0.016f), new UnityEngine.Vector3(0.81f, 1.87f, 1f), paper, PrimitiveType.Quad, 180f, 0, 0);
             Decor(h, "StallDoorArtIn", new UnityEngine.Vector3(0.425f, 1.125f, -0.016f), new UnityEngine.Vector3(0.81f, 1.87f, 1f), paper, PrimitiveType.Quad);
             // Lock with a green sign on the outer face, and a coat hook inside.
             Decor(h, "StallLock", new UnityEngine.Vector3(0.77f, 1f, -0.02f), new UnityEngine.Vector3(0.06f, 0.03f, 0.02f), cChrome, PrimitiveType.Cube);
@@ -266,7 +266,7 @@ public partial class Core : MelonMod
             // moves. The label test returns "Occupied" when the stall has a user or the kneel spot
             // is taken, the hands-full text when something is held, and null when the action is
             // open.
-            ClickZone(r, "ThrowUpZone", new UnityEngine.Vector3(doorx, 0.45f, 0.72f), new UnityEngine.Vector3(0.5f, 0.5f, 0.35f), "Throw up", () => PlayerThrowUpAt(r.TransformPoint(kneel), r.eulerAngles.y + JukeboxYaw, zoneKey, ClubVomitTexts), () => stall.user != null || takenKneelSpots.Contains(zoneKey) ? "Occupied" : held != null || micHeld ? "Your hands are full" : null, 2.2f, false, null);
+            ClickZone(r, "ThrowUpZone", new UnityEngine.Vector3(doorx, 0.45f, 0.72f), new UnityEngine.Vector3(0.5f, 0.5f, 0.35f), "Throw up", () => PlayerThrowUpAt(r.TransformPoint(kneel), r.eulerAngles.y + 180f, zoneKey, ClubVomitTexts), () => stall.user != null || takenKneelSpots.Contains(zoneKey) ? "Occupied" : held != null || micHeld ? "Your hands are full" : null, 2.2f, false, null);
             PaperHolder(r, new UnityEngine.Vector3(cx + 0.04f, 0.75f, 0.7f), 90f);
             // Profile: 0.1 base out to 0.11 at the 0.3 rim, then back down the inside at 0.105.
             // This gives a hollow bin with a 5 mm wall and a 1 cm floor.
@@ -278,10 +278,10 @@ public partial class Core : MelonMod
     {
         UnityEngine.Transform t = Group(r, "ClubToilet", pos, yaw);
         UnityEngine.Material seatMat = Mat(Rgb(20, 20, 22), null, 1f, 1f, 0f, null, 0.6f);
-        Lathe(t, "ToiletFoot", new UnityEngine.Vector3(0f, 0, 0.38f), new UnityEngine.Vector2[] { new UnityEngine.Vector2(0f, 0f), new UnityEngine.Vector2(0.13f, 0f), new UnityEngine.Vector2(0.11f, TechnoBeatBlend), new UnityEngine.Vector2(0.15f, 0.36f), new UnityEngine.Vector2(0f, 0.36f) }, porcelain, 1f);
+        Lathe(t, "ToiletFoot", new UnityEngine.Vector3(0f, 0, 0.38f), new UnityEngine.Vector2[] { new UnityEngine.Vector2(0f, 0f), new UnityEngine.Vector2(0.13f, 0f), new UnityEngine.Vector2(0.11f, 0.2f), new UnityEngine.Vector2(0.15f, 0.36f), new UnityEngine.Vector2(0f, 0.36f) }, porcelain, 1f);
         Lathe(t, "ToiletBowl", new UnityEngine.Vector3(0f, 0.3f, 0.40f), new UnityEngine.Vector2[] { new UnityEngine.Vector2(0f, 0f), new UnityEngine.Vector2(0.16f, 0f), new UnityEngine.Vector2(0.19f, 0.06f), new UnityEngine.Vector2(0.19f, 0.10f), new UnityEngine.Vector2(0.15f, 0.10f), new UnityEngine.Vector2(0.12f, 0.04f), new UnityEngine.Vector2(0f, 0.04f) }, porcelain, 1f);
         Decor(t, "ToiletWater", new UnityEngine.Vector3(0f, 0.345f, 0.40f), new UnityEngine.Vector3(0.22f, 0.002f, 0.22f), Glass(Rgb(170, 210, 230), 0.6f, 0.95f, 0f), PrimitiveType.Cylinder);
-        Lathe(t, "ToiletSeat", new UnityEngine.Vector3(0f, 0.405f, 0.40f), new UnityEngine.Vector2[] { new UnityEngine.Vector2(0.12f, 0f), new UnityEngine.Vector2(TechnoBeatBlend, 0f), new UnityEngine.Vector2(TechnoBeatBlend, 0.02f), new UnityEngine.Vector2(0.12f, 0.02f) }, seatMat, 1f);
+        Lathe(t, "ToiletSeat", new UnityEngine.Vector3(0f, 0.405f, 0.40f), new UnityEngine.Vector2[] { new UnityEngine.Vector2(0.12f, 0f), new UnityEngine.Vector2(0.2f, 0f), new UnityEngine.Vector2(0.2f, 0.02f), new UnityEngine.Vector2(0.12f, 0.02f) }, seatMat, 1f);
         Decor(t, "ToiletLid", new UnityEngine.Vector3(0f, 0.62f, 0.21f), new UnityEngine.Vector3(0.38f, 0.40f, 0.02f), seatMat, PrimitiveType.Cube, 0f, -8f);
         // Close-coupled cistern against the wall behind the bowl, with a two-button flush plate.
         Block(t, "ToiletTank", new UnityEngine.Vector3(0f, 0.62f, 0.100f), new UnityEngine.Vector3(0.42f, 0.38f, 0.16f), porcelain, PrimitiveType.Cube);
@@ -348,7 +348,7 @@ public partial class Core : MelonMod
                 UnityEngine.Vector3 zp = p0 * 0.88f;
                 // The forward bulge is sin(aπ)-shaped and returns to zero at a = 1. The last rim
                 // ring then matches the 0.88 shell edge where the inner mesh starts.
-                UnityEngine.Vector3 mm = UnityEngine.Vector3.Lerp(p0, zp, a) + new UnityEngine.Vector3(0f, 0f, CigPaperLen * Mathf.Sin(a * 3.1415927f));
+                UnityEngine.Vector3 mm = UnityEngine.Vector3.Lerp(p0, zp, a) + new UnityEngine.Vector3(0f, 0f, 0.07f * Mathf.Sin(a * 3.1415927f));
                 v.Add(UnityEngine.Vector3.Scale(mm, radius));
                 nrm.Add(UnityEngine.Vector3.forward);
             }

@@ -62,7 +62,7 @@ namespace SyroNor
             // This fills urinalOuter and urinalInner, which the shell and bowl read below, so it
             // must run first.
             BuildUrinalMeshes();
-            var u = Group(r, "Urinal", pos, yaw + JukeboxYaw);
+            var u = Group(r, "Urinal", pos, yaw + 180f);
             var glaze = Mat(Rgb(206, 211, 218), null, 1f, 1f, 0f, null, 0.93f);
             var center = new Vector3(0, 0.82f, 0.19f);
             // The bowl leans 10° about X. The drain and sensor offsets go through the same
@@ -75,7 +75,7 @@ namespace SyroNor
                 new Vector3(0.045f, 0.003f, 0.045f), Mat(Rgb(160, 165, 170), null, 1, 1, 0, null, 0.85f), PrimitiveType.Cylinder, 0f, 10f, 0f);
             Decor(u, "UrinalSensor", center + tilt * new Vector3(0f, 0.29f, 0.07f),
                 new Vector3(0.035f, 0.01f, 0.02f), Mat(Rgb(25, 25, 30), null, 1, 1, 0, null, 0.95f), PrimitiveType.Sphere, 0f, -20f, 0f);
-            Decor(u, "FlushPipe", new Vector3(0, 1.22f, 0.04f), new Vector3(0.022f, WallT, 0.022f), cChrome, PrimitiveType.Cylinder, 0f, 0f, 0f);
+            Decor(u, "FlushPipe", new Vector3(0, 1.22f, 0.04f), new Vector3(0.022f, 0.08f, 0.022f), cChrome, PrimitiveType.Cylinder, 0f, 0f, 0f);
             Decor(u, "FlushPlate", new Vector3(0, 1.36f, 0.006f), new Vector3(0.12f, 0.16f, 0.012f), cChrome, PrimitiveType.Cube, 0f, 0f, 0f);
             Decor(u, "FlushButton", new Vector3(0, 1.36f, 0.014f), new Vector3(0.045f, 0.006f, 0.045f), Mat(Rgb(230, 230, 235), null, 1, 1, 0, null, 0.8f), PrimitiveType.Cylinder, 0f, 90f, 0f);
         }
@@ -107,7 +107,7 @@ namespace SyroNor
         /// <param name="women">True for the women’s toilets variant</param>
         void SinkCounter(Transform r, Vector3 pos, float yaw, int count, Material porcelain, bool women)
         {
-            var u = Group(r, "SinkCorner", pos, yaw + JukeboxYaw);
+            var u = Group(r, "SinkCorner", pos, yaw + 180f);
             // Each sink takes 0.75, plus 0.1 of margin overall, so three sinks give 2.35. The
             // marble tiling, LED strip and apron all follow len. With count 0 there are no basins
             // and len is 0.1.
@@ -121,7 +121,7 @@ namespace SyroNor
             Decor(u, "CounterLed", new Vector3(0, 0.605f, 0.49f), new Vector3(len - 0.04f, 0.012f, 0.02f), neon);
 
             // drain pipe against the wall under the counter
-            Decor(u, "CounterPipe", new Vector3(0, 0.35f, WallT), new Vector3(0.04f, 0.30f, 0.04f), cChrome, PrimitiveType.Cylinder, 0f, 0f, 0f);
+            Decor(u, "CounterPipe", new Vector3(0, 0.35f, 0.08f), new Vector3(0.04f, 0.30f, 0.04f), cChrome, PrimitiveType.Cylinder, 0f, 0f, 0f);
 
             for (int i = 0; i < count; i++)
             {
@@ -129,7 +129,7 @@ namespace SyroNor
                 // 0.75. The 2f keeps even counts centred, so two give ±0.375.
                 float bx = (i - (count - 1) / 2f) * 0.75f;
                 Lathe(u, "Basin", new Vector3(bx, 0.89f, 0.27f), new[] {
-                    new Vector2(0,0), new Vector2(WallT,0), new Vector2(0.17f,0.04f), new Vector2(0.2f,0.12f),
+                    new Vector2(0,0), new Vector2(0.08f,0), new Vector2(0.17f,0.04f), new Vector2(0.2f,0.12f),
                     new Vector2(0.195f,0.135f), new Vector2(0.18f,0.13f), new Vector2(0.15f,0.05f), new Vector2(0.06f,0.02f), new Vector2(0,0.02f)
                 }, porcelain, 1f, 28);
                 // chrome rim + dark plug hole
@@ -180,13 +180,13 @@ namespace SyroNor
             float mw = Mathf.Max(0.7f, len - 0.2f), mh = 0.75f, my = 1.6f;
             // mw is len minus 0.2 but never under 0.7. One sink (len 0.85) still gets 0.7, and
             // three get 2.15.
-            BuildMirror(u, "WcMirror", new Vector3(0, my, 0.006f), JukeboxYaw, mw, mh, cBlack);
+            BuildMirror(u, "WcMirror", new Vector3(0, my, 0.006f), 180f, mw, mh, cBlack);
             // cool white LED strips around the mirror edge
             var led = Mat(women ? Rgb(255, 210, 235) : Rgb(215, 235, 255), null, 1, 1, 2.5f, null, 0.15f);
-            Decor(u, "MirrorLedTop", new Vector3(0, my + mh / 2f + 0.03f, 0.012f), new Vector3(mw + WallT, 0.02f, 0.012f), led);
-            Decor(u, "MirrorLedBottom", new Vector3(0, my - mh / 2f - 0.03f, 0.012f), new Vector3(mw + WallT, 0.02f, 0.012f), led);
+            Decor(u, "MirrorLedTop", new Vector3(0, my + mh / 2f + 0.03f, 0.012f), new Vector3(mw + 0.08f, 0.02f, 0.012f), led);
+            Decor(u, "MirrorLedBottom", new Vector3(0, my - mh / 2f - 0.03f, 0.012f), new Vector3(mw + 0.08f, 0.02f, 0.012f), led);
             foreach (float s in new[] { -1f, 1f })
-                Decor(u, "MirrorLedSide", new Vector3(s * (mw / 2f + 0.03f), my, 0.012f), new Vector3(0.02f, mh + WallT, 0.012f), led);
+                Decor(u, "MirrorLedSide", new Vector3(s * (mw / 2f + 0.03f), my, 0.012f), new Vector3(0.02f, mh + 0.08f, 0.012f), led);
             // women's toilets get lipstick writing on the mirror as a wall decal
             if (women)
                 Decor(u, "MirrorWriting", new Vector3(0, my, 0.036f), new Vector3(mw, mw / 2f, 1f),

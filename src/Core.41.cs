@@ -43,11 +43,11 @@ public partial class Core : MelonMod
         xs.Add(-h);                                 // both ends included so the kick-out reaches the floor
         for (int i = 0; i <= 14; i++)
         {
-            xs.Add(-(flat + 1.3f) + (1.3f * i / SmokeZ0));
+            xs.Add(-(flat + 1.3f) + (1.3f * i / 14f));
         }
         for (int i = 0; i <= 14; i++)
         {
-            xs.Add(flat + (1.3f * i / SmokeZ0));
+            xs.Add(flat + (1.3f * i / 14f));
         }
         xs.Add(h);
         // Sorting keeps x increasing, so consecutive pairs form strips that never fold back.
@@ -174,9 +174,9 @@ public partial class Core : MelonMod
         if (artTex != null)
         {
             float artW = 1f;
-            // The height is capped at LowCeil, and the width shrinks to keep the aspect. With ar =
+            // The height is capped at 3.2, and the width shrinks to keep the aspect. With ar =
             // 2 and a cap of 1.5, artH is 1.5 and artW is 0.75.
-            float artH = Mathf.Min(LowCeil, artW * ar);
+            float artH = Mathf.Min(3.2f, artW * ar);
             if (artH < (artW * ar))
             {
                 artW = artH / ar;
@@ -223,11 +223,11 @@ public partial class Core : MelonMod
             // steel coping bead along the deck edge
             Decor(rampRoot,"Coping",new Vector3(gx*2.6999998f,1.3199999f,0),new Vector3(0.06f,halfW,0.06f),cChrome,PrimitiveType.Cylinder,0,90,0);
         }
-        CopyGameModel(rampRoot,"skateboards/cruiser/cruiservisual",new Vector3(h - TourFrameGap,1.3f,0.6f),-8,0);
+        CopyGameModel(rampRoot,"skateboards/cruiser/cruiservisual",new Vector3(h - 0.35f,1.3f,0.6f),-8,0);
         // seats along each ramp edge
         foreach (float gx in new float[]{-1f,1f})
         {
-            Transform discG = Group(rampRoot,"RampEdgeSeat",new Vector3(gx*2.6999998f,1.3f,0),(gx>0) ? BudHomeYaw : 90);
+            Transform discG = Group(rampRoot,"RampEdgeSeat",new Vector3(gx*2.6999998f,1.3f,0),(gx>0) ? -90f : 90);
             SeatSpot sp = AddSeatAt(0.06f,discG,new Vector3(0,0,-0.12f),1.3000001f,new Vector3(3,0.4f,0.5f),new Vector3[]{new Vector3(0,0,-0.75f)});
             sp.surfaceUp = 0;
             sp.edgeUp = 0.05f;
@@ -276,7 +276,7 @@ public partial class Core : MelonMod
         // door mullions framing the opening
         foreach (float mx in new float[]{6f,7.2f})
         {
-            Decor(r,"SmokeDoorFrame",new Vector3(mx,1.35f,SmokeZ0),new Vector3(CigPaperLen,2.7f,WallT),cSteel,PrimitiveType.Cube);
+            Decor(r,"SmokeDoorFrame",new Vector3(mx,1.35f,SmokeZ0),new Vector3(0.07f,2.7f,0.08f),cSteel,PrimitiveType.Cube);
         }
         // vertical spokes along the side glass — reads as steel/glass framing
         for (float sz = SmokeZ0;sz<=20.01f;sz+=1.5f)
@@ -284,8 +284,8 @@ public partial class Core : MelonMod
             // The 20.01 bound keeps the post at 20 despite float drift from the 1.5 steps.
             Decor(r,"SmokeMullion",new Vector3(SmokeX0,1.35f,sz),new Vector3(0.06f,2.7f,0.05f),cSteel,PrimitiveType.Cube);
         }
-        Decor(r,"SmokeRailFront",new Vector3(9.2f,2.7f,SmokeZ0),new Vector3(7.6f,0.06f,WallT),cSteel,PrimitiveType.Cube);
-        Decor(r,"SmokeRailSide",new Vector3(SmokeX0,2.7f,17f),new Vector3(WallT,0.06f,6f),cSteel,PrimitiveType.Cube);
+        Decor(r,"SmokeRailFront",new Vector3(9.2f,2.7f,SmokeZ0),new Vector3(7.6f,0.06f,0.08f),cSteel,PrimitiveType.Cube);
+        Decor(r,"SmokeRailSide",new Vector3(SmokeX0,2.7f,17f),new Vector3(0.08f,0.06f,6f),cSteel,PrimitiveType.Cube);
         // sliding door in the opening
         Decor(r,"SmokeSlidingDoor",new Vector3(7.8199997f,1.3f,14.06f),new Vector3(1.2f,2.6f,0.025f),cGlass,PrimitiveType.Cube);
         Decor(r,"SmokeDoorHandle",new Vector3(7.2999997f,1.1f,14.09f),new Vector3(0.025f,0.4f,0.025f),cChrome,PrimitiveType.Cylinder);
@@ -306,18 +306,18 @@ public partial class Core : MelonMod
         Decor(r,"DecoWallpaperBack",new Vector3(9.2f,1.925f,19.988f),new Vector3(7.6f,1.39f,1),Mat(Rgb(225,220,228),"club_wallpaper.jpg",76f / 15f,139f / 150f,0,null,0.2f),PrimitiveType.Quad);
         Decor(r,"DecoWallpaperRight",new Vector3(12.988f,1.925f,17f),new Vector3(6f,1.39f,1),Mat(Rgb(225,220,228),"club_wallpaper.jpg",4f,139f / 150f,0,null,0.2f),PrimitiveType.Quad,90f);
         // brass sconces on the back and right walls
-        DecoSconce(r,new Vector3(7f,2.05f,19.98f),JukeboxYaw,brass);
-        DecoSconce(r,new Vector3(10.4f,2.05f,19.98f),JukeboxYaw,brass);
-        DecoSconce(r,new Vector3(12.98f,2.05f,15.2f),BudHomeYaw,brass);
-        DecoSconce(r,new Vector3(12.98f,2.05f,17.7f),BudHomeYaw,brass);
+        DecoSconce(r,new Vector3(7f,2.05f,19.98f),180f,brass);
+        DecoSconce(r,new Vector3(10.4f,2.05f,19.98f),180f,brass);
+        DecoSconce(r,new Vector3(12.98f,2.05f,15.2f),-90f,brass);
+        DecoSconce(r,new Vector3(12.98f,2.05f,17.7f),-90f,brass);
         // sunburst mirror on the back wall
-        SunburstMirror(r,new Vector3(8.7f,1.95f,19.98f),JukeboxYaw,brass);
+        SunburstMirror(r,new Vector3(8.7f,1.95f,19.98f),180f,brass);
         Material wornRed = Mat(Rgb(190,175,175),"club_worn_red.jpg",1,1,0,null,0.32f);
         Material wornRedFoam = Mat(Color.white,"club_worn_red.jpg",1,1,0,null,0.38f);
         // couch against the back wall — distressed burgundy
-        Sofa(r,new Vector3(9.8f,0,19.55f),JukeboxYaw,5.4f,wornRed,wornRedFoam,false);
+        Sofa(r,new Vector3(9.8f,0,19.55f),180f,5.4f,wornRed,wornRedFoam,false);
         // second couch on the right wall
-        Sofa(r,new Vector3(12.55f,0,16.6f),BudHomeYaw,3,wornRed,wornRedFoam,false);
+        Sofa(r,new Vector3(12.55f,0,16.6f),-90f,3,wornRed,wornRedFoam,false);
         Material velvet = Mat(Rgb(70,30,45),null,1,1,0,null,0.2f);
         ClubArmchair(r,new Vector3(6.2f,0,19.05f),90,velvet,false);
         ClubArmchair(r,new Vector3(6.2f,0,17.15f),90,velvet,false);
@@ -403,8 +403,8 @@ public partial class Core : MelonMod
             // π/180, converting degrees to radians.
             float a = (45 + (i * 90)) * 0.017453292f;
             Vector3 lug = fc + new Vector3(Mathf.Cos(a) * 0.43f,Mathf.Sin(a) * 0.43f,-0.02f);
-            Decor(r,"FanLug",lug,new Vector3(CigPaperLen,CigPaperLen,0.04f),cSteel,PrimitiveType.Cube);
-            Decor(r,"FanLugBolt",lug + new Vector3(0,0,-0.022f),new Vector3(CigFilterLen,0.006f,CigFilterLen),cChrome,PrimitiveType.Cylinder,0,90);
+            Decor(r,"FanLug",lug,new Vector3(0.07f,0.07f,0.04f),cSteel,PrimitiveType.Cube);
+            Decor(r,"FanLugBolt",lug + new Vector3(0,0,-0.022f),new Vector3(0.022f,0.006f,0.022f),cChrome,PrimitiveType.Cylinder,0,90);
         }
         // Smoke haze layers.
         Material haze = Glass(Rgb(190,185,180),0.07f,0.1f,0);

@@ -42,7 +42,7 @@ public partial class Core : MelonMod
     void DecoSconce(Transform r, Vector3 wallPos, float yaw, Material brass) {
         Transform s = Group(r, "DecoSconce", wallPos, yaw);
         Material plate = Mat(Rgb(20,16,14), null, 1f, 1f, 0f, null, 0.85f);
-        Decor(s, "SconcePlate", new Vector3(0,0,0.006f), new Vector3(0.16f,0.34f,RampLift), plate, PrimitiveType.Cube, 0,0,0);
+        Decor(s, "SconcePlate", new Vector3(0,0,0.006f), new Vector3(0.16f,0.34f,0.012f), plate, PrimitiveType.Cube, 0,0,0);
         Decor(s, "SconcePlateEdge", new Vector3(0,0,0.004f), new Vector3(0.175f,0.355f,0.008f), brass, PrimitiveType.Cube, 0,0,0);
         for (int i=0;i<3;i++) Decor(s, "SconceStep", new Vector3(0,0.18f+i*0.025f,0.008f), new Vector3(0.12f-i*0.04f,0.025f,0.016f), brass, PrimitiveType.Cube, 0,0,0);
         Decor(s, "SconceStem", new Vector3(0,-0.04f,0.04f), new Vector3(0.02f,0.02f,0.07f), brass, PrimitiveType.Cube, 0,0,0);
@@ -51,7 +51,7 @@ public partial class Core : MelonMod
         fan.transform.localScale = new Vector3(0.13f,0.13f,1f);
         // The bound is inclusive, giving 7 ribs for 6 gaps, so both edges of the fan get a rib.
         for (int i = 0; i <= 6; i++) {
-            float a = JukeboxYaw * i / 6f;
+            float a = 180f * i / 6f;
             GameObject rib = Decor(s, "SconceRib", new Vector3(0,-0.04f,0.073f), new Vector3(0.006f,0.13f,0.006f), brass, PrimitiveType.Cube,0,0,0);
             rib.transform.localRotation = Quaternion.Euler(0,0,a - 90f);
             // The rotation must be set first. The 0.065 shift is half the 0.13 rib, applied along
@@ -98,7 +98,7 @@ public partial class Core : MelonMod
             rib.transform.localRotation = Quaternion.Euler(0, a, 0) * Quaternion.Euler(-50,0,0);
         }
         Decor(r, "DecoFinial", floorPos + new Vector3(0,baseY-0.255f,0), new Vector3(0.03f,0.045f,0.03f), brass, PrimitiveType.Sphere, 0,0,0);
-        PointLight(r, floorPos + new Vector3(0,baseY-0.30f,0), new Color(1f,0.8f,0.55f), LowCeil, 1.2f);
+        PointLight(r, floorPos + new Vector3(0,baseY-0.30f,0), new Color(1f,0.8f,0.55f), 3.2f, 1.2f);
     }
     void DecoLowTable(Transform r, Vector3 pos, Vector2 size, Material brass) {
         Material black = Mat(Rgb(16,14,15), null, 1f, 1f, 0f, null, 0.92f);
@@ -117,7 +117,7 @@ public partial class Core : MelonMod
         Decor(t, "TableInlayR", new Vector3(0,0.4115f,-wid/2+0.05f), new Vector3(len-0.10f,0.002f,0.008f), brass, PrimitiveType.Cube, 0,0,0);
         foreach (float s in new[]{-1f,1f}) Decor(t, "TableInlayEnd", new Vector3(s*(len/2-0.05f),0.4115f,0), new Vector3(0.008f,0.002f,wid-0.1f), brass, PrimitiveType.Cube, 0,0,0);
         Decor(t, "TableBand", new Vector3(0,0.385f,0), new Vector3(len+0.006f,0.012f,wid+0.006f), brass, PrimitiveType.Cube, 0,0,0);
-        float[] fr = {0.72f,0.56f,0.42f}; float[] fh = {0.05f,0.24f,CigPaperLen};
+        float[] fr = {0.72f,0.56f,0.42f}; float[] fh = {0.05f,0.24f,0.07f};
         float y0 = 0f;
         for (int i = 0; i < 3; i++) {
             // The bottom tier is len - 0.3 long, and the others scale from it. With len 1.2 and
@@ -175,7 +175,7 @@ public partial class Core : MelonMod
         if (npcSeats) {
             // NPC seats are parented to r, not g, so the sofa's yaw is applied by hand to turn the
             // local offset into r's frame.
-            for (int i = 0; i < seats; i++) AddNpcSeat(r, pos+Quaternion.Euler(0,yaw,0)*new Vector3(-inner/2f + cw2*(i+0.5f), SeatedEyeAboveHips, 0.08f), yaw);
+            for (int i = 0; i < seats; i++) AddNpcSeat(r, pos+Quaternion.Euler(0,yaw,0)*new Vector3(-inner/2f + cw2*(i+0.5f), 0.57f, 0.08f), yaw);
         }
         Material pilM = Mat(Rgb(205,150,60), null, 1f, 1f, 0f, null, 0.15f);
         foreach (float s in new[]{-1f,1f}) {
@@ -183,10 +183,10 @@ public partial class Core : MelonMod
         }
         SolidBox(g, new Vector3(0,0.25f,0), new Vector3(length,0.5f,0.9f));
         SolidBox(g, new Vector3(0,0.6f,-0.36f), new Vector3(length,0.6f,0.2f));
-        AddSeatAt(SeatedEyeAboveHips, g, new Vector3(0,0,0.08f), inner/2 - 0.25f, new Vector3(inner,0.5f,0.6f), new[]{new Vector3(0,0,0.85f)});
+        AddSeatAt(0.57f, g, new Vector3(0,0,0.08f), inner/2 - 0.25f, new Vector3(inner,0.5f,0.6f), new[]{new Vector3(0,0,0.85f)});
     }
     void SoftCouch(Transform g, float length, float inner, float armW, Material fabric, Material cushion, int seats) {
-        Soft(g, "CouchBase", new Vector3(0,0.14f,0), new Vector3(length-0.04f,0.24f,0.88f), CigPaperLen, fabric);
+        Soft(g, "CouchBase", new Vector3(0,0.14f,0), new Vector3(length-0.04f,0.24f,0.88f), 0.07f, fabric);
         float cw2 = inner/seats;
         for (int i = 0; i < seats; i++) Soft(g, "SeatCushion", new Vector3(-inner/2f + cw2*(i+0.5f),0.355f,0.1f), new Vector3(cw2-0.015f,0.21f,0.66f), 0.095f, cushion, 0.03f);
         // The back rolls match the seat count so each roll sits over its cushion.
@@ -206,8 +206,8 @@ public partial class Core : MelonMod
         // A length of 1 minus inner 0.56 leaves exactly two 0.22 arms.
         SoftCouch(g, 1f, 0.56f, 0.22f, fabric, fabric, 1);
         SolidBox(g, new Vector3(0,0.3f,0), new Vector3(1f,0.6f,0.9f));
-        AddSeatAt(SeatedEyeAboveHips, g, new Vector3(0,0,0.08f), 0, new Vector3(0.6f,0.5f,0.6f), new[]{new Vector3(0,0,0.8f)});
-        if (npcSeat) AddNpcSeat(r, pos+Quaternion.Euler(0,yaw,0)*new Vector3(0,SeatedEyeAboveHips, 0.08f), yaw);
+        AddSeatAt(0.57f, g, new Vector3(0,0,0.08f), 0, new Vector3(0.6f,0.5f,0.6f), new[]{new Vector3(0,0,0.8f)});
+        if (npcSeat) AddNpcSeat(r, pos+Quaternion.Euler(0,yaw,0)*new Vector3(0,0.57f, 0.08f), yaw);
     }
 
     void LowTable(Transform r, Vector3 pos, Vector2 size, Material wood) {
@@ -221,7 +221,7 @@ public partial class Core : MelonMod
     }
 
     void ClubAshtray(Transform r, Vector3 pos) {
-        Lathe(r, "Ashtray", pos, new[]{new Vector2(0,0), new Vector2(CigPaperLen,0), new Vector2(0.075f,0.035f), new Vector2(0.06f,0.035f), new Vector2(0.055f,0.012f), new Vector2(0,0.012f)},
+        Lathe(r, "Ashtray", pos, new[]{new Vector2(0,0), new Vector2(0.07f,0), new Vector2(0.075f,0.035f), new Vector2(0.06f,0.035f), new Vector2(0.055f,0.012f), new Vector2(0,0.012f)},
             Glass(Rgb(150,170,160), 0.55f, 0.95f), segments:18);
         Material hot = Mat(Rgb(230,200,150), null, 1f, 1f, 0f, null, 0.15f), warm = Mat(Rgb(200,140,70), null, 1f, 1f, 0f, null, 0.15f);
         for (int i = 0; i < 4; i++) {
@@ -278,7 +278,7 @@ public partial class Core : MelonMod
         Decor(r, "PendantSocket", new Vector3(floorPos.x, socketY+0.09f, floorPos.z), new Vector3(0.035f,0.035f,0.035f), Mat(Rgb(150,110,60), null, 1f, 1f, 0f, null, 0.8f), PrimitiveType.Cylinder,0,0,0);
         Lathe(r, "PendantBulb", new Vector3(floorPos.x, socketY-0.04f, floorPos.z), new[]{new Vector2(0,0.00f),new Vector2(0.03f,0.02f),new Vector2(0.045f,0.07f),new Vector2(0.03f,0.11f),new Vector2(0.015f,0.13f),new Vector2(0,0.13f)},
             Mat(Rgb(255,190,110), null, 1f, 1f, 3f, null, 0.9f), segments:14);
-        PointLight(r, new Vector3(floorPos.x, socketY, floorPos.z), new Color(1f,0.7f,0.4f), LowCeil, 0.9f);
+        PointLight(r, new Vector3(floorPos.x, socketY, floorPos.z), new Color(1f,0.7f,0.4f), 3.2f, 0.9f);
     }
 
     /// <summary>

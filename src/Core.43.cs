@@ -43,7 +43,7 @@ namespace SyroNor
                 float shown = 1.7f + line.Length * 0.045f;
                 Say(who.speech, line, shown); who.talkUntil = Time.time + shown;
                 float nextWait = BubbleSeconds(line, shown);
-                smokeNextAt = Time.time + nextWait + TechnoBeatBlend;
+                smokeNextAt = Time.time + nextWait + 0.2f;
                 smokeRoomBubbleUntil = smokeNextAt;
                 if (smokeConvo.Count == 0) smokeLastEnded = smokeNextAt;
                 return;
@@ -105,7 +105,7 @@ namespace SyroNor
                 // s.
                 float shown = 2.2f + line.Length * 0.05f;
                 Say(who.speech, line, shown); who.talkUntil = Time.time + shown;
-                lineTalkNextAt = Time.time + BubbleSeconds(line, shown) + TourFrameGap;
+                lineTalkNextAt = Time.time + BubbleSeconds(line, shown) + 0.35f;
                 // The next conversation in the queue starts 6 to 12 s after the last line's turn
                 // ends.
                 if (lineTalk.Count == 0) lineTalkNextConvo = lineTalkNextAt + UnityEngine.Random.Range(6f, 12f);
@@ -400,7 +400,7 @@ namespace SyroNor
                 foreach (var r in clone.GetComponentsInChildren<SkinnedMeshRenderer>(true)) if (r != null && r.sharedMaterial != null && r.sharedMaterial.HasProperty("_Layer_1_Color") && !(r.sharedMaterial.name ?? "").StartsWith("Face")) { body = r; break; }
                 // Existing head garments come off first so the helmet is the only one on the head.
                 foreach (var hidden in clone.GetComponentsInChildren<Transform>(true)) if (hidden.name.StartsWith("Garment") && ClothingSlot(hidden.name) == "head") hidden.gameObject.SetActive(false);
-                if (AddGarment(clone, body, new ClubGarment { path = helmet.path, chance = 1f, head = true, recolor = helmet.colorable }, new Color(0.95f, TechnoBeatBlend, 0.55f), helmet.prefab))
+                if (AddGarment(clone, body, new ClubGarment { path = helmet.path, chance = 1f, head = true, recolor = helmet.colorable }, new Color(0.95f, 0.2f, 0.55f), helmet.prefab))
                 { HideHairUnderHat(clone); LoggerInstance.Msg("Nightclub: the skater wears the " + helmet.name); }
             }
             catch (System.Exception ex) { LoggerInstance.Warning("Skater helmet: " + ex.Message); }

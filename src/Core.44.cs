@@ -471,7 +471,7 @@ public partial class Core : MelonMod
         if (playerCanWash)
         {
             var captured = f;
-            ClickZone(parent, "WashHandsZone", basin + new Vector3(0, WallT, 0), new Vector3(0.4f, 0.25f, 0.4f), "Wash hands", () =>
+            ClickZone(parent, "WashHandsZone", basin + new Vector3(0, 0.08f, 0), new Vector3(0.4f, 0.25f, 0.4f), "Wash hands", () =>
             {
                 captured.activeUntil = Time.time + 4f;
                 // The wash target sits one stream length below the nozzle, at the basin.
@@ -519,7 +519,7 @@ public partial class Core : MelonMod
             // Width varies by at most ±25% around 0.011, i.e. between 0.00825 and 0.01375.
             float w = 0.011f * (1f + 0.15f * UnityEngine.Mathf.Sin(rp) + 0.1f * UnityEngine.Mathf.Sin(rp * 2.7f));
             f.water.localScale = new UnityEngine.Vector3(w, f.len / 2f, w * (1f + 0.1f * UnityEngine.Mathf.Cos(rp * 1.9f)));
-            float s = 0.045f + RampLift * UnityEngine.Mathf.Sin(rp * 1.3f);
+            float s = 0.045f + 0.012f * UnityEngine.Mathf.Sin(rp * 1.3f);
             f.splash.localScale = new UnityEngine.Vector3(s, 0.002f, s);
         }
     }

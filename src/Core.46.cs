@@ -117,7 +117,7 @@ public partial class Core : MelonMod
         var fwd = target.rUp != null && target.lUp != null ? target.rUp.position - target.lUp.position : target.an.transform.right;
         fwd.y = 0; fwd.Normalize();
         var side = Vector3.Cross(fwd, Vector3.up).normalized;
-        var stand = mode == "face" ? target.head.position + Vector3.up * 0.02f + side * WallT : target.handPoint.position;
+        var stand = mode == "face" ? target.head.position + Vector3.up * 0.02f + side * 0.08f : target.handPoint.position;
         // side: 0.30 m along the axis and 4 cm up. Otherwise: 0.32 m sideways, 0.10 m along and 5
         // cm up.
         var cam = mode == "side" ? stand + fwd * 0.30f + Vector3.up * 0.04f

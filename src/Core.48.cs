@@ -184,7 +184,7 @@ namespace SyroNor
                 var gb = new List<Transform>();
                 var goff = new List<float>();
                 string[] gn = { "LeftToeBase", "RightToeBase", "LeftFoot", "RightFoot", "LeftHand", "RightHand" };
-                float[] go = { 0.03f, 0.03f, WallT, WallT, 0.04f, 0.04f };
+                float[] go = { 0.03f, 0.03f, 0.08f, 0.08f, 0.04f, 0.04f };
                 for (int i = 0; i < gn.Length; i++)
                     if (byName.TryGetValue("mixamorig:" + gn[i], out var t)) { gb.Add(t); goff.Add(go[i]); }
                 b.ground = gb.ToArray();

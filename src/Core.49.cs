@@ -575,8 +575,8 @@ public partial class Core : MelonLoader.MelonMod
     {
         smr.updateWhenOffscreen = false;
         // With updateWhenOffscreen off, culling uses this fixed box. It is centred on the local
-        // origin, and each side is SongLineSeconds units long.
-        smr.localBounds = new Bounds(Vector3.zero, Vector3.one * SongLineSeconds);
+        // origin, and each side is 3.8 units long.
+        smr.localBounds = new Bounds(Vector3.zero, Vector3.one * 3.8f);
     }
 
     // each phase lasts 4.6 s, the first 0.6 s not counted; after 8 phases the average FPS

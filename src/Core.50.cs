@@ -147,7 +147,7 @@ namespace SyroNor
                 if (!OnClubDanceFloor())
                     PlayerSingleton<PlayerMovement>.Instance.Teleport(
                         current.Origin + new Vector3(-2f, 1.1f, 9.6f),
-                        Quaternion.Euler(0f, JukeboxYaw, 0f), false);
+                        Quaternion.Euler(0f, 180f, 0f), false);
                 StartPlayerDance();
             }
         }
@@ -200,7 +200,7 @@ namespace SyroNor
                     RaycastHit fh;
                     // The floor height under the player is tested at the spot. If the ray finds
                     // nothing within 3 m, 1 m below the player's position is used.
-                    spot.y = Physics.Raycast(pm.transform.position + Vector3.up * TechnoBeatBlend, Vector3.down, out fh, 3f, ~0, QueryTriggerInteraction.Ignore)
+                    spot.y = Physics.Raycast(pm.transform.position + Vector3.up * 0.2f, Vector3.down, out fh, 3f, ~0, QueryTriggerInteraction.Ignore)
                            ? fh.point.y : pm.transform.position.y - 1f;
                     // If the spot is taken, washing goes on from where you stand.
                     if (StandSpotFree(spot))
@@ -262,7 +262,7 @@ namespace SyroNor
 
             // Orbit around the point between you and the bowl, so rotating keeps
             // the sink in view instead of swinging off behind you.
-            washOrbitCenter = Vector3.Lerp(focus, fromHead, TourFrameGap);
+            washOrbitCenter = Vector3.Lerp(focus, fromHead, 0.35f);
             Vector3 from = (standAt - washOrbitCenter).normalized;
             // Never closer than 0.6 m to the orbit centre.
             camDistance = Mathf.Max(0.6f, Vector3.Distance(standAt, washOrbitCenter));
@@ -346,7 +346,7 @@ namespace SyroNor
 
         private void PrayAtAltar() { Kneel(KneelAltar, 0f, AltarPrayers); }
 
-        private void PrayInChapel() { Kneel(KneelChapel, BudHomeYaw, ChapelPrayers); }
+        private void PrayInChapel() { Kneel(KneelChapel, -90f, ChapelPrayers); }
 
         // One kneel-facing-a-wall routine for both places.
         private void Kneel(Vector3 localSpot, float rotY, string[] texts) { KneelAt(church.Origin + localSpot, rotY, texts); }

@@ -51,9 +51,9 @@ public partial class Core : MelonMod
             if (Time.time < l.lookUntil)
             {
                 Vector3 toT = l.lookAt - origin.position;
-                // The look-at target is taken only if it lies within TechnoBeatBlend (a dot
+                // The look-at target is taken only if it lies within 0.2 (a dot
                 // product) of the idle direction. Otherwise the eye stays on idle.
-                if (toT.sqrMagnitude > 0.01f && Vector3.Dot(toT.normalized, idle) > TechnoBeatBlend) t = toT.normalized;
+                if (toT.sqrMagnitude > 0.01f && Vector3.Dot(toT.normalized, idle) > 0.2f) t = toT.normalized;
             }
             t = Quaternion.AngleAxis(l.saccade.x, origin.up) * Quaternion.AngleAxis(-l.saccade.y, origin.right) * t;
             if (l.stoned)
@@ -68,7 +68,7 @@ public partial class Core : MelonMod
             t = Vector3.RotateTowards(idle, t, maxAngleDeg * Mathf.Deg2Rad, 0f);
             Quaternion restWorld = eye.parent.rotation * l.pupilRest[i];
             Quaternion target = Quaternion.FromToRotation(idle, t) * restWorld;
-            eye.rotation = Quaternion.Slerp(eye.rotation, target, Mathf.Clamp01(Time.deltaTime * SmokeZ0));
+            eye.rotation = Quaternion.Slerp(eye.rotation, target, Mathf.Clamp01(Time.deltaTime * 14f));
         }
     }
 
@@ -286,7 +286,7 @@ public partial class Core : MelonMod
             Bubble b = list[i];
             var wp = b.anchor.position;
             var dist = Vector3.Distance(cp, wp);
-            if (dist > SmokeZ0) continue;
+            if (dist > 14f) continue;
             // Visibility is re-raycast at most every 0.25 s per bubble.
             if (Time.time - b.checkedAt > 0.25f) { b.checkedAt = Time.time; b.visible = SpeakerVisible(cp, b.anchor); }
             if (!b.visible) continue;

@@ -106,8 +106,8 @@ namespace SyroNor
                 return float.IsNaN(lowest) ? float.NaN : lowest - top;
             }
             // Under the hips against the top, in front of them against the edge
-            float under = LowestUnderSeat(root, hips, forward, -0.15f, CigPaperLen);
-            float front = LowestUnderSeat(root, hips, forward, CigPaperLen, TechnoBeatBlend);
+            float under = LowestUnderSeat(root, hips, forward, -0.15f, 0.07f);
+            float front = LowestUnderSeat(root, hips, forward, 0.07f, 0.2f);
             if (float.IsNaN(under) && float.IsNaN(front)) return float.NaN;
             // A window with no vertices counts as float.MaxValue, so the other one decides. With
             // the hips 3 cm over the top and the thighs 1 cm over the edge, the gap is 1 cm. A
@@ -132,10 +132,10 @@ namespace SyroNor
             // and cleared after logging.
             seatFitDebug = Tune("seat.debug", 0) > 0 ? new StringBuilder() : null;
             // A sleeper is measured along its length, from 1 m behind to 95 cm ahead,
-            // up to TourFrameGap to either side
+            // up to 0.35 to either side
             float gap = p.role == "sleeper"
                 ? LowestUnderSeat(p.holder, p.hips.position, p.holder.parent.TransformDirection(Vector3.left),
-                    -1f, 0.95f, TourFrameGap) - p.holder.parent.TransformPoint(new Vector3(0, p.seatTop, 0)).y
+                    -1f, 0.95f, 0.35f) - p.holder.parent.TransformPoint(new Vector3(0, p.seatTop, 0)).y
                 : SeatGap(p.holder, p.hips.position, p.holder.forward,
                     p.holder.parent.TransformPoint(new Vector3(0, p.seatTop, 0)).y,
                     float.IsNaN(p.seatEdgeTop) ? float.NaN : p.holder.parent.TransformPoint(new Vector3(0, p.seatEdgeTop, 0)).y);
@@ -155,8 +155,8 @@ namespace SyroNor
             {
                 // The hips move by the wanted clearance minus the measured gap. A gap of 3 cm with
                 // the default 0.005 lowers them 2.5 cm. The move is never more than 8 cm down, and
-                // never more up than TechnoBeatBlend.
-                float delta = Mathf.Clamp(Tune("seat.clear", 0.005f) - gap, -0.08f, TechnoBeatBlend);
+                // never more up than 0.2.
+                float delta = Mathf.Clamp(Tune("seat.clear", 0.005f) - gap, -0.08f, 0.2f);
                 p.hipsTarget.y += delta;
                 LoggerInstance.Msg($"Nightclub: seat fit {p.sourceName} ({p.role}) - the body was {gap * 100f:F1} cm off the surface, hips moved {delta * 100f:F1} cm");
             }
@@ -280,7 +280,7 @@ namespace SyroNor
             // the capsule can settle onto the seat. The sit zone is added too, so it gives no
             // prompt while seated.
             foreach (var c in group.GetComponentsInChildren<Collider>(true)) spot.colliders.Add(c); // off while sat on
-            var sit = Zone(group, "SitZone", localCenter + new Vector3(0, hipHeight - WallT, 0), zoneSize, "Sit", () => SitDown(spot), 2.5f);
+            var sit = Zone(group, "SitZone", localCenter + new Vector3(0, hipHeight - 0.08f, 0), zoneSize, "Sit", () => SitDown(spot), 2.5f);
             spot.colliders.Add(sit.GetComponent<Collider>());
             return spot;
         }
@@ -319,7 +319,7 @@ namespace SyroNor
             player.CanMove = false;
             // Fixed framing: orbit around the seat rather than following the moving
             // avatar; orbit control starts after a short settle
-            sitOrbitCenter = sat + Vector3.up * (s.hipHeight + TourFrameGap);
+            sitOrbitCenter = sat + Vector3.up * (s.hipHeight + 0.35f);
             Vector3 camDir = Vector3.Cross(Vector3.up, s.seat.forward);
             Vector3 sitCam = sitOrbitCenter - s.seat.forward * 1.7f + camDir * 0.6f + Vector3.up * 0.55f;
             PlayerSingleton<PlayerCamera>.Instance.OverrideTransform(sitCam, Quaternion.LookRotation(sitOrbitCenter - sitCam), 0.6f, true);
@@ -394,9 +394,9 @@ namespace SyroNor
                     Vector3 exit = s.exits[0];
                     float ex = s.seat.InverseTransformPoint(player.transform.position).x;
                     bool found = false;
-                    // The exit depth is tried at full, 0.6 and RampFlat. If nothing is free, the
+                    // The exit depth is tried at full, 0.6 and 1.4. If nothing is free, the
                     // nearest exit is used anyway.
-                    foreach (float depth in new[] { 1f, 0.6f, RampFlat })
+                    foreach (float depth in new[] { 1f, 0.6f, 1.4f })
                     {
                         // search outward from straight ahead, alternating sides
                         for (int k = 0; k <= 16 && !found; k++)
@@ -458,7 +458,7 @@ namespace SyroNor
                 if (float.IsNaN(gap)) sitFitStage = 2;
                 else if (sitFitStage == 0)
                 {
-                    float delta = Mathf.Clamp(Tune("seat.clear", 0.005f) - gap, -0.08f, TechnoBeatBlend);
+                    float delta = Mathf.Clamp(Tune("seat.clear", 0.005f) - gap, -0.08f, 0.2f);
                     seatHipY += delta;
                     LoggerInstance.Msg($"Seat fit (player): the body was {gap * 100f:F1} cm off the surface, hips moved {delta * 100f:F1} cm");
                     sitFitStage = 1;

@@ -281,7 +281,7 @@ public partial class Core : MelonMod
         // 1.03 ≈ 1.58 m. The larger value wins and is then clamped to 0.7..maxCameraDistance.
         var dist = Mathf.Clamp(Mathf.Max(room / tan, roomX / (tan * aspect)), 0.7f, c.maxCameraDistance);
         var distDir = -c.quad.forward; // out of the painted face
-        var pos = c.quad.position + distDir * dist - Vector3.up * WallT;
+        var pos = c.quad.position + distDir * dist - Vector3.up * 0.08f;
         OpenUi("spray", c.quad.position);
         PlayerSingleton<PlayerCamera>.Instance.OverrideTransform(pos,
             Quaternion.LookRotation(c.quad.position - pos), 0.5f, true);

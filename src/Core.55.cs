@@ -140,8 +140,8 @@ namespace SyroNor
             // the 1280x720 rect read in TourStep.
             if (tourRt == null) { tourRt = new RenderTexture(1280, 720, 24); tourRt.Create(); }
             if (tourTex == null) tourTex = new Texture2D(1280, 720, TextureFormat.RGB24, false);
-            if (clipRt == null) { clipRt = new RenderTexture(FlagW, FlagH, 24); clipRt.Create(); }
-            if (clipTex == null) clipTex = new Texture2D(FlagW, FlagH, TextureFormat.RGB24, false);
+            if (clipRt == null) { clipRt = new RenderTexture(640, 360, 24); clipRt.Create(); }
+            if (clipTex == null) clipTex = new Texture2D(640, 360, TextureFormat.RGB24, false);
             if (clipRtBig == null) { clipRtBig = new RenderTexture(960, 540, 24); clipRtBig.Create(); }
             if (clipTexBig == null) clipTexBig = new Texture2D(960, 540, TextureFormat.RGB24, false);
             if (tourCam == null)

@@ -61,19 +61,19 @@ namespace SyroNor
                     if (p.role == "sleeper" && p.holder != null && p.holder.gameObject.activeInHierarchy) sl = p;
                 if (sl != null) list.Add(new Core.TourShot
                 {
-                    name = "focus_sleeper", clip = true, big = true, frames = 30, gap = TechnoBeatBlend,
+                    name = "focus_sleeper", clip = true, big = true, frames = 30, gap = 0.2f,
                     pos = root.TransformPoint(new Vector3(-11f, 1.45f, 17.4f)), look = root.TransformPoint(new Vector3(-11.2f, 0.6f, 19.6f))
                 });
                 // Toilet guys hanging out.
                 list.Add(new Core.TourShot
                 {
-                    name = "focus_toilet_hangout", clip = true, big = true, frames = 200, gap = TechnoBeatBlend,
+                    name = "focus_toilet_hangout", clip = true, big = true, frames = 200, gap = 0.2f,
                     pos = root.TransformPoint(new Vector3(1.6f, 2.3f, 10f)), look = root.TransformPoint(new Vector3(4.4f, 0.9f, 10f))
                 });
                 // Toilet line: looking down the row.
                 list.Add(new Core.TourShot
                 {
-                    name = "focus_toilet_line", clip = true, big = true, frames = 150, gap = TechnoBeatBlend,
+                    name = "focus_toilet_line", clip = true, big = true, frames = 150, gap = 0.2f,
                     pos = root.TransformPoint(new Vector3(2.6f, 2f, 9f)), look = root.TransformPoint(new Vector3(4.9f, 0.9f, 5.6f))
                 });
             }
@@ -109,19 +109,19 @@ namespace SyroNor
                     Vector3 pos = t.position;
                     Vector3 fwd = t.forward;
                     Vector3 right = t.right;
-                    Vector3 side = pos + right * (i == 0 ? 1.9f : -1.9f) + fwd * TourFrameGap + Vector3.up * 1.45f;
+                    Vector3 side = pos + right * (i == 0 ? 1.9f : -1.9f) + fwd * 0.35f + Vector3.up * 1.45f;
                     // If anything lies between the bartender and the side camera, the camera goes
                     // to the mirror side.
-                    if (Physics.Linecast(pos + Vector3.up * ClubWalkSpeed, side, -1, QueryTriggerInteraction.Ignore))
-                        side = pos - right * (i == 0 ? 1.9f : -1.9f) + fwd * TourFrameGap + Vector3.up * 1.45f;
+                    if (Physics.Linecast(pos + Vector3.up * 1.2f, side, -1, QueryTriggerInteraction.Ignore))
+                        side = pos - right * (i == 0 ? 1.9f : -1.9f) + fwd * 0.35f + Vector3.up * 1.45f;
                     list.Add(new Core.TourShot
                     {
-                        name = "focus_bartender" + (i + 1) + "_side", clip = true, big = true, frames = 300, gap = TechnoBeatBlend,
+                        name = "focus_bartender" + (i + 1) + "_side", clip = true, big = true, frames = 300, gap = 0.2f,
                         pos = side, look = pos + fwd * 0.3f + Vector3.up * 1.1f
                     });
                     list.Add(new Core.TourShot
                     {
-                        name = "focus_bartender" + (i + 1) + "_front", clip = true, big = true, aimOnly = true, follow = b.holder, frames = 150, gap = TechnoBeatBlend,
+                        name = "focus_bartender" + (i + 1) + "_front", clip = true, big = true, aimOnly = true, follow = b.holder, frames = 150, gap = 0.2f,
                         pos = pos + fwd * 1.7f + right * (i == 0 ? -1.1f : 1.1f) + Vector3.up * 2.05f, look = new Vector3(0f, 1.1f, 0f)
                     });
                 }
@@ -376,9 +376,9 @@ namespace SyroNor
                 // LookRotation of a zero vector would be meaningless.
                 float need = toTarget.sqrMagnitude > 0.0004f ? Quaternion.Angle(w.facing, Quaternion.LookRotation(toTarget)) : 0f;
                 // Turns of up to 25 degrees keep full pace, and every further 80 degrees takes the
-                // whole pace away, floored at TechnoBeatBlend. For example, a 65 degree turn gives
+                // whole pace away, floored at 0.2. For example, a 65 degree turn gives
                 // 1 - 40/80 = 0.5, so 0.65 m/s.
-                float factor = Mathf.Clamp(1f - (need - 25f) / 80f, TechnoBeatBlend, 1f);
+                float factor = Mathf.Clamp(1f - (need - 25f) / 80f, 0.2f, 1f);
                 float want = 1.3f * factor;
                 // On the final leg, speed eases off with distance but never below 0.45 m/s. For
                 // example, 0.1 m left gives 0.22, so 0.45 m/s is used.
@@ -452,7 +452,7 @@ namespace SyroNor
             // These two kerb points are appended to a custom Route as well, so a custom route must
             // end at the door. The offsets are in world axes.
             route.Add(door + new Vector3(0f, 0f, -1.1f));
-            route.Add(door + new Vector3(RampFlat, 0f, -1.4f));
+            route.Add(door + new Vector3(1.4f, 0f, -1.4f));
             return route;
         }
 
@@ -526,7 +526,7 @@ namespace SyroNor
             w.npc.Avatar.Animation.SetMotion(UnityEngine.Vector3.zero, false);
             w.npc.Avatar.Animation.SetSeat(w.seat, null, 0.5f);
             if (w.b.ServesDrinks) w.npc.Avatar.SetEquippable(BeerEquippable);
-            w.nextPrayer = Time.time + UnityEngine.Random.Range(Core.CD, 45f);
+            w.nextPrayer = Time.time + UnityEngine.Random.Range(20f, 45f);
         }
 
         private void LeaveSeat(Visitor w)

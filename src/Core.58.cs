@@ -469,10 +469,8 @@ public partial class Core : MelonMod
 
     /// <summary>
     /// Only Prep.Bottle entries set bottle; Beer and Shaker drinks keep the default. Both whiskies
-    /// use bottle 10. The cola sets alcohol to 0 and the shot uses ClubWalkSpeed; the others keep
-    /// DrinkDef's default. Several fields borrow named constants (TourFrameGap, CigPaperLen,
-    /// SmokeZ0, ClubWalkSpeed), so editing those constants also changes colours, alpha, price or
-    /// strength here.
+    /// use bottle 10. The cola sets alcohol to 0 and the shot uses 1.2; the others keep
+    /// DrinkDef's default.
     /// </summary>
     private static readonly DrinkDef[] Drinks = new DrinkDef[10]
     {
@@ -504,7 +502,7 @@ public partial class Core : MelonMod
             prep = Prep.Bottle,
             bottle = 10,
             glass = GlassType.Highball,
-            liquid = new Color(TourFrameGap, 0.16f, CigPaperLen),
+            liquid = new Color(0.35f, 0.16f, 0.07f),
             ice = true,
             straw = true,
             line = "No judgment. Okay, a little judgment."
@@ -516,14 +514,14 @@ public partial class Core : MelonMod
             prep = Prep.Shaker,
             glass = GlassType.Martini,
             liquid = new Color(0.9f, 0.93f, 0.88f),
-            alpha = TourFrameGap,
+            alpha = 0.35f,
             olive = true,
             line = "Fuck it. Cheers."
         },
         new DrinkDef
         {
             name = "Pornstar Martini",
-            price = SmokeZ0,
+            price = 14f,
             prep = Prep.Shaker,
             glass = GlassType.Coupe,
             liquid = new Color(1f, 0.66f, 0.18f),
@@ -588,7 +586,7 @@ public partial class Core : MelonMod
             glass = GlassType.Shot,
             liquid = new Color(0.9f, 0.93f, 0.72f),
             alpha = 0.45f,
-            alcohol = ClubWalkSpeed,
+            alcohol = 1.2f,
             line = "Na zdrowie! That's Polish for 'don't puke on my bar'."
         }
     };
@@ -685,14 +683,14 @@ public partial class Core : MelonMod
     {
         new DrinkDef
         {
-            // The shot's strength is ClubWalkSpeed, the same value as the Puszczalska shot in
+            // The shot's strength is 1.2, the same value as the Puszczalska shot in
             // Drinks.
             name = "Strobe Shot",
             price = 5f,
             glass = GlassType.Shot,
             liquid = new Color(0.45f, 1f, 0.3f),
             alpha = 0.7f,
-            alcohol = ClubWalkSpeed,
+            alcohol = 1.2f,
             line = "Down in one. That's the rule."
         },
         new DrinkDef
@@ -709,7 +707,7 @@ public partial class Core : MelonMod
         new DrinkDef
         {
             name = "Kontrollverlust (house special)",
-            price = SmokeZ0,
+            price = 14f,
             glass = GlassType.Coupe,
             liquid = new Color(1f, 0.25f, 0.6f),
             alpha = 0.8f,
@@ -722,19 +720,19 @@ public partial class Core : MelonMod
             name = "Sleep Is Optional",
             price = 11f,
             glass = GlassType.Highball,
-            liquid = new Color(0.95f, 0.85f, TechnoBeatBlend),
+            liquid = new Color(0.95f, 0.85f, 0.2f),
             alpha = 0.75f,
             ice = true,
             straw = true,
-            alcohol = ClubWalkSpeed,
+            alcohol = 1.2f,
             line = "Vodka and energy drink. See you at sunrise."
         },
         new DrinkDef
         {
             name = "Afterhours Espresso Martini",
-            price = CW,
+            price = 13f,
             glass = GlassType.Martini,
-            liquid = new Color(TechnoBeatBlend, 0.11f, 0.06f),
+            liquid = new Color(0.2f, 0.11f, 0.06f),
             alpha = 0.95f,
             line = "Coffee for people who aren't going to bed."
         },
@@ -773,14 +771,14 @@ public partial class Core : MelonMod
     {
         new Color(0.95f, 0.9f, 0.8f),
         new Color(0.92f, 0.96f, 1f),
-        new Color(0.55f, TourFrameGap, TechnoBeatBlend),
+        new Color(0.55f, 0.35f, 0.2f),
         new Color(0.75f, 0.9f, 0.8f),
         new Color(0.95f, 0.95f, 0.92f),
         new Color(0.98f, 0.9f, 0.8f),
         new Color(0.3f, 0.15f, 0.15f),
         new Color(0.95f, 0.85f, 0.85f),
         new Color(0.9f, 0.85f, 0.75f),
-        new Color(0.25f, TechnoBeatBlend, 0.18f),
+        new Color(0.25f, 0.2f, 0.18f),
         new Color(0.85f, 0.95f, 1f),
         new Color(0.85f, 0.9f, 1f)
     };
@@ -795,7 +793,7 @@ public partial class Core : MelonMod
         new Color(0.6f, 0.3f, 1f),
         new Color(0.45f, 1f, 0.3f),
         new Color(1f, 0.55f, 0.1f),
-        new Color(TechnoBeatBlend, 0.3f, 1f)
+        new Color(0.2f, 0.3f, 1f)
     };
 
     private static readonly string[] SmokeGive = new string[5] { "Sure. Here.", "Last one. Don't tell anyone.", "Only 'cause I like your vibe.", "Take it. I'm quitting anyway. Again.", "Here. Light's on me too." };
@@ -867,19 +865,16 @@ public partial class Core : MelonMod
     private static readonly string[] ArrivalCloakLines = new string[4] { "Jacket? Two bucks.", "Number 17. Don't lose it.", "Next!", "Nice coat. It stays here." };
 
     /// <summary>
-    /// MenOutside and MenInside share the x from RampX and differ only in z, 6.15 against 4.3,
+    /// MenOutside and MenInside share the x 9.1 and differ only in z, 6.15 against 4.3,
     /// which is 1.85 apart.
     /// </summary>
-    private static Vector3 MenOutside = new Vector3(RampX, 0f, 6.15f);
+    private static Vector3 MenOutside = new Vector3(9.1f, 0f, 6.15f);
 
-    private static Vector3 MenInside = new Vector3(RampX, 0f, 4.3f);
+    private static Vector3 MenInside = new Vector3(9.1f, 0f, 4.3f);
 
     private static Vector3 MenSink = new Vector3(7.8f, 0f, 3.15f);
 
-    /// <summary>
-    /// The second position is the named constant RampDepth, not a literal.
-    /// </summary>
-    private static readonly float[] UrinalZ = new float[2] { 2.45f, RampDepth };
+    private static readonly float[] UrinalZ = new float[2] { 2.45f, 3.4f };
 
     /// <summary>
     /// Invariant culture makes number text read and write the same on every machine. Under a locale
@@ -896,12 +891,12 @@ public partial class Core : MelonMod
 
     private static readonly Color[] NeonHair = new Color[7]
     {
-        new Color(TechnoBeatBlend, 1f, 0.25f),
+        new Color(0.2f, 1f, 0.25f),
         new Color(1f, 0.1f, 0.6f),
         new Color(0.1f, 0.85f, 1f),
-        new Color(0.65f, TechnoBeatBlend, 1f),
+        new Color(0.65f, 0.2f, 1f),
         new Color(1f, 0.55f, 0.05f),
-        new Color(1f, 0.95f, TechnoBeatBlend),
+        new Color(1f, 0.95f, 0.2f),
         new Color(0.95f, 0.95f, 0.98f)
     };
 
@@ -924,26 +919,22 @@ public partial class Core : MelonMod
 
     private static Dictionary<string, AnimationClip> clubClips = new Dictionary<string, AnimationClip>();
 
-    /// <summary>
-    /// Some components come from named constants (CigPaperLen here, and TourFrameGap and
-    /// TechnoBeatBlend below), so these shades move with those constants.
-    /// </summary>
     private static readonly Color[] AltColors = new Color[5]
     {
         new Color(0.04f, 0.04f, 0.05f),
         new Color(0.1f, 0.1f, 0.11f),
         new Color(0.16f, 0.05f, 0.22f),
         new Color(0.3f, 0.02f, 0.06f),
-        new Color(0.06f, 0.06f, CigPaperLen)
+        new Color(0.06f, 0.06f, 0.07f)
     };
 
     private static readonly Color[] ElegantColors = new Color[5]
     {
         new Color(0.03f, 0.03f, 0.04f),
-        new Color(0.05f, CigPaperLen, 0.18f),
+        new Color(0.05f, 0.07f, 0.18f),
         new Color(0.88f, 0.88f, 0.9f),
-        new Color(TourFrameGap, 0.05f, 0.1f),
-        new Color(TechnoBeatBlend, TechnoBeatBlend, 0.22f)
+        new Color(0.35f, 0.05f, 0.1f),
+        new Color(0.2f, 0.2f, 0.22f)
     };
 
     private static readonly Color[] RaveColors = new Color[7]
@@ -969,7 +960,7 @@ public partial class Core : MelonMod
     /// <summary>
     /// Keys must be unique, as in GestureTriggers, or the type initialiser throws. Matching is
     /// case-sensitive, so "Rave" would not find "rave". Every bouncer garment has chance 1f. The
-    /// literal chances elsewhere lie between 0.25 and 0.7, and one entry takes TechnoBeatBlend.
+    /// chances elsewhere lie between 0.2 and 0.7.
     /// Only the sunglasses set head.
     /// </summary>
     private static readonly Dictionary<string, ClubGarment[]> ClubWardrobe = new Dictionary<string, ClubGarment[]>
@@ -1011,7 +1002,7 @@ public partial class Core : MelonMod
                 new ClubGarment
                 {
                     path = "Avatar/Accessories/Chest/CollarJacket/CollarJacket",
-                    chance = TechnoBeatBlend,
+                    chance = 0.2f,
                     recolor = true
                 },
                 new ClubGarment
@@ -1085,7 +1076,7 @@ public partial class Core : MelonMod
     private static readonly Vector3[] HangoutSpots = new Vector3[2]
     {
         new Vector3(4.3f, 0f, 12.1f),
-        new Vector3(StarZ, 0f, 6.3f)
+        new Vector3(3.9f, 0f, 6.3f)
     };
 
     /// <summary>
@@ -1347,8 +1338,7 @@ public partial class Core : MelonMod
 
     /// <summary>
     /// This is a rectangular array, so every row must hold exactly seven values or the initialiser
-    /// will not compile. Rows are grouped by their first value: -1, then 1, then 2. One row takes
-    /// the named constant RampFlat instead of a literal.
+    /// will not compile. Rows are grouped by their first value: -1, then 1, then 2.
     /// </summary>
     private static readonly float[,] RampStickerSpots = new float[11, 7]
     {
@@ -1359,7 +1349,7 @@ public partial class Core : MelonMod
         { 1f, -3f, 0.86f, 2f, 0.48f, 2.84f, -5f },
         { 1f, -3.18f, 0.36f, 6f, 0.45f, 3.01f, 3f },
         { 1f, 3.05f, 0.9f, 4f, 0.48f, 2.56f, 2f },
-        { 1f, 3.12f, 0.4f, 7f, 0.38f, RampFlat, -6f },
+        { 1f, 3.12f, 0.4f, 7f, 0.38f, 1.4f, -6f },
         { 2f, -1f, 0.92f, 1f, 0.5f, 2.56f, -3f },
         { 2f, 0.95f, 0.5f, 2f, 0.42f, 2.84f, 8f },
         { 2f, 0.05f, 1.02f, 6f, 0.45f, 3.01f, -2f }
@@ -1403,8 +1393,7 @@ public partial class Core : MelonMod
 
     /// <summary>
     /// This must stay above Fronts, which copies this reference while the type initialiser runs.
-    /// Capacity is 2000. The cut reuses the named constant WallT, so editing that constant changes
-    /// the cut as well.
+    /// Capacity is 2000.
     /// </summary>
     private static readonly LaunderFront BudsFront = new LaunderFront
     {
@@ -1412,7 +1401,7 @@ public partial class Core : MelonMod
         name = "Bud's Bar",
         partner = "Bud",
         capacity = 2000f,
-        cut = WallT
+        cut = 0.08f
     };
 
     /// <summary>
@@ -1487,9 +1476,5 @@ public partial class Core : MelonMod
         new Color32(25, 25, 28, byte.MaxValue)
     };
 
-    /// <summary>
-    /// The middle size is the constant SmokeZ0, which also prices the Pornstar Martini and the
-    /// house special, so changing it moves all three.
-    /// </summary>
-    private static readonly float[] SprayBrushes = new float[3] { 6f, SmokeZ0, 28f };
+    private static readonly float[] SprayBrushes = new float[3] { 6f, 14f, 28f };
 }

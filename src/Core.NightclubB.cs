@@ -76,8 +76,8 @@ namespace SyroNor
                     if (screen != null) screen.DestroyCustomerItems();
                     if (NetworkSingleton<MoneyManager>.InstanceExists) NetworkSingleton<MoneyManager>.Instance.ChangeCashBalance(price, true, true);
                     LoggerInstance.Msg("Nightclub: sold " + DrugWord(t.want) + " to " + t.p.sourceName + " for $" + price.ToString("0") + " (your price $" + normal.ToString("0") + ")");
-                    // The buyer is high from 12 s up to CD seconds from now.
-                    t.p.highAt = Time.time + UnityEngine.Random.Range(12f, CD); t.p.highDrug = (int)t.want;
+                    // The buyer is high from 12 s up to 20 seconds from now.
+                    t.p.highAt = Time.time + UnityEngine.Random.Range(12f, 20f); t.p.highDrug = (int)t.want;
                     if (t.p.speech != null) Say(t.p.speech, BuyerThanks[UnityEngine.Random.Range(0, BuyerThanks.Length)], 3.5f);
                     var grab = ClubClip("GrabItem"); if (grab != null) { t.p.overrideClip = grab; t.p.overrideStart = Time.time; t.p.overrideUntil = Time.time + grab.length; }
                     EndClubBuyer(null);
@@ -117,19 +117,19 @@ namespace SyroNor
             {
                 cy = 0.235f;
                 Lathe(here, "NpcBeerGlass", Vector3.zero, new[] { new Vector2(0f, 0f), new Vector2(0.03f, 0f), new Vector2(0.031f, 0.005f), new Vector2(0.031f, 0.145f), new Vector2(0.026f, 0.172f), new Vector2(0.0125f, 0.198f), new Vector2(0.0115f, 0.226f), new Vector2(0.013f, 0.23f), new Vector2(0f, 0.231f) }, Glass(Rgb(95, 55, 20), 0.86f, 0.95f, 0f), 1f, 24);
-                Lathe(here, "NpcBeerLabel", new Vector3(0f, 0.045f, 0f), new[] { new Vector2(0.0315f, 0f), new Vector2(0.0315f, CigPaperLen) }, Mat(Rgb(236, 226, 196), null, 1f, 1f, 0f, null, 0.25f), 1f, 24);
+                Lathe(here, "NpcBeerLabel", new Vector3(0f, 0.045f, 0f), new[] { new Vector2(0.0315f, 0f), new Vector2(0.0315f, 0.07f) }, Mat(Rgb(236, 226, 196), null, 1f, 1f, 0f, null, 0.25f), 1f, 24);
                 Lathe(here, "NpcBeerLabelBand", new Vector3(0f, 0.074f, 0f), new[] { new Vector2(0.0318f, 0f), new Vector2(0.0318f, 0.013f) }, Mat(Rgb(170, 30, 35), null, 1f, 1f, 0f, null, 0.3f), 1f, 24);
-                Lathe(here, "NpcBeerFoil", new Vector3(0f, 0.198f, 0f), new[] { new Vector2(0.0125f, 0f), new Vector2(RampLift, 0.026f) }, Mat(Rgb(200, 160, 60), null, 1f, 1f, 0f, null, 0.75f), 1f, 18);
+                Lathe(here, "NpcBeerFoil", new Vector3(0f, 0.198f, 0f), new[] { new Vector2(0.0125f, 0f), new Vector2(0.012f, 0.026f) }, Mat(Rgb(200, 160, 60), null, 1f, 1f, 0f, null, 0.75f), 1f, 18);
                 Lathe(here, "NpcBeerCap", new Vector3(0f, 0.226f, 0f), new[] { new Vector2(0f, 0.007f), new Vector2(0.0135f, 0.007f), new Vector2(0.0145f, 0.002f), new Vector2(0.0135f, 0f), new Vector2(0f, 0f) }, Mat(Rgb(190, 150, 55), null, 1f, 1f, 0f, null, 0.7f), 1f, 18);
             }
             else if (kind == 1)   // a highball with ice, straw and lime
             {
                 cy = 0.15f;
                 bool pink = UnityEngine.Random.value < 0.5f;
-                Lathe(here, "NpcHighball", Vector3.zero, new[] { new Vector2(0f, 0f), new Vector2(0.034f, 0f), new Vector2(0.036f, 0.15f), new Vector2(0.033f, 0.15f), new Vector2(0.031f, 0.014f), new Vector2(0f, 0.014f) }, Glass(Rgb(230, 240, 245), TechnoBeatBlend, 0.95f, 0f), 1f, 24);
+                Lathe(here, "NpcHighball", Vector3.zero, new[] { new Vector2(0f, 0f), new Vector2(0.034f, 0f), new Vector2(0.036f, 0.15f), new Vector2(0.033f, 0.15f), new Vector2(0.031f, 0.014f), new Vector2(0f, 0.014f) }, Glass(Rgb(230, 240, 245), 0.2f, 0.95f, 0f), 1f, 24);
                 Lathe(here, "NpcHighballDrink" + (pink ? "P" : "B"), new Vector3(0f, 0.014f, 0f), new[] { new Vector2(0f, 0f), new Vector2(0.0305f, 0f), new Vector2(0.032f, 0.11f), new Vector2(0f, 0.11f) }, Glass(pink ? Rgb(240, 80, 150) : Rgb(60, 170, 240), 0.6f, 0.95f, 0.1f), 1f, 20);
-                for (int i = 0; i < 3; i++) Decor(here, "NpcIce", new Vector3(-0.012f + i * RampLift, 0.1f + (i % 2) * 0.016f, (i - 1) * 0.008f), new Vector3(0.017f, 0.017f, 0.017f), Glass(Rgb(235, 245, 250), 0.5f, 0.95f, 0f), PrimitiveType.Cube, i * 31f, i * 17f, 0f);
-                Decor(here, "NpcStraw", new Vector3(RampLift, 0.14f, 0f), new Vector3(0.006f, 0.09f, 0.006f), Mat(Rgb(20, 20, 22), null, 1f, 1f, 0f, null, 0.5f), PrimitiveType.Cylinder, 0f, 0f, -12f);
+                for (int i = 0; i < 3; i++) Decor(here, "NpcIce", new Vector3(-0.012f + i * 0.012f, 0.1f + (i % 2) * 0.016f, (i - 1) * 0.008f), new Vector3(0.017f, 0.017f, 0.017f), Glass(Rgb(235, 245, 250), 0.5f, 0.95f, 0f), PrimitiveType.Cube, i * 31f, i * 17f, 0f);
+                Decor(here, "NpcStraw", new Vector3(0.012f, 0.14f, 0f), new Vector3(0.006f, 0.09f, 0.006f), Mat(Rgb(20, 20, 22), null, 1f, 1f, 0f, null, 0.5f), PrimitiveType.Cylinder, 0f, 0f, -12f);
                 Decor(here, "NpcLime", new Vector3(-0.034f, 0.145f, 0f), new Vector3(0.04f, 0.003f, 0.04f), Mat(Rgb(130, 200, 60), null, 1f, 1f, 0f, null, 0.4f), PrimitiveType.Cylinder, 0f, 0f, 80f);
             }
             else   // a whisky on the rocks
@@ -293,7 +293,7 @@ namespace SyroNor
             Vector3 seatMarker = mouthTarget - glassAxis * (cy * (1f - lipFrac)) - wrist * (marker - hp); // hand target that puts the lip on the mouth
             var arm = hips ? hp + baseUp * Tune("drink.seat_lift", 0.12f) + rtN * 0.03f - fwdN * 0.02f
                            : p.rUp.position - baseUp * 0.36f + rtN * 0.24f - fwdN * 0.03f; // chest height, on the nearer side
-            var bentTarget = Vector3.Lerp((fwdN * TourFrameGap - baseUp - rtN * 0.3f).normalized, (fwdN * 0.8f - baseUp * 0.6f).normalized, s);
+            var bentTarget = Vector3.Lerp((fwdN * 0.35f - baseUp - rtN * 0.3f).normalized, (fwdN * 0.8f - baseUp * 0.6f).normalized, s);
             // The arm target moves from the resting spot to the mouth seat as the sip weight goes
             // from 0 to 1.
             LimbIK(p.rUp, p.rLow, p.rHand, Vector3.Lerp(arm, seatMarker, s), bentTarget);
