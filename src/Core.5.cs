@@ -14,15 +14,15 @@ public partial class Core : MelonMod
         Decor(r, "WindowGlass", center + new Vector3(0f, 0f, -0.05f), new Vector3(w, h, 0.02f), bGlassDark);
         // The sill's z is fixed at 0.08 and does not follow center.z.
         Decor(r, "WindowSill", new Vector3(center.x, center.y - h / 2f - 0.03f, 0.08f), new Vector3(w + 0.15f, 0.05f, 0.2f), bDarkWood);
-        foreach (float num in new float[2] { -1f, 1f })
+        foreach (float sideSign in new float[2] { -1f, 1f })
         {
-            Decor(r, "WindowFrameSide", center + new Vector3(num * (w / 2f - 0.03f), 0f, -0.02f), new Vector3(0.06f, h, 0.05f), Mat(Rgb(30, 60, 40), null, 1f, 1f, 0f, null, 0.3f));
+            Decor(r, "WindowFrameSide", center + new Vector3(sideSign * (w / 2f - 0.03f), 0f, -0.02f), new Vector3(0.06f, h, 0.05f), Mat(Rgb(30, 60, 40), null, 1f, 1f, 0f, null, 0.3f));
         }
         // Top and bottom bars are inset 3 cm. The bars at ±h/6 split the glass into three equal
         // panes.
-        foreach (float num2 in new float[4] { h / 2f - 0.03f, h / 6f, (0f - h) / 6f, (0f - h) / 2f + 0.03f })
+        foreach (float barY in new float[4] { h / 2f - 0.03f, h / 6f, (0f - h) / 6f, (0f - h) / 2f + 0.03f })
         {
-            Decor(r, "WindowFrameH", center + new Vector3(0f, num2, -0.02f), new Vector3(w, 0.05f, 0.05f), Mat(Rgb(30, 60, 40), null, 1f, 1f, 0f, null, 0.3f));
+            Decor(r, "WindowFrameH", center + new Vector3(0f, barY, -0.02f), new Vector3(w, 0.05f, 0.05f), Mat(Rgb(30, 60, 40), null, 1f, 1f, 0f, null, 0.3f));
         }
         Decor(r, "WindowFrameV", center + new Vector3(0f, 0f, -0.02f), new Vector3(0.05f, h, 0.05f), Mat(Rgb(30, 60, 40), null, 1f, 1f, 0f, null, 0.3f));
     }
@@ -30,39 +30,39 @@ public partial class Core : MelonMod
     private void BuildBarCounter(Transform r)
     {
         // The counter is 3.8 long and centred at z 3.8, so it runs from z 1.9 to 5.7.
-        float num = 3.7999997f;
-        float num2 = 3.8f;
-        Block(r, "CounterBody", new Vector3(1.45f, 0.52f, num2), new Vector3(0.6f, 1.04f, num), bDarkWood);
-        Decor(r, "CounterTop", new Vector3(1.4000001f, 1.075f, num2), new Vector3(0.78f, 0.06f, num + 0.12f), bCounterTop);
-        Decor(r, "CounterTopEdge", new Vector3(1.01f, 1.06f, num2), new Vector3(0.05f, 0.08f, num + 0.12f), bDarkWood);
+        float counterLength = 3.7999997f;
+        float counterZ = 3.8f;
+        Block(r, "CounterBody", new Vector3(1.45f, 0.52f, counterZ), new Vector3(0.6f, 1.04f, counterLength), bDarkWood);
+        Decor(r, "CounterTop", new Vector3(1.4000001f, 1.075f, counterZ), new Vector3(0.78f, 0.06f, counterLength + 0.12f), bCounterTop);
+        Decor(r, "CounterTopEdge", new Vector3(1.01f, 1.06f, counterZ), new Vector3(0.05f, 0.08f, counterLength + 0.12f), bDarkWood);
         for (int i = 0; i <= 6; i++)
         {
             // i runs 0..6 inclusive to give 7 stiles, with both counter ends included: 1.9, 2.53
             // and so on up to 5.7.
-            Decor(r, "CounterStile", new Vector3(1.1400001f, 0.55f, 1.9f + num * (float)i / 6f), new Vector3(0.03f, 0.95f, 0.07f), bWood);
+            Decor(r, "CounterStile", new Vector3(1.1400001f, 0.55f, 1.9f + counterLength * (float)i / 6f), new Vector3(0.03f, 0.95f, 0.07f), bWood);
         }
-        Decor(r, "CounterRailTop", new Vector3(1.1400001f, 0.98f, num2), new Vector3(0.03f, 0.05f, num), bWood);
-        Decor(r, "CounterKick", new Vector3(1.1400001f, 0.06f, num2), new Vector3(0.04f, 0.12f, num), bBlack);
-        // A Unity cylinder is 2 units tall at scale 1, so a y scale of num / 2 gives a rail as
+        Decor(r, "CounterRailTop", new Vector3(1.1400001f, 0.98f, counterZ), new Vector3(0.03f, 0.05f, counterLength), bWood);
+        Decor(r, "CounterKick", new Vector3(1.1400001f, 0.06f, counterZ), new Vector3(0.04f, 0.12f, counterLength), bBlack);
+        // A Unity cylinder is 2 units tall at scale 1, so a y scale of counterLength / 2 gives a rail as
         // long as the counter.
-        Decor(r, "FootRail", new Vector3(0.97f, 0.2f, num2), new Vector3(0.05f, num / 2f, 0.05f), bBrass, PrimitiveType.Cylinder, 0f, 90f, 0f);
+        Decor(r, "FootRail", new Vector3(0.97f, 0.2f, counterZ), new Vector3(0.05f, counterLength / 2f, 0.05f), bBrass, PrimitiveType.Cylinder, 0f, 90f, 0f);
         for (int j = 0; j <= 3; j++)
         {
             // Brackets sit at 2.1, 3.23, 4.37 and 5.5, inset 0.2 from each counter end.
-            Decor(r, "FootRailBracket", new Vector3(1.0500001f, 0.2f, 2.1f + (num - 0.4f) * (float)j / 3f), new Vector3(0.16f, 0.03f, 0.03f), bBrass);
+            Decor(r, "FootRailBracket", new Vector3(1.0500001f, 0.2f, 2.1f + (counterLength - 0.4f) * (float)j / 3f), new Vector3(0.16f, 0.03f, 0.03f), bBrass);
         }
         Block(r, "CounterEnd", new Vector3(1.5f, 0.52f, 1.86f), new Vector3(0.7f, 1.04f, 0.08f), bDarkWood);
         BeerTaps(r, new Vector3(1.5f, 1.105f, 3.35f));
         CashRegister(r, new Vector3(1.5500001f, 1.105f, 4.95f));
         BuildBottleDeals(r, 1.45f, 1.105f);
-        float num3 = 1.1500001f;
+        float matX = 1.1500001f;
         // There is one mat yaw per stool, and drink spots 0–3 are filled below, so StoolZ is
         // expected to hold four entries.
-        float[] array = new float[4] { 8f, -12f, 20f, -5f };
+        float[] matYaws = new float[4] { 8f, -12f, 20f, -5f };
         for (int k = 0; k < StoolZ.Length; k++)
         {
-            BeerMat(r, new Vector3(num3, 1.105f, StoolZ[k]), array[k]);
-            barDrinks[k] = Group(r, "DrinkSpot" + k, new Vector3(num3, 1.109f, StoolZ[k]));
+            BeerMat(r, new Vector3(matX, 1.105f, StoolZ[k]), matYaws[k]);
+            barDrinks[k] = Group(r, "DrinkSpot" + k, new Vector3(matX, 1.109f, StoolZ[k]));
             // Kept in DontMerge so each drink spot is not combined into the rest of the build.
             building.DontMerge.Add(barDrinks[k]);
         }
@@ -73,7 +73,7 @@ public partial class Core : MelonMod
         Highball(barDrinks[2], Vector3.zero, Rgb(255, 140, 30));
         BeerMug(barDrinks[3], Vector3.zero);
         Martini(barDrinks[3], new Vector3(0.08f, -0.004f, 0.11f), Rgb(230, 238, 225), cherry: false);
-        Lathe(r, "PeanutBowl", new Vector3(num3 + 0.1f, 1.105f, 3.6f), new Vector2[6]
+        Lathe(r, "PeanutBowl", new Vector3(matX + 0.1f, 1.105f, 3.6f), new Vector2[6]
         {
             new Vector2(0f, 0f),
             new Vector2(0.05f, 0f),
@@ -82,19 +82,19 @@ public partial class Core : MelonMod
             new Vector2(0.045f, 0.008f),
             new Vector2(0f, 0.008f)
         }, bChrome, 1f, 20);
-        Material material = Mat(Rgb(196, 150, 92), null, 1f, 1f, 0f, null, 0.2f);
-        Material material2 = Mat(Rgb(170, 125, 75), null, 1f, 1f, 0f, null, 0.1f);
+        Material peanutMat = Mat(Rgb(196, 150, 92), null, 1f, 1f, 0f, null, 0.2f);
+        Material darkPeanutMat = Mat(Rgb(170, 125, 75), null, 1f, 1f, 0f, null, 0.1f);
         for (int l = 0; l < 12; l++)
         {
             // Each step turns 2.4 rad and the radius cycles through 0.012, 0.021, 0.030 and 0.039,
             // so the nuts scatter inside the bowl. Every third nut is larger and darker.
-            float num4 = (float)l * 2.4f;
-            float num5 = 0.012f + (float)(l % 4) * 0.009f;
-            Decor(r, "Peanut", new Vector3(num3 + 0.1f + Mathf.Cos(num4) * num5, 1.127f + (float)(l % 3) * 0.006f, 3.6f + Mathf.Sin(num4) * num5), (l % 3 != 0) ? new Vector3(0.016f, 0.011f, 0.011f) : new Vector3(0.026f, 0.013f, 0.013f), (l % 3 != 0) ? material : material2, PrimitiveType.Sphere, (float)l * 40f);
+            float nutAngle = (float)l * 2.4f;
+            float nutRadius = 0.012f + (float)(l % 4) * 0.009f;
+            Decor(r, "Peanut", new Vector3(matX + 0.1f + Mathf.Cos(nutAngle) * nutRadius, 1.127f + (float)(l % 3) * 0.006f, 3.6f + Mathf.Sin(nutAngle) * nutRadius), (l % 3 != 0) ? new Vector3(0.016f, 0.011f, 0.011f) : new Vector3(0.026f, 0.013f, 0.013f), (l % 3 != 0) ? peanutMat : darkPeanutMat, PrimitiveType.Sphere, (float)l * 40f);
         }
         for (int m = 0; m < 3; m++)
         {
-            Decor(r, "PeanutShell", new Vector3(num3 + 0.02f + (float)m * 0.03f, 1.1110001f, 3.45f - (float)m * 0.02f), new Vector3(0.026f, 0.01f, 0.014f), material2, PrimitiveType.Sphere, (float)m * 70f);
+            Decor(r, "PeanutShell", new Vector3(matX + 0.02f + (float)m * 0.03f, 1.1110001f, 3.45f - (float)m * 0.02f), new Vector3(0.026f, 0.01f, 0.014f), darkPeanutMat, PrimitiveType.Sphere, (float)m * 70f);
         }
         foreach (float z in StoolZ)
         {
@@ -117,20 +117,20 @@ public partial class Core : MelonMod
         Decor(r, "RegisterDrawerFront", p + new Vector3(-0.211f, 0.055f, 0f), new Vector3(0.004f, 0.08f, 0.38f), emphMat2);
         Decor(r, "RegisterHandle", p + new Vector3(-0.218f, 0.06f, 0f), new Vector3(0.012f, 0.014f, 0.12f), bChrome);
         Decor(r, "RegisterBody", p + new Vector3(0.04f, 0.17f, 0f), new Vector3(0.34f, 0.12f, 0.38f), emphMat2);
-        Transform transform = Group(r, "RegisterKeys", p + new Vector3(0.12f, 0.245f, 0f), -90f);
+        Transform keyPanel = Group(r, "RegisterKeys", p + new Vector3(0.12f, 0.245f, 0f), -90f);
         // Replaces the yaw set by Group with the same -90° yaw followed by a -20° tilt about the
         // panel's own x axis, so the keys face the player at a slant.
-        transform.localRotation = Quaternion.Euler(0f, -90f, 0f) * Quaternion.Euler(-20f, 0f, 0f);
-        Decor(transform, "KeyPanel", Vector3.zero, new Vector3(0.34f, 0.012f, 0.16f), emphMat2);
-        Color[] array = new Color[3] { Rgb(200, 40, 40), Rgb(40, 140, 60), Rgb(230, 190, 40) };
+        keyPanel.localRotation = Quaternion.Euler(0f, -90f, 0f) * Quaternion.Euler(-20f, 0f, 0f);
+        Decor(keyPanel, "KeyPanel", Vector3.zero, new Vector3(0.34f, 0.012f, 0.16f), emphMat2);
+        Color[] keyColors = new Color[3] { Rgb(200, 40, 40), Rgb(40, 140, 60), Rgb(230, 190, 40) };
         for (int i = 0; i < 4; i++)
         {
             for (int j = 0; j < 6; j++)
             {
                 // The three left columns are plain keys. The right three cycle red, green and
                 // yellow by (i + j) % 3, so neighbouring keys never share a colour.
-                Material mat = ((j < 3) ? paper2 : Mat(array[(i + j) % 3], null, 1f, 1f, 0f, null, 0.3f));
-                Decor(transform, "Key", new Vector3(-0.13f + (float)j * 0.05f, 0.01f, -0.055f + (float)i * 0.037f), new Vector3(0.036f, 0.012f, 0.028f), mat);
+                Material mat = ((j < 3) ? paper2 : Mat(keyColors[(i + j) % 3], null, 1f, 1f, 0f, null, 0.3f));
+                Decor(keyPanel, "Key", new Vector3(-0.13f + (float)j * 0.05f, 0.01f, -0.055f + (float)i * 0.037f), new Vector3(0.036f, 0.012f, 0.028f), mat);
             }
         }
         Decor(r, "DisplayPost", p + new Vector3(0.1f, 0.3f, 0.12f), new Vector3(0.025f, 0.12f, 0.025f), emphMat2);
@@ -159,12 +159,12 @@ public partial class Core : MelonMod
 
     private void BuildBottleDeals(Transform r, float x, float top)
     {
-        Transform transform = Group(r, "DealsBoard", new Vector3(x + 0.15f, top, 5.47f), 90f);
-        Decor(transform, "BoardFrame", new Vector3(0f, 0.15f, 0f), new Vector3(0.4f, 0.3f, 0.02f), bWood, PrimitiveType.Cube, 0f, -12f);
+        Transform dealsBoard = Group(r, "DealsBoard", new Vector3(x + 0.15f, top, 5.47f), 90f);
+        Decor(dealsBoard, "BoardFrame", new Vector3(0f, 0.15f, 0f), new Vector3(0.4f, 0.3f, 0.02f), bWood, PrimitiveType.Cube, 0f, -12f);
         // The chalk quad is 2 mm in front of the 2 cm frame face, and both are tilted by the same
         // -12°.
-        Decor(transform, "BoardChalk", new Vector3(0f, 0.152f, -0.012f), new Vector3(0.37f, 0.27f, 1f), Mat(Color.white, "budsbar_menu_board.png", 1f, 1f, 0f, null, 0.05f), PrimitiveType.Quad, 0f, -12f);
-        Decor(transform, "BoardLegBack", new Vector3(0f, 0.14f, 0.06f), new Vector3(0.38f, 0.28f, 0.015f), bWood, PrimitiveType.Cube, 0f, 14f);
+        Decor(dealsBoard, "BoardChalk", new Vector3(0f, 0.152f, -0.012f), new Vector3(0.37f, 0.27f, 1f), Mat(Color.white, "budsbar_menu_board.png", 1f, 1f, 0f, null, 0.05f), PrimitiveType.Quad, 0f, -12f);
+        Decor(dealsBoard, "BoardLegBack", new Vector3(0f, 0.14f, 0.06f), new Vector3(0.38f, 0.28f, 0.015f), bWood, PrimitiveType.Cube, 0f, 14f);
         for (int i = 0; i < BottleDeals.Length; i++)
         {
             // Copied into a per-iteration local so each lambda below keeps its own bottle.
@@ -219,9 +219,9 @@ public partial class Core : MelonMod
                 LoggerInstance.Warning("Item not found in the game: " + deal.itemId);
                 return;
             }
-            ItemInstance defaultInstance = item.GetDefaultInstance(1);
-            PlayerInventory instance = PlayerSingleton<PlayerInventory>.Instance;
-            if (!instance.CanItemFitInInventory(defaultInstance, 1))
+            ItemInstance bottleInstance = item.GetDefaultInstance(1);
+            PlayerInventory playerInventory = PlayerSingleton<PlayerInventory>.Instance;
+            if (!playerInventory.CanItemFitInInventory(bottleInstance, 1))
             {
                 if (bartenderSpeech != null)
                 {
@@ -229,17 +229,17 @@ public partial class Core : MelonMod
                 }
                 return;
             }
-            MoneyManager instance2 = NetworkSingleton<MoneyManager>.Instance;
-            float num = BottlePrice(deal);
-            if (instance2.cashBalance < num)
+            MoneyManager moneyManager = NetworkSingleton<MoneyManager>.Instance;
+            float bottleCost = BottlePrice(deal);
+            if (moneyManager.cashBalance < bottleCost)
             {
                 return;
             }
             // Cash is taken first and the bottle added second, both inside the try, so any
             // exception is only logged.
-            instance2.ChangeCashBalance(0f - num, true, true);
-            instance.AddItemToInventory(defaultInstance);
-            LoggerInstance.Msg($"Bought {deal.name} for ${num}.");
+            moneyManager.ChangeCashBalance(0f - bottleCost, true, true);
+            playerInventory.AddItemToInventory(bottleInstance);
+            LoggerInstance.Msg($"Bought {deal.name} for ${bottleCost}.");
             if (bartenderSpeech != null)
             {
                 Say(bartenderSpeech, "Bud: \"" + BudAfterSale[UnityEngine.Random.Range(0, BudAfterSale.Length)] + "\"", 6f);
@@ -294,13 +294,13 @@ public partial class Core : MelonMod
         {
             Decor(r, "BeerBubble", pos + new Vector3(Mathf.Cos((float)i * 1.7f) * 0.03f, 0.04f + (float)i * 0.014f, Mathf.Sin((float)i * 1.7f) * 0.03f), Vector3.one * 0.004f, emitMat, PrimitiveType.Sphere);
         }
-        Material glass2 = Glass(Rgb(240, 250, 255), 0.5f, 0.95f, 0f);
+        Material dropMat = Glass(Rgb(240, 250, 255), 0.5f, 0.95f, 0f);
         for (int j = 0; j < 7; j++)
         {
-            float num = 0.6f + (float)j * 0.75f;
+            float dropAngle = 0.6f + (float)j * 0.75f;
             // Because 37 % 9 is 1, j * 37 % 9 equals j for j below 9. The drops therefore climb
             // evenly from 0.04 to 0.106.
-            Decor(r, "Condensation", pos + new Vector3(Mathf.Cos(num) * 0.047f, 0.04f + (float)(j * 37 % 9) * 0.011f, Mathf.Sin(num) * 0.047f), new Vector3(0.004f, 0.006f, 0.004f), glass2, PrimitiveType.Sphere);
+            Decor(r, "Condensation", pos + new Vector3(Mathf.Cos(dropAngle) * 0.047f, 0.04f + (float)(j * 37 % 9) * 0.011f, Mathf.Sin(dropAngle) * 0.047f), new Vector3(0.004f, 0.006f, 0.004f), dropMat, PrimitiveType.Sphere);
         }
         // The handle parts sit on the -z side at radius 0.074, just outside the 0.046 rim.
         Decor(r, "MugHandleTop", pos + new Vector3(0f, 0.125f, -0.06f), new Vector3(0.016f, 0.016f, 0.03f), glass);
@@ -341,14 +341,14 @@ public partial class Core : MelonMod
             Decor(r, "OrangePeel", pos + new Vector3(-0.055f, 0.15f, 0f), new Vector3(0.006f, 0.03f, 0.014f), Mat(Rgb(byte.MaxValue, 140, 20), null, 1f, 1f, 0f, null, 0.5f), PrimitiveType.Cube, 0f, 0f, 15f);
             return;
         }
-        Material material = Mat(Rgb(105, 135, 45), null, 1f, 1f, 0f, null, 0.7f);
-        Material mat2 = Mat(Rgb(210, 30, 25), null, 1f, 1f, 0f, null, 0.6f);
-        foreach (float num in new float[2] { -0.012f, 0.012f })
+        Material oliveMat = Mat(Rgb(105, 135, 45), null, 1f, 1f, 0f, null, 0.7f);
+        Material pimentoMat = Mat(Rgb(210, 30, 25), null, 1f, 1f, 0f, null, 0.6f);
+        foreach (float oliveX in new float[2] { -0.012f, 0.012f })
         {
             // The right olive sits 8 mm higher, and each pimento faces outward from the pick.
-            Vector3 pos2 = pos + new Vector3(num, 0.122f + ((num > 0f) ? 0.008f : 0f), 0f);
-            Decor(r, "Olive", pos2, new Vector3(0.017f, 0.014f, 0.014f), material, PrimitiveType.Sphere);
-            Decor(r, "Pimento", pos2 + new Vector3((num > 0f) ? 0.008f : (-0.008f), 0f, 0f), Vector3.one * 0.006f, mat2, PrimitiveType.Sphere);
+            Vector3 olivePos = pos + new Vector3(oliveX, 0.122f + ((oliveX > 0f) ? 0.008f : 0f), 0f);
+            Decor(r, "Olive", olivePos, new Vector3(0.017f, 0.014f, 0.014f), oliveMat, PrimitiveType.Sphere);
+            Decor(r, "Pimento", olivePos + new Vector3((oliveX > 0f) ? 0.008f : (-0.008f), 0f, 0f), Vector3.one * 0.006f, pimentoMat, PrimitiveType.Sphere);
         }
         Decor(r, "CocktailPick", pos + new Vector3(0f, 0.135f, 0f), new Vector3(0.002f, 0.05f, 0.002f), bWood, PrimitiveType.Cylinder, 0f, 0f, 62f);
         Decor(r, "PickEnd", pos + new Vector3(0.045f, 0.158f, 0f), Vector3.one * 0.006f, Mat(Rgb(220, 30, 30), null, 1f, 1f, 0f, null, 0.15f), PrimitiveType.Sphere);
@@ -380,30 +380,30 @@ public partial class Core : MelonMod
             // and 0.134.
             Decor(r, "Ice", pos + new Vector3(((i % 2) - 0.5f) * 0.02f, 0.118f + (float)(i / 2) * 0.016f, (((i + 1) % 2) - 0.5f) * 0.016f), Vector3.one * 0.019f, mat, PrimitiveType.Cube, i * 25f, i * 15f);
         }
-        Transform transform = Group(r, "Straw", pos + new Vector3(0.01f, 0.09f, 0.006f));
-        transform.localRotation = Quaternion.Euler(0f, 0f, -12f);
+        Transform strawGroup = Group(r, "Straw", pos + new Vector3(0.01f, 0.09f, 0.006f));
+        strawGroup.localRotation = Quaternion.Euler(0f, 0f, -12f);
         for (int j = 0; j < 6; j++)
         {
             // Segments are 0.022 long, twice the 0.011 y scale, and spaced 0.022 apart, so they
             // meet end to end.
-            Decor(transform, "StrawPart", new Vector3(0f, (float)j * 0.022f, 0f), new Vector3(0.006f, 0.011f, 0.006f), (j % 2 == 0) ? Mat(Rgb(230, 40, 60), null, 1f, 1f, 0f, null, 0.5f) : Mat(Rgb(245, 245, 240), null, 1f, 1f, 0f, null, 0.5f), PrimitiveType.Cylinder);
+            Decor(strawGroup, "StrawPart", new Vector3(0f, (float)j * 0.022f, 0f), new Vector3(0.006f, 0.011f, 0.006f), (j % 2 == 0) ? Mat(Rgb(230, 40, 60), null, 1f, 1f, 0f, null, 0.5f) : Mat(Rgb(245, 245, 240), null, 1f, 1f, 0f, null, 0.5f), PrimitiveType.Cylinder);
         }
         LimeWheel(r, pos + new Vector3(-0.03f, 0.155f, 0f), 90f);
     }
 
     private void LimeWheel(Transform r, Vector3 center, float yaw)
     {
-        Transform transform = Group(r, "LimeWheel", center, yaw);
-        Decor(transform, "LimeRind", Vector3.zero, new Vector3(0.046f, 0.0035f, 0.046f), Mat(Rgb(70, 140, 30), null, 1f, 1f, 0f, null, 0.6f), PrimitiveType.Cylinder, 0f, 90f);
+        Transform limeGroup = Group(r, "LimeWheel", center, yaw);
+        Decor(limeGroup, "LimeRind", Vector3.zero, new Vector3(0.046f, 0.0035f, 0.046f), Mat(Rgb(70, 140, 30), null, 1f, 1f, 0f, null, 0.6f), PrimitiveType.Cylinder, 0f, 90f);
         // The flesh is slightly thicker than the rind, so it shows on both faces while the rind
         // forms the rim.
-        Decor(transform, "LimeFlesh", Vector3.zero, new Vector3(0.04f, 0.0042f, 0.04f), Mat(Rgb(200, 232, 120), null, 1f, 1f, 0f, null, 0.7f), PrimitiveType.Cylinder, 0f, 90f);
+        Decor(limeGroup, "LimeFlesh", Vector3.zero, new Vector3(0.04f, 0.0042f, 0.04f), Mat(Rgb(200, 232, 120), null, 1f, 1f, 0f, null, 0.7f), PrimitiveType.Cylinder, 0f, 90f);
         Material mat = Mat(Rgb(240, 245, 220), null, 1f, 1f, 0f, null, 0.3f);
         for (int i = 0; i < 4; i++)
         {
             // Four bars at 45° steps cross at the centre and give eight segment lines.
-            Decor(transform, "LimeSegmentLine", Vector3.zero, new Vector3(0.038f, 0.0016f, 0.0095f), mat, PrimitiveType.Cube, 0f, 0f, i * 45f);
+            Decor(limeGroup, "LimeSegmentLine", Vector3.zero, new Vector3(0.038f, 0.0016f, 0.0095f), mat, PrimitiveType.Cube, 0f, 0f, i * 45f);
         }
-        Decor(transform, "LimeCore", Vector3.zero, new Vector3(0.007f, 0.007f, 0.0098f), mat, PrimitiveType.Sphere);
+        Decor(limeGroup, "LimeCore", Vector3.zero, new Vector3(0.007f, 0.007f, 0.0098f), mat, PrimitiveType.Sphere);
     }
 }
