@@ -110,7 +110,7 @@ namespace SyroNor
             Building club = null;
             // If several buildings carry this name, the last one wins.
             foreach (var b in buildings) if (b.GameName == "Nightclub") club = b;
-            if (club == null || club.GameBuilding == null || !PlayerSingleton_PlayerExists()) return;
+            if (club == null || club.GameBuilding == null || !PlayerExists()) return;
 
             Vector3 p = PlayerPosition();
             // Distance is horizontal only, so the height of the player does not matter.
@@ -275,7 +275,7 @@ namespace SyroNor
             }
         }
 
-        private static bool PlayerSingleton_PlayerExists()
+        private static bool PlayerExists()
         {
             return PlayerSingleton<PlayerMovement>.InstanceExists;
         }
