@@ -126,7 +126,7 @@ namespace SyroNor
                 {
                     // Six brackets from 7.9 at a 1.24 step cover z from 7.9 to 14.1, the length of
                     // the shelf.
-                    this.Decor(r, "ShelfBracket", new UnityEngine.Vector3(-12.91f, shelfY - 0.05f, 7.9f + (float)j * (barLength - 1.8f) / 5f), new UnityEngine.Vector3(0.16f, 0.08f, 0.015f), this.cChrome, PrimitiveType.Cube, 0f, 0f, 0f);
+                    this.Decor(r, "ShelfBracket", new UnityEngine.Vector3(-12.91f, shelfY - 0.05f, 7.9f + j * (barLength - 1.8f) / 5f), new UnityEngine.Vector3(0.16f, 0.08f, 0.015f), this.cChrome, PrimitiveType.Cube, 0f, 0f, 0f);
                 }
                 // Stepping a float by 0.15 accumulates error, so the exact slot count depends on
                 // rounding near 14.1. There are roughly 41 slots.
@@ -192,7 +192,7 @@ namespace SyroNor
             for (int k = 0; k < 10; k++)
             {
                 // Ten slots at 0.06 from 12.13 end at 12.67, centred on the tap group at z 12.4.
-                this.Decor(r, "TapDripSlot", new UnityEngine.Vector3(-9.92f, 1.142f, 12.129999f + (float)k * 0.06f), new UnityEngine.Vector3(0.11f, 0.002f, 0.015f), this.cBlack, PrimitiveType.Cube, 0f, 0f, 0f);
+                this.Decor(r, "TapDripSlot", new UnityEngine.Vector3(-9.92f, 1.142f, 12.129999f + k * 0.06f), new UnityEngine.Vector3(0.11f, 0.002f, 0.015f), this.cBlack, PrimitiveType.Cube, 0f, 0f, 0f);
             }
             UnityEngine.Vector3 iceBinPos = new UnityEngine.Vector3(-12.68f, 0.96f, 10.6f);
             this.Decor(r, "IceBinInside", iceBinPos + new UnityEngine.Vector3(0f, 0.06f, 0f), new UnityEngine.Vector3(0.38f, 0.12f, 0.48f), this.Mat(Core.Rgb(40, 42, 46), null, 1f, 1f, 0f, null, 0.7f), PrimitiveType.Cube, 0f, 0f, 0f);
@@ -229,7 +229,7 @@ namespace SyroNor
                     // The 11 × 14 grid at a 0.031 pitch is centred on the bin: x runs from -0.155
                     // to 0.155 and z from -0.2015 to 0.2015. This stays inside the 0.38 × 0.48
                     // inner box.
-                    UnityEngine.Vector3 lowerPos = new UnityEngine.Vector3(((float)l - (float)(gridCols - 1) / 2f) * 0.031f, 0f, ((float)m - (float)(gridRows - 1) / 2f) * 0.031f);
+                    UnityEngine.Vector3 lowerPos = new UnityEngine.Vector3((l - (gridCols - 1) / 2f) * 0.031f, 0f, (m - (gridRows - 1) / 2f) * 0.031f);
                     // scoopOffset matches the scoop's offset (0.06, 0.1) in x and z. Cells within 0.05
                     // of it are left empty so the scoop sits in a hollow.
                     if (new UnityEngine.Vector2(lowerPos.x - scoopOffset.x, lowerPos.z - scoopOffset.z).magnitude < 0.05f)
@@ -247,7 +247,7 @@ namespace SyroNor
                     // The upper layer uses a 10 × 13 grid shifted by half a pitch, so its cubes
                     // rest in the gaps of the lower layer. It sits at 0.165 against 0.141, roughly
                     // one cube height higher.
-                    UnityEngine.Vector3 upperPos = new UnityEngine.Vector3(((float)upperCol - (float)(gridCols - 2) / 2f) * 0.031f, 0f, ((float)upperRow - (float)(gridRows - 2) / 2f) * 0.031f);
+                    UnityEngine.Vector3 upperPos = new UnityEngine.Vector3((upperCol - (gridCols - 2) / 2f) * 0.031f, 0f, (upperRow - (gridRows - 2) / 2f) * 0.031f);
                     if (new UnityEngine.Vector2(upperPos.x - scoopOffset.x, upperPos.z - scoopOffset.z).magnitude < 0.07f)
                     {
                         continue;
@@ -303,13 +303,13 @@ namespace SyroNor
             {
                 // Five wheels step 1.3 rad around a 0.04 circle, each 0.004 higher than the last,
                 // so they fan out and overlap.
-                this.LimeWheel(r, new UnityEngine.Vector3(-12.7f + Mathf.Cos((float)wheelIndex * 1.3f) * 0.04f, 1f + (float)wheelIndex * 0.004f, 8.8f + Mathf.Sin((float)wheelIndex * 1.3f) * 0.04f), (float)wheelIndex * 40f);
+                this.LimeWheel(r, new UnityEngine.Vector3(-12.7f + Mathf.Cos(wheelIndex * 1.3f) * 0.04f, 1f + wheelIndex * 0.004f, 8.8f + Mathf.Sin(wheelIndex * 1.3f) * 0.04f), wheelIndex * 40f);
             }
             for (int glassIndex = 0; glassIndex < 8; glassIndex++)
             {
                 // Eight glasses form a 2 × 4 block: x is -12.72 or -12.62, and z runs from 13.6 to
                 // 13.9.
-                this.Lathe(r, "GlassUpsideDown", new UnityEngine.Vector3(-12.72f + (float)(glassIndex % 2) * 0.1f, 0.96f, 13.6f + (float)(glassIndex / 2) * 0.1f), new UnityEngine.Vector2[]
+                this.Lathe(r, "GlassUpsideDown", new UnityEngine.Vector3(-12.72f + glassIndex % 2 * 0.1f, 0.96f, 13.6f + glassIndex / 2 * 0.1f), new UnityEngine.Vector2[]
                 {
                     new UnityEngine.Vector2(0f, 0f),
                     new UnityEngine.Vector2(0.032f, 0f),
@@ -323,7 +323,7 @@ namespace SyroNor
             this.ClubBarFridge(r, new UnityEngine.Vector3(-12.65f, 0f, 7.3f));
             for (int shotIndex = 0; shotIndex < 6; shotIndex++)
             {
-                this.Lathe(r, "ShotGlass", new UnityEngine.Vector3(-9.700001f, 1.13f, 9.1f + (float)shotIndex * 0.07f), new UnityEngine.Vector2[]
+                this.Lathe(r, "ShotGlass", new UnityEngine.Vector3(-9.700001f, 1.13f, 9.1f + shotIndex * 0.07f), new UnityEngine.Vector2[]
                 {
                     new UnityEngine.Vector2(0f, 0f),
                     new UnityEngine.Vector2(0.02f, 0f),
@@ -371,7 +371,7 @@ namespace SyroNor
             this.Decor(r, "CarafeMint", carafePos + new UnityEngine.Vector3(-0.02f, 0.17f, -0.015f), new UnityEngine.Vector3(0.03f, 0.003f, 0.018f), this.Mat(Core.Rgb(50, 150, 60), null, 1f, 1f, 0f, null, 0.3f), PrimitiveType.Sphere, 40f, 0f, 0f);
             for (int waterGlassIndex = 0; waterGlassIndex < 2; waterGlassIndex++)
             {
-                this.Lathe(r, "WaterGlass", carafePos + new UnityEngine.Vector3(0.05f + (float)waterGlassIndex * 0.08f, 0f, -0.14f - (float)waterGlassIndex * 0.03f), new UnityEngine.Vector2[]
+                this.Lathe(r, "WaterGlass", carafePos + new UnityEngine.Vector3(0.05f + waterGlassIndex * 0.08f, 0f, -0.14f - waterGlassIndex * 0.03f), new UnityEngine.Vector2[]
                 {
                     new UnityEngine.Vector2(0f, 0f),
                     new UnityEngine.Vector2(0.03f, 0f),
@@ -450,11 +450,11 @@ namespace SyroNor
             // Rows share the screen height less 150, clamped to between 24 and 40. For example, 12
             // rows on a 1080-pixel screen give 930 / 12 - 4 = 73.5, which clamps to 40. 21 rows at
             // 720 pixels give 23.1, which clamps to 24.
-            float rowHeight = Mathf.Clamp(((float)Screen.height - 150f) / (float)rowCount - 4f, 24f, 40f);
-            float panelWidth = Mathf.Min((float)Screen.width - (20f), 680f);
+            float rowHeight = Mathf.Clamp((Screen.height - 150f) / rowCount - 4f, 24f, 40f);
+            float panelWidth = Mathf.Min(Screen.width - (20f), 680f);
             // The height covers the 80-pixel header, every row plus its 4-pixel gap, and 30 for
             // the cash line. 12 rows of 40 give 638.
-            float panelHeight = 80f + (float)rowCount * (rowHeight + 4f) + 30f;
+            float panelHeight = 80f + rowCount * (rowHeight + 4f) + 30f;
             Rect windowRect = Centered(panelWidth, panelHeight);
             this.Panel(windowRect);
             GUI.Label(new Rect(windowRect.x, windowRect.y + 10f, windowRect.width, 40f), "Bar: \"What are you having?\"", this.uiTitle);
@@ -466,7 +466,7 @@ namespace SyroNor
             if (rowHeight < 34f)
             {
                 // Short rows shrink the font to half the row height, never below 13.
-                rowStyle.fontSize = Mathf.Max((int)13, Mathf.RoundToInt(rowHeight * 0.5f));
+                rowStyle.fontSize = Mathf.Max(13, Mathf.RoundToInt(rowHeight * 0.5f));
             }
             for (int i = 0; i < Core.ClubDrinks.Length; i++)
             {

@@ -169,7 +169,7 @@ public partial class Core : MelonMod
             artTex = LoadTexture("club_ramp_rat.png");
             // The aspect is width over height. It falls back to 1 when the texture is missing or
             // has zero height, so the division never uses zero.
-            ar = ((artTex != null) && (artTex.height > 0)) ? (float)artTex.width / (float)artTex.height : 1f;
+            ar = ((artTex != null) && (artTex.height > 0)) ? artTex.width / (float)artTex.height : 1f;
         }
         if (artTex != null)
         {

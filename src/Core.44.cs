@@ -544,7 +544,7 @@ public partial class Core : MelonMod
                 vlow += (low - vlow) * 0.02f;
                 // Gain stays between 0.5 and 1.0. The sines complete 3 and 7 whole cycles over the
                 // clip, so the loop point lines up.
-                float mod = 0.75f + 0.25f * UnityEngine.Mathf.Sin((float)i * 2f * UnityEngine.Mathf.PI * 3f / n) * UnityEngine.Mathf.Sin((float)i * 2f * UnityEngine.Mathf.PI * 7f / n);
+                float mod = 0.75f + 0.25f * UnityEngine.Mathf.Sin(i * 2f * UnityEngine.Mathf.PI * 3f / n) * UnityEngine.Mathf.Sin(i * 2f * UnityEngine.Mathf.PI * 7f / n);
                 data[i] = (low - vlow) * 0.5f * mod;
             }
             // 400-sample fades (about 18 ms) at both ends keep the loop seam from clicking.

@@ -39,7 +39,7 @@ public partial class Core : MelonMod
         {
             // i runs 0..6 inclusive to give 7 stiles, with both counter ends included: 1.9, 2.53
             // and so on up to 5.7.
-            Decor(r, "CounterStile", new Vector3(1.1400001f, 0.55f, 1.9f + counterLength * (float)i / 6f), new Vector3(0.03f, 0.95f, 0.07f), bWood);
+            Decor(r, "CounterStile", new Vector3(1.1400001f, 0.55f, 1.9f + counterLength * i / 6f), new Vector3(0.03f, 0.95f, 0.07f), bWood);
         }
         Decor(r, "CounterRailTop", new Vector3(1.1400001f, 0.98f, counterZ), new Vector3(0.03f, 0.05f, counterLength), bWood);
         Decor(r, "CounterKick", new Vector3(1.1400001f, 0.06f, counterZ), new Vector3(0.04f, 0.12f, counterLength), bBlack);
@@ -49,7 +49,7 @@ public partial class Core : MelonMod
         for (int j = 0; j <= 3; j++)
         {
             // Brackets sit at 2.1, 3.23, 4.37 and 5.5, inset 0.2 from each counter end.
-            Decor(r, "FootRailBracket", new Vector3(1.0500001f, 0.2f, 2.1f + (counterLength - 0.4f) * (float)j / 3f), new Vector3(0.16f, 0.03f, 0.03f), bBrass);
+            Decor(r, "FootRailBracket", new Vector3(1.0500001f, 0.2f, 2.1f + (counterLength - 0.4f) * j / 3f), new Vector3(0.16f, 0.03f, 0.03f), bBrass);
         }
         Block(r, "CounterEnd", new Vector3(1.5f, 0.52f, 1.86f), new Vector3(0.7f, 1.04f, 0.08f), bDarkWood);
         BeerTaps(r, new Vector3(1.5f, 1.105f, 3.35f));
@@ -88,13 +88,13 @@ public partial class Core : MelonMod
         {
             // Each step turns 2.4 rad and the radius cycles through 0.012, 0.021, 0.030 and 0.039,
             // so the nuts scatter inside the bowl. Every third nut is larger and darker.
-            float nutAngle = (float)l * 2.4f;
-            float nutRadius = 0.012f + (float)(l % 4) * 0.009f;
-            Decor(r, "Peanut", new Vector3(matX + 0.1f + Mathf.Cos(nutAngle) * nutRadius, 1.127f + (float)(l % 3) * 0.006f, 3.6f + Mathf.Sin(nutAngle) * nutRadius), (l % 3 != 0) ? new Vector3(0.016f, 0.011f, 0.011f) : new Vector3(0.026f, 0.013f, 0.013f), (l % 3 != 0) ? peanutMat : darkPeanutMat, PrimitiveType.Sphere, (float)l * 40f);
+            float nutAngle = l * 2.4f;
+            float nutRadius = 0.012f + l % 4 * 0.009f;
+            Decor(r, "Peanut", new Vector3(matX + 0.1f + Mathf.Cos(nutAngle) * nutRadius, 1.127f + l % 3 * 0.006f, 3.6f + Mathf.Sin(nutAngle) * nutRadius), (l % 3 != 0) ? new Vector3(0.016f, 0.011f, 0.011f) : new Vector3(0.026f, 0.013f, 0.013f), (l % 3 != 0) ? peanutMat : darkPeanutMat, PrimitiveType.Sphere, l * 40f);
         }
         for (int m = 0; m < 3; m++)
         {
-            Decor(r, "PeanutShell", new Vector3(matX + 0.02f + (float)m * 0.03f, 1.1110001f, 3.45f - (float)m * 0.02f), new Vector3(0.026f, 0.01f, 0.014f), darkPeanutMat, PrimitiveType.Sphere, (float)m * 70f);
+            Decor(r, "PeanutShell", new Vector3(matX + 0.02f + m * 0.03f, 1.1110001f, 3.45f - m * 0.02f), new Vector3(0.026f, 0.01f, 0.014f), darkPeanutMat, PrimitiveType.Sphere, m * 70f);
         }
         foreach (float z in StoolZ)
         {
@@ -130,7 +130,7 @@ public partial class Core : MelonMod
                 // The three left columns are plain keys. The right three cycle red, green and
                 // yellow by (i + j) % 3, so neighbouring keys never share a colour.
                 Material mat = ((j < 3) ? paper2 : Mat(keyColors[(i + j) % 3], null, 1f, 1f, 0f, null, 0.3f));
-                Decor(keyPanel, "Key", new Vector3(-0.13f + (float)j * 0.05f, 0.01f, -0.055f + (float)i * 0.037f), new Vector3(0.036f, 0.012f, 0.028f), mat);
+                Decor(keyPanel, "Key", new Vector3(-0.13f + j * 0.05f, 0.01f, -0.055f + i * 0.037f), new Vector3(0.036f, 0.012f, 0.028f), mat);
             }
         }
         Decor(r, "DisplayPost", p + new Vector3(0.1f, 0.3f, 0.12f), new Vector3(0.025f, 0.12f, 0.025f), emphMat2);
@@ -170,7 +170,7 @@ public partial class Core : MelonMod
             // Copied into a per-iteration local so each lambda below keeps its own bottle.
             // Capturing the loop index instead would give every zone the final value of i.
             BottleDeal deal = BottleDeals[i];
-            Vector3 pos = new Vector3(x - 0.08f, top, 5.3f + (float)i * 0.17f);
+            Vector3 pos = new Vector3(x - 0.08f, top, 5.3f + i * 0.17f);
             // A null result means the game model could not be copied, and a built bottle takes its
             // place.
             if (CopyGameModel(r, deal.model, pos, 90f, deal.height) == null)
@@ -292,15 +292,15 @@ public partial class Core : MelonMod
         Material emitMat = Mat(Rgb(255, 225, 150), null, 1f, 1f, 0f, null, 0.9f);
         for (int i = 0; i < 6; i++)
         {
-            Decor(r, "BeerBubble", pos + new Vector3(Mathf.Cos((float)i * 1.7f) * 0.03f, 0.04f + (float)i * 0.014f, Mathf.Sin((float)i * 1.7f) * 0.03f), Vector3.one * 0.004f, emitMat, PrimitiveType.Sphere);
+            Decor(r, "BeerBubble", pos + new Vector3(Mathf.Cos(i * 1.7f) * 0.03f, 0.04f + i * 0.014f, Mathf.Sin(i * 1.7f) * 0.03f), Vector3.one * 0.004f, emitMat, PrimitiveType.Sphere);
         }
         Material dropMat = Glass(Rgb(240, 250, 255), 0.5f, 0.95f, 0f);
         for (int j = 0; j < 7; j++)
         {
-            float dropAngle = 0.6f + (float)j * 0.75f;
+            float dropAngle = 0.6f + j * 0.75f;
             // Because 37 % 9 is 1, j * 37 % 9 equals j for j below 9. The drops therefore climb
             // evenly from 0.04 to 0.106.
-            Decor(r, "Condensation", pos + new Vector3(Mathf.Cos(dropAngle) * 0.047f, 0.04f + (float)(j * 37 % 9) * 0.011f, Mathf.Sin(dropAngle) * 0.047f), new Vector3(0.004f, 0.006f, 0.004f), dropMat, PrimitiveType.Sphere);
+            Decor(r, "Condensation", pos + new Vector3(Mathf.Cos(dropAngle) * 0.047f, 0.04f + j * 37 % 9 * 0.011f, Mathf.Sin(dropAngle) * 0.047f), new Vector3(0.004f, 0.006f, 0.004f), dropMat, PrimitiveType.Sphere);
         }
         // The handle parts sit on the -z side at radius 0.074, just outside the 0.046 rim.
         Decor(r, "MugHandleTop", pos + new Vector3(0f, 0.125f, -0.06f), new Vector3(0.016f, 0.016f, 0.03f), glass);
@@ -378,7 +378,7 @@ public partial class Core : MelonMod
         {
             // i % 2 and (i + 1) % 2 alternate the offsets, and i / 2 stacks two layers at 0.118
             // and 0.134.
-            Decor(r, "Ice", pos + new Vector3(((i % 2) - 0.5f) * 0.02f, 0.118f + (float)(i / 2) * 0.016f, (((i + 1) % 2) - 0.5f) * 0.016f), Vector3.one * 0.019f, mat, PrimitiveType.Cube, i * 25f, i * 15f);
+            Decor(r, "Ice", pos + new Vector3(((i % 2) - 0.5f) * 0.02f, 0.118f + i / 2 * 0.016f, (((i + 1) % 2) - 0.5f) * 0.016f), Vector3.one * 0.019f, mat, PrimitiveType.Cube, i * 25f, i * 15f);
         }
         Transform strawGroup = Group(r, "Straw", pos + new Vector3(0.01f, 0.09f, 0.006f));
         strawGroup.localRotation = Quaternion.Euler(0f, 0f, -12f);
@@ -386,7 +386,7 @@ public partial class Core : MelonMod
         {
             // Segments are 0.022 long, twice the 0.011 y scale, and spaced 0.022 apart, so they
             // meet end to end.
-            Decor(strawGroup, "StrawPart", new Vector3(0f, (float)j * 0.022f, 0f), new Vector3(0.006f, 0.011f, 0.006f), (j % 2 == 0) ? Mat(Rgb(230, 40, 60), null, 1f, 1f, 0f, null, 0.5f) : Mat(Rgb(245, 245, 240), null, 1f, 1f, 0f, null, 0.5f), PrimitiveType.Cylinder);
+            Decor(strawGroup, "StrawPart", new Vector3(0f, j * 0.022f, 0f), new Vector3(0.006f, 0.011f, 0.006f), (j % 2 == 0) ? Mat(Rgb(230, 40, 60), null, 1f, 1f, 0f, null, 0.5f) : Mat(Rgb(245, 245, 240), null, 1f, 1f, 0f, null, 0.5f), PrimitiveType.Cylinder);
         }
         LimeWheel(r, pos + new Vector3(-0.03f, 0.155f, 0f), 90f);
     }

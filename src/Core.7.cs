@@ -54,7 +54,7 @@ namespace SyroNor
                 {
                     // Sights land at x = −0.525, 0 and 0.525: the 2.1 rail split into quarters
                     // with the ends left bare.
-                    Decor(r, "PoolSight", tableCenter + new Vector3(-1.05f + (float)j * 2.1f / 4f, 0.777f, railSide * 0.525f), new Vector3(0.025f, 0.004f, 0.012f), Mat(Rgb(240, 235, 220), null, 1f, 1f, 0f, null, 0.9f), PrimitiveType.Cube, 45f);
+                    Decor(r, "PoolSight", tableCenter + new Vector3(-1.05f + j * 2.1f / 4f, 0.777f, railSide * 0.525f), new Vector3(0.025f, 0.004f, 0.012f), Mat(Rgb(240, 235, 220), null, 1f, 1f, 0f, null, 0.9f), PrimitiveType.Cube, 45f);
                 }
             }
             float[] legSidesX = new float[2] { -1f, 1f };
@@ -129,8 +129,8 @@ namespace SyroNor
                     // Row j holds j + 1 balls centred on the table axis, since (k − j/2) × 0.058
                     // spans ±j × 0.029. The back row sits at z = −0.116 to +0.116, and rows step
                     // 0.0494 along x away from the apex.
-                    Vector3 rackBallPos = tableCenter + new Vector3(0.35f + (float)j * 0.0494f, 0.748f, ((float)k - (float)j / 2f) * 0.058f);
-                    PoolBall(r, rackBallPos, rackRows[j][k], (float)rackRows[j][k] * 47f);
+                    Vector3 rackBallPos = tableCenter + new Vector3(0.35f + j * 0.0494f, 0.748f, (k - j / 2f) * 0.058f);
+                    PoolBall(r, rackBallPos, rackRows[j][k], rackRows[j][k] * 47f);
                 }
             }
             // Ball 0 is the cue ball, placed at the end opposite the rack.
@@ -160,8 +160,8 @@ namespace SyroNor
             {
                 // Three cues stand at x = −2.38, −2.2 and −2.02, centred under the 0.55-wide rack
                 // at x = −2.2, each with a clip at the top.
-                Cue(r, new Vector3(-2.38f + (float)j * 0.18f, 0.1f, z - 0.14f), Quaternion.Euler(3f, 0f, 0f));
-                Decor(r, "CueClip", new Vector3(-2.38f + (float)j * 0.18f, 1.55f, z - 0.06f), new Vector3(0.03f, 0.03f, 0.02f), bBrass);
+                Cue(r, new Vector3(-2.38f + j * 0.18f, 0.1f, z - 0.14f), Quaternion.Euler(3f, 0f, 0f));
+                Decor(r, "CueClip", new Vector3(-2.38f + j * 0.18f, 1.55f, z - 0.06f), new Vector3(0.03f, 0.03f, 0.02f), bBrass);
             }
             // Rotated 90° about z so the cylinder lies along x.
             Decor(r, "ScoreWire", new Vector3(-0.95f, 2.75f, z - 0.08f), new Vector3(0.008f, 0.9f, 0.008f), bBlack, PrimitiveType.Cylinder, 0f, 0f, 90f);
@@ -169,7 +169,7 @@ namespace SyroNor
             {
                 // Beads 0–4 are black, at x = −1.75 to −1.51 in 0.06 steps. Beads 5–11 are light,
                 // shifted right by 0.6 and spaced by 0.08.
-                Decor(r, "ScoreBead", new Vector3(-1.75f + (float)j * ((j < 5) ? 0.06f : 0.08f) + (float)((j >= 5) ? 1 : 0) * 0.6f, 2.75f, z - 0.08f), new Vector3(0.05f, 0.035f, 0.05f), (j < 5) ? bBlack : Mat(Rgb(240, 235, 220), null, 1f, 1f, 0f, null, 0.15f), PrimitiveType.Sphere);
+                Decor(r, "ScoreBead", new Vector3(-1.75f + j * ((j < 5) ? 0.06f : 0.08f) + ((j >= 5) ? 1 : 0) * 0.6f, 2.75f, z - 0.08f), new Vector3(0.05f, 0.035f, 0.05f), (j < 5) ? bBlack : Mat(Rgb(240, 235, 220), null, 1f, 1f, 0f, null, 0.15f), PrimitiveType.Sphere);
             }
             Decor(r, "PoolLampShade", tableCenter + new Vector3(0f, 2.4f, 0f), new Vector3(1.2f, 0.12f, 0.3f), Mat(Rgb(25, 80, 45), null, 1f, 1f, 0f, null, 0.5f));
             Decor(r, "PoolLampGlow", tableCenter + new Vector3(0f, 2.33f, 0f), new Vector3(1.1f, 0.02f, 0.24f), bWarmBulb);
@@ -294,7 +294,7 @@ namespace SyroNor
             {
                 // Four spokes at 45° steps, each 0.36 long through the centre, give eight arms of
                 // 0.18 reaching into the 0.17–0.19 foot ring.
-                Decor(stoolRoot, "StoolFootRingSpoke", new Vector3(0f, 0.307f, 0f), new Vector3(0.36f, 0.01f, 0.012f), bChrome, PrimitiveType.Cube, (float)i * 45f);
+                Decor(stoolRoot, "StoolFootRingSpoke", new Vector3(0f, 0.307f, 0f), new Vector3(0.36f, 0.01f, 0.012f), bChrome, PrimitiveType.Cube, i * 45f);
             }
             Lathe(stoolRoot, "StoolSeat", new Vector3(0f, 0.7f, 0f), new Vector2[6]
             {
@@ -345,7 +345,7 @@ namespace SyroNor
             Decor(chairRoot, "ChairBackRailTop", new Vector3(0f, 1.045f, -0.19f), new Vector3(0.44f, 0.02f, 0.05f), bWood);
             for (int j = -1; j <= 1; j++)
             {
-                Decor(chairRoot, "ChairSpindle", new Vector3((float)j * 0.09f, 0.75f, -0.19f), new Vector3(0.022f, 0.24f, 0.022f), bWood, PrimitiveType.Cylinder);
+                Decor(chairRoot, "ChairSpindle", new Vector3(j * 0.09f, 0.75f, -0.19f), new Vector3(0.022f, 0.24f, 0.022f), bWood, PrimitiveType.Cylinder);
             }
             AddSeatAt(0.58f, chairRoot, new Vector3(0f, 0f, 0.02f), 0f, new Vector3(0.45f, 0.4f, 0.45f), new Vector3[1]
             {
@@ -413,10 +413,10 @@ namespace SyroNor
             }
             catch (Exception ex)
             {
-                ((MelonBase)this).LoggerInstance.Warning("Couldn't read the game's jukebox songs: " + ex.Message);
+                this.LoggerInstance.Warning("Couldn't read the game's jukebox songs: " + ex.Message);
             }
 
-            ((MelonBase)this).LoggerInstance.Msg($"Bud's Bar jukebox: {jukeTracks.Count} songs.");
+            this.LoggerInstance.Msg($"Bud's Bar jukebox: {jukeTracks.Count} songs.");
             jukeboxSpeech = new GameObject("JukeboxSpeech").transform;
             jukeboxSpeech.SetParent(jukeboxRoot, worldPositionStays: false);
             jukeboxSpeech.localPosition = new Vector3(0f, 1.85f, -0.2f);
@@ -536,7 +536,7 @@ namespace SyroNor
             NPC budLook = FindNpcLook(BartenderLooks, null);
             if (budLook == null)
             {
-                ((MelonBase)this).LoggerInstance.Warning("Bud's Bar: no NPC found to copy the bartender's look from.");
+                this.LoggerInstance.Warning("Bud's Bar: no NPC found to copy the bartender's look from.");
                 return;
             }
 
@@ -552,7 +552,7 @@ namespace SyroNor
             bartenderSpeech.localPosition = new Vector3(0f, 2.15f, 0f);
             // The first line comes 6 s after the build, and later lines every 15–25 s.
             bartenderNextLine = Time.time + 6f;
-            ((MelonBase)this).LoggerInstance.Msg("Bud's Bar: bartender looks like " + SafeFirstName(budLook) + ".");
+            this.LoggerInstance.Msg("Bud's Bar: bartender looks like " + SafeFirstName(budLook) + ".");
             SetupBudService(r, budAvatar);
             NPC guestLook = FindNpcLook(GuestLooks, budLook);
             AddMugshot(photoGuest, budLook, -0.085f, 0f, 0.16f);
