@@ -149,7 +149,7 @@ public partial class Core : MelonMod
             {
                 return "";
             }
-            if (BudStage < 7)
+            if (BudStage < LaunderUnlocked)
             {
                 return "Bud: \"Register's for paying customers.\"";
             }

@@ -373,7 +373,7 @@ public partial class Core : MelonMod
         if (slot < 0) return;
         // Two separate draws: 10% get the last drink; 60% of the rest (54% overall) get Drinks[0];
         // the remaining 36% get a drink between the first and the last.
-        var d = UnityEngine.Random.value < 0.1f ? Drinks[Drinks.Length - 1]
+        var d = UnityEngine.Random.value < NpcShotChance ? Drinks[Drinks.Length - 1]
             : UnityEngine.Random.value < 0.6f ? Drinks[0] : Drinks[UnityEngine.Random.Range(1, Drinks.Length - 1)];
         string who = SafeFirstName(pick.npc) ?? "pal";
 

@@ -21,7 +21,7 @@ namespace SyroNor
     public partial class Core : MelonMod
     {
         void BuildToilet(Transform r){ // -X wall of Bud's Bar
-            float h=3.6f,doorTo=2.95f;
+            float h=BarHeight,doorTo=2.95f;
             // pass-through over the closed door (sill 2.1 matches the frame)
             Block(r,"ToiletWallA1",new Vector3(ToiletWallX,h/2,0.125f),new Vector3(WallT,h,0.25f),bWall);
             Block(r,"ToiletWallA2",new Vector3(ToiletWallX,h/2,1.415f),new Vector3(WallT,h,0.73f),bWall);

@@ -364,7 +364,7 @@ namespace SyroNor
             MxClip clip = Tune("drink.mixamo", 1f) > 0.5f && PlayerBodySeen() ? DrinkClip() : null;
             // The speed is floored at 0.2, so a zero or negative tuning value can't divide by
             // zero; the clip runs at most 5× its length.
-            sipLen = clip != null ? clip.Length / Mathf.Max(0.2f, Tune("drink.mx_player_speed", 1f)) : 2.2f;
+            sipLen = clip != null ? clip.Length / Mathf.Max(0.2f, Tune("drink.mx_player_speed", 1f)) : SipSeconds;
             // A shot without a clip starts 0.33 s into the 2.2 s timeline, so its sip lands 0.77 s
             // after the click instead of 1.1 s.
             sipStart = Time.time - (held.def.glass == GlassType.Shot && clip == null ? 0.33f : 0f);

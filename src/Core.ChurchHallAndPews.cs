@@ -179,7 +179,7 @@ namespace SyroNor {
             foreach (var m in new[] { 3f, 4.5f, 6f, 7.5f, 9f, 10.5f })
                 foreach (var x in new[] { -2.35f, 2.35f })
                     foreach (var off in new[] { -0.6f, 0.6f })
-                        seatXs.Add(new Vector3(x + off, 0.6f, m));
+                        seatXs.Add(new Vector3(x + off, SeatPointHeight, m));
             foreach (var s in seatXs)
             {
                 var go = new GameObject("NPCSeat"); go.transform.SetParent(r, false); go.transform.localPosition = s;

@@ -58,7 +58,7 @@ public partial class Core : MelonMod
         cig = new GameObject("SyroNor_Cigarette");
         // Records whether something was already held when this cigarette was made.
         cigLeft = (held != null);
-        cigPuffsLeft = 4;
+        cigPuffsLeft = CigPuffs;
         cigPuffStart = -1f;
         cigModel = null;
         cigAlign = null;
@@ -113,7 +113,7 @@ public partial class Core : MelonMod
                 ash, PrimitiveType.Cylinder, 0f, 90f, 0f).transform;
             foreach (var rr in cig.GetComponentsInChildren<Renderer>(true))
                 rr.shadowCastingMode = ShadowCastingMode.Off;
-            cigPuffsLeft = 4;
+            cigPuffsLeft = CigPuffs;
             cigPuffStart = -1f;
             UpdateCigLength();
         }

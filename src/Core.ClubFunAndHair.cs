@@ -415,7 +415,7 @@ namespace SyroNor
             // Built on first use and cached for the whole session.
             if (riserClip == null)
             {
-                float[] s = TechnoTrack.RenderRiser(8f);
+                float[] s = TechnoTrack.RenderRiser(DropBuildSeconds);
                 // Mono at 32000 Hz, so the duration is sample count / 32000. For example, 256000
                 // samples last 8 s.
                 riserClip = UnityEngine.AudioClip.Create("Kontrollverlust_Riser", s.Length, 1, 32000, false);

@@ -151,10 +151,10 @@ namespace SyroNor
                 int total = src.clip.samples;
                 float tLeft = (total - src.timeSamples) / 32000f;
 
-                if (Time.time > nextDropAt && tLeft < 8f)
+                if (Time.time > nextDropAt && tLeft < DropBuildSeconds)
                 {
                     // Build-up over the last 8 s of the loop, with a riser.
-                    horn = Mathf.Clamp01(1f - tLeft / 8f);
+                    horn = Mathf.Clamp01(1f - tLeft / DropBuildSeconds);
                     if (!dropBuilding) { dropBuilding = true; PlayDropSound(src, RiserClip(), 0.55f); }
                 }
                 // A fall of more than 4000 samples (0.125 s at 32000 Hz) means the loop wrapped
@@ -235,7 +235,7 @@ namespace SyroNor
                 // In the back corners of the room the music is muffled and quieter.
                 // Outside opening hours the music goes silent.
         Vector3 lp = p - club.Origin;
-                bool cutDown = (lp.z < 5f && lp.x > 3f) ||
+                bool cutDown = (lp.z < FrontZ && lp.x > 3f) ||
                                (lp.x > 5.4f && lp.z > SmokeZ0);
                 float cutTarget = cutDown ? 900f : 22000f;
                 float levelTarget = cutDown ? 0.32f : 0.6f;

@@ -38,8 +38,8 @@ namespace SyroNor
             if (problem != null) return;
             // A soft drug allows at most 5 units in total, such as one 5-unit jar; other drugs
             // allow at most 3 baggies.
-            if (SoftDrug(t.want) && drug > 5) problem = "Too much! One jar at most.";
-            else if (!SoftDrug(t.want) && baggies > 3) problem = "Too much! " + 3.ToString() + " baggies at most.";
+            if (SoftDrug(t.want) && drug > ClubMaxSoftUnits) problem = "Too much! One jar at most.";
+            else if (!SoftDrug(t.want) && baggies > ClubMaxBaggies) problem = "Too much! " + ClubMaxBaggies.ToString() + " baggies at most.";
         }
 
         // how likely the club kid is to buy: good odds up to twice their price, fading past that, nothing beyond 3.6x
@@ -54,9 +54,9 @@ namespace SyroNor
                 // Example with normal $100: $200 gives 0.95, $250 gives 0.70, $330 gives 0.225,
                 // and $360 or more gives 0.
                 float ratio = price / normal;
-                if (ratio <= 2f) return 0.95f;
-                if (ratio <= 3f) return Mathf.Lerp(0.95f, 0.45f, ratio - 2f);
-                return Mathf.Lerp(0.45f, 0f, Mathf.Clamp01((ratio - 3f) / 0.6f));
+                if (ratio <= ClubEasyMultiplier) return 0.95f;
+                if (ratio <= ClubMaxMultiplier) return Mathf.Lerp(0.95f, 0.45f, ratio - ClubEasyMultiplier);
+                return Mathf.Lerp(0.45f, 0f, Mathf.Clamp01((ratio - ClubMaxMultiplier) / 0.6f));
             }
             catch { return 0f; }
         }
@@ -240,7 +240,7 @@ namespace SyroNor
         private static float NpcSipWeight(ClubPerson p)
         {
             if (p.sipStart < 0f) return 0f;
-            float t = Mathf.Clamp01((Time.time - p.sipStart) / 2.2f);
+            float t = Mathf.Clamp01((Time.time - p.sipStart) / NpcSipSeconds);
             // Over the 2.2 s sip, the weight rises through the first 30% (0.66 s), holds until 72%
             // (1.58 s), then falls to 0; at 0.33 s it is 0.5.
             float w = t < 0.3f ? t / 0.3f : t > 0.72f ? (1f - t) / 0.28f : 1f;
@@ -261,7 +261,7 @@ namespace SyroNor
             if (p.path.Count > 0 && p.sipStart < 0f) p.sipNext = Mathf.Max(p.sipNext, Time.time + 3f); // no sip while walking
             if (p.sipStart < 0f && Time.time > p.sipNext) p.sipStart = Time.time;
             // Matches the 2.2 s span used by NpcSipWeight, and the next sip comes 8 to 18 s later.
-            if (p.sipStart >= 0f && Time.time - p.sipStart > 2.2f) { p.sipStart = -1f; p.sipNext = Time.time + UnityEngine.Random.Range(8f, 18f); }
+            if (p.sipStart >= 0f && Time.time - p.sipStart > NpcSipSeconds) { p.sipStart = -1f; p.sipNext = Time.time + UnityEngine.Random.Range(8f, 18f); }
             float s = NpcSipWeight(p);
             float cy = p.drinkH; bool hips = p.anchorHips;
             Vector3 baseUp = Vector3.up;

@@ -202,7 +202,7 @@ namespace SyroNor
                 // Spans from the floor up to 0.76, just under the seat top.
                 SolidBox(s, new Vector3(0f, 0.38f, 0f), new Vector3(0.5f, 0.76f, 0.5f)); // solid body for the model
                 // surfaceUp is only set for the model, since the lathed seat keeps its own height.
-                AddSeatAt(0.8f, s, Vector3.zero, 0f, new Vector3(0.45f, 0.5f, 0.45f), new[] { new Vector3(0f, 0f, -0.7f) }).surfaceUp = Tune("club.stool_seat_top", 0.79f);
+                AddSeatAt(ClubStoolHips, s, Vector3.zero, 0f, new Vector3(0.45f, 0.5f, 0.45f), new[] { new Vector3(0f, 0f, -0.7f) }).surfaceUp = Tune("club.stool_seat_top", 0.79f);
                 // Placed in r's space with pos, not under the stool group.
                 if (npcSeat) AddNpcSeat(r, pos + new Vector3(0f, 0.82f, 0f), -90f);
             }
@@ -212,7 +212,7 @@ namespace SyroNor
                 Block(s, "StoolPost", new Vector3(0f, 0.37f, 0f), new Vector3(0.05f, 0.37f, 0.05f), cChrome, PrimitiveType.Cylinder, 0f, 0f, 0f);
                 Lathe(s, "StoolRing", new Vector3(0f, 0.3f, 0f), new[] { new Vector2(0.16f, 0), new Vector2(0.18f, 0), new Vector2(0.18f, 0.015f), new Vector2(0.16f, 0.015f) }, cChrome, 1f, 20);
                 Lathe(s, "StoolSeat", new Vector3(0f, 0.7f, 0f), new[] { new Vector2(0, 0), new Vector2(0.19f, 0), new Vector2(0.2f, 0.04f), new Vector2(0.17f, 0.08f), new Vector2(0, 0.085f) }, cLeather, 1f, 20);
-                AddSeatAt(0.8f, s, Vector3.zero, 0f, new Vector3(0.45f, 0.5f, 0.45f), new[] { new Vector3(0f, 0f, -0.7f) });
+                AddSeatAt(ClubStoolHips, s, Vector3.zero, 0f, new Vector3(0.45f, 0.5f, 0.45f), new[] { new Vector3(0f, 0f, -0.7f) });
                 if (npcSeat) AddNpcSeat(r, pos + new Vector3(0f, 0.82f, 0f), -90f);
             }
         }
@@ -239,7 +239,7 @@ namespace SyroNor
                 float x = -6.4f + i * 1.25f; float z = i % 2 == 0 ? 8f : 14.5f;
                 // A Unity cylinder is 2 units tall, so the y scale is half the length. (5 - 4.45)
                 // / 2 = 0.275 gives a 0.55 m wire from the truss up to y 5.
-                Decor(r, "TrussWire", new Vector3(x, (trussY + 5f) / 2f, z), new Vector3(0.01f, (5f - trussY) / 2f, 0.01f), cBlack, PrimitiveType.Cylinder, 0f, 0f, 0f);
+                Decor(r, "TrussWire", new Vector3(x, (trussY + CH) / 2f, z), new Vector3(0.01f, (CH - trussY) / 2f, 0.01f), cBlack, PrimitiveType.Cylinder, 0f, 0f, 0f);
             }
             var beamC = new[] { Rgb(255, 40, 170), Rgb(40, 230, 255), Rgb(170, 90, 255), Rgb(255, 255, 255), Rgb(40, 230, 255), Rgb(255, 40, 170) };
             for (int i = 0; i < 6; i++) // moving heads and their light

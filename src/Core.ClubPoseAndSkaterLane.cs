@@ -270,7 +270,7 @@ namespace SyroNor
                 // Any lane with 0.6 or more of room scores about 100 and beats any crowded lane,
                 // which scores at most 6. Among clear lanes the one nearest RampZ wins. With no
                 // blockers, clear stays 10.
-                float s = (clear >= 0.6f ? 100f : clear * 10f) - Mathf.Abs(z - RampZ); // keep-clear bubble
+                float s = (clear >= SkClear ? 100f : clear * 10f) - Mathf.Abs(z - RampZ); // keep-clear bubble
                 // Strict > keeps the lowest z on ties.
                 if (s > bestScore) { bestScore = s; best = z; }
             }
@@ -281,7 +281,7 @@ namespace SyroNor
             if (z < SkLaneLo - 0.001f || z > RampZ + 0.5f + 0.001f) return false;
             // Exact float equality works because sides are only ever exactly 1 or -1, from
             // Mathf.Sign or the literals passed in.
-            foreach (Vector2 b in blockers) if (b.x == side && Mathf.Abs(z - b.y) < 0.6f) return false;
+            foreach (Vector2 b in blockers) if (b.x == side && Mathf.Abs(z - b.y) < SkClear) return false;
             return true;
         }
         private void SkPickSlope(float amp)

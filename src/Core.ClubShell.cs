@@ -481,24 +481,24 @@ namespace SyroNor
             Block(r, "Ceiling", new Vector3(0f, 5.1f, 10f), new Vector3(26.4f, 0.2f, 20.4f),
                 cCeil, PrimitiveType.Cube, 0f, 0f, 0f);
             // Shell walls sit just outside the interior rect.
-            Box(r, "WallLeft", new Vector3(-13.2f, 0f, -0.2f), new Vector3(-13f, 5f, 20.2f), cWall);
+            Box(r, "WallLeft", new Vector3(-13.2f, 0f, -0.2f), new Vector3(-13f, CH, 20.2f), cWall);
             // The side walls run z −0.2..20.2 so they close the corners with the front and back
             // walls.
-            Box(r, "WallRight", new Vector3(13f, 0f, -0.2f), new Vector3(13.2f, 5f, 20.2f), cWall);
-            Box(r, "WallBack", new Vector3(-13.2f, 0f, 20f), new Vector3(13.2f, 5f, 20.2f), cWall);
+            Box(r, "WallRight", new Vector3(13f, 0f, -0.2f), new Vector3(13.2f, CH, 20.2f), cWall);
+            Box(r, "WallBack", new Vector3(-13.2f, 0f, 20f), new Vector3(13.2f, CH, 20.2f), cWall);
             // The front wall spans z −0.2..0, flush with the interior. Its 1.2 × 2.3 opening
             // matches the door leaf.
-            WallAlongX(r, "WallFront", -0.1f, -13.2f, 13.2f, 5f, 0.2f, cWall,
+            WallAlongX(r, "WallFront", -0.1f, -13.2f, 13.2f, CH, 0.2f, cWall,
                 new Vector3(-0.6f, 0.6f, 2.3f));              // main entrance
             // Inner wall at z = 5 with four openings.
-            WallAlongX(r, "WallHall", 5f, -13f, 13f, 5f, 0.15f, cWall,
+            WallAlongX(r, "WallHall", FrontZ, -13f, 13f, CH, 0.15f, cWall,
                 new Vector3(-1.6f, 1.6f, 2.8f),
                 new Vector3(4.6f, 5.6f, 2.2f),
                 new Vector3(8.6f, 9.6f, 2.2f),
                 new Vector3(11.5f, 12.4f, 2.2f));
             // --- low ceiling over the front strip (z 0..5) ---
             Block(r, "LowCeiling", new Vector3(0f, LowCeil + 0.05f, 2.5f),
-                new Vector3(26f, 0.1f, 5f), cCeil, PrimitiveType.Cube, 0f, 0f, 0f);
+                new Vector3(26f, 0.1f, FrontZ), cCeil, PrimitiveType.Cube, 0f, 0f, 0f);
             // --- entrance door (decor only) ---
             Decor(r, "DoorLeaf", new Vector3(0f, 1.15f, 0.01f), new Vector3(1.2f, 2.3f, 0.04f),
                 cBlack, PrimitiveType.Cube, 0f, 0f, 0f);

@@ -55,8 +55,8 @@ public partial class Core : MelonMod
         clubStalls.Clear();
         UnityEngine.Material graffiti = Mat(Rgb(34, 34, 40), null, 1f, 1f, 0f, null, 0.55f);
         UnityEngine.Material paint = Mat(Rgb(235, 235, 238), null, 1f, 1f, 0f, null, 0.85f);
-        Box(r, "WcWallA", new UnityEngine.Vector3(6.95f, 0f, 0f), new UnityEngine.Vector3(7.05f, LowCeil, 5f), cWall);
-        Box(r, "WcWallB", new UnityEngine.Vector3(10.9f, 0f, 0f), new UnityEngine.Vector3(11f, LowCeil, 5f), cWall);
+        Box(r, "WcWallA", new UnityEngine.Vector3(6.95f, 0f, 0f), new UnityEngine.Vector3(7.05f, LowCeil, FrontZ), cWall);
+        Box(r, "WcWallB", new UnityEngine.Vector3(10.9f, 0f, 0f), new UnityEngine.Vector3(11f, LowCeil, FrontZ), cWall);
         string[] tags = new[] { "club_graffiti_a.jpg", "club_graffiti_b.jpg", "club_graffiti_c.jpg" };
         var wallX = new[] { new UnityEngine.Vector2(WcWomenX0, 6.95f), new UnityEngine.Vector2(7.05f, 10.9f), new UnityEngine.Vector2(11f, CW) };
         var hyphyX = new[] { new UnityEngine.Vector2(4.6f, 5.6f), new UnityEngine.Vector2(8.6f, 9.6f), new UnityEngine.Vector2(11.5f, 12.4f) };
@@ -247,7 +247,7 @@ public partial class Core : MelonMod
             float dx = ox + 0.425f;
             // Rows that start left of x 7 count as women's. front lies 0.85 on the aisle side of
             // the front line, entry 0.35 inside it, and seat at bowl height over the toilet.
-            clubStalls.Add(new ClubStall { door = door, women = x0 < 7f, front = new UnityEngine.Vector3(dx, 0f, 1.7f + 0.85f), entry = new UnityEngine.Vector3(dx, 0f, 1.7f - 0.35f), inside = new UnityEngine.Vector3(doorx, 0f, 0.92f), seat = new UnityEngine.Vector3(doorx, 0.50f, 0.36f) });
+            clubStalls.Add(new ClubStall { door = door, women = x0 < WcWall1, front = new UnityEngine.Vector3(dx, 0f, 1.7f + 0.85f), entry = new UnityEngine.Vector3(dx, 0f, 1.7f - 0.35f), inside = new UnityEngine.Vector3(doorx, 0f, 0.92f), seat = new UnityEngine.Vector3(doorx, 0.50f, 0.36f) });
             UnityEngine.Material paper = Mat(UnityEngine.Color.white, "club_graffiti_door.jpg", 1f, 1f, 0f, null, 0.4f);
             Decor(h, "StallDoorArtOut", new UnityEngine.Vector3(0.425f, 1.125f, 0.016f), new UnityEngine.Vector3(0.81f, 1.87f, 1f), paper, PrimitiveType.Quad, 180f, 0, 0);
             Decor(h, "StallDoorArtIn", new UnityEngine.Vector3(0.425f, 1.125f, -0.016f), new UnityEngine.Vector3(0.81f, 1.87f, 1f), paper, PrimitiveType.Quad);

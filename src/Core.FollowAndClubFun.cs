@@ -288,7 +288,7 @@ namespace SyroNor
             var bp = new Vector3(-2f, 3.75f, 11.25f);
             // A Unity cylinder is 2 units tall, so the Y scale is half the length. With bp.y 3.75
             // the wire is 1.25 m long and runs from 3.9 up to 5.15.
-            Decor(r, "BallWire", bp + new Vector3(0, (5f - bp.y) / 2f + 0.15f, 0), new Vector3(0.01f, (5f - bp.y) / 2f, 0.01f), cBlack, PrimitiveType.Cylinder, 0, 0, 0);
+            Decor(r, "BallWire", bp + new Vector3(0, (CH - bp.y) / 2f + 0.15f, 0), new Vector3(0.01f, (CH - bp.y) / 2f, 0.01f), cBlack, PrimitiveType.Cylinder, 0, 0, 0);
             Decor(r, "BallMotor", bp + new Vector3(0, 0.34f, 0), new Vector3(0.1f, 0.06f, 0.1f), cChrome, PrimitiveType.Cylinder, 0, 0, 0);
 
             // The mirror ball itself, kept out of mesh merging.

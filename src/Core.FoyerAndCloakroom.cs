@@ -8,7 +8,7 @@ namespace SyroNor
         void BuildFoyer(Transform r)
         {
             // Partition: the long right wall
-            Box(r, "FoyerWallRight", new Vector3(2.925f, 0f, 0f), new Vector3(WcWomenX0, LowCeil, 5f), cWall);
+            Box(r, "FoyerWallRight", new Vector3(2.925f, 0f, 0f), new Vector3(WcWomenX0, LowCeil, FrontZ), cWall);
 
             // Burgundy carpet runner
             Decor(r, "Carpet", new Vector3(0f, 0.006f, 2.6f), new Vector3(1.4f, 0.012f, 4.6f), Mat(Rgb(110, 14, 30), null, 1f, 1f, 0f, null, 0.05f));
@@ -160,7 +160,7 @@ namespace SyroNor
         {
             // Cloakroom wall either side of the counter window
             Box(r, "CloakWallA", new Vector3(-3.075f, 0f, 0f), new Vector3(-2.925f, LowCeil, 1f), cWall);
-            Box(r, "CloakWallB", new Vector3(-3.075f, 0f, 4f), new Vector3(-2.925f, LowCeil, 5f), cWall);
+            Box(r, "CloakWallB", new Vector3(-3.075f, 0f, 4f), new Vector3(-2.925f, LowCeil, FrontZ), cWall);
             // Together with CloakOverWindow and the two side walls, this leaves the window open
             // from height 1 to 2.4 between z 1 and 4.
             Box(r, "CloakCounterBody", new Vector3(-3.075f, 0f, 1f), new Vector3(-2.925f, 1f, 4f), cBlack); // the 1m of wall beneath the window

@@ -494,6 +494,6 @@ namespace SyroNor
         /// seed / 7 mod 8 shifts each person by 0 to 7 beats, so seed 30 gives 4. Negative seeds
         /// give 0 to -7. The lag is subtracted before halving.
         /// </summary>
-        private float TechnoClipTime(int seed) => (ClubBeat() + ((seed / 7) % 8) - Tune("techno.beat_lag", 0.05f)) * 0.5f;
+        private float TechnoClipTime(int seed) => (ClubBeat() + ((seed / 7) % 8) - Tune("techno.beat_lag", 0.05f)) * TechnoBeatSec;
     }
 }

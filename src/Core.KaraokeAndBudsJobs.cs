@@ -600,7 +600,7 @@ namespace SyroNor
 
         private void AcceptLaunderingDeal()
         {
-            PSet("bud.quest", 7);
+            PSet("bud.quest", LaunderUnlocked);
             BudSays($"Deal. Bring your cash to my register, I run it through the books. {BudsFront.cut * 100f:0}% for me, the rest lands in your bank by tomorrow.", 10f);
             Notify("Bud's Bar", "Money laundering unlocked (cash register)");
         }

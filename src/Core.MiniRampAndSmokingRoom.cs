@@ -43,11 +43,11 @@ public partial class Core : MelonMod
         xs.Add(-h);                                 // both ends included so the kick-out reaches the floor
         for (int i = 0; i <= 14; i++)
         {
-            xs.Add(-(flat + 1.3f) + (1.3f * i / 14f));
+            xs.Add(-(flat + RampR) + (RampR * i / 14f));
         }
         for (int i = 0; i <= 14; i++)
         {
-            xs.Add(flat + (1.3f * i / 14f));
+            xs.Add(flat + (RampR * i / 14f));
         }
         xs.Add(h);
         // Sorting keeps x increasing, so consecutive pairs form strips that never fold back.
@@ -260,8 +260,8 @@ public partial class Core : MelonMod
         Box(r,"SmokeGlassFront",new Vector3(7.2f,0,13.98f),new Vector3(CW,2.7f,14.02f),cGlass);
         Box(r,"SmokeGlassFrontB",new Vector3(SmokeX0,0f,13.98f),new Vector3(6,2.7f,14.02f),cGlass);
         Box(r,"SmokeGlassSide",new Vector3(5.38f,0,SmokeZ0),new Vector3(5.42f,2.7f,CD),cGlass);
-        Box(r,"SmokeHeaderFront",new Vector3(SmokeX0,2.7f,13.94f),new Vector3(CW,5f,14.06f),cBlack);
-        Box(r,"SmokeHeaderSide",new Vector3(5.34f,2.7f,SmokeZ0),new Vector3(5.46f,5f,CD),cBlack);
+        Box(r,"SmokeHeaderFront",new Vector3(SmokeX0,2.7f,13.94f),new Vector3(CW,CH,14.06f),cBlack);
+        Box(r,"SmokeHeaderSide",new Vector3(5.34f,2.7f,SmokeZ0),new Vector3(5.46f,CH,CD),cBlack);
         // mullions every 1.27 m — the door opening stays unbroken
         for (float mx = SmokeX0;mx<=13.01f;mx+=1.27f)
         {

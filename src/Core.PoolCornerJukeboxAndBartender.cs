@@ -306,7 +306,7 @@ namespace SyroNor
                 new Vector2(0f, 0.09f)
             }, bLeather, 1f, 20);
             Decor(stoolRoot, "StoolSeatRim", new Vector3(0f, 0.7f, 0f), new Vector3(0.43f, 0.012f, 0.43f), bChrome, PrimitiveType.Cylinder);
-            AddSeatAt(0.8f, stoolRoot, Vector3.zero, 0f, new Vector3(0.45f, 0.5f, 0.45f), new Vector3[1]
+            AddSeatAt(StoolHips, stoolRoot, Vector3.zero, 0f, new Vector3(0.45f, 0.5f, 0.45f), new Vector3[1]
             {
                 new Vector3(0f, 0f, -0.7f)
             });
@@ -347,7 +347,7 @@ namespace SyroNor
             {
                 Decor(chairRoot, "ChairSpindle", new Vector3(j * 0.09f, 0.75f, -0.19f), new Vector3(0.022f, 0.24f, 0.022f), bWood, PrimitiveType.Cylinder);
             }
-            AddSeatAt(0.58f, chairRoot, new Vector3(0f, 0f, 0.02f), 0f, new Vector3(0.45f, 0.4f, 0.45f), new Vector3[1]
+            AddSeatAt(ChairHips, chairRoot, new Vector3(0f, 0f, 0.02f), 0f, new Vector3(0.45f, 0.4f, 0.45f), new Vector3[1]
             {
                 new Vector3(0f, 0f, -0.75f)
             });

@@ -431,11 +431,11 @@ public partial class Core : MelonMod
         Block(r, "Floor", new Vector3(0f, -0.1f, 4.15f), new Vector3(6.3f, 0.2f, 8.7f), bFloor, PrimitiveType.Cube, 0, 0, 0);
         Block(r, "Ceiling", new Vector3(0f, 3.7f, 4.15f), new Vector3(6.3f, 0.2f, 8.7f), bCeiling,
             PrimitiveType.Cube, 0, 0, 0);
-        Block(r, "WallLeft", new Vector3(-hx - 0.1f, 1.8f, 4.15f), new Vector3(0.2f, 3.6f, 8.7f), bWall,
+        Block(r, "WallLeft", new Vector3(-hx - 0.1f, 1.8f, 4.15f), new Vector3(0.2f, BarHeight, 8.7f), bWall,
             PrimitiveType.Cube, 0, 0, 0);
-        Block(r, "WallRight", new Vector3(hx + 0.1f, 1.8f, 4.15f), new Vector3(0.2f, 3.6f, 8.7f), bWall,
+        Block(r, "WallRight", new Vector3(hx + 0.1f, 1.8f, 4.15f), new Vector3(0.2f, BarHeight, 8.7f), bWall,
             PrimitiveType.Cube, 0, 0, 0);
-        Block(r, "WallBack", new Vector3(0f, 1.8f, 4.15f + BarDepth / 2f + 0.1f), new Vector3(6.3f, 3.6f, 0.2f), bWall,
+        Block(r, "WallBack", new Vector3(0f, 1.8f, 4.15f + BarDepth / 2f + 0.1f), new Vector3(6.3f, BarHeight, 0.2f), bWall,
             PrimitiveType.Cube, 0, 0, 0);
         // wainscoting with a dark cap rail, like the reference
         foreach (float side in new[] { -1f, 1f })
@@ -488,7 +488,7 @@ public partial class Core : MelonMod
         for (int i = 0; i < xs.Length - 1; i += 2)
         {
             float a = xs[i], c = xs[i + 1];
-            Block(r, "FrontWall", new Vector3((a + c) / 2f, 1.8f, fz), new Vector3(c - a, 3.6f, 0.2f), bWall,
+            Block(r, "FrontWall", new Vector3((a + c) / 2f, 1.8f, fz), new Vector3(c - a, BarHeight, 0.2f), bWall,
                 PrimitiveType.Cube, 0, 0, 0);
         }
         foreach (float w in new[] { -1f, 1f })

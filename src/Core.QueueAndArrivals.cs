@@ -92,7 +92,7 @@ namespace SyroNor
             {
                 // The next move is set before AdvanceQueue runs, so a throwing advance waits 48 to
                 // 75 s instead of retrying every frame.
-                nextQueueAdvance = Time.time + 60f * UnityEngine.Random.Range(0.8f, 1.25f);
+                nextQueueAdvance = Time.time + QueueEvery * UnityEngine.Random.Range(0.8f, 1.25f);
                 try { AdvanceQueue(); } catch (Exception e) { LoggerInstance.Warning("Nightclub: the queue didn't move: " + e.Message); }
             }
             // every queue man walks from his slot to his next one (no teleports)
@@ -199,7 +199,7 @@ namespace SyroNor
             if (clubInsideRoot == null) return;
             int n = 0; foreach (var q in clubPeople) if (q.arrival) n++;
             // At most 5 arrivals at once, one every 6 s.
-            if (clubPending.Count > 0 && Time.time > nextArrivalSpawn && n < 5)
+            if (clubPending.Count > 0 && Time.time > nextArrivalSpawn && n < MaxArrivalsInside)
             {
                 nextArrivalSpawn = Time.time + 6f;
                 // The arrival is taken off the pending list before the spawn, so one that throws

@@ -125,7 +125,7 @@ public partial class Core : MelonMod
                                    + Tune("skater.deck_every", 35f) * UnityEngine.Random.Range(0.85f, 1.3f);
                     }
                     else skNextA = UnityEngine.Random.value < 0.3f
-                        ? RampFlat + 1.3f * Tune("skater.high2", 0.86f)
+                        ? RampFlat + RampR * Tune("skater.high2", 0.86f)
                         : SkateNormA * UnityEngine.Random.Range(0.92f, 1f);
                     SkPickSlope(skA);
                 }

@@ -89,7 +89,7 @@ namespace SyroNor
                 else if (cigPuffStart >= 0f)
                 {
                     // Hand-held: a fixed 3.6s puff.
-                    float p = (Time.time - cigPuffStart) / 3.6f;
+                    float p = (Time.time - cigPuffStart) / CigPuffSeconds;
                     // The exhale comes at 66% of 3.6 s, about 2.38 s in. Counting the puff here
                     // also shortens the model.
                     if (!cigExhaled && p >= 0.66f)
@@ -137,7 +137,7 @@ namespace SyroNor
             // Envelope over 3.6 s: rises across the first 0.9 s, flat until 55%, and reaches 0 at
             // 75% (2.7 s). For example, t = 0.125 gives env 0.5 and smoothstep 0.5.
             if (cigPuffStart < 0f) return 0f;
-            float t = Mathf.Clamp01((Time.time - cigPuffStart) / 3.6f);
+            float t = Mathf.Clamp01((Time.time - cigPuffStart) / CigPuffSeconds);
             float env = t < 0.25f ? t / 0.25f : t > 0.55f ? Mathf.Max(0f, (0.75f - t) / 0.2f) : 1f;
             return env * env * (3f - 2f * env);
         }
@@ -495,7 +495,7 @@ namespace SyroNor
                     new Func<Il2CppSystem.Collections.Generic.List<ItemInstance>, float, float>(ClubOfferChance));
                 h.Open_Offer(cb.customer, onSubmit, onCancel, chance);
                 h.SetTitle("Club Deal");
-                string rule = SoftDrug(cb.want) ? "one jar at most" : "baggies only, " + 3 + " at most";
+                string rule = SoftDrug(cb.want) ? "one jar at most" : "baggies only, " + ClubMaxBaggies + " at most";
                 h.SetInstruction(cb.p.sourceName + " wants " + DrugWord(cb.want) + " (" + rule + "). Clubbers pay 2-3x your price.");
                 // The flag is set only after Open_Offer returned. If it throws, nothing is locked
                 // and the flag stays false.

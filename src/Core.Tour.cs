@@ -207,7 +207,7 @@ namespace SyroNor
             // The index is padded to two digits and the frame letter is a, b or c.
             SaveJpg(tourTex, Path.Combine(tourDir, $"{tourIndex:00}_{view.name}_{(char)('a' + tourFrame)}.jpg"), 85);
             tourFrame++;
-            if (tourFrame >= 3)
+            if (tourFrame >= TourFrames)
             {
                 tourFrame = 0;
                 tourIndex++;
@@ -389,7 +389,7 @@ namespace SyroNor
                 var w = TourWeight(tourShots[i]);
                 total += w;
                 if (i < tourIndex) done += w;
-                else if (i == tourIndex) done += w * Mathf.Clamp01((float)tourFrame / (tourShots[i].clip ? tourShots[i].frames : 3));
+                else if (i == tourIndex) done += w * Mathf.Clamp01((float)tourFrame / (tourShots[i].clip ? tourShots[i].frames : TourFrames));
             }
             // Capped at 99, so 100% is only logged by FinishTour.
             int pct = Mathf.Clamp(Mathf.FloorToInt(100f * done / Mathf.Max(0.01f, total)), 0, 99);

@@ -202,7 +202,7 @@ namespace SyroNor
                 GUI.enabled = true;
                 sy += 44f;
             }
-            else if (st == 6)
+            else if (st == QuestDone)
             {
                 GUI.Label(new Rect(sx, sy, sw, 44f), $"Bud wants to talk business: he can run your cash through his register for {BudsFront.cut * 100f:0}%.", txt);
                 sy += 46f;
@@ -356,7 +356,7 @@ namespace SyroNor
             int c = (npcShots.ContainsKey(id) ? npcShots[id] : 0) + 1;
             npcShots[id] = c;
             // The countdown is set only once, so shots after the third do not push it back.
-            if (c >= 3 && !vomitDue.ContainsKey(id)) vomitDue[id] = Time.time + 35f;
+            if (c >= VomitAfterShots && !vomitDue.ContainsKey(id)) vomitDue[id] = Time.time + 35f;
         }
 
         // The third shot starts a ~35s countdown; when it runs out, a seated
@@ -591,7 +591,7 @@ namespace SyroNor
                 Entrance = new Vector3(0f, 1.1f, 1.6f),
                 EntranceYaw = 0f,
                 InsideDoor = new Vector3(0f, 0.0f, 0.3f),
-                SeatHipHeight = 0.58f,
+                SeatHipHeight = HipsOnPew,
                 EnclosureCenter = new Vector3(-1.5f, 3f, 8f),
                 EnclosureSize = new Vector3(13f, 6.5f, 20f - 3f),
                 IsChurch = true,

@@ -374,10 +374,10 @@ public partial class Core : MelonLoader.MelonMod
     {
         if (renderPhase < 0) return;
         float t = Time.unscaledTime - renderPhaseStart;
-        if (t > 0.6f) renderFrames++;
+        if (t > RenderWarmup) renderFrames++;
         if (t < 3.6f) return;
         // Frames are counted from 0.6 s to 3.6 s, so the count over 3 s gives the FPS.
-        float fps = renderFrames / 3f;
+        float fps = renderFrames / RenderPhaseSeconds;
         RenderGroup g = PhaseGroup(renderPhase);
         if (renderPhase % 2 == 0)
             lastBaselineFps = fps;
@@ -585,9 +585,9 @@ public partial class Core : MelonLoader.MelonMod
     {
         if (abStep < 0) return;
         float t = Time.unscaledTime - abStart;
-        if (t > 0.6f) abFrames++;
+        if (t > AbWarmup) abFrames++;
         if (t < 4.6f) return;
-        abFps[abStep % 2] += abFrames / 4f;
+        abFps[abStep % 2] += abFrames / AbWindow;
         abStep++;
         // Phases are 4 s counted from 0.6 s to 4.6 s. After 8 phases each slot holds 4 phase
         // averages, hence the /4 below. Phase 0 runs in whatever state the game is in, because no
@@ -598,7 +598,7 @@ public partial class Core : MelonLoader.MelonMod
         if (abStep < 8) return;
         abToggle(false);
         abStep = -1;
-        double a = abFps[0] / 4, b = abFps[1] / 4;
+        double a = abFps[0] / AbRounds, b = abFps[1] / AbRounds;
         // Math.Max avoids a division by zero. Normal 60 and changed 66 print +6.0 and +10%.
         LoggerInstance.Msg($"AB '{abName}': normal {a:F1} FPS, changed {b:F1} FPS ({b - a:+0.0;-0.0}, {100 * (b - a) / Math.Max(a, 1):+0;-0}%)");
     }

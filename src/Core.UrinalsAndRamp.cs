@@ -275,8 +275,8 @@ namespace SyroNor
             if (a <= 0) return 0;
             // Past the arc the height holds at 1.3. This also keeps the square root's argument
             // from going negative.
-            if (a >= 1.3f) return 1.3f;
-            return 1.3f - Mathf.Sqrt(1.3f * 1.3f - a * a);
+            if (a >= RampR) return RampR;
+            return RampR - Mathf.Sqrt(RampR * RampR - a * a);
         }
 
         /// <summary>

@@ -379,7 +379,7 @@ namespace SyroNor
                 // whole pace away, floored at 0.2. For example, a 65 degree turn gives
                 // 1 - 40/80 = 0.5, so 0.65 m/s.
                 float factor = Mathf.Clamp(1f - (need - 25f) / 80f, 0.2f, 1f);
-                float want = 1.3f * factor;
+                float want = WalkSpeed * factor;
                 // On the final leg, speed eases off with distance but never below 0.45 m/s. For
                 // example, 0.1 m left gives 0.22, so 0.45 m/s is used.
                 if (last) want = Mathf.Min(want, Mathf.Max(0.45f, toTarget.magnitude * 2.2f));

@@ -195,7 +195,7 @@ public partial class Core : MelonMod
 	readonly HashSet<int> barStoolSeats = new();
 	readonly List<PlayerDrink> playerDrinks = new();
 	float sipStart = -1f;
-	float sipLen = 2.2f;
+	float sipLen = SipSeconds;
 	readonly List<Flush> flushes = new();
 	readonly List<string> playerHits = new();
 	readonly List<string> oppHits = new();
